@@ -1,0 +1,8 @@
+namespace DeviceASDXXXX.Controls
+{
+    /// <summary>
+    /// Close overlay event.
+    /// </summary>
+    /// <param name="sender">Given sender.</param>
+    public delegate void CloseOverlayEventHandler(object sender);
+}
