@@ -533,7 +533,7 @@ namespace DTMASDXXXX.DTMBO
         /// Maps a DTM type name to an FDT data type. Unknown names, including null, fall back to
         /// INTEGER.
         /// </summary>
-        internal static uDTM.DataTypes.FdtDataType GetFdtDataType(string dtmDataType)
+        internal static uDTM.DataTypes.FdtDataType GetFdtDataType(this string dtmDataType)
         {
             switch (dtmDataType)
             {

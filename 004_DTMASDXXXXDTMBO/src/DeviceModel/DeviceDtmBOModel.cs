@@ -79,7 +79,7 @@ namespace DTMASDXXXX.DTMBO.DeviceModel
             _OnlineCommunication = deviceDtmCommunication;
             _OfflineCommunication = offlineCommunication;
             // Every job receives this logger instance, which is created from the DTM path.
-            _Log = new Logger("uDPI", dtmPath);
+            _Log = new uDPI.Log.Logger("uDPI", dtmPath);
             _DTMPath = dtmPath;
             // One job manager serves every job this model starts. The job ids it hands out are
             // what the End and Cancel methods look up.

@@ -68,7 +68,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
             OperationContext context = new OperationContext()
             {
-                OperationMode = OperationMode.Online,
+                OperationMode = uDPI.Common.OperationMode.Online,
                 Priority = uDPI.Core.Priorities.High
             };
 

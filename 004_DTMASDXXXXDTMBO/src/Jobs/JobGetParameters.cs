@@ -92,7 +92,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                     DpiList<ReadSpecifier> reqData = new DpiList<ReadSpecifier>(new ReadSpecifier(itemName));
 
-                    IAsyncResult namurReadData = _OfflineDevice.Read(new OperationContext { OperationMode = OperationMode.Offline }, reqData, readResponse =>
+                    IAsyncResult namurReadData = _OfflineDevice.Read(new OperationContext { OperationMode = uDPI.Common.OperationMode.Offline }, reqData, readResponse =>
                     {
                         ReadResult result = readResponse.Find(R => R.Name.Equals(itemName));
 

@@ -97,7 +97,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
             DpiList<ReadResult> dtmInstanceParameters = null;
             // The offline read must finish first, because the online read's callback compares
             // against dtmInstanceParameters captured here.
-            var cookie = _Device.Read(new OperationContext { OperationMode = OperationMode.Offline }, parameterCollection, (readResponse) => 
+            var cookie = _Device.Read(new OperationContext { OperationMode = uDPI.Common.OperationMode.Offline }, parameterCollection, (readResponse) => 
                 {
                     // A single bad status fails the whole offline read, and no comparison is made.
                     if (readResponse.Find((R)=> R.IsStatusBad()) != null)
@@ -124,7 +124,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
             }
 
             DpiList<ReadResult> deviceInstanceParameters = null;
-            cookie = _Device.Read(new OperationContext { OperationMode = OperationMode.Online }, parameterCollection, 
+            cookie = _Device.Read(new OperationContext { OperationMode = uDPI.Common.OperationMode.Online }, parameterCollection, 
                 (readResults) =>
                 {
                     if (readResults.Find((R)=>R.IsStatusBad()) != null)

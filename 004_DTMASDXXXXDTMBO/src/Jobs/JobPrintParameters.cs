@@ -15,7 +15,6 @@ namespace DTMASDXXXX.DTMBO.Jobs
     using uDPI.Log;
     using uDPI.DataTypes;
     using uDPI.Configuration;
-    using uDPI.Formatter;
 
     /// <summary>
     /// Job that reads the parameters of a print definition and builds the print document.

@@ -3,9 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using uDPI.Common;
 using uDPI.Device;
-using uDTM.Common.Extensions;
 using uDTM.Common.JobManager;
-using uDTM.Core.Manager.Types;
 using uDTM.DataTypes;
 using uDPI.DataTypes;
 using uDPI.Delegates;
@@ -127,7 +125,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             new ReadSpecifier(variableDefinition.Name)
                         };
 
-                        OperationContext operationContext = new OperationContext() { OperationMode = OperationMode.Interactive };
+                        OperationContext operationContext = new OperationContext() { OperationMode = uDPI.Common.OperationMode.Interactive };
 
                         // The callback runs on the device's thread, but WaitOne below blocks until
                         // it ends, so items are added one at a time.

@@ -161,7 +161,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                         new WriteSpecifier(name, dataValue)
                     };
 
-                    var asyncResult = this._Device.Write(new OperationContext() { OperationMode = OperationMode.OfflineDatabase }, writeSpecifier, (DpiList<WriteResult> writeResponse) =>
+                    var asyncResult = this._Device.Write(new OperationContext() { OperationMode = uDPI.Common.OperationMode.OfflineDatabase }, writeSpecifier, (DpiList<WriteResult> writeResponse) =>
                     {
                         var result = writeResponse.Find(W => W.IsStatusBad());
 

@@ -1,0 +1,427 @@
+// Stand-in for the DTM framework's device DTM base (uDTMBase.*, uDTM.Hart): UDeviceDtm is what the FDT frame talks
+// to. It calls the DTM's overrides when the frame initialises and releases it, routes each frame request to the
+// device model's Begin/End pair, sends HART transactions to the channel the frame gave it, and keeps the DTM's
+// offline dataset.
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Runtime.InteropServices;
+using System.Threading;
+using uDPI.Log;
+using uDTM.Common;
+using uDTM.Common.DataContracts;
+using uDTM.Common.DtmCommunication;
+using uDTM.Core;
+using uDTM.DataTypes;
+using uDTM.Hart;
+using uDTMBase.Common;
+using uDTMBase.DeviceDtm.DeviceModel;
+
+namespace uDTMBase.Common
+{
+    [Serializable]
+    public partial class DtmInfo
+    {
+        public string Path { get; set; }
+        public string AssemblyName { get; set; }
+        public string ActivexProgId { get; set; }
+        public string DtmDevTypeID { get; set; }
+        public string Name { get; set; }
+        public string Version { get; set; }
+        public string VendorName { get; set; }
+        public string Descriptor { get; set; }
+        public string DeviceImagePath { get; set; }
+        public uint LanguageID { get; set; }
+        public DateTime Date { get; set; }
+        public int ClassificationID { get; set; }
+    }
+
+    public partial class FrameInfo
+    {
+        public string ReleaseVersion { get; set; } = "1.2.1";
+
+        public string GetReleaseVersion()
+        {
+            return ReleaseVersion;
+        }
+    }
+}
+
+namespace uDTMBase.DeviceDtm.DeviceModel
+{
+    public partial interface IUDeviceDtmBOModel : IDisposable
+    {
+        IAsyncResult BeginInitialize(string dtmName, ErrorCallback errorCallback, AsyncCallback callback, object asyncState);
+        bool EndInitialize(IAsyncResult asyncResult);
+        IAsyncResult BeginEnableCommunication(AsyncCallback callback, object asyncState);
+        bool EndEnableCommunication(IAsyncResult asyncResult);
+        IAsyncResult BeginDisableCommunication(AsyncCallback callback, object asyncState);
+        bool EndDisableCommunication(IAsyncResult asyncResult);
+        IAsyncResult BeginValidateDevice(Guid invokeId, ErrorCallback errorCallback, AsyncCallback callback, object asyncState);
+        bool EndValidateDevice(IAsyncResult asyncResult);
+        IAsyncResult BeginPrint(int funcCallID, OperationMode operationMode, ProgressCallback progressCallBack, AbortCallback abortCallBack, ErrorCallback errorCallBack, AsyncCallback callback, object asyncState);
+        DocumentVariables EndPrint(IAsyncResult asyncResult);
+        IAsyncResult BeginOnlineCompare(ProgressCallback progressCallBack, AbortCallback abortCallBack, AsyncCallback callback, object asyncState);
+        OnlineCompareResult EndOnlineCompare(IAsyncResult asyncResult);
+        IAsyncResult BeginRead(string context, string itemsToRead, AsyncCallback callback, object asyncState);
+        string EndRead(IAsyncResult asyncResult);
+        IAsyncResult BeginWrite(string context, string itemToWrite, AsyncCallback callback, object asyncState);
+        string EndWrite(IAsyncResult asyncResult);
+        IAsyncResult BeginGetParameters(string applicationDomain, AsyncCallback callback, object asyncState);
+        DtmVariables EndGetParameters(IAsyncResult asyncResult);
+        IAsyncResult BeginSetParameters(DtmVariables dtmVariables, ErrorCallback errorCallback, AsyncCallback callback, object asyncState);
+        bool EndSetParameters(IAsyncResult asyncResult);
+        IAsyncResult BeginGetDeviceStatus(AsyncCallback callback, object asyncState);
+        DeviceStatusConfiguration EndGetDeviceStatus(IAsyncResult asyncResult);
+        IAsyncResult BeginGetSingleDeviceDataItemList(AsyncCallback callback, object asyncState);
+        DtmItemInfoList EndGetSingleDeviceDataItemList(IAsyncResult asyncResult);
+        IAsyncResult BeginSingleDeviceDataRead(DtmItemSelectionList itemSelectionList, AsyncCallback callback, object asyncState);
+        DtmItemList EndSingleDeviceDataRead(IAsyncResult asyncResult);
+        IAsyncResult BeginSingleDeviceDataWrite(OperationMode operationMode, DtmItemList itemList, AsyncCallback callback, object asyncState);
+        DtmItemList EndSingleDeviceDataWrite(IAsyncResult asyncResult);
+        IAsyncResult BeginUploadRequest(Guid invokeId, ProgressCallback progressCallback, AbortCallback abortCallback, ErrorCallback errorCallback, AsyncCallback callback, object asyncState);
+        bool EndUploadRequest(IAsyncResult asyncResult);
+        IAsyncResult BeginDownloadRequest(Guid invokeId, ProgressCallback progressCallback, AbortCallback abortCallback, ErrorCallback errorCallback, AsyncCallback callback, object asyncState);
+        bool EndDownloadRequest(IAsyncResult asyncResult);
+    }
+}
+
+namespace uDTMBase.DeviceDtm
+{
+    /// <summary>Routes the frame's requests to the device model, each as its Begin/End pair.</summary>
+    public partial class UDeviceDtmImpl
+    {
+        protected readonly IUDeviceDtmBOModel _DeviceModel;
+        protected readonly ILogger _Log;
+
+        public UDeviceDtmImpl(DtmInfo dtmInfo, FrameInfo frameInfo, DtmInfo parentDtmInfo, IUDeviceDtmBOModel deviceModel, Jigfdt.Fdt100.IFdtContainer container, object package, ILogger log, UDeviceDtm owner)
+        {
+            _DeviceModel = deviceModel;
+            _Log = log;
+            Owner = owner;
+        }
+
+        public UDeviceDtm Owner { get; private set; }
+
+        /// <summary>Errors the device model reported through its error callbacks during the last request.</summary>
+        public List<string> Errors { get; } = new List<string>();
+
+        private void OnError(string error)
+        {
+            lock (Errors)
+            {
+                Errors.Add(error);
+            }
+        }
+
+        private static void OnProgress(ProgressInfo progress)
+        {
+        }
+
+        private static void OnAbort(AbortMessage message)
+        {
+        }
+
+        public bool Initialize(string dtmName)
+        {
+            return _DeviceModel.EndInitialize(_DeviceModel.BeginInitialize(dtmName, OnError, null, null));
+        }
+
+        public bool Connect()
+        {
+            return _DeviceModel.EndEnableCommunication(_DeviceModel.BeginEnableCommunication(null, null));
+        }
+
+        public bool Disconnect()
+        {
+            return _DeviceModel.EndDisableCommunication(_DeviceModel.BeginDisableCommunication(null, null));
+        }
+
+        public bool ValidateDevice(Guid invokeId)
+        {
+            return _DeviceModel.EndValidateDevice(_DeviceModel.BeginValidateDevice(invokeId, OnError, null, null));
+        }
+
+        public DtmVariables GetParameters(string applicationDomain)
+        {
+            return _DeviceModel.EndGetParameters(_DeviceModel.BeginGetParameters(applicationDomain, null, null));
+        }
+
+        public bool SetParameters(DtmVariables variables)
+        {
+            return _DeviceModel.EndSetParameters(_DeviceModel.BeginSetParameters(variables, OnError, null, null));
+        }
+
+        public bool Upload(Guid invokeId)
+        {
+            return _DeviceModel.EndUploadRequest(_DeviceModel.BeginUploadRequest(invokeId, OnProgress, OnAbort, OnError, null, null));
+        }
+
+        public bool Download(Guid invokeId)
+        {
+            return _DeviceModel.EndDownloadRequest(_DeviceModel.BeginDownloadRequest(invokeId, OnProgress, OnAbort, OnError, null, null));
+        }
+
+        public OnlineCompareResult Compare()
+        {
+            return _DeviceModel.EndOnlineCompare(_DeviceModel.BeginOnlineCompare(OnProgress, OnAbort, null, null));
+        }
+
+        public DocumentVariables GetDocumentation(int functionId, OperationMode operationMode)
+        {
+            return _DeviceModel.EndPrint(_DeviceModel.BeginPrint(functionId, operationMode, OnProgress, OnAbort, OnError, null, null));
+        }
+
+        public DeviceStatusConfiguration GetDeviceStatus()
+        {
+            return _DeviceModel.EndGetDeviceStatus(_DeviceModel.BeginGetDeviceStatus(null, null));
+        }
+
+        public DtmItemInfoList ItemListRequest()
+        {
+            return _DeviceModel.EndGetSingleDeviceDataItemList(_DeviceModel.BeginGetSingleDeviceDataItemList(null, null));
+        }
+
+        public DtmItemList ReadRequest(DtmItemSelectionList selections)
+        {
+            return _DeviceModel.EndSingleDeviceDataRead(_DeviceModel.BeginSingleDeviceDataRead(selections, null, null));
+        }
+
+        public DtmItemList WriteRequest(DtmItemList items)
+        {
+            return _DeviceModel.EndSingleDeviceDataWrite(_DeviceModel.BeginSingleDeviceDataWrite(OperationMode.ONLINE, items, null, null));
+        }
+    }
+
+    /// <summary>The DTM business object as the frame sees it.</summary>
+    [ComVisible(true)]
+    public abstract partial class UDeviceDtm : IOnlineCommunication, IOfflineCommunication, Jigfdt.Fdt100.IDtm
+    {
+        protected DtmInfo _DtmInfo = new DtmInfo();
+        protected ILogger _Log;
+        protected object _DtmEvents;
+        protected Dictionary<string, IUDtmBOConnector> _ActivexMap = new Dictionary<string, IUDtmBOConnector>();
+        protected FrameInfo _FrameInfo = new FrameInfo();
+        protected DtmInfo _ParentDtmnfo;
+        protected IUDeviceDtmBOModel _DeviceModel;
+        protected Jigfdt.Fdt100.IFdtContainer _FdtContainer;
+        protected object _Package;
+        protected string _ChannelConfigurationFile;
+        protected FdtDtmFunctions _DtmFunctions;
+        private readonly Dictionary<string, object> _Dataset = new Dictionary<string, object>();
+        private IHartCommunication _Channel;
+
+        public UDeviceDtmImpl Implementation { get; private set; }
+
+        public FdtDtmFunctions Functions
+        {
+            get { return _DtmFunctions; }
+        }
+
+        public bool IsOnline { get; private set; }
+
+        /// <summary>The frame's environment: its container and the sink of the DTM's events.</summary>
+        public void SetEnvironment(Jigfdt.Fdt100.IFdtContainer container, object dtmEvents)
+        {
+            _FdtContainer = container;
+            _DtmEvents = dtmEvents;
+        }
+
+        /// <summary>Initialises a new DTM instance: logger, functions, device model and its protocol implementation.</summary>
+        public bool InitNew(string dtmName)
+        {
+            InitializeLogger();
+            InitializeDtmFunctions();
+            _DeviceModel = CreateDeviceModel();
+            Implementation = GetProtocolSpecificDeviceDtmImpln(Protocols.HART);
+            return Implementation != null && Implementation.Initialize(dtmName);
+        }
+
+        /// <summary>The frame hands over the HART channel the device hangs on.</summary>
+        public bool SetCommunication(IHartCommunication channel)
+        {
+            _Channel = channel;
+            return channel != null;
+        }
+
+        public bool ConnectDevice()
+        {
+            IsOnline = _Channel != null && Implementation.Connect();
+            NotifyDtmEvent(EventTypes.OnlineStateChanged, IsOnline.ToString());
+            return IsOnline;
+        }
+
+        public bool DisconnectDevice()
+        {
+            bool result = Implementation.Disconnect();
+            IsOnline = false;
+            NotifyDtmEvent(EventTypes.OnlineStateChanged, bool.FalseString);
+            return result;
+        }
+
+        public bool UploadRequest()
+        {
+            bool result = Implementation.Upload(Guid.NewGuid());
+            NotifyDtmEvent(EventTypes.UploadFinishedEvent, result.ToString());
+            return result;
+        }
+
+        protected virtual IUDeviceDtmBOModel CreateDeviceModel()
+        {
+            return null;
+        }
+
+        protected virtual void InitializeLogger()
+        {
+        }
+
+        protected virtual void InitializeDtmFunctions()
+        {
+        }
+
+        protected virtual UDeviceDtmImpl GetProtocolSpecificDeviceDtmImpln(Protocols protocol)
+        {
+            return null;
+        }
+
+        /// <summary>True when the DTM may be released; the device model is then disposed.</summary>
+        public virtual bool PrepareToRelease()
+        {
+            if (_DeviceModel != null)
+            {
+                _DeviceModel.Dispose();
+                _DeviceModel = null;
+            }
+            return true;
+        }
+
+        /// <summary>True when communication may be released; an online device is disconnected first.</summary>
+        public virtual bool PrepareToReleaseCommunication()
+        {
+            if (IsOnline)
+            {
+                DisconnectDevice();
+            }
+            _Channel = null;
+            return true;
+        }
+
+        /// <summary>Sends an event to every open user interface; false when one of them refuses it.</summary>
+        public bool NotifyDtmEvent(EventTypes eventType, string eventData)
+        {
+            List<IUDtmBOConnector> connectors;
+            lock (_ActivexMap)
+            {
+                connectors = new List<IUDtmBOConnector>(_ActivexMap.Values);
+            }
+            bool result = true;
+            foreach (IUDtmBOConnector connector in connectors)
+            {
+                result &= connector.NotifyDtmEvent(eventType, eventData);
+            }
+            return result;
+        }
+
+        #region IOnlineCommunication
+
+        public IAsyncResult BeginTransaction(TransactionRequest request, AsyncCallback callback, object asyncState)
+        {
+            AsyncOperation<TransactionResponse> operation = new AsyncOperation<TransactionResponse>(request.Id, callback, asyncState);
+            IHartCommunication channel = _Channel;
+            HartTransactionRequest hartRequest = request as HartTransactionRequest;
+            ThreadPool.QueueUserWorkItem(delegate
+            {
+                HartTransactionResponse response = channel == null || hartRequest == null ? null : channel.Transaction(hartRequest);
+                operation.Complete(response ?? new HartTransactionResponse { Id = request.Id, ErrorInformation = new CommunicationError { Error = 1, ErrorDescriptor = "No HART channel" } });
+            });
+            return operation;
+        }
+
+        public TransactionResponse EndTransaction(IAsyncResult asyncResult)
+        {
+            return ((AsyncOperation<TransactionResponse>)asyncResult).WaitForResult();
+        }
+
+        public void CancelTransaction(IAsyncResult asyncResult)
+        {
+            ((AsyncOperation<TransactionResponse>)asyncResult).Cancel();
+        }
+
+        #endregion
+
+        #region IOfflineCommunication
+
+        public IAsyncResult BeginRead(ReadSpecifier readSpecifier, AsyncCallback callback, object asyncState)
+        {
+            ReadResult result = new ReadResult { Name = readSpecifier.Name, ServerTimestamp = DateTime.Now, SourceTimestamp = DateTime.Now };
+            lock (_Dataset)
+            {
+                object value;
+                if (_Dataset.TryGetValue(readSpecifier.Name, out value))
+                {
+                    result.Value = value;
+                }
+                else
+                {
+                    result.StatusCode = uDPI.DataTypes.StatusCode.BadNotFound;
+                }
+            }
+            return Completed(result, callback, asyncState);
+        }
+
+        public ReadResult EndRead(IAsyncResult asyncResult)
+        {
+            return ((AsyncOperation<ReadResult>)asyncResult).WaitForResult();
+        }
+
+        public IAsyncResult BeginWrite(WriteSpecifier writeSpecifier, AsyncCallback callback, object asyncState)
+        {
+            lock (_Dataset)
+            {
+                _Dataset[writeSpecifier.Name] = writeSpecifier.Value;
+            }
+            return Completed(new WriteResult { Name = writeSpecifier.Name }, callback, asyncState);
+        }
+
+        public WriteResult EndWrite(IAsyncResult asyncResult)
+        {
+            return ((AsyncOperation<WriteResult>)asyncResult).WaitForResult();
+        }
+
+        private static AsyncOperation<T> Completed<T>(T result, AsyncCallback callback, object asyncState)
+        {
+            AsyncOperation<T> operation = new AsyncOperation<T>(Guid.NewGuid(), callback, asyncState);
+            operation.Complete(result);
+            return operation;
+        }
+
+        #endregion
+    }
+}
+
+namespace uDTM.Hart
+{
+    using uDTMBase.DeviceDtm;
+
+    public enum Protocols { HART }
+
+    public enum BusProtocols
+    {
+        [Description("{036D1498-387B-11D4-86E1-00E0987270B9}")]
+        HART
+    }
+
+    /// <summary>The frame's HART channel: one request, one response.</summary>
+    public partial interface IHartCommunication
+    {
+        HartTransactionResponse Transaction(HartTransactionRequest request);
+    }
+
+    public partial class UHartDeviceDtmImpln : UDeviceDtmImpl
+    {
+        public UHartDeviceDtmImpln(DtmInfo dtmInfo, FrameInfo frameInfo, DtmInfo parentDtmInfo, IUDeviceDtmBOModel deviceModel, Jigfdt.Fdt100.IFdtContainer container, object package, ILogger log, UDeviceDtm owner)
+            : base(dtmInfo, frameInfo, parentDtmInfo, deviceModel, container, package, log, owner)
+        {
+        }
+    }
+}
