@@ -191,7 +191,11 @@ namespace uDTM.DataTypes
         {
             Variant variant = new Variant { DataType = dataType };
             double number;
-            if (value is DateTime)
+            if (value is EnumeratorVariable)
+            {
+                variant.EnumeratorVariable = (EnumeratorVariable)value;
+            }
+            else if (value is DateTime)
             {
                 variant.TimeData = new TimeData { Time = (DateTime)value };
             }
@@ -304,8 +308,8 @@ namespace uDTM.DataTypes
     public partial class DtmVariables
     {
         public string Name { get; set; }
-        public List<DtmVariable> DtmVariable { get; set; }
-        public List<DtmVariables> DtmVariableList { get; set; }
+        public List<DtmVariable> DtmVariable { get; set; } = new List<DtmVariable>();
+        public List<DtmVariables> DtmVariableList { get; set; } = new List<DtmVariables>();
     }
 
     public partial class DtmDeviceStatus

@@ -227,6 +227,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     }
                     else
                     {
+                        onlineCompareResult.CompareResult.StatusFlag = CompareStatusFlag.NotEqual;
                         _Log.Debug("JobOnlineCompare::Execute: Values are not equal",LogType.Dtm);
                     }
 

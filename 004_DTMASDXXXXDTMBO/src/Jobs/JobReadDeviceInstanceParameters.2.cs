@@ -91,8 +91,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 return;
             }
 
-            // A null selection is skipped and adds no item, which keeps the count below the
-            // selection count.
+            // A null selection is skipped and adds no item.
             foreach (DtmItemSelection dtmItemSelection in this._DtmSelectionItemIDs.DtmItemSelections)
             {
                 if (dtmItemSelection != null)
@@ -104,7 +103,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     DateTime timeStamp = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
 
                     // Get Exported Item Id
-                    string exportItemId = this._ExportItemMap == null ? null : this._ExportItemMap[dtmItemId];
+                    string exportItemId = this._ExportItemMap == null || !this._ExportItemMap.ContainsKey(dtmItemId) ? null : this._ExportItemMap[dtmItemId];
 
                     // Get the variable definition 
                     VariableDefinition variableDefinition = this._Device.FDADeviceConfiguration.GetVariableDefinition(exportItemId);
@@ -145,8 +144,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                             result = readresults.Find(R => R.Name.Equals(variableDefinition.Name));
 
-                            // No result with the variable's name adds no item, so the job cannot
-                            // reach its completion count.
+                            // No result with the variable's name adds no item.
                             if (result == null)
                             {
                                 return;
@@ -154,7 +152,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                             var value = result.GetValue();
 
-                            var dataType = variableDefinition.DataType.GetFdtDataType();
+                            var dataType = variableDefinition.Enum != null ? FdtDataType.ENUMERATOR : variableDefinition.DataType.GetFdtDataType();
 
                             if (dataType == FdtDataType.ENUMERATOR || dataType == FdtDataType.BIT_ENUMERATED)
                             {
@@ -179,8 +177,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                                                                       string.Empty, ItemErrorDescriptionEnum.CommOk, variant));
                             }
 
-                            // Completion happens inside the last read's callback, so the whole
-                            // list is handed over only after every item has an entry.
+                            // Completion happens inside the last read's callback when every item has
+                            // an entry, else after the loop below.
                             if (dtmItemList.DtmItem.Count == this._DtmSelectionItemIDs.DtmItemSelections.Count)
                             {
                                 ((uDTM.Common.AsyncOperation<object>)this._AsyncResult).Complete(dtmItemList);
@@ -191,6 +189,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     }
                 }
             }
+
+            ((uDTM.Common.AsyncOperation<object>)this._AsyncResult).Complete(dtmItemList);
         }
 
         /// <summary>
@@ -289,7 +289,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                 var enumeratorEntry = new EnumeratorEntry()
                 {
-                    Name = enumerationDefinition.Name,
+                    Name = enumItemDefinition.Name,
                     Index = Convert.ToUInt32(enumItemDefinition.Value)
                 };
 

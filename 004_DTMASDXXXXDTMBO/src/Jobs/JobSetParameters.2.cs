@@ -89,6 +89,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     switch (dtmVariable.Value.Variant.DataType)
                     {
                         case FdtDataType.INTEGER:
+                        case FdtDataType.UNSIGNED: case FdtDataType.DOUBLE: case FdtDataType.BINARY: case FdtDataType.VISIBLESTRING: case FdtDataType.PACKED: case FdtDataType.DATE:
                         case FdtDataType.FLOAT:
                         case FdtDataType.BOOLEAN:
                         case FdtDataType.DATA_QUALITY:
@@ -98,12 +99,13 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             value = dtmVariable.Value.Variant.NumberData.Number;
                             break;
 
+                        case FdtDataType.Enumerated:
                         case FdtDataType.ENUMERATOR:
                         case FdtDataType.BIT_ENUMERATED:
                             name = dtmVariable.Name;
                             // Only the first enumerator entry's index is written, so the selected
                             // value must be first in the list.
-                            value = dtmVariable.Value.Variant.EnumeratorVariable.EnumeratorEntries.EnumeratorEntry[0].Index.ToString();
+                            value = dtmVariable.Value.Variant.EnumeratorVariable.Variable.EnumeratorEntry.Index.ToString();
                             break;
 
                         case FdtDataType.ASCII_CHARACTER_STRING:

@@ -86,7 +86,7 @@ namespace uDPI.Common
         public string UpperLimit { get; set; }
         public string Enum { get; set; }
         public string IncludeIf { get; set; }
-        public string StorageType { get; set; }
+        public string StorageType { get; set; } = "Static";
         public string Value { get; set; }
         public string Formatter { get; set; }
         public string DisplayFormat { get; set; }

@@ -129,7 +129,7 @@ namespace uDPI.Configuration
                 }
                 name = name.Split(',')[0].Trim();
             }
-            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies())
+            foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().OrderBy(a => a == typeof(ConfigurationElement).Assembly ? 0 : 1))
             {
                 Type[] types;
                 try

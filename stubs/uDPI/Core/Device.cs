@@ -582,6 +582,11 @@ namespace uDPI.Device
         }
     }
 
+    /// <summary>The device as the user interface sees it (members in the client part of the stand-in).</summary>
+    public partial interface IClientDevice : IDisposable
+    {
+    }
+
     public partial interface IServerDevice : IDisposable
     {
         DeviceContainer Container { get; }

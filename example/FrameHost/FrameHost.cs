@@ -1,0 +1,213 @@
+// Plays the FDT frame for the DTM, and no more: creates DTMASDXXXX, hands it the positioner stand-in as its HART
+// channel, and runs the requests named on the command line in order, printing each result.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using uDTM.DataTypes;
+
+namespace FrameHost
+{
+    public class Frame : Jigfdt.Fdt100.IFdtActiveX
+    {
+        public static readonly string[] Requests = { "init", "online", "offline", "validate", "get-parameters", "set-parameters", "upload", "download", "compare", "print", "status", "items", "read", "write", "release" };
+
+        private readonly TextWriter _Out;
+
+        public Frame(TextWriter output)
+        {
+            _Out = output;
+            Dtm = new DTMASDXXXX.DTMBO.DTMASDXXXX();
+            Device = new Positioner.HartPositioner(Path.GetDirectoryName(typeof(DTMASDXXXX.DTMBO.DTMASDXXXX).Assembly.Location));
+            Dtm.SetEnvironment(null, this);
+            Dtm.SetCommunication(Device);
+        }
+
+        public DTMASDXXXX.DTMBO.DTMASDXXXX Dtm { get; private set; }
+        public Positioner.HartPositioner Device { get; private set; }
+
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0 || !Requests.Contains(args[0]))
+            {
+                Console.WriteLine("usage: FrameHost.exe request [arguments] [request [arguments]]...\nrequests: " + string.Join(" ", Requests));
+                return 1;
+            }
+            new Frame(Console.Out).Run(args);
+            return 0;
+        }
+
+        public bool CloseActiveXControlRequest(string invokeId)
+        {
+            _Out.WriteLine("frame: close user interface " + invokeId);
+            return true;
+        }
+
+        /// <summary>Runs each request with the arguments that follow it.</summary>
+        public void Run(IEnumerable<string> args)
+        {
+            List<string> words = args.ToList();
+            for (int i = 0; i < words.Count; i++)
+            {
+                List<string> arguments = words.Skip(i + 1).TakeWhile(w => !Requests.Contains(w)).ToList();
+                Execute(words[i], arguments);
+                i += arguments.Count;
+            }
+        }
+
+        public void Execute(string request, List<string> arguments)
+        {
+            uDTMBase.DeviceDtm.UDeviceDtmImpl dtm = Dtm.Implementation;
+            if (dtm != null)
+            {
+                dtm.Errors.Clear();
+            }
+            switch (request)
+            {
+                case "init": Print(request, Dtm.InitNew("DTMASDXXXX")); break;
+                case "online": Print(request, Dtm.ConnectDevice()); break;
+                case "offline": Print(request, Dtm.DisconnectDevice()); break;
+                case "validate": Print(request, dtm.ValidateDevice(Guid.NewGuid())); break;
+                case "get-parameters": PrintVariables(dtm.GetParameters("FDT")); break;
+                case "set-parameters": Print(request, dtm.SetParameters(ChangedVariables(arguments))); break;
+                case "upload": Print(request, Dtm.UploadRequest()); break;
+                case "download": Print(request, dtm.Download(Guid.NewGuid())); break;
+                case "compare": PrintCompare(dtm.Compare()); break;
+                case "print": PrintDocument(dtm.GetDocumentation(int.Parse(arguments.FirstOrDefault() ?? "100"), Dtm.IsOnline ? OperationMode.ONLINE : OperationMode.OFFLINE)); break;
+                case "status": PrintStatus(dtm.GetDeviceStatus()); break;
+                case "items": PrintItemInfo(dtm.ItemListRequest()); break;
+                case "read": PrintItems(request, dtm.ReadRequest(new DtmItemSelectionList { DtmItemSelections = arguments.Select(a => new DtmItemSelection { Id = ItemId(a) }).ToList() })); break;
+                case "write": PrintItems(request, dtm.WriteRequest(new DtmItemList { DtmItem = arguments.Select(ItemToWrite).ToList() })); break;
+                case "release": Print("release communication", Dtm.PrepareToReleaseCommunication()); Print(request, Dtm.PrepareToRelease()); break;
+            }
+            if (dtm != null)
+            {
+                dtm.Errors.ForEach(e => _Out.WriteLine("  error: " + e));
+            }
+        }
+
+        private void Print(string request, object result)
+        {
+            _Out.WriteLine("{0}: {1}", request, result ?? "no result");
+        }
+
+        private static string Text(Variant variant)
+        {
+            if (variant == null)
+            {
+                return string.Empty;
+            }
+            if (variant.EnumeratorVariable != null && variant.EnumeratorVariable.Variable != null && variant.EnumeratorVariable.Variable.EnumeratorEntry != null)
+            {
+                return variant.EnumeratorVariable.Variable.EnumeratorEntry.Index + " (" + variant.EnumeratorVariable.Variable.EnumeratorEntry.Name + ")";
+            }
+            return variant.NumberData != null ? variant.NumberData.Number
+                : variant.StringData != null ? variant.StringData.String
+                : variant.TimeData != null ? variant.TimeData.Time.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) : string.Empty;
+        }
+
+        private void PrintVariables(DtmVariables variables)
+        {
+            Print("get-parameters", variables == null || variables.DtmVariable == null ? "no result" : variables.DtmVariable.Count + " variables");
+            if (variables != null && variables.DtmVariable != null)
+            {
+                variables.DtmVariable.ForEach(v => _Out.WriteLine("  {0} = {1}", v.Name, Text(v.Value.Variant)));
+            }
+        }
+
+        /// <summary>The variables named NAME=VALUE, as get-parameters gave them, with the new values; unknown names as numbers.</summary>
+        private DtmVariables ChangedVariables(List<string> assignments)
+        {
+            DtmVariables current = Dtm.Implementation.GetParameters("FDT");
+            DtmVariables changed = new DtmVariables { Name = current.Name, DtmVariable = new List<DtmVariable>() };
+            foreach (string assignment in assignments)
+            {
+                string name = assignment.Split('=')[0], value = assignment.Substring(name.Length + 1);
+                DtmVariable variable = current.DtmVariable.FirstOrDefault(v => v.Name == name) ?? DtmVariable.CreateNumberVariable(name, FdtDataType.FLOAT, value, null, null);
+                Variant variant = variable.Value.Variant;
+                if (variant.EnumeratorVariable != null)
+                {
+                    variant.EnumeratorVariable.Variable.EnumeratorEntry = new EnumeratorEntry { Index = uint.Parse(value, CultureInfo.InvariantCulture) };
+                }
+                else if (variant.StringData != null)
+                {
+                    variant.StringData.String = value;
+                }
+                else
+                {
+                    variant.NumberData.Number = value;
+                }
+                changed.DtmVariable.Add(variable);
+            }
+            return changed;
+        }
+
+        private void PrintCompare(OnlineCompareResult result)
+        {
+            if (result == null || result.CompareResult == null)
+            {
+                Print("compare", result == null || result.CommunicationError == null ? "no result" : "communication error: " + result.CommunicationError.Tag);
+                return;
+            }
+            Print("compare", result.CompareResult.StatusFlag);
+            if (result.CompareResult.StatusInformation != null)
+            {
+                result.CompareResult.StatusInformation.EnumeratorEntries.ForEach(e => _Out.WriteLine("  {0}: {1}", e.Name, e.Descriptor));
+            }
+        }
+
+        private void PrintDocument(DocumentVariables document)
+        {
+            Print("print", document == null ? null : document.Name);
+            foreach (DocumentVariables group in document == null ? new List<DocumentVariables>() : document.ChildDocumentVariables)
+            {
+                _Out.WriteLine("  [{0}]", group.Name);
+                foreach (DocumentVariable variable in group.DocumentVariable)
+                {
+                    string unit = variable.Unit == null ? string.Empty : " " + variable.Unit.EnumeratorVariable.Variable.EnumeratorEntry.Name;
+                    _Out.WriteLine("  {0} = {1}{2}", variable.Name, variable.Display, unit);
+                }
+            }
+        }
+
+        private void PrintStatus(DeviceStatusConfiguration status)
+        {
+            DtmDeviceStatus deviceStatus = status == null ? null : status.DtmDeviceStatus;
+            Print("status", deviceStatus == null ? null : string.Format("{0} {1} {2}", deviceStatus.StatusFlag, deviceStatus.Status, deviceStatus.Description).Trim());
+        }
+
+        private void PrintItemInfo(DtmItemInfoList items)
+        {
+            Print("items", items == null || items.DtmItemInfo == null ? "no result" : items.DtmItemInfo.Count + " items");
+            if (items != null && items.DtmItemInfo != null)
+            {
+                items.DtmItemInfo.ForEach(i => _Out.WriteLine("  {0} {1} ({2}) {3}", i.Id, i.Name, i.Label, i.DataType));
+            }
+        }
+
+        private void PrintItems(string request, DtmItemList items)
+        {
+            Print(request, items == null || items.DtmItem == null ? "no result" : items.DtmItem.Count + " items");
+            if (items != null && items.DtmItem != null)
+            {
+                items.DtmItem.ForEach(i => _Out.WriteLine(string.Format("  {0} = {1} {2} {3}", i.Id, Text(i.Variant), i.Quality, i.Message).TrimEnd()));
+            }
+        }
+
+        /// <summary>The item id of an item name in the DTM's item list; the text itself when it names none.</summary>
+        private string ItemId(string name)
+        {
+            DtmItemInfo item = Dtm.Implementation.ItemListRequest().DtmItemInfo.FirstOrDefault(i => i.Name == name);
+            return item == null ? name : item.Id;
+        }
+
+        private DtmItem ItemToWrite(string assignment)
+        {
+            string name = assignment.Split('=')[0], value = assignment.Substring(name.Length + 1);
+            double number;
+            bool isNumber = double.TryParse(value, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
+            return new DtmItem { Id = ItemId(name), Variant = isNumber ? new Variant { NumberData = new NumberData { Number = value } } : new Variant { StringData = new StringData { String = value } } };
+        }
+    }
+}
