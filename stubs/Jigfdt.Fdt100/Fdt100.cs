@@ -19,4 +19,22 @@ namespace Jigfdt.Fdt100
     public interface IFdtContainer
     {
     }
+
+    /// <summary>The frame's progress display.</summary>
+    public interface IDtmEvents
+    {
+        bool OnProgress(string invokeId, string title, short percentage, bool show);
+    }
+
+    /// <summary>The frame's user dialog: shows an FDT user message and gives the user's answer.</summary>
+    public interface IFdtDialog
+    {
+        string UserDialog(string invokeId, string xmlDocument);
+    }
+
+    /// <summary>The frame's audit trail.</summary>
+    public interface IDtmAuditTrailEvents
+    {
+        bool OnAuditTrailEvent(string systemTag, string xmlDocument);
+    }
 }

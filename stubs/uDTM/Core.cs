@@ -16,6 +16,19 @@ namespace uDTM.Core
     {
         bool NotifyDtmEvent(EventTypes eventType, string eventData);
     }
+
+    /// <summary>The business object's services to an open user interface.</summary>
+    public partial interface IUDtmUIConnector
+    {
+        string OnActiveXInit(string invokeId, string functionCall, IUDtmBOConnector boConnector, ref Jigfdt.Fdt100.IFdtContainer container, ref int operationMode);
+        string GetDtmInfo();
+        void OnActiveXRelease(string invokeId);
+        void LogAuditTrailEvent(string xmlDocument);
+        string ShowUserDialog(string xmlDocument);
+        void DisplayProgressBar(short percent, string message, bool show);
+        void Read(string context, string data, ref string reply);
+        void Write(string context, string data, ref string reply);
+    }
 }
 
 namespace uDTM.Common.DtmCommunication

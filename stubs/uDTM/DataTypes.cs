@@ -43,7 +43,102 @@ namespace uDTM.DataTypes
 
     public enum ItemErrorDescriptionEnum { NoError, CommOk, NotFound, OperationAbort }
 
-    public enum DTMState { PerformingOnline, ExecutingOnline }
+    public enum DTMState { Configured, PerformingOnline, ExecutingOnline }
+
+    public enum ResultStatus { Ok, Cancel }
+
+    /// <summary>The FDT message button kinds, as the device interpreter's buttons.</summary>
+    public static class MessageButtons
+    {
+        public const uDPI.Common.MessageButtons MB_OK = uDPI.Common.MessageButtons.OK;
+    }
+
+    public static class MessageType
+    {
+        public const uDPI.Common.MessageType Information = uDPI.Common.MessageType.Information;
+    }
+
+    public static class ResultMessage
+    {
+        public const uDPI.Common.MessageBoxResult Cancel = uDPI.Common.MessageBoxResult.Cancel;
+    }
+
+    public partial class TextLine
+    {
+        public string String { get; set; }
+    }
+
+    /// <summary>An FDT user message: what the frame's user dialog shows, and the user's answer.</summary>
+    public partial class FDTUserMessage
+    {
+        public string Title { get; set; }
+        public List<TextLine> TextLine { get; set; }
+        public uDPI.Common.MessageButtons MessageButtons { get; set; }
+        public uDPI.Common.MessageType MessageType { get; set; }
+        public uDPI.Common.MessageBoxResult MessageDefault { get; set; }
+        public uDPI.Common.MessageBoxResult ResultMessage { get; set; }
+        public ResultStatus ResultStatus { get; set; }
+    }
+
+    public partial class FDTUserMessageRoot
+    {
+        public FDTUserMessage FDTUserMessage { get; set; }
+    }
+
+    public partial class AuditTrailVariable
+    {
+        public string Display { get; set; }
+    }
+
+    public partial class ChangedFrom
+    {
+        public AuditTrailVariable AuditTrailVariable { get; set; }
+    }
+
+    public partial class ChangedTo
+    {
+        public AuditTrailVariable AuditTrailVariable { get; set; }
+    }
+
+    public partial class AuditTrailVariableEvent
+    {
+        public string Name { get; set; }
+        public ChangedFrom ChangedFrom { get; set; }
+        public ChangedTo ChangedTo { get; set; }
+    }
+
+    public partial class AuditTrailFunctionEvent
+    {
+        public string Display { get; set; }
+    }
+
+    public partial class AuditTrailEvent
+    {
+        public string Descriptor { get; set; }
+        public AuditTrailVariableEvent AuditTrailVariableEvent { get; set; }
+        public AuditTrailFunctionEvent AuditTrailFunctionEvent { get; set; }
+    }
+
+    /// <summary>An FDT audit trail document; its text is its XML.</summary>
+    public partial class FdtAuditTrail
+    {
+        public AuditTrailEvent AuditTrailEvent { get; set; }
+
+        public override string ToString()
+        {
+            return uDPI.Common.Serializer<FdtAuditTrail>.Serialize(this);
+        }
+    }
+
+    public partial class FDTUserInformation
+    {
+        public UserLevel UserLevel { get; set; }
+    }
+
+    public partial class UserInfo
+    {
+        public FDTUserInformation FDTUserInformation { get; set; } = new FDTUserInformation { UserLevel = UserLevel.MAINTENANCE };
+    }
 
     public partial class SemanticInformation
     {

@@ -4,6 +4,7 @@
 // offline dataset.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Threading;
@@ -31,9 +32,11 @@ namespace uDTMBase.Common
         public string VendorName { get; set; }
         public string Descriptor { get; set; }
         public string DeviceImagePath { get; set; }
-        public uint LanguageID { get; set; }
+        public uint LanguageID { get; set; } = 1033;
         public DateTime Date { get; set; }
         public int ClassificationID { get; set; }
+        public DTMState StateMachine { get; set; }
+        public UserInfo UserInfo { get; set; } = new UserInfo();
     }
 
     public partial class FrameInfo
@@ -49,6 +52,24 @@ namespace uDTMBase.Common
 
 namespace uDTMBase.DeviceDtm.DeviceModel
 {
+    public delegate void LoadViewCallback(object view);
+
+    /// <summary>The model behind an open user interface.</summary>
+    public partial interface IUDeviceDtmUIModel : IDisposable
+    {
+        uDPI.Common.OperationMode OperationMode { get; set; }
+        ILogger InitializeLogger();
+        void OnlineStateChanged(bool isOnline);
+        bool LanguageChanged(int languageId);
+        bool OnDeviceDisconnect(bool result);
+        void OnUploadFinished(bool uploadSuccess);
+        IUDtmBOConnector GetDtmBOConnector();
+        IAsyncResult BeginLoadDeviceUI(string invokeId, DtmInfo dtmInfo, string menu, LoadViewCallback loadViewCallback, AsyncCallback callBack, object asyncState);
+        bool EndLoadDeviceUI(IAsyncResult asyncResult);
+        IAsyncResult BeginUnloadDeviceUI(Guid invokeId, AsyncCallback callBack, object asyncState);
+        bool EndUnloadDeviceUI(IAsyncResult asyncResult);
+    }
+
     public partial interface IUDeviceDtmBOModel : IDisposable
     {
         IAsyncResult BeginInitialize(string dtmName, ErrorCallback errorCallback, AsyncCallback callback, object asyncState);
@@ -187,6 +208,16 @@ namespace uDTMBase.DeviceDtm
             return _DeviceModel.EndSingleDeviceDataRead(_DeviceModel.BeginSingleDeviceDataRead(selections, null, null));
         }
 
+        public string Read(string context, string data)
+        {
+            return _DeviceModel.EndRead(_DeviceModel.BeginRead(context, data, null, null));
+        }
+
+        public string Write(string context, string data)
+        {
+            return _DeviceModel.EndWrite(_DeviceModel.BeginWrite(context, data, null, null));
+        }
+
         public DtmItemList WriteRequest(DtmItemList items)
         {
             return _DeviceModel.EndSingleDeviceDataWrite(_DeviceModel.BeginSingleDeviceDataWrite(OperationMode.ONLINE, items, null, null));
@@ -195,7 +226,7 @@ namespace uDTMBase.DeviceDtm
 
     /// <summary>The DTM business object as the frame sees it.</summary>
     [ComVisible(true)]
-    public abstract partial class UDeviceDtm : IOnlineCommunication, IOfflineCommunication, Jigfdt.Fdt100.IDtm
+    public abstract partial class UDeviceDtm : IOnlineCommunication, IOfflineCommunication, IUDtmUIConnector, Jigfdt.Fdt100.IDtm
     {
         protected DtmInfo _DtmInfo = new DtmInfo();
         protected ILogger _Log;
@@ -230,6 +261,8 @@ namespace uDTMBase.DeviceDtm
         /// <summary>Initialises a new DTM instance: logger, functions, device model and its protocol implementation.</summary>
         public bool InitNew(string dtmName)
         {
+            _DtmInfo.Name = dtmName;
+            _DtmInfo.Version = GetType().Assembly.GetName().Version.ToString();
             InitializeLogger();
             InitializeDtmFunctions();
             _DeviceModel = CreateDeviceModel();
@@ -247,14 +280,21 @@ namespace uDTMBase.DeviceDtm
         public bool ConnectDevice()
         {
             IsOnline = _Channel != null && Implementation.Connect();
+            _DtmInfo.StateMachine = IsOnline ? DTMState.PerformingOnline : DTMState.Configured;
             NotifyDtmEvent(EventTypes.OnlineStateChanged, IsOnline.ToString());
             return IsOnline;
         }
 
+        /// <summary>Disconnects, unless an open user interface refuses it.</summary>
         public bool DisconnectDevice()
         {
+            if (!NotifyDtmEvent(EventTypes.DtmDisconnectEvent, bool.TrueString))
+            {
+                return false;
+            }
             bool result = Implementation.Disconnect();
             IsOnline = false;
+            _DtmInfo.StateMachine = DTMState.Configured;
             NotifyDtmEvent(EventTypes.OnlineStateChanged, bool.FalseString);
             return result;
         }
@@ -265,6 +305,87 @@ namespace uDTMBase.DeviceDtm
             NotifyDtmEvent(EventTypes.UploadFinishedEvent, result.ToString());
             return result;
         }
+
+        /// <summary>The frame changes the language: the open user interfaces follow.</summary>
+        public bool SetLanguage(uint languageId)
+        {
+            _DtmInfo.LanguageID = languageId;
+            return NotifyDtmEvent(EventTypes.LanguageChanged, languageId.ToString());
+        }
+
+        #region IUDtmUIConnector
+
+        /// <summary>Registers the user interface opened for a function; gives the function's menu name and operation mode.</summary>
+        public string OnActiveXInit(string invokeId, string functionCall, IUDtmBOConnector boConnector, ref Jigfdt.Fdt100.IFdtContainer container, ref int operationMode)
+        {
+            int functionId;
+            Function function = null;
+            if (_DtmFunctions != null && int.TryParse(functionCall, out functionId))
+            {
+                Functions functions = _DtmFunctions.Functions;
+                function = functions.FunctionList.Concat(functions.StandardFunctionsList.SelectMany(f => f.FunctionList)).FirstOrDefault(f => f.FunctionId == functionId);
+            }
+            if (function == null)
+            {
+                return null;
+            }
+            lock (_ActivexMap)
+            {
+                _ActivexMap[invokeId] = boConnector;
+            }
+            container = _FdtContainer;
+            operationMode = (int)(function.OperationMode == OperationMode.ONLINE ? uDPI.Common.OperationMode.Online : uDPI.Common.OperationMode.Offline);
+            return function.Name;
+        }
+
+        public string GetDtmInfo()
+        {
+            return uDPI.Common.Serializer<DtmInfo>.Serialize(_DtmInfo);
+        }
+
+        public void OnActiveXRelease(string invokeId)
+        {
+            lock (_ActivexMap)
+            {
+                _ActivexMap.Remove(invokeId);
+            }
+        }
+
+        public void LogAuditTrailEvent(string xmlDocument)
+        {
+            Jigfdt.Fdt100.IDtmAuditTrailEvents auditTrail = _DtmEvents as Jigfdt.Fdt100.IDtmAuditTrailEvents;
+            if (auditTrail != null)
+            {
+                auditTrail.OnAuditTrailEvent(_DtmInfo.Name, xmlDocument);
+            }
+        }
+
+        public string ShowUserDialog(string xmlDocument)
+        {
+            Jigfdt.Fdt100.IFdtDialog dialog = _DtmEvents as Jigfdt.Fdt100.IFdtDialog;
+            return dialog == null ? null : dialog.UserDialog(null, xmlDocument);
+        }
+
+        public void DisplayProgressBar(short percent, string message, bool show)
+        {
+            Jigfdt.Fdt100.IDtmEvents events = _DtmEvents as Jigfdt.Fdt100.IDtmEvents;
+            if (events != null)
+            {
+                events.OnProgress(null, message, percent, show);
+            }
+        }
+
+        public void Read(string context, string data, ref string reply)
+        {
+            reply = Implementation.Read(context, data);
+        }
+
+        public void Write(string context, string data, ref string reply)
+        {
+            reply = Implementation.Write(context, data);
+        }
+
+        #endregion
 
         protected virtual IUDeviceDtmBOModel CreateDeviceModel()
         {
