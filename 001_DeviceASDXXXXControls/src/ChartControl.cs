@@ -8,15 +8,10 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using DeviceASDXXXX.DataTypes;
-using uView;
-using uView.Extensions;
-using uView.Services;
-using uDPI.Collections;
+using uDPI.Data;
 using uDPI.Configuration;
 using uDPI.Device;
 using uDPI.Log;
-using uDPI.Packages.Text.UnitConversion;
 
 using System.Windows.Forms;
 using System.Windows.Input;

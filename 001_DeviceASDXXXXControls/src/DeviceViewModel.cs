@@ -20,7 +20,6 @@ using uDPI.Common;
 using uDPI.Localization;
 using System.Reflection;
 using uDPI.DataTypes;
-using uDPI.DataTypes.Format;
 using uDPI.Log;
 using System.IO;
 using System.Collections;

@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 
-using uDPI.Builders;
 using uDPI.Common;
 using uDPI.DataTypes;
 using uDPI.Log;
@@ -17,7 +16,7 @@ namespace DeviceASDXXXX.Controls
     /// Landing screen of the diagnostics : a card per test on the left, joined by a connector to the card of the
     /// saved results on the right.
     /// </summary>
-    public class DiagnosticsLauncher : Control
+    public class DiagnosticsLauncher : uDPI.Controls.Control
     {
         private const string SignatureAction = "SignatureTestMethod";
         private const string HistoryAction = "SignatureHistoryMethod";
@@ -140,19 +139,19 @@ namespace DeviceASDXXXX.Controls
         {
             var grid = new Grid { HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 10, 10) };
 
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(CardWidth) });
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(LinkWidth) });
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(CardWidth) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(CardWidth) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(LinkWidth) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(CardWidth) });
 
             const int rowCount = 5;                                                      // the five test cards, separated by gap rows
             for (int row = 0; row < rowCount; row++)
             {
                 if (row > 0)
                 {
-                    grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(18) });
+                    grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(18) });
                 }
 
-                grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
             }
 
             // the test cards sit in the even rows of the left column, the connector runs in the middle column
@@ -206,7 +205,7 @@ namespace DeviceASDXXXX.Controls
             var title = new TextBlock
             {
                 FontSize = 15,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = new SolidColorBrush(CardTitle),
                 TextWrapping = TextWrapping.Wrap
             };
@@ -229,9 +228,9 @@ namespace DeviceASDXXXX.Controls
             var body = new Grid();
             // The 6 px column holds the colored band. The star column lets the text wrap, and the
             // auto column keeps the arrow at its own width.
-            body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(6) });
-            body.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            body.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            body.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(6) });
+            body.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            body.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
 
             // The left corners of 3 follow the inside of the card corner: card radius 4 minus its
             // 1 px border.
@@ -282,8 +281,8 @@ namespace DeviceASDXXXX.Controls
         private static UIElement CreateLinkPart(bool isCardRow, bool isFirst, bool isLast)
         {
             var grid = new Grid();
-            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
-            grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
+            grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
 
             for (int i = 0; i < 2; i++)
             {
@@ -334,8 +333,8 @@ namespace DeviceASDXXXX.Controls
         private UIElement CreateJoin()
         {
             var grid = new Grid();
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
 
             // The bottom margin of 34 lifts the label above the line, which is centered in the
             // same cell.

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.ComponentModel;
 
+using uDPI.Data;
 using uDPI.Common;
 using uDPI.Log;
 

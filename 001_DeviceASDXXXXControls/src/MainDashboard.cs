@@ -35,7 +35,7 @@ namespace DeviceASDXXXX.Controls
     }
 
     /// <summary>Dashboard for the main status, position, temperature and pressure values.</summary>
-    public class MainDashboard : Control
+    public class MainDashboard : uDPI.Controls.Control
     {
         private const string DetailsAction = "Namur_Alert_Status";
         private const double TemperatureMin = -40.0;
@@ -141,10 +141,10 @@ namespace DeviceASDXXXX.Controls
             layout.HorizontalAlignment = HorizontalAlignment.Left;
             // There are two fixed columns of 300 and 560. NE107 and position share the first row,
             // and temperature and pressure share the second.
-            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(300) });
-            layout.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(560) });
-            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-            layout.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            layout.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(300) });
+            layout.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(560) });
+            layout.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
+            layout.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
 
             _Ne107Card = CreateCard(BuildNe107Content(), "NamurAlertStatus_label", "NE107 Status");
             AddToGrid(layout, _Ne107Card, 0, 0);
@@ -166,7 +166,7 @@ namespace DeviceASDXXXX.Controls
             StackPanel panel = new StackPanel();
             TextBlock title = new TextBlock();
             title.FontSize = 13;
-            title.FontWeight = FontWeights.Bold;
+            title.FontWeight = System.Windows.FontWeights.Bold;
             title.Foreground = new SolidColorBrush(CardTitle);
             title.Margin = new Thickness(0, 0, 0, 8);
             // The title is registered so Refresh can relabel it after a language or setting
@@ -189,8 +189,8 @@ namespace DeviceASDXXXX.Controls
         private UIElement BuildNe107Content()
         {
             Grid grid = new Grid();
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
-            grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             _Ne107Image = new Image { Width = 64, Height = 64, Margin = new Thickness(0, 0, 14, 0), VerticalAlignment = VerticalAlignment.Top };
             grid.Children.Add(_Ne107Image);
 
@@ -198,7 +198,7 @@ namespace DeviceASDXXXX.Controls
             text.VerticalAlignment = VerticalAlignment.Center;
             _Ne107Text = new TextBlock();
             _Ne107Text.FontSize = 24;
-            _Ne107Text.FontWeight = FontWeights.Bold;
+            _Ne107Text.FontWeight = System.Windows.FontWeights.Bold;
             _Ne107Text.TextWrapping = TextWrapping.Wrap;
             _Ne107Detail = new TextBlock();
             _Ne107Detail.FontSize = 11;
@@ -230,9 +230,9 @@ namespace DeviceASDXXXX.Controls
         {
             StackPanel panel = new StackPanel();
             Grid readings = new Grid();
-            readings.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            readings.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-            readings.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            readings.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            readings.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
+            readings.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
             _PvText = CreateBigValue(PvColor);
             _SvText = CreateBigValue(SvColor);
             _DeviationText = CreateBigValue(CardTitle);
@@ -321,7 +321,7 @@ namespace DeviceASDXXXX.Controls
             return new TextBlock
             {
                 FontSize = 30,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = new SolidColorBrush(color),
                 Text = "-"
             };

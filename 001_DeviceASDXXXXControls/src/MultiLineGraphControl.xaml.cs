@@ -3,10 +3,9 @@ using System.Globalization;
 using System.Windows;
 using System.Windows.Forms;
 using ChartDirector;
-using DeviceASDXXXX.Controls.Events;
+using uDPI.Data;
 using uDPI.Delegates;
 using uDPI.Log;
-using uDPI.Utilities;
 using System.IO;
 using System.ComponentModel;
 

@@ -6,6 +6,7 @@ using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Interop;
 using ChartDirector;
+using uDPI.Data;
 using uDPI.Configuration;
 using uDPI.DataTypes;
 using uDPI.Device;

@@ -7,9 +7,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Threading;
+using uDPI.Data;
 using uDPI.Common;
 using uDPI.Configuration;
-using uDPI.Events;
 using uDPI.UI;
 
 namespace DeviceASDXXXX.Controls
@@ -18,7 +18,7 @@ namespace DeviceASDXXXX.Controls
     /// Read-only parameter table: reference, value, range and default per row,
     /// with search and a filter for values that differ from their default.
     /// </summary>
-    public class ParameterTable : Control
+    public class ParameterTable : uDPI.Controls.Control
     {
         /// <summary>
         /// One table line per parameter, holding the cells needed to hide, show and highlight it
@@ -148,10 +148,10 @@ namespace DeviceASDXXXX.Controls
 
             // A compact table: left-aligned so it does not span the full width.
             _Grid = new Grid { HorizontalAlignment = HorizontalAlignment.Left };
-            _Grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, MinWidth = 64 });
-            _Grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, MinWidth = 460 });
-            _Grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, MinWidth = 170 });
-            _Grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto, MinWidth = 110 });
+            _Grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto, MinWidth = 64 });
+            _Grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto, MinWidth = 460 });
+            _Grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto, MinWidth = 170 });
+            _Grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto, MinWidth = 110 });
 
             Border border = new Border
             {
@@ -225,7 +225,7 @@ namespace DeviceASDXXXX.Controls
 
         private TextBlock CreateHeaderText()
         {
-            TextBlock text = new TextBlock { FontWeight = FontWeights.SemiBold, Margin = new Thickness(10, 7, 12, 7), VerticalAlignment = VerticalAlignment.Center };
+            TextBlock text = new TextBlock { FontWeight = System.Windows.FontWeights.SemiBold, Margin = new Thickness(10, 7, 12, 7), VerticalAlignment = VerticalAlignment.Center };
             _HeaderCells.Add(text);
             return text;
         }
@@ -234,7 +234,7 @@ namespace DeviceASDXXXX.Controls
         {
             int gridRow = AddGridRow();
             GroupRow group = new GroupRow { Definition = definition };
-            group.Title = new TextBlock { FontWeight = FontWeights.SemiBold, Foreground = GroupTextBrush, Margin = new Thickness(10, 12, 10, 5) };
+            group.Title = new TextBlock { FontWeight = System.Windows.FontWeights.SemiBold, Foreground = GroupTextBrush, Margin = new Thickness(10, 12, 10, 5) };
             group.Header = new Border { BorderBrush = LineBrush, BorderThickness = new Thickness(0, 0, 0, 1), Child = group.Title };
             Grid.SetRow(group.Header, gridRow);
             Grid.SetColumnSpan(group.Header, 4);
@@ -325,7 +325,7 @@ namespace DeviceASDXXXX.Controls
 
         private int AddGridRow()
         {
-            _Grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+            _Grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
             return _Grid.RowDefinitions.Count - 1;
         }
 
@@ -410,7 +410,7 @@ namespace DeviceASDXXXX.Controls
                     // row reappears.
                     row.Background.Background = row.IsDifferent ? DifferentFill : null;
                     row.DefaultCell.Foreground = row.IsDifferent ? DifferentText : MutedBrush;
-                    row.DefaultCell.FontWeight = row.IsDifferent ? FontWeights.SemiBold : FontWeights.Normal;
+                    row.DefaultCell.FontWeight = row.IsDifferent ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal;
 
                     // The count ignores search and the difference filter. Only
                     // configuration-hidden rows are left out, so typing in Find never changes the

@@ -1,5 +1,4 @@
-using DeviceASDXXXX.Configuration.ConfigurationSection;
-using uDPI.Configuration.Extension;
+using uDPI.Data;
 using uDPI.Core;
 using uDPI.Log;
 using System;

@@ -8,7 +8,6 @@ using uDPI.Common;
 using uDPI.Log;
 using uDPI.Device;
 using uDPI.Configuration;
-using uDPI.Profile;
 using uDPI.Delegates;
 using uDPI.DataTypes;
 using uDPI.DataTypes.DataValues;

@@ -14,7 +14,6 @@ using uDPI.UI;
 using uDPI.Configuration;
 using uDPI.Common;
 using uDPI.Data;
-using uDPI.IO;
 using uDPI.Log;
 
 namespace DeviceASDXXXX.Controls

@@ -301,7 +301,7 @@ namespace DeviceASDXXXX.Controls
             var badgeText = new TextBlock()
             {
                 FontSize = 11,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = Brushes.White,
             };
             badge.Child = badgeText;
@@ -314,7 +314,7 @@ namespace DeviceASDXXXX.Controls
             var title = new TextBlock()
             {
                 FontSize = 13,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = new SolidColorBrush(CardTitle),
                 VerticalAlignment = VerticalAlignment.Center,
                 TextTrimming = TextTrimming.CharacterEllipsis,
@@ -399,7 +399,7 @@ namespace DeviceASDXXXX.Controls
                     dot.Stroke = new SolidColorBrush(known && value ? group.Color : InactiveDot);
                     dot.StrokeThickness = 1.5;
 
-                    text.FontWeight = known && value ? FontWeights.Bold : FontWeights.Normal;
+                    text.FontWeight = known && value ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
                     text.Foreground = new SolidColorBrush(known && value ? CardTitle : MutedText);
                 }
 

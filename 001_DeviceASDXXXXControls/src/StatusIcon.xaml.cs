@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using uDPI.Data;
 using uDPI.Common;
 using uDPI.Configuration;
 using uDPI.Device;

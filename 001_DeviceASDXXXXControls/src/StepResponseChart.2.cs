@@ -8,7 +8,7 @@ using System.Globalization;
 
 namespace DeviceASDXXXX.Controls
 {
-    public partial class StepResponseChart : System.Windows.Controls.Control
+    public partial class StepResponseChart : uDPI.Controls.Control
     {
         /// <summary>
         /// Builds the whole chart for the current test type. Step and leak tests are drawn over
@@ -397,7 +397,7 @@ namespace DeviceASDXXXX.Controls
             // Seven columns are used with a compared run, four without.
             double[] cols = compared ? new double[] { 40d, 170d, 80d, 80d, 80d, 80d, 100d } : new double[] { 40d, 220d, 120d, 120d };
             ClearGrid(_MetricsGrid);
-            foreach (double col in cols) _MetricsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(col) });
+            foreach (double col in cols) _MetricsGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(col) });
             // The two extra rows hold the two-level header.
             AddRows(_MetricsGrid, rows + 2);
 

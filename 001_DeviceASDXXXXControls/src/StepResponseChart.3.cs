@@ -9,7 +9,7 @@ using Grid = System.Windows.Controls.Grid;
 
 namespace DeviceASDXXXX.Controls
 {
-    public partial class StepResponseChart : System.Windows.Controls.Control
+    public partial class StepResponseChart : uDPI.Controls.Control
     {
         //-----------------------------------------------------------------------
         // Properties (private property) / プロパティ(private)

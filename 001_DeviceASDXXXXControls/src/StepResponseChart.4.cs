@@ -10,7 +10,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using System.Xml.Serialization;
 using ChartDirector;
-using DeviceASDXXXX.Controller1Controls.Device_ASDXXXX_1007;
 using uDPI;
 using uDPI.Configuration;
 using uDPI.Controls;
@@ -18,7 +17,7 @@ using uDPI.Controls;
 
 namespace DeviceASDXXXX.Controls
 {
-    public partial class StepResponseChart : Control
+    public partial class StepResponseChart : uDPI.Controls.Control
 	{
 		private FrameworkElement CreateRepeatPanel()
 		{
@@ -34,7 +33,7 @@ namespace DeviceASDXXXX.Controls
 			}
 			panel.Children.Add(new TextBlock {
 				Text = GetString("repeat_count_label", "Repeat count"),
-				FontWeight = FontWeights.SemiBold,
+				FontWeight = System.Windows.FontWeights.SemiBold,
 				VerticalAlignment = VerticalAlignment.Center,
 				Margin = new Thickness(0, 0, 8, 0)});
 			_RepeatComboBox = new ComboBox {
@@ -63,7 +62,7 @@ namespace DeviceASDXXXX.Controls
 				VerticalAlignment = VerticalAlignment.Center,
 				Margin = new Thickness(12, 0, 0, 0),
 				FontSize = 14,
-				FontWeight = FontWeights.SemiBold,
+				FontWeight = System.Windows.FontWeights.SemiBold,
 				Foreground = new SolidColorBrush(Color.FromRgb(0x1F, 0x5F, 0xBF))};
 			panel.Children.Add(_RepeatStatusText);
 			_RepeatStopButton = CreateButton(
@@ -304,11 +303,11 @@ namespace DeviceASDXXXX.Controls
 			string title = string.Format(GetString("repeat_window_title", "Repeat results - {0}"), _TestName)
 				+ "   (" + string.Format(GetString("repeat_done_label", "Repeat finished : {0} of {1} runs saved"), runs.Count, _LastRepeatTotal) + ")";
 			Grid layout = new Grid { Background = Brushes.White };
-			layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 200 });
-			layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(6) });
+			layout.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(1, GridUnitType.Star), MinHeight = 200 });
+			layout.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(6) });
 			// The table row fits the header, the runs and 3 statistic rows at 26 each plus 70. For
 			// example, 5 runs give 70 + 26 * 8 = 278, and from 7 runs on it is capped at 320.
-			layout.RowDefinitions.Add(new RowDefinition { Height = new GridLength(Math.Min(320, 70 + 26 * (runs.Count + 3))) });
+			layout.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = new GridLength(Math.Min(320, 70 + 26 * (runs.Count + 3))) });
 			Grid.SetRow(imageHost, 0);
 			layout.Children.Add(imageHost);
 			GridSplitter splitter = new GridSplitter {
@@ -586,17 +585,17 @@ namespace DeviceASDXXXX.Controls
 			List<SignatureValue> columns = rows.Count > 0 ? rows[0] : new List<SignatureValue>();
 
 			Grid grid = new Grid();
-			grid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
-			grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+			grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(18) });
+			grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
 			foreach (SignatureValue column in columns)
 			{
-				grid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+				grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
 			}
 			// The rows are the header, one per run and 3 statistic rows.
 			int lastRow = runs.Count + 4;
 			for (int row = 0; row < lastRow; row++)
 			{
-				grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+				grid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
 			}
 			Brush headerColor = new SolidColorBrush(Color.FromRgb(0x3F, 0x3F, 0x3F));
 			Brush shadeColor = new SolidColorBrush(Color.FromRgb(0xF3, 0xF6, 0xF9));
@@ -697,7 +696,7 @@ namespace DeviceASDXXXX.Controls
 				Child = new TextBlock {
 					Text = text,
 					Foreground = foreground,
-					FontWeight = isBold ? FontWeights.SemiBold : FontWeights.Normal,
+					FontWeight = isBold ? System.Windows.FontWeights.SemiBold : System.Windows.FontWeights.Normal,
 					TextAlignment = alignment,
 					FontSize = 12}};
 			Grid.SetRow(border, row);

@@ -8,12 +8,11 @@ using System.Windows.Forms.Integration;
 using System.Windows.Media;
 using uDPI;
 using uDPI.Configuration;
-using uDPI.Collections;
 using Microsoft.Win32;
 
 namespace DeviceASDXXXX.Controls
 {
-    public partial class StepResponseChart : Control
+    public partial class StepResponseChart : uDPI.Controls.Control
     {
         /// <summary>
         /// Static, so the entries are shared by every StepResponseChart instance.
@@ -113,7 +112,7 @@ namespace DeviceASDXXXX.Controls
                 Padding = new Thickness(10, 1, 10, 1),
                 FontFamily = new FontFamily("Segoe UI"),
                 FontSize = 13,
-                FontWeight = FontWeights.SemiBold,
+                FontWeight = System.Windows.FontWeights.SemiBold,
                 Foreground = Brushes.White,
                 Cursor = System.Windows.Input.Cursors.Hand,
                 ToolTip = GetString(definition.Description, text),

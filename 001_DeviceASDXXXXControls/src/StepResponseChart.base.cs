@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Threading;
 using DeviceASDXXXX;
-using DeviceASDXXXX.ASD3610;
 using DeviceASDXXXX.Controls;
 using ChartDirector;
 using System.Windows.Documents;
@@ -17,18 +16,14 @@ using uDPI;
 using uDPI.Communication;
 using uDPI.DataTypes;
 using uDPI.Device;
-using uDPI.Device.TablesAndPatterns;
-using uDPI.Device.Variables;
-using uDPI.UI.Graph;
 using uDPI.UI;
 using uDPI.Log;
-using uDPI.Device.DeviceMenu;
 using System.Windows.Threading;
 using Microsoft.Win32;
 
 namespace DeviceASDXXXX.Controls
 {
-    public partial class StepResponseChart : Control
+    public partial class StepResponseChart : uDPI.Controls.Control
     {
         /// <summary>
         /// Tabbed layout: each section of the window on its own page
@@ -138,7 +133,7 @@ namespace DeviceASDXXXX.Controls
                 var text = _TabHeaders[i].Child as TextBlock;
                 if ( text != null )
                 {
-                    text.FontWeight = selected ? FontWeights.Bold : FontWeights.Normal;
+                    text.FontWeight = selected ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
                     text.Foreground = selected ? ReportCharcoal : Brushes.DimGray;
                 }
             }
@@ -160,7 +155,7 @@ namespace DeviceASDXXXX.Controls
             {
                 Text = text,
                 FontSize = 14,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = ReportCharcoal,
                 Margin = new Thickness(0, 0, 0, 8)
             };
@@ -228,8 +223,8 @@ namespace DeviceASDXXXX.Controls
             // The 150 first column matches the width of the "Shown result" label, so the values
             // line up with the combo box.
             _InputsInfoGrid = new Grid { HorizontalAlignment = HorizontalAlignment.Left };
-            _InputsInfoGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(150) });
-            _InputsInfoGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto });
+            _InputsInfoGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(150) });
+            _InputsInfoGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = GridLength.Auto });
             page.Children.Add(_InputsInfoGrid);
 
             return page;
@@ -369,7 +364,7 @@ namespace DeviceASDXXXX.Controls
             foreach ( var row in rows )
             {
                 int index = _InputsInfoGrid.RowDefinitions.Count;
-                _InputsInfoGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+                _InputsInfoGrid.RowDefinitions.Add(new System.Windows.Controls.RowDefinition { Height = GridLength.Auto });
                 var label = new TextBlock { Text = row[0], Foreground = Brushes.DimGray, Margin = new Thickness(0, 2, 12, 2) };
                 var value = new TextBlock { Text = row[1], Foreground = ReportTextBrush, Margin = new Thickness(0, 2, 0, 2), TextWrapping = TextWrapping.Wrap, MaxWidth = 640 };
                 Grid.SetRow(label, index); Grid.SetRow(value, index); Grid.SetColumn(value, 1);
@@ -599,7 +594,7 @@ namespace DeviceASDXXXX.Controls
             // 6.
             var widths = new List<double> { 250, 120, 60 };
             for ( int i = 0 ; i < compared.Count ; i++ ) { widths.Add(120); widths.Add(90); }
-            foreach ( double width in widths ) _MetricsGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(width) });
+            foreach ( double width in widths ) _MetricsGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new GridLength(width) });
             // Row 0 holds the headers, and each value takes one row after it.
             AddRows(_MetricsGrid, current.Count + 1);
 
@@ -647,7 +642,7 @@ namespace DeviceASDXXXX.Controls
                     Text = text,
                     FontSize = row == 0 ? 11 : 14,
                     Foreground = foreground,
-                    FontWeight = isBold ? FontWeights.Bold : FontWeights.Normal,
+                    FontWeight = isBold ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal,
                     TextAlignment = alignment,
                     VerticalAlignment = VerticalAlignment.Bottom
                 }

@@ -9,8 +9,6 @@ using System.Windows.Media;
 using ChartDirector;
 using uDPI.Configuration;
 using uDPI.Controls;
-using uDPI.Devices.Serial;
-using uDPI.Services;
 using drawing = System.Drawing;
 using wcontrols = System.Windows.Controls;
 using wmedia = System.Windows.Media;
@@ -18,7 +16,7 @@ using wpfMessageBox = System.Windows.MessageBox;
 
 namespace DeviceASDXXXX.Controls
 {
-    public partial class StepResponseChart : Control
+    public partial class StepResponseChart : uDPI.Controls.Control
     {
         private const string ChartLicenseKey = "YOUR-CHARTDIRECTOR-LICENSE-CODE";
 
@@ -568,7 +566,7 @@ namespace DeviceASDXXXX.Controls
             TextBlock titleBlock = new TextBlock
             {
                 Text = title,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = wmedia.Brushes.White,
                 Background = new SolidColorBrush(wmedia.Color.FromRgb(17, 158, 218)),
                 Padding = new Thickness(5, 3, 5, 3)
@@ -832,7 +830,7 @@ namespace DeviceASDXXXX.Controls
 
             _StatusText.Text = text;
             _StatusText.Foreground = isWarning ? wmedia.Brushes.DarkOrange : wmedia.Brushes.Gray;
-            _StatusText.FontWeight = isWarning ? FontWeights.Bold : FontWeights.Normal;
+            _StatusText.FontWeight = isWarning ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
         }
 
         #endregion

@@ -366,7 +366,7 @@ namespace DeviceASDXXXX.Controls
             height += headingHeight + 2 * _ResultHeaderHeight + tableRows * _ResultRowHeight + 16;
             if (IsValueTable)
             {
-                int noteLines = WrapText(_MeasureGraphics, GetSignatureNote(), CreateFont(7, XFontStyle.Regular), ContentWidth).Count;
+                int noteLines = WrapText(_MeasureGraphics, GetSignatureNote(), CreateFont(7, XFontStyleEx.Regular), ContentWidth).Count;
                 // Value tables replace the 16 pt note line with the wrapped note. That is 2 pt
                 // above, 9.5 pt per line and 4 pt below, as in DrawSignatureResults. It is wrapped
                 // with the same 7 pt font and full width, so the line count matches the drawing.
@@ -375,7 +375,7 @@ namespace DeviceASDXXXX.Controls
             if (IsLeak)
             {
                 int diagnosisLines = 0;
-                XFont font = CreateFont(_DiagnosisFontSize, XFontStyle.Regular);
+                XFont font = CreateFont(_DiagnosisFontSize, XFontStyleEx.Regular);
                 foreach (DiagnosisItem item in GetDiagnosisItems())
                 {
                     diagnosisLines += WrapText(_MeasureGraphics, item.Format(null), font, ContentWidth - 14).Count;
@@ -495,7 +495,7 @@ namespace DeviceASDXXXX.Controls
                 _Graphics.DrawImage(image, Margin, 28, width, height);
             }
 
-            DrawText("VALVE DIAGNOSTIC REPORT", 16, XFontStyle.Bold, Charcoal,
+            DrawText("VALVE DIAGNOSTIC REPORT", 16, XFontStyleEx.Bold, Charcoal,
                 new XRect(Margin, 26, ContentWidth, 22), XStringFormats.CenterRight);
             // The history check comes first, because a history report has no current result and
             // every Is* property is false there.
@@ -504,7 +504,7 @@ namespace DeviceASDXXXX.Controls
                     IsPst ? "Partial Stroke Test" : IsSignature ? "Valve Signature" :
                     IsDeb ? "Dynamic Error Band" : IsLeak ? "Air Leak Test" :
                     IsDrive ? "Drive Signal Test" : IsResolution ? "Resolution / Dead Band Test" :
-                    "Step Response Test"), 9, XFontStyle.Regular, TextGray,
+                    "Step Response Test"), 9, XFontStyleEx.Regular, TextGray,
                 new XRect(Margin, 48, ContentWidth, 14), XStringFormats.CenterRight);
 
             _Graphics.DrawLine(new XPen(Red, 2.25), Margin, 68, PageWidth - Margin, 68);
@@ -522,9 +522,9 @@ namespace DeviceASDXXXX.Controls
 
                 graphics.DrawLine(new XPen(LineGray, 0.5), Margin, bottom, PageWidth - Margin, bottom);
                 string footer = "EvlaVik Ltd.   ·   ASD Positioner DTM " + _Info.DtmVersion + "   ·   Generated " + _Generated.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
-                DrawText(graphics, footer, 7.5, XFontStyle.Regular, TextGray,
+                DrawText(graphics, footer, 7.5, XFontStyleEx.Regular, TextGray,
                     new XRect(Margin + 4, bottom + 3, ContentWidth, 12), XStringFormats.CenterLeft);
-                DrawText(graphics, string.Format(CultureInfo.InvariantCulture, "Page {0} / {1}", i + 1, total), 7.5, XFontStyle.Regular, TextGray,
+                DrawText(graphics, string.Format(CultureInfo.InvariantCulture, "Page {0} / {1}", i + 1, total), 7.5, XFontStyleEx.Regular, TextGray,
                     new XRect(Margin, bottom + 3, ContentWidth - 4, 12), XStringFormats.CenterRight);
             }
         }
@@ -541,11 +541,11 @@ namespace DeviceASDXXXX.Controls
             string time = _Current.StartTime.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
             // Three equal thirds, with a 7 pt inset at the outer edges.
             double width = ContentWidth / 3;
-            DrawText("Report No.   " + GetReportNumber(), 9, XFontStyle.Bold, XColors.White,
+            DrawText("Report No.   " + GetReportNumber(), 9, XFontStyleEx.Bold, XColors.White,
                 new XRect(Margin + 7, _Y, width, height), XStringFormats.CenterLeft);
-            DrawText("Test   " + _Info.TestName, 9, XFontStyle.Bold, XColors.White,
+            DrawText("Test   " + _Info.TestName, 9, XFontStyleEx.Bold, XColors.White,
                 new XRect(Margin + width, _Y, width, height), XStringFormats.Center);
-            DrawText("Test date   " + time, 9, XFontStyle.Bold, XColors.White,
+            DrawText("Test date   " + time, 9, XFontStyleEx.Bold, XColors.White,
                 new XRect(Margin + 2 * width, _Y, width - 7, height), XStringFormats.CenterRight);
 
             _Y += height + 6;
@@ -709,9 +709,9 @@ namespace DeviceASDXXXX.Controls
             XRect rect = new XRect(x, _Y, width, height);
             // Alpha 24 of 255 gives a light tint of the box colour behind the text.
             _Graphics.DrawRectangle(new XPen(color, isCurrent ? 2 : 1.25), new XSolidBrush(XColor.FromArgb(24, color.R, color.G, color.B)), rect);
-            DrawText(title, 8, XFontStyle.Bold, isCurrent ? Charcoal : PreviousGray,
+            DrawText(title, 8, XFontStyleEx.Bold, isCurrent ? Charcoal : PreviousGray,
                 new XRect(x + 10, _Y + 4, width - 20, 12), XStringFormats.CenterLeft);
-            DrawText(result.Verdict.ToUpperInvariant(), isCurrent ? 20 : 16, XFontStyle.Bold, color,
+            DrawText(result.Verdict.ToUpperInvariant(), isCurrent ? 20 : 16, XFontStyleEx.Bold, color,
                 new XRect(x + 10, _Y + 14, width - 20, height - 16), XStringFormats.CenterLeft);
         }
 
@@ -879,8 +879,8 @@ namespace DeviceASDXXXX.Controls
             DrawHeading(IsPst ? "Results - End of Each Phase" : "Results - End of Hold");
             DrawResultsHeader(widths, hasPrevious, headerHeight);
 
-            XFont font = CreateFont(_ResultFontSize, XFontStyle.Regular);
-            XFont boldFont = CreateFont(_ResultFontSize, XFontStyle.Bold);
+            XFont font = CreateFont(_ResultFontSize, XFontStyleEx.Regular);
+            XFont boldFont = CreateFont(_ResultFontSize, XFontStyleEx.Bold);
 
             for (int i = 0; i < rows; i++)
             {
@@ -954,7 +954,7 @@ namespace DeviceASDXXXX.Controls
             {
                 note += "     Display : " + reverse + ".";
             }
-            DrawText(note, FitFontSize(note, 7.5, XFontStyle.Regular, ContentWidth), XFontStyle.Regular, TextGray,
+            DrawText(note, FitFontSize(note, 7.5, XFontStyleEx.Regular, ContentWidth), XFontStyleEx.Regular, TextGray,
                 new XRect(Margin, _Y + 2, ContentWidth, 11), XStringFormats.CenterLeft);
             _Y += 16;
         }
@@ -1028,22 +1028,22 @@ namespace DeviceASDXXXX.Controls
                 _Graphics.DrawRectangle(new XSolidBrush(backArray[column]), x, _Y, widths[column], headerHeight);
                 if (string.IsNullOrEmpty(lower[column]))
                 {
-                    DrawText(upper[column], 8, XFontStyle.Bold, XColors.White,
+                    DrawText(upper[column], 8, XFontStyleEx.Bold, XColors.White,
                         new XRect(x, _Y, widths[column], headerHeight), XStringFormats.Center);
                 }
                 else
                 {
-                    DrawText(upper[column], 8, XFontStyle.Bold, XColors.White,
+                    DrawText(upper[column], 8, XFontStyleEx.Bold, XColors.White,
                         new XRect(x, _Y + 1, widths[column], headerHeight / 2), XStringFormats.Center);
-                    DrawText(lower[column], 8, XFontStyle.Bold, XColors.White,
+                    DrawText(lower[column], 8, XFontStyleEx.Bold, XColors.White,
                         new XRect(x, _Y + headerHeight / 2 - 1, widths[column], headerHeight / 2), XStringFormats.Center);
                 }
                 x += widths[column];
             }
             _Y += headerHeight;
 
-            XFont font = CreateFont(_ResultFontSize, XFontStyle.Regular);
-            XFont boldFont = CreateFont(_ResultFontSize, XFontStyle.Bold);
+            XFont font = CreateFont(_ResultFontSize, XFontStyleEx.Regular);
+            XFont boldFont = CreateFont(_ResultFontSize, XFontStyleEx.Bold);
 
             // Each compared list must have at least as many items as current and in the same
             // order, because values are paired by index.
@@ -1095,7 +1095,7 @@ namespace DeviceASDXXXX.Controls
                 _Graphics.DrawLine(new XPen(LineGray, 0.5), Margin, _Y, ContentWidth + Margin, _Y);
             }
 
-            XFont noteFont = CreateFont(7, XFontStyle.Regular);
+            XFont noteFont = CreateFont(7, XFontStyleEx.Regular);
             _Y += 2;
             // Wrapped with the same font and width that MeasureWithoutGraph counted.
             foreach (string line in WrapText(_Graphics, GetSignatureNote(), noteFont, ContentWidth))
@@ -1119,7 +1119,7 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            XFont font = CreateFont(_DiagnosisFontSize, XFontStyle.Regular);
+            XFont font = CreateFont(_DiagnosisFontSize, XFontStyleEx.Regular);
             EnsureSpace(30 + 3 * _DiagnosisLineHeight);
             DrawHeading(IsLeak ? "Leak Judgement (Hints)" : "Automatic Check (Hints)");
             _Y += 2;
@@ -1129,7 +1129,7 @@ namespace DeviceASDXXXX.Controls
                 // Each hint is kept whole on one page.
                 EnsureSpace(wrapped.Count * _DiagnosisLineHeight);
                 // The marker goes beside the first line only.
-                DrawText(item.IsWarning ? "▲" : "●", _DiagnosisFontSize, XFontStyle.Regular, item.IsWarning ? WarningOrange : TextGray,
+                DrawText(item.IsWarning ? "▲" : "●", _DiagnosisFontSize, XFontStyleEx.Regular, item.IsWarning ? WarningOrange : TextGray,
                     new XRect(Margin + 1, _Y, 12, _DiagnosisLineHeight), XStringFormats.CenterLeft);
                 foreach (string line in wrapped)
                 {
@@ -1140,7 +1140,7 @@ namespace DeviceASDXXXX.Controls
             }
 
             // caution box
-            string[] lines = WrapText(_Graphics, DiagnosisCaution, CreateFont(7.5, XFontStyle.Bold), ContentWidth - 12).ToArray();
+            string[] lines = WrapText(_Graphics, DiagnosisCaution, CreateFont(7.5, XFontStyleEx.Bold), ContentWidth - 12).ToArray();
             // Must stay in step with GetCautionHeight, which the planning uses.
             double height = lines.Length * 9.5 + 6;
             EnsureSpace(height + 6);
@@ -1153,7 +1153,7 @@ namespace DeviceASDXXXX.Controls
             double lineY = _Y + 3;
             foreach (string line in lines)
             {
-                DrawText(line, 7.5, XFontStyle.Bold, Charcoal,
+                DrawText(line, 7.5, XFontStyleEx.Bold, Charcoal,
                     new XRect(Margin + 6, lineY, ContentWidth - 12, 9.5), XStringFormats.CenterLeft);
                 lineY += 9.5;
             }
@@ -1173,7 +1173,7 @@ namespace DeviceASDXXXX.Controls
 
         private double GetCautionHeight(XGraphics graphics)
         {
-            string[] lines = WrapText(graphics, DiagnosisCaution, CreateFont(7.5, XFontStyle.Bold), ContentWidth - 12).ToArray();
+            string[] lines = WrapText(graphics, DiagnosisCaution, CreateFont(7.5, XFontStyleEx.Bold), ContentWidth - 12).ToArray();
             // Same as DrawDiagnosis: 3 pt above, lines of 9.5 pt plus 6 pt padding, then 4 pt
             // after.
             return 3 + lines.Length * 9.5 + 6 + 4;
@@ -1282,19 +1282,19 @@ namespace DeviceASDXXXX.Controls
 
             XColor white = XColors.White;
             x = Margin;
-            DrawText("No.", 8, XFontStyle.Bold, white,
+            DrawText("No.", 8, XFontStyleEx.Bold, white,
                 new XRect(x, _Y, widths[0], 2 * height), XStringFormats.Center);
             x += widths[0];
-            DrawText("Step", 8, XFontStyle.Bold, white,
+            DrawText("Step", 8, XFontStyleEx.Bold, white,
                 new XRect(x, _Y, widths[1], 2 * height), XStringFormats.Center);
             x += widths[1];
 
             string time = _Current.StartTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
-            DrawText("CURRENT   " + time, 8, XFontStyle.Bold, white,
+            DrawText("CURRENT   " + time, 8, XFontStyleEx.Bold, white,
                 new XRect(x, _Y, widths[2] + widths[3], height + half), XStringFormats.Center);
-            DrawText("SV (%)", 8, XFontStyle.Bold, white,
+            DrawText("SV (%)", 8, XFontStyleEx.Bold, white,
                 new XRect(x, _Y + height, widths[2], height), XStringFormats.Center);
-            DrawText("PV (%)", 8, XFontStyle.Bold, white,
+            DrawText("PV (%)", 8, XFontStyleEx.Bold, white,
                 new XRect(x + widths[2], _Y + height, widths[3], height), XStringFormats.Center);
             XPen subPen = new XPen(XColors.White, 0.75);
             _Graphics.DrawLine(subPen, x, _Y + height + 2, x + widths[2] + widths[3], _Y + height + 2);
@@ -1304,19 +1304,19 @@ namespace DeviceASDXXXX.Controls
             if (hasPrevious)
             {
                 string previousTime = _Previous.StartTime.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
-                DrawText("COMPARED   " + previousTime, 8, XFontStyle.Bold, white,
+                DrawText("COMPARED   " + previousTime, 8, XFontStyleEx.Bold, white,
                     new XRect(x, _Y, widths[4] + widths[5], height + half), XStringFormats.Center);
-                DrawText("SV (%)", 8, XFontStyle.Bold, white,
+                DrawText("SV (%)", 8, XFontStyleEx.Bold, white,
                     new XRect(x, _Y + height, widths[4], height), XStringFormats.Center);
-                DrawText("PV (%)", 8, XFontStyle.Bold, white,
+                DrawText("PV (%)", 8, XFontStyleEx.Bold, white,
                     new XRect(x + widths[4], _Y + height, widths[5], height), XStringFormats.Center);
                 _Graphics.DrawLine(subPen, x, _Y + height + 2, x + widths[4] + widths[5], _Y + height + 2);
                 _Graphics.DrawLine(subPen, x + widths[4], _Y + height + 2, x + widths[4], _Y + 2 * height);
                 x += widths[4] + widths[5];
 
-                DrawText("DEVIATION", 8, XFontStyle.Bold, white,
+                DrawText("DEVIATION", 8, XFontStyleEx.Bold, white,
                     new XRect(x, _Y + 2, widths[6], height), XStringFormats.Center);
-                DrawText("Δ PV (%)", 8, XFontStyle.Bold, white,
+                DrawText("Δ PV (%)", 8, XFontStyleEx.Bold, white,
                     new XRect(x, _Y + height - 2, widths[6], height), XStringFormats.Center);
             }
 
@@ -1344,7 +1344,7 @@ namespace DeviceASDXXXX.Controls
 
             // The font is chosen from the whole note, so Hangul anywhere switches every line to
             // the Hangul font.
-            XFont font = CreateFont(8.5, XFontStyle.Regular, _Info.Notes);
+            XFont font = CreateFont(8.5, XFontStyleEx.Regular, _Info.Notes);
             List<string> lines = new List<string>();
             // Line breaks are normalised so each paragraph wraps on its own.
             foreach (string paragraph in _Info.Notes.Replace("\r\n", "\n").Split('\n'))
@@ -1389,16 +1389,16 @@ namespace DeviceASDXXXX.Controls
             double x = Margin;
             for (int i = 0; i < widths.Length; i++)
             {
-                DrawText(titles[i], 8, XFontStyle.Bold, TextGray,
+                DrawText(titles[i], 8, XFontStyleEx.Bold, TextGray,
                     new XRect(x + 6, _Y, widths[i] - 12, titleHeight), i == 0 ? XStringFormats.CenterLeft : XStringFormats.Center);
 
                 if (i > 0)
                 {
                     _Graphics.DrawLine(pen, x, _Y, x, _Y + height);
                     _Graphics.DrawLine(pen, x, _Y + titleHeight + nameHeight, x + widths[i], _Y + titleHeight + nameHeight);
-                    DrawText("Name  /  Date", 7, XFontStyle.Regular, LineGray,
+                    DrawText("Name  /  Date", 7, XFontStyleEx.Regular, LineGray,
                         new XRect(x + 6, _Y + titleHeight + 1, widths[i] - 12, 10), XStringFormats.TopLeft);
-                    DrawText("Signature", 7, XFontStyle.Regular, LineGray,
+                    DrawText("Signature", 7, XFontStyleEx.Regular, LineGray,
                         new XRect(x + 6, _Y + titleHeight + nameHeight + 1, widths[i] - 12, 10), XStringFormats.TopLeft);
                 }
                 x += widths[i];
@@ -1416,7 +1416,7 @@ namespace DeviceASDXXXX.Controls
             string number = _SectionNumber.ToString(CultureInfo.InvariantCulture);
 
             _Y += _HeadingTop;
-            XFont font = CreateFont(10.5, XFontStyle.Bold);
+            XFont font = CreateFont(10.5, XFontStyleEx.Bold);
             _Graphics.DrawString(number, font, new XSolidBrush(Red), new XRect(Margin, _Y, 20, _HeadingHeight - 1), XStringFormats.CenterLeft);
             _Graphics.DrawString(title.ToUpperInvariant(), font, new XSolidBrush(Charcoal), new XRect(Margin + 20, _Y, ContentWidth - 20, _HeadingHeight - 1), XStringFormats.CenterLeft);
             _Y += _HeadingHeight;
@@ -1450,7 +1450,7 @@ namespace DeviceASDXXXX.Controls
 
                     // Empty cells, labels included, print as "-".
                     string value = string.IsNullOrEmpty(row[cell]) ? "-" : row[cell];
-                    XFontStyle style = isLabel ? XFontStyle.Bold : XFontStyle.Regular;
+                    XFontStyleEx style = isLabel ? XFontStyleEx.Bold : XFontStyleEx.Regular;
                     double size = FitFontSize(value, isLabel ? 8 : 9, style, widths[cell] - 8);
                     DrawText(value, size, style, isLabel ? TextGray : Charcoal,
                         new XRect(x + 5, _Y, widths[cell] - 8, rowHeight), XStringFormats.CenterLeft);
@@ -1472,7 +1472,7 @@ namespace DeviceASDXXXX.Controls
         }
 
         // shrinks the font until the text fits the cell
-        private double FitFontSize(string text, double size, XFontStyle style, double width)
+        private double FitFontSize(string text, double size, XFontStyleEx style, double width)
         {
             // Steps down by 0.5 pt to at least 6.5 pt. Example: 8 pt can become 7.5, 7, then 6.5.
             // Text still too wide at 6.5 pt is drawn anyway and may overflow.
@@ -1483,18 +1483,18 @@ namespace DeviceASDXXXX.Controls
             return size;
         }
 
-        private void DrawText(string text, double size, XFontStyle style, XColor color, XRect rect, XStringFormat format)
+        private void DrawText(string text, double size, XFontStyleEx style, XColor color, XRect rect, XStringFormat format)
         {
             DrawText(_Graphics, text, size, style, color, rect, format);
         }
 
-        private static void DrawText(XGraphics graphics, string text, double size, XFontStyle style, XColor color, XRect rect, XStringFormat format)
+        private static void DrawText(XGraphics graphics, string text, double size, XFontStyleEx style, XColor color, XRect rect, XStringFormat format)
         {
             graphics.DrawString(text ?? string.Empty, CreateFont(size, style, text), new XSolidBrush(color), rect, format);
         }
 
         // Korean text needs a font that carries Hangul glyphs - PdfSharp embeds it
-        private static XFont CreateFont(double size, XFontStyle style, string text)
+        private static XFont CreateFont(double size, XFontStyleEx style, string text)
         {
             if (!string.IsNullOrEmpty(text))
             {
@@ -1513,7 +1513,7 @@ namespace DeviceASDXXXX.Controls
             return CreateFont(size, style);
         }
 
-        private static XFont CreateFont(double size, XFontStyle style)
+        private static XFont CreateFont(double size, XFontStyleEx style)
         {
             return new XFont(FontName, size, style, new XPdfFontOptions(PdfSharp.Pdf.PdfFontEncoding.Unicode));
         }
@@ -1592,11 +1592,11 @@ namespace DeviceASDXXXX.Controls
 
             double width = ContentWidth / 3;
             // The history report has no single test time, so its number uses the generation time.
-            DrawText("Report No.   HT-" + _Generated.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture), 9, XFontStyle.Bold, XColors.White,
+            DrawText("Report No.   HT-" + _Generated.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture), 9, XFontStyleEx.Bold, XColors.White,
                 new XRect(Margin + 7, _Y, width, height), XStringFormats.CenterLeft);
-            DrawText("History : " + _History.TestName, 9, XFontStyle.Bold, XColors.White,
+            DrawText("History : " + _History.TestName, 9, XFontStyleEx.Bold, XColors.White,
                 new XRect(Margin + width, _Y, width, height), XStringFormats.Center);
-            DrawText("Period   " + (_History.Period ?? "-"), 9, XFontStyle.Bold, XColors.White,
+            DrawText("Period   " + (_History.Period ?? "-"), 9, XFontStyleEx.Bold, XColors.White,
                 new XRect(Margin + 2 * width, _Y, width - 7, height), XStringFormats.CenterRight);
 
             _Y += height + 6;
@@ -1618,7 +1618,7 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            XFont font = CreateFont(8, XFontStyle.Regular);
+            XFont font = CreateFont(8, XFontStyleEx.Regular);
             _Y += 2;
             foreach (string line in WrapText(_Graphics, _History.Summary, font, ContentWidth))
             {
@@ -1683,8 +1683,8 @@ namespace DeviceASDXXXX.Controls
             DrawHeading("Saved Results");
             DrawHistoryTableHeader(widths, titles, headerHeight);
 
-            XFont font = CreateFont(_ResultFontSize, XFontStyle.Regular);
-            XFont boldFont = CreateFont(_ResultFontSize, XFontStyle.Bold);
+            XFont font = CreateFont(_ResultFontSize, XFontStyleEx.Regular);
+            XFont boldFont = CreateFont(_ResultFontSize, XFontStyleEx.Bold);
 
             for (int i = 0; i < _History.Rows.Count; i++)
             {
@@ -1727,7 +1727,7 @@ namespace DeviceASDXXXX.Controls
                     // the first value of a used result stands out
                     bool isFirstValue = column == 3 && row.IsUsed;
                     XFont cellFont = column == 1
-                        ? CreateFont(Math.Min(7.5, _ResultFontSize), row.IsBaseline ? XFontStyle.Bold : XFontStyle.Regular)
+                        ? CreateFont(Math.Min(7.5, _ResultFontSize), row.IsBaseline ? XFontStyleEx.Bold : XFontStyleEx.Regular)
                         : (row.IsBaseline || isFirstValue ? boldFont : font);
                     _Graphics.DrawString(cells[column] ?? "-", cellFont, new XSolidBrush(isFirstValue ? CurrentBlue : color),
                         new XRect(x + 2, _Y, widths[column] - 4, rowHeight), XStringFormats.Center);
@@ -1740,7 +1740,7 @@ namespace DeviceASDXXXX.Controls
             }
 
             string note = "Use : Yes = drawn in the graphs.   Baseline = reference result (dashed lines in the graphs).   Excluded = left out by the user (e.g. abnormal test conditions).   Incomplete = the test did not finish or the values could not be calculated.   Δ = result - baseline.";
-            XFont noteFont = CreateFont(7, XFontStyle.Regular);
+            XFont noteFont = CreateFont(7, XFontStyleEx.Regular);
             _Y += 2;
             foreach (string line in WrapText(_Graphics, note, noteFont, ContentWidth))
             {
@@ -1753,7 +1753,7 @@ namespace DeviceASDXXXX.Controls
         private void DrawHistoryTableHeader(double[] widths, string[] heads, double headerHeight)
         {
             _Graphics.DrawRectangle(new XSolidBrush(Charcoal), Margin, _Y, ContentWidth, headerHeight);
-            XFont font = CreateFont(7.5, XFontStyle.Bold);
+            XFont font = CreateFont(7.5, XFontStyleEx.Bold);
             double x = Margin;
             for (int column = 0; column < widths.Length; column++)
             {

@@ -15,7 +15,7 @@ namespace DeviceASDXXXX.Controls
     /// <summary>
     /// Controlador de UPDI que muestra la tendencia registrada (TrendChart).
     /// </summary>
-    public class TrendChart : Control
+    public class TrendChart : uDPI.Controls.Control
     {
         //Licencia de ChartDirector
         private const string ChartLicenseKey = "CHARTDIRECTOR-LICENSE-KEY";
@@ -274,7 +274,7 @@ namespace DeviceASDXXXX.Controls
             panel.Children.Add(new TextBlock
             {
                 Text = title,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = Brushes.White,
                 Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x11, 0x9E, 0xDA)),
                 Padding = new Thickness(5, 3, 5, 3),
@@ -295,7 +295,7 @@ namespace DeviceASDXXXX.Controls
                 MinWidth = 55,
                 Margin = new Thickness(0, 0, 4, 0),
                 Padding = new Thickness(6, 1, 6, 1),
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 ToolTip = GetString("trend_live_help", "Click to return to the live trend"),
             };
             // This returns to live mode but keeps the current zoom; Reset also restores the
@@ -917,7 +917,7 @@ namespace DeviceASDXXXX.Controls
                     GetString("trend_write_pending_label", "The trend file is opened in another program. {0} samples are waiting to be saved. Close the file to save them."),
                     pending) + "  (" + _Recorder.LogDirectory + ")";
                 _StatusText.Foreground = Brushes.DarkOrange;
-                _StatusText.FontWeight = FontWeights.Bold;
+                _StatusText.FontWeight = System.Windows.FontWeights.Bold;
                 return;
             }
 
@@ -926,13 +926,13 @@ namespace DeviceASDXXXX.Controls
             {
                 _StatusText.Text = GetString("trend_pressure_stopped_label", "Pressure recording is stopped at the 1 s record interval. Select 2 s or 5 s to record the pressure.");
                 _StatusText.Foreground = Brushes.DarkOrange;
-                _StatusText.FontWeight = FontWeights.Bold;
+                _StatusText.FontWeight = System.Windows.FontWeights.Bold;
                 return;
             }
 
             _StatusText.Text = GetString("trend_record_folder_label", "Recording folder") + " : " + _Recorder.LogDirectory;
             _StatusText.Foreground = Brushes.Gray;
-            _StatusText.FontWeight = FontWeights.Normal;
+            _StatusText.FontWeight = System.Windows.FontWeights.Normal;
         }
 
         //-------------------------------------------------------

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
 
-using uDPI.Builders;
 using uDPI.Common;
 using uDPI.DataTypes;
 using uDPI.Delegates;
@@ -16,7 +15,7 @@ namespace DeviceASDXXXX.Controls
     /// The editor of the valve information of the device, entered here without running a test. It is saved in the
     /// diagnostics folder of the device; nothing is written to the device.
     /// </summary>
-    public class ValveSpecificationPanel : Control
+    public class ValveSpecificationPanel : uDPI.Controls.Control
     {
         private ValveInformationEditor _Editor;
         private TextBlock _StatusText;
@@ -57,7 +56,7 @@ namespace DeviceASDXXXX.Controls
             {
                 Text = GetString("valvespec_title", "Control valve specification"),
                 FontSize = 15,
-                FontWeight = FontWeights.Bold,
+                FontWeight = System.Windows.FontWeights.Bold,
                 Foreground = new SolidColorBrush(Color.FromRgb(0x2F, 0x3B, 0x4C)),
                 Margin = new Thickness(0, 0, 0, 4)
             });

@@ -14,7 +14,6 @@ using uDPI.Device;
 using uDPI.DataTypes;
 using uDPI.UI;
 using System.Windows.Threading;
-using uDPI.Pattern;
 using MessageBoxResult = uDPI.Common.MessageBoxResult;
 
 

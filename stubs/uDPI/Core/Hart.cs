@@ -8,8 +8,23 @@ using uDPI.Common;
 using uDPI.Configuration;
 using uDPI.DataTypes;
 
+namespace uDPI.Core
+{
+    /// <summary>A field of a HART request or reply with its value.</summary>
+    public partial class Parameter
+    {
+        public string Name { get; set; }
+        public string DataType { get; set; }
+        public int Size { get; set; }
+        public object Value { get; set; }
+        public bool IsConstant { get; set; }
+    }
+}
+
 namespace uDPI.HART
 {
+    using uDPI.Core;
+
     /// <summary>A HART command of the package: its Request and Reply children list ParameterDefinitions in wire order.</summary>
     public partial class HartCommandDefinition : ConfigurationElement
     {
@@ -26,15 +41,6 @@ namespace uDPI.HART
         public string DataType { get; set; }
         public int Size { get; set; }
         public string Value { get; set; }
-    }
-
-    public partial class Parameter
-    {
-        public string Name { get; set; }
-        public string DataType { get; set; }
-        public int Size { get; set; }
-        public object Value { get; set; }
-        public bool IsConstant { get; set; }
     }
 
     public partial class HartCommandConfiguration

@@ -1,0 +1,368 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media.Imaging;
+using uDPI.Common;
+using uDPI.Configuration;
+using uDPI.Device;
+using uDPI.Log;
+using uDPI.UI;
+
+namespace DeviceASDXXXX.Controls
+{
+    /// <summary>
+    /// Modal Yes/No question.
+    /// </summary>
+    public static class ConfirmWindow
+    {
+        public static bool Show(string message, string title)
+        {
+            return System.Windows.MessageBox.Show(message, title, MessageBoxButton.YesNo, MessageBoxImage.Warning) == System.Windows.MessageBoxResult.Yes;
+        }
+    }
+
+    /// <summary>
+    /// Widgets of one menu as tabs.
+    /// </summary>
+    public class TabControlWidget : TabControl, IWidget
+    {
+        public event WidgetHotStateChangeDelegate WidgetHotStateChanged;
+        public event System.ComponentModel.PropertyChangedEventHandler PropertyChanged;
+
+        public TabControlWidget()
+        {
+            Widgets = new UIWidgetCollection();
+            SelectionChanged += (s, e) =>
+            {
+                if (e.OriginalSource != this) return;
+                foreach (IWidget widget in e.RemovedItems.OfType<TabItem>().Select(t => t.Content).OfType<IWidget>()) widget.DeactivateWidget();
+                if (ActiveWidget != null) ActiveWidget.ActivateWidget();
+            };
+        }
+
+        public UIWidgetCollection Widgets { get; set; }
+        public ILogger Logger { get; set; }
+        public bool EnableCloseWidget { get; set; }
+        public ControlDefinition Definition { get; set; }
+        public IWidgetController Controller { get; set; }
+        public IClientDevice Device { get; set; }
+        public bool Enabled { get { return IsEnabled; } set { IsEnabled = value; } }
+        public bool Visible { get { return Visibility == Visibility.Visible; } set { Visibility = value ? Visibility.Visible : Visibility.Collapsed; } }
+        public string WidgetName { get { return Name; } set { Name = value; } }
+        public OperationMode Mode { get; set; }
+        public bool IsDirty { get { return Widgets.Any(w => w.IsDirty); } }
+
+        public IWidget ActiveWidget
+        {
+            get { return SelectedItem is TabItem ? ((TabItem)SelectedItem).Content as IWidget : null; }
+        }
+
+        /// <summary>
+        /// One tab for each widget that the menu group of the name lists, else for the widget of the name.
+        /// </summary>
+        public void BuildWidget(string name)
+        {
+            MenuGroupDefinition group = Device.UIConfiguration.GetMenuGroupDefinition(name);
+            IEnumerable<string> names = group == null ? new[] { name } : group.Children.Select(c => c.Name);
+            foreach (ControlDefinition definition in names.Select(n => Device.UIConfiguration.GetWidgetDefinition(n)).Where(d => d != null))
+            {
+                AddWidget(Device.ControlFactory.CreateWidget(Device, definition, Mode));
+            }
+            if (SelectedIndex < 0 && Items.Count > 0) SelectedIndex = 0;
+        }
+
+        public void AddWidget(IWidget widget)
+        {
+            if (widget == null) return;
+            widget.WidgetHotStateChanged += OnWidgetHotStateChanged;
+            Widgets.Add(widget);
+            string label = widget.Definition == null ? widget.WidgetName : widget.Definition.Label;
+            Items.Add(new TabItem { Header = Device != null && Device.ResourceProvider != null ? Device.ResourceProvider.GetString(label) : label, Content = widget });
+            if (SelectedIndex < 0) SelectedIndex = 0;
+        }
+
+        public void Initialize()
+        {
+            foreach (IWidget widget in Widgets) widget.Initialize();
+        }
+
+        public void RefreshTabItems()
+        {
+            foreach (TabItem item in Items.OfType<TabItem>())
+            {
+                IWidget widget = item.Content as IWidget;
+                string label = widget == null || widget.Definition == null ? null : widget.Definition.Label;
+                if (label != null && Device != null && Device.ResourceProvider != null) item.Header = Device.ResourceProvider.GetString(label);
+            }
+        }
+
+        public void SetControlState(bool state)
+        {
+            foreach (IWidget widget in Widgets) widget.SetEnableState(state);
+        }
+
+        /// <summary>
+        /// Tabs with changed values are shown bold.
+        /// </summary>
+        public void OnWidgetHotStateChanged()
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                foreach (TabItem item in Items.OfType<TabItem>())
+                {
+                    IWidget widget = item.Content as IWidget;
+                    item.FontWeight = widget != null && widget.IsDirty ? System.Windows.FontWeights.Bold : System.Windows.FontWeights.Normal;
+                }
+            }));
+            if (WidgetHotStateChanged != null) WidgetHotStateChanged();
+        }
+
+        public void ClearTabControlHotStyle()
+        {
+            foreach (TabItem item in Items.OfType<TabItem>()) item.FontWeight = System.Windows.FontWeights.Normal;
+        }
+
+        public void ClearTabItemHotStyle(IWidget widget)
+        {
+            TabItem item = Items.OfType<TabItem>().FirstOrDefault(t => t.Content == widget);
+            if (item != null) item.FontWeight = System.Windows.FontWeights.Normal;
+        }
+
+        public void ActivateWidget() { if (ActiveWidget != null) ActiveWidget.ActivateWidget(); }
+        public void DeactivateWidget() { if (ActiveWidget != null) ActiveWidget.DeactivateWidget(); }
+        public void CancelChanges() { foreach (IWidget widget in Widgets) widget.CancelChanges(); }
+        public void Close() { foreach (IWidget widget in Widgets) widget.Close(); }
+        public void SetHeaderLabel(string label) { Tag = label; }
+        public void SetEnableState(bool state) { SetControlState(state); }
+        public void ClearHotItems() { foreach (IWidget widget in Widgets) widget.ClearHotItems(); }
+
+        public void Remove(string widgetName)
+        {
+            foreach (IWidget widget in Widgets.Where(w => w.WidgetName == widgetName).ToList())
+            {
+                Items.Remove(Items.OfType<TabItem>().First(t => t.Content == widget));
+                Widgets.Remove(widget);
+                widget.Dispose();
+            }
+        }
+
+        public void RemoveAll()
+        {
+            foreach (IWidget widget in Widgets.ToList()) Remove(widget.WidgetName);
+        }
+
+        public void Dispose()
+        {
+            RemoveAll();
+        }
+    }
+
+    /// <summary>
+    /// Widget sets by menu name.
+    /// </summary>
+    public class TabControlWidgetCollection
+    {
+        private readonly List<TabControlWidget> _Items = new List<TabControlWidget>();
+
+        public bool Contains(string name) { return _Items.Any(w => w.Name == name); }
+        public TabControlWidget this[string name] { get { return _Items.FirstOrDefault(w => w.Name == name); } }
+        public void Add(TabControlWidget widget) { _Items.Add(widget); }
+        public TabControlWidget[] ToArray() { return _Items.ToArray(); }
+
+        public void Dispose()
+        {
+            foreach (TabControlWidget widget in _Items) widget.Dispose();
+            _Items.Clear();
+        }
+    }
+
+    /// <summary>
+    /// Widget of a method (wizard pages); its controller is a MethodWidgetController.
+    /// </summary>
+    public class MethodWidget : WidgetControl
+    {
+        protected override IWidgetController CreateDeviceWidget()
+        {
+            return Device == null ? null : new DeviceASDXXXX.MethodWidgetController(Device, Device.Logger);
+        }
+
+        public override void SetEnableState(bool state)
+        {
+            Enabled = state;
+        }
+    }
+
+    /// <summary>
+    /// Overlay that runs one method widget, with a close button.
+    /// </summary>
+    public class MethodOverlay : UserControl, IDisposable
+    {
+        private readonly IClientDevice _Device;
+        private readonly ILogger _Log;
+        private IWidget _Widget;
+
+        public event CloseMethodOverlayEventHandler CloseMethodOverlayClicked;
+
+        public MethodOverlay(IClientDevice device, ILogger logger)
+        {
+            _Device = device;
+            _Log = logger;
+        }
+
+        public void LaunchMethodWidget(string name, string mode)
+        {
+            ControlDefinition definition = _Device.UIConfiguration.GetWidgetDefinition(name);
+            if (definition == null)
+            {
+                _Log.Error("MethodOverlay :: LaunchMethodWidget : no widget " + name, LogType.FileOnly);
+                return;
+            }
+            _Widget = _Device.ControlFactory.CreateWidget(_Device, definition, mode == "Online" ? OperationMode.Online : OperationMode.Offline);
+            Button close = new Button { Content = "X", HorizontalAlignment = HorizontalAlignment.Right, Width = 24 };
+            close.Click += (s, e) => { if (CloseMethodOverlayClicked != null) CloseMethodOverlayClicked(this); };
+            DockPanel panel = new DockPanel();
+            DockPanel.SetDock(close, Dock.Top);
+            panel.Children.Add(close);
+            panel.Children.Add(_Widget as UIElement);
+            Content = panel;
+            _Widget.ActivateWidget();
+        }
+
+        public void Dispose()
+        {
+            if (_Widget == null) return;
+            _Widget.Close();
+            _Widget.Dispose();
+            _Widget = null;
+        }
+    }
+
+    /// <summary>
+    /// Popup shown in its own window (names containing "Window").
+    /// </summary>
+    public class PopupWindow : Window
+    {
+        private bool _Forced;
+
+        public static bool IsWindowPopup(string name)
+        {
+            return name != null && name.IndexOf("Window", StringComparison.OrdinalIgnoreCase) >= 0;
+        }
+
+        public PopupWindow(string name, Overlay content, IClientDevice device, string title, BitmapFrame icon)
+        {
+            Name = name;
+            Content = content;
+            Title = title;
+            Icon = icon;
+            SizeToContent = SizeToContent.WidthAndHeight;
+            WindowStartupLocation = WindowStartupLocation.CenterScreen;
+            Closing += (s, e) => e.Cancel = !_Forced && content.SelectedLauncher != null && content.SelectedLauncher.IsDirty
+                && device.ShowMessageBox(device.ResourceProvider.GetString("res_DiscardChanges"), title, MessageButtons.YesNo, MessageType.Question, uDPI.Common.MessageBoxResult.No) != uDPI.Common.MessageBoxResult.Yes;
+        }
+
+        public void ShowModal()
+        {
+            ShowDialog();
+        }
+
+        public void ForceClose()
+        {
+            _Forced = true;
+            Close();
+        }
+    }
+
+    /// <summary>
+    /// Valve specification as a form: one editable box (with suggestions) per item, grouped.
+    /// </summary>
+    public class ValveInformationEditor : StackPanel
+    {
+        private readonly Dictionary<string, ComboBox> _Boxes = new Dictionary<string, ComboBox>();
+        private int _ShownLengthUnit;
+
+        public ValveInformationEditor(ValveInformation information, Func<string, string, string> getString)
+        {
+            foreach (string[] group in ValveInformation.Groups)
+            {
+                Children.Add(new TextBlock { Text = getString(group[1], group[2]), FontWeight = System.Windows.FontWeights.Bold, Margin = new Thickness(0, 8, 0, 4) });
+                foreach (ValveInformationItem item in ValveInformation.Items.Where(i => i.Group == group[0]))
+                {
+                    ComboBox box = new ComboBox { IsEditable = true, Width = 260, ItemsSource = item.Suggestions };
+                    _Boxes[item.Key] = box;
+                    DockPanel row = new DockPanel { Margin = new Thickness(0, 2, 0, 2) };
+                    row.Children.Add(new TextBlock { Text = ValveInformation.GetDisplayLabel(item), Width = 220, VerticalAlignment = VerticalAlignment.Center });
+                    row.Children.Add(box);
+                    Children.Add(row);
+                }
+            }
+            SetInformation(information);
+        }
+
+        /// <summary>
+        /// Shows the values in the current display units.
+        /// </summary>
+        public void SetInformation(ValveInformation information)
+        {
+            _ShownLengthUnit = UnitSetting.Length;
+            foreach (ValveInformationItem item in ValveInformation.Items) _Boxes[item.Key].Text = information.GetDisplayText(item.Key);
+        }
+
+        /// <summary>
+        /// The values in the stored units (mm, cm²).
+        /// </summary>
+        public ValveInformation GetInformation()
+        {
+            ValveInformation information = new ValveInformation();
+            foreach (ValveInformationItem item in ValveInformation.Items)
+            {
+                information[item.Key] = ValveInformation.ToSavedText(item.Kind, _Boxes[item.Key].Text, _ShownLengthUnit);
+            }
+            return information;
+        }
+
+        public void Clear()
+        {
+            foreach (ComboBox box in _Boxes.Values) box.Text = string.Empty;
+        }
+    }
+
+    /// <summary>
+    /// Asks once per device and session for the valve specification while none is saved.
+    /// </summary>
+    public static class ValveInformationPrompt
+    {
+        private static readonly HashSet<string> _Asked = new HashSet<string>();
+
+        public static void AskOnce(string deviceId, Func<string, string, string> getString, ILogger logger)
+        {
+            string directory = StepTestResult.GetDiagnosticsDirectory(deviceId);
+            if (!_Asked.Add(deviceId ?? string.Empty) || !ValveInformation.Load(directory).IsEmpty)
+            {
+                return;
+            }
+            ValveInformationEditor editor = new ValveInformationEditor(new ValveInformation(), getString) { Margin = new Thickness(12) };
+            Window window = new Window
+            {
+                Title = getString("valvespec_title", "Control valve specification"),
+                SizeToContent = SizeToContent.WidthAndHeight,
+                WindowStartupLocation = WindowStartupLocation.CenterScreen
+            };
+            Button save = new Button { Content = getString("res_Save", "Save"), Width = 100, Margin = new Thickness(12), HorizontalAlignment = HorizontalAlignment.Right };
+            save.Click += delegate
+            {
+                editor.GetInformation().Save(directory);
+                if (logger != null) logger.Info("ValveInformationPrompt :: AskOnce : saved in " + directory, LogType.FileOnly);
+                window.Close();
+            };
+            StackPanel panel = new StackPanel();
+            panel.Children.Add(new TextBlock { Text = getString("valvespec_note", "Information of the control valve of this device."), Margin = new Thickness(12, 12, 12, 0), TextWrapping = TextWrapping.Wrap, MaxWidth = 480 });
+            panel.Children.Add(editor);
+            panel.Children.Add(save);
+            window.Content = panel;
+            window.ShowDialog();
+        }
+    }
+}

@@ -1,0 +1,136 @@
+// Stand-in for the uDPI client data model (uDPI.Data, uDPI.Localization, uDPI.Core.DPIBase, uDPI.UI.Validators): the
+// bindable data item of a package variable (device value, user value, hot state), the string provider and its
+// language change, the notifying base class, and the input validator.
+using System;
+using System.ComponentModel;
+using uDPI.Common;
+using uDPI.Configuration;
+using uDPI.Log;
+
+namespace uDPI.Data
+{
+    public partial interface IDataItem : INotifyPropertyChanged
+    {
+        string Name { get; }
+        object Value { get; set; }
+        bool IsHot { get; set; }
+        bool IsInvalidData { get; set; }
+    }
+
+    public partial class DataItemEventArgs : EventArgs
+    {
+        public DataItemEventArgs(IDataItem item) { Item = item; }
+        public IDataItem Item { get; private set; }
+    }
+
+    /// <summary>A variable as the UI holds it: the value read from the device and the value the user typed (hot until written).</summary>
+    public partial class DataItem : IDataItem
+    {
+        private object _DeviceValue, _UserValue;
+        private IOStatus _Status;
+
+        public DataItem(VariableDefinition definition) { Definition = definition; }
+
+        public event PropertyChangedEventHandler PropertyChanged;
+        public VariableDefinition Definition { get; private set; }
+        public string Name { get { return Definition.Name; } }
+        public bool IsHot { get; set; }
+        public bool IsInvalidData { get; set; }
+        public bool IsDynamicData { get; set; }
+        public string ValidationError { get; set; }
+        public object DeviceValue { get { return _DeviceValue; } }
+        public object UserValue { get { return _UserValue; } }
+
+        public IOStatus Status
+        {
+            get { return _Status; }
+            set { _Status = value; OnPropertyChanged("Status"); }
+        }
+
+        /// <summary>The user's value while hot, else the device's; setting it stores a value read from the device.</summary>
+        public object Value
+        {
+            get { return IsHot ? _UserValue : _DeviceValue; }
+            set
+            {
+                _DeviceValue = _UserValue = value;
+                IsHot = false;
+                OnPropertyChanged("Value");
+            }
+        }
+
+        public void SetUserValue(object value)
+        {
+            _UserValue = value;
+            OnPropertyChanged("UserValue");
+        }
+
+        public void SetUserChangedValue(object value)
+        {
+            IsHot = !Equals(Convert.ToString(value), Convert.ToString(_DeviceValue));
+            SetUserValue(value);
+        }
+
+        protected void OnPropertyChanged(string name)
+        {
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null) handler(this, new PropertyChangedEventArgs(name));
+        }
+    }
+}
+
+namespace uDPI.Localization
+{
+    public delegate void LanguageChangedDelegate(string culture);
+
+    public partial interface IResourceProvider
+    {
+        string GetString(string key);
+        event LanguageChangedDelegate LanguageChanged;
+        bool ChangeLanguage(string culture);
+    }
+}
+
+namespace uDPI.Device
+{
+    public partial class ResourceProvider : uDPI.Localization.IResourceProvider
+    {
+        public event uDPI.Localization.LanguageChangedDelegate LanguageChanged;
+
+        /// <summary>Loads the culture's strings and tells the listeners.</summary>
+        public bool ChangeLanguage(string culture)
+        {
+            bool loaded = LoadLanguageCulture(culture);
+            if (loaded && LanguageChanged != null) LanguageChanged(culture);
+            return loaded;
+        }
+    }
+}
+
+namespace uDPI.Core
+{
+    public partial class DPIBase : INotifyPropertyChanged, IDisposable
+    {
+        protected ILogger _Log;
+        public DPIBase(ILogger logger) { _Log = logger; }
+        public event PropertyChangedEventHandler PropertyChanged;
+
+        protected void OnPropertyChanged(string name)
+        {
+            PropertyChangedEventHandler handler = PropertyChanged;
+            if (handler != null) handler(this, new PropertyChangedEventArgs(name));
+        }
+
+        public void Dispose() { Dispose(true); }
+        protected virtual void Dispose(bool disposing) { PropertyChanged = null; }
+    }
+}
+
+namespace uDPI.UI.Validators
+{
+    public partial interface IValidator
+    {
+        ValidatorDefinition Definition { set; }
+        bool IsValid(string text);
+    }
+}
