@@ -8,10 +8,8 @@ namespace DTMASDXXXX.UI
     using System.Windows.Controls;
     using System.Windows.Markup;
 
-    using uDPI.DataTypes.Properties;
     using uDPI.Device;
     using uDPI.Log;
-    using uDTM.Core.Logic;
     using uDTMBase.Common;
     using DeviceASDXXXX.Controls;
 

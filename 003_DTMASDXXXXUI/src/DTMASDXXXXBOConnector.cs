@@ -65,6 +65,7 @@ namespace DTMASDXXXX.UI
                 case EventTypes.Diagnostic:
                     break;
 
+                case EventTypes.PrepareCommunicationRelease:
                 case EventTypes.DtmDisconnectEvent:
                     bool selectstate;
                     if (bool.TryParse(eventArg, out selectstate))

@@ -533,9 +533,8 @@ namespace DTMASDXXXX.UI
                 return;
             }
 
-            // This sends the same call as an update, and the stored id is not cleared. Updates
-            // with the same id are still accepted after the end.
-            _UDtmUIConnector.DisplayProgressBar((short)progressInfo.PercentComplete, progressInfo.Message, true);
+            // The stored id is not cleared. Updates with the same id are still accepted after the end.
+            _UDtmUIConnector.DisplayProgressBar((short)progressInfo.PercentComplete, progressInfo.Message, false);
         }
 
         /// <summary>

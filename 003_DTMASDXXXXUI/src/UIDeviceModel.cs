@@ -52,7 +52,7 @@ namespace DTMASDXXXX.UI
             // The progress bar only supplies a dispatcher bound to the calling thread.
             // BeginLoadDeviceUI queues its work on it, so this must run first, on the UI thread.
             _ProgressBar = new ProgressBar();
-            this._Log = new Logger("uDPI", loggerPath);
+            this._Log = new uDPI.Log.Logger("uDPI", loggerPath);
             return this._Log;
         }
 

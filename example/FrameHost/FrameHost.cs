@@ -5,13 +5,14 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using uDTM.DataTypes;
 
 namespace FrameHost
 {
-    public class Frame : Jigfdt.Fdt100.IFdtActiveX
+    public class Frame : Jigfdt.Fdt100.IFdtActiveX, Jigfdt.Fdt100.IFdtDialog, Jigfdt.Fdt100.IDtmEvents
     {
-        public static readonly string[] Requests = { "init", "online", "offline", "validate", "get-parameters", "set-parameters", "upload", "download", "compare", "print", "status", "items", "read", "write", "release" };
+        public static readonly string[] Requests = { "init", "online", "offline", "validate", "get-parameters", "set-parameters", "upload", "download", "compare", "print", "status", "items", "read", "write", "open", "release" };
 
         private readonly TextWriter _Out;
 
@@ -42,6 +43,46 @@ namespace FrameHost
         {
             _Out.WriteLine("frame: close user interface " + invokeId);
             return true;
+        }
+
+        /// <summary>Shows an FDT user message; the user takes its default answer, else OK or Yes.</summary>
+        public string UserDialog(string invokeId, string xmlDocument)
+        {
+            FDTUserMessage message = uDPI.Common.Serializer<FDTUserMessage>.Deserialize(xmlDocument);
+            if (message == null)
+            {
+                return null;
+            }
+            uDPI.Common.MessageBoxResult answer = message.MessageDefault != uDPI.Common.MessageBoxResult.None ? message.MessageDefault
+                : message.MessageButtons == uDPI.Common.MessageButtons.YesNo || message.MessageButtons == uDPI.Common.MessageButtons.YesNoCancel ? uDPI.Common.MessageBoxResult.Yes : uDPI.Common.MessageBoxResult.OK;
+            _Out.WriteLine("frame: dialog {0}: {1} -> {2}", message.Title, string.Join(" ", message.TextLine.Select(t => t.String)), answer);
+            return answer.ToString();
+        }
+
+        public bool OnProgress(string invokeId, string title, short percentage, bool show)
+        {
+            _Out.WriteLine("frame: progress {0}% {1}{2}", percentage, title, show ? string.Empty : " (closed)");
+            return true;
+        }
+
+        /// <summary>Opens the user interface of a function: creates the DTM's ActiveX control and initialises it.</summary>
+        private void Open(string functionId)
+        {
+            try
+            {
+                OpenUserInterface(functionId);
+            }
+            catch (Exception e)
+            {
+                Print("open", "the user interface could not be created here: " + e.GetBaseException().Message);
+            }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OpenUserInterface(string functionId)
+        {
+            DTMASDXXXX.UI.DTMASDXXXXActivexControl control = new DTMASDXXXX.UI.DTMASDXXXXActivexControl();
+            Print("open", control.Init(Guid.NewGuid().ToString(), functionId, Dtm));
         }
 
         /// <summary>Runs each request with the arguments that follow it.</summary>
@@ -79,6 +120,7 @@ namespace FrameHost
                 case "items": PrintItemInfo(dtm.ItemListRequest()); break;
                 case "read": PrintItems(request, dtm.ReadRequest(new DtmItemSelectionList { DtmItemSelections = arguments.Select(a => new DtmItemSelection { Id = ItemId(a) }).ToList() })); break;
                 case "write": PrintItems(request, dtm.WriteRequest(new DtmItemList { DtmItem = arguments.Select(ItemToWrite).ToList() })); break;
+                case "open": Open(arguments.FirstOrDefault() ?? "100"); break;
                 case "release": Print("release communication", Dtm.PrepareToReleaseCommunication()); Print(request, Dtm.PrepareToRelease()); break;
             }
             if (dtm != null)

@@ -115,6 +115,8 @@ namespace uDPI.UI
         {
             Device = device;
             _Log = logger;
+            ClientDevice client = device as ClientDevice;
+            if (client != null) client.AddWidget(this);
         }
 
         public event WidgetHotStateChangeDelegate WidgetHotStateChanged;

@@ -1,0 +1,156 @@
+using System.Collections.Generic;
+using System.IO;
+using DTMASDXXXX.UI;
+using FrameHost;
+using uDPI.Common;
+using uDPI.Core;
+using uDPI.DataTypes;
+using uDPI.DataTypes.DataValues;
+using uDPI.Device;
+using uDTM.Core;
+using uDTMBase.Common;
+using Xunit;
+
+namespace DTMASDXXXX.Tests.UserInterface
+{
+    /// <summary>The UI's frame services as UIDeviceModel joins them: the client device over DTMASDXXXXFrameUi over the DTM.</summary>
+    public class FrameUiTests
+    {
+        private readonly StringWriter _Output = new StringWriter();
+        private readonly Frame _Frame;
+        private readonly DTMASDXXXXFrameUi _FrameUi;
+        private readonly IClientDevice _Device;
+
+        public FrameUiTests()
+        {
+            _Frame = new Frame(_Output);
+            _Frame.Run(new[] { "init" });
+            _FrameUi = new DTMASDXXXXFrameUi(_Frame.Dtm, new uDPI.Log.Logger("test", Path.GetTempPath()));
+            DtmInfo dtmInfo = Serializer<DtmInfo>.Deserialize(_Frame.Dtm.GetDtmInfo());
+            _Device = DeviceFactory.CreateDevice(dtmInfo.LanguageID, dtmInfo.Name, new AssemblyPackageInformation("DeviceASDXXXX.Package", "1.0.8.0", "ecc332b3add3459c", dtmInfo.Path), _FrameUi);
+            Assert.True(_Device.Initialize());
+        }
+
+        private DpiList<ReadResult> Read(OperationMode mode, params string[] names)
+        {
+            DpiList<ReadResult> results = null;
+            _Device.Read(new OperationContext { OperationMode = mode }, new DpiList<ReadSpecifier>(System.Array.ConvertAll(names, n => new ReadSpecifier(n))), r => results = r, null, null).AsyncWaitHandle.WaitOne();
+            return results;
+        }
+
+        private DpiList<WriteResult> Write(OperationMode mode, string name, object value)
+        {
+            DpiList<WriteResult> results = null;
+            _Device.Write(new OperationContext { OperationMode = mode }, new DpiList<WriteSpecifier>(new WriteSpecifier(name, new DataValue(DataType.String, value))), r => results = r, null, null).AsyncWaitHandle.WaitOne();
+            return results;
+        }
+
+        [Fact]
+        public void ReadsAndWritesTravelAsXmlToTheBusinessObjectJobsAndBack()
+        {
+            _Frame.Run(new[] { "online" });
+            DpiList<ReadResult> read = Read(OperationMode.Online, "Tag", "privitec_pgain", "Nope");
+            Assert.Equal("FV-101", read.Find(r => r.Name == "Tag").GetValue());
+            Assert.Equal(2.5f, read.Find(r => r.Name == "privitec_pgain").GetValue());
+            Assert.True(read.Find(r => r.Name == "Nope").IsStatusBad());
+
+            Assert.False(Write(OperationMode.Online, "Tag", "XYZ")[0].IsStatusBad());
+            Assert.Equal("XYZ", _Frame.Device.Values["Tag"]);
+            Assert.True(Write(OperationMode.Online, "privitec_deadzone", "150")[0].IsStatusBad());
+
+            Assert.False(Write(OperationMode.Offline, "Tag", "OFFLINE")[0].IsStatusBad());
+            Assert.Equal("OFFLINE", Read(OperationMode.Offline, "Tag")[0].GetValue());
+            Assert.Equal("XYZ", _Frame.Device.Values["Tag"]);
+        }
+
+        [Fact]
+        public void DialogsAndProgressReachTheFrame()
+        {
+            Assert.Equal(MessageBoxResult.No, _Device.ShowMessageBox("Stop the test?", "Test", MessageButtons.YesNo, MessageType.Question, MessageBoxResult.No));
+            Assert.Equal(MessageBoxResult.OK, _Device.ShowMessageBox("Done"));
+
+            System.Guid id = _FrameUi.ShowProgress("Calibrating", null);
+            _FrameUi.UpdateProgress(new ProgressInfo { PercentComplete = 50, TransactionId = id, Message = "Calibrating" });
+            _FrameUi.UpdateProgress(new ProgressInfo { PercentComplete = 70, TransactionId = System.Guid.NewGuid(), Message = "Other" });
+            _FrameUi.EndShowProgress(new ProgressInfo { PercentComplete = 100, TransactionId = id, Message = "Calibrating" });
+            string output = _Output.ToString();
+            Assert.Contains("frame: dialog Test: Stop the test? -> No", output);
+            Assert.Contains("frame: progress 50% Calibrating", output);
+            Assert.DoesNotContain("Other", output);
+            Assert.Contains("frame: progress 100% Calibrating (closed)", output);
+        }
+
+        [Fact]
+        public void MethodsOpenOnlyWhileTheDtmIsOnline()
+        {
+            List<string> methods = new List<string>();
+            _Device.FrameUi.ShowMethod += methods.Add;
+            _FrameUi.LaunchMethod("AutoCalibration");
+            Assert.Empty(methods);
+            _Frame.Run(new[] { "online" });
+            _FrameUi.LaunchMethod("AutoCalibration");
+            Assert.Equal(new[] { "AutoCalibration" }, methods);
+        }
+    }
+
+    /// <summary>Release of the business object with and without user interfaces open.</summary>
+    public class ReleaseTests
+    {
+        private class OpenUserInterface : IUDtmBOConnector
+        {
+            public bool Answer { get; set; }
+
+            public bool NotifyDtmEvent(EventTypes eventType, string eventData)
+            {
+                return Answer;
+            }
+        }
+
+        private readonly StringWriter _Output = new StringWriter();
+        private readonly Frame _Frame;
+
+        public ReleaseTests()
+        {
+            _Frame = new Frame(_Output);
+            _Frame.Run(new[] { "init", "online" });
+        }
+
+        private string Open(string functionId, IUDtmBOConnector userInterface)
+        {
+            Jigfdt.Fdt100.IFdtContainer container = null;
+            int operationMode = 2;
+            return _Frame.Dtm.OnActiveXInit("ui-" + functionId, functionId, userInterface, ref container, ref operationMode);
+        }
+
+        [Fact]
+        public void ReleaseClosesEveryOpenUserInterface()
+        {
+            Assert.Equal("Device Settings", Open("102", new OpenUserInterface { Answer = true }));
+            Assert.Equal("About", Open("1230", new OpenUserInterface { Answer = true }));
+            Assert.Null(Open("999", new OpenUserInterface()));
+            Assert.True(_Frame.Dtm.PrepareToRelease());
+            Assert.Contains("frame: close user interface ui-102", _Output.ToString());
+            Assert.Contains("frame: close user interface ui-1230", _Output.ToString());
+        }
+
+        [Fact]
+        public void CommunicationIsReleasedOnlyWhenTheUserInterfacesAgree()
+        {
+            OpenUserInterface userInterface = new OpenUserInterface { Answer = false };
+            Open("101", userInterface);
+            Assert.False(_Frame.Dtm.PrepareToReleaseCommunication());
+            Assert.True(_Frame.Dtm.IsOnline);
+            userInterface.Answer = true;
+            Assert.True(_Frame.Dtm.PrepareToReleaseCommunication());
+            Assert.False(_Frame.Dtm.IsOnline);
+        }
+
+        [Fact]
+        public void ReleaseWithoutFrameEventsIsRefused()
+        {
+            DTMBO.DTMASDXXXX dtm = new DTMBO.DTMASDXXXX();
+            dtm.InitNew("DTMASDXXXX");
+            Assert.False(dtm.PrepareToRelease());
+        }
+    }
+}
