@@ -71,6 +71,12 @@ namespace DeviceASDXXXX.Controls
             IsEnabled = Enabled;
         }
 
+        public void SetUnitText(string unitText)
+        {
+            UnitText = unitText;
+            OnPropertyChanged("UnitText");
+        }
+
         public void UpdateText()
         {
             Text = DataItem == null || DataItem.Value == null ? string.Empty : DataItem.Value.ToString();

@@ -196,7 +196,19 @@ namespace DeviceASDXXXX.Controls
         public EnumDataItem(VariableDefinition definition, EnumerationDefinition enumeration) : base(definition)
         {
             _Enumeration = enumeration;
+            EnumDataValue current = null;
+            PropertyChanged += (s, e) =>
+            {
+                if (e.PropertyName == "Value" || e.PropertyName == "UserValue")
+                {
+                    OldValue = current;
+                    current = CurrentEnumDataValue;
+                }
+            };
         }
+
+        /// <summary>The value before the last change; null until the value has changed once.</summary>
+        public EnumDataValue OldValue { get; private set; }
 
         public EnumDataValue CurrentEnumDataValue
         {

@@ -8,7 +8,6 @@ using uDPI.DataTypes;
 using uDPI.DataTypes.DataValues;
 using uDPI.Delegates;
 using uDPI.Device;
-using uDPI.Extensions;
 using uDPI.Log;
 using uDPI.UI;
 using uDPI.UI.Mediators;

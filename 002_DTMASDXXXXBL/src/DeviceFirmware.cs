@@ -3,7 +3,6 @@ using System.Threading;
 using uDPI.Common;
 using uDPI.DataTypes;
 using uDPI.Delegates;
-using uDPI.Extensions;
 using uDPI.Log;
 using uDPI.UI;
 

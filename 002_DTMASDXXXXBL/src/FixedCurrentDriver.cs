@@ -4,7 +4,6 @@ using uDPI.Common;
 using uDPI.DataTypes;
 using uDPI.DataTypes.DataValues;
 using uDPI.Delegates;
-using uDPI.Extensions;
 using uDPI.Log;
 using uDPI.UI;
 

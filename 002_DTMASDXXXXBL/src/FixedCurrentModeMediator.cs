@@ -433,7 +433,7 @@ namespace DTMASDXXXX.BL
                 GetString("current_mode_label", "Current Mode"),
                 MessageBoxButton.YesNo,
                 MessageBoxImage.Warning,
-                MessageBoxResult.No) == MessageBoxResult.Yes;
+                System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes;
 
             _Log.Info("FixedCurrentModeMediator :: ConfirmFixedCurrentMode : " + (isConfirmed ? "Confirmed" : "Cancelled"));
             return isConfirmed;

@@ -83,7 +83,7 @@ namespace DTMASDXXXX.BL {
         /// <summary>Pushes the cached values into the live table; the percentage is not clamped to 0-100%.</summary>
         private void OnLiveValues(string deviceId, Dictionary<string, double> values) {
             try {
-                DeviceASDXXXX.Controls.WidgetController widgetController = _WidgetController as DeviceASDXXXX.Controls.WidgetController;
+                WidgetController widgetController = _WidgetController as WidgetController;
                 if (null == widgetController)
                     return;
 

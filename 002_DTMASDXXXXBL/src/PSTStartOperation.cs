@@ -49,7 +49,7 @@ namespace DTMASDXXXX.BL
         private bool _isSavePosition;
         private bool _isTestStop;
         private bool _isOutOnePressureResult;
-        private IDataItem _pstResultDataItem;
+        private uDPI.Data.IDataItem _pstResultDataItem;
         private WidgetDefinition _widgetDefinition;
         private PSTOperationDefinition _definition;
 

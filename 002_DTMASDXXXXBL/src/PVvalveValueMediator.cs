@@ -47,9 +47,9 @@ namespace DTMASDXXXX.BL
                 return;
             }
 
-            // Only a DeviceASDXXXX.Controls.DataItem is handled; other item types are ignored
+            // Only a DataItem is handled; other item types are ignored
             // without a log entry.
-            DeviceASDXXXX.Controls.DataItem floatDataItem = dataItem as DeviceASDXXXX.Controls.DataItem;
+            DataItem floatDataItem = dataItem as DataItem;
 
             if (floatDataItem == null || floatDataItem.Value == null)
             {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 
 using uDPI.DataTypes;
+using uDPI.DataTypes.DataValues;
 using uDPI.Log;
 using uDPI.UI;
 using uDPI.UI.Mediators;

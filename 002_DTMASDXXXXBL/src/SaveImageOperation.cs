@@ -245,8 +245,8 @@ namespace DTMASDXXXX.BL
 
             XTextFormatter textFormatter = new XTextFormatter(graphics);
 
-            XFont fontNormal = new XFont("Arial", 8, XFontStyle.Regular);
-            XFont fontBold = new XFont("Arial", 8, XFontStyle.Bold);
+            XFont fontNormal = new XFont("Arial", 8, XFontStyleEx.Regular);
+            XFont fontBold = new XFont("Arial", 8, XFontStyleEx.Bold);
 
             const int X_Tab_1 = 50;
             const int Y_Column_130 = 130;
@@ -264,11 +264,11 @@ namespace DTMASDXXXX.BL
             // Draw PC Tool image.
             HeaderImage(graphics, headerImg, 460, 30, 85, 85);
 
-            graphics.DrawString(_Device.ResourceProvider.GetString("ValveSignatureWidget_label"), new XFont("Arial", 14, XFontStyle.Bold), XBrushes.Black, X_Tab_1, 122);
+            graphics.DrawString(_Device.ResourceProvider.GetString("ValveSignatureWidget_label"), new XFont("Arial", 14, XFontStyleEx.Bold), XBrushes.Black, X_Tab_1, 122);
 
             string labelString = $"Date and time of the test: " + dateTime;
 
-            graphics.DrawString(labelString, new XFont("Arial", 10, XFontStyle.Bold), XBrushes.Black, 332, 122);
+            graphics.DrawString(labelString, new XFont("Arial", 10, XFontStyleEx.Bold), XBrushes.Black, 332, 122);
 
             // The composed 780x800 pixel image is scaled into 510x630 points, ending at y 760,
             // below the title row at y 122.

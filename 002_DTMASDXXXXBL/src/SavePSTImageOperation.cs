@@ -15,7 +15,6 @@ using uDPI.Common;
 using uDPI.Log;
 using uDPI.UI;
 using uDPI.UI.Operations;
-using WindowsApplication1;
 using XUnit = PdfSharp.Drawing.XUnit;
 
 namespace DTMASDXXXX.BL
@@ -205,8 +204,8 @@ namespace DTMASDXXXX.BL
 
             var tf = new XTextFormatter(graphics);
 
-            var regular = new XFont("Arial", 8, XFontStyle.Regular);
-            var bold = new XFont("Arial", 8, XFontStyle.Bold);
+            var regular = new XFont("Arial", 8, XFontStyleEx.Regular);
+            var bold = new XFont("Arial", 8, XFontStyleEx.Bold);
             var x = 350;
             var y = 50;
             var width = 70;
@@ -224,10 +223,10 @@ namespace DTMASDXXXX.BL
             graphics.DrawString("DTM V1.0.8", regular, XBrushes.Black, 140, 89);
 
             HeaderImage(graphics, headerImg, 460, 30, 85, 85);
-            graphics.DrawString(((uDPI.Device.IDeviceBase)_Device).ResourceProvider.GetString("PSTWidget_label"), new XFont("Arial", 14, XFontStyle.Bold), XBrushes.Black, 50, 122);
+            graphics.DrawString(((uDPI.Device.IDeviceBase)_Device).ResourceProvider.GetString("PSTWidget_label"), new XFont("Arial", 14, XFontStyleEx.Bold), XBrushes.Black, 50, 122);
             var testDateTime = "Date and time of the test: " + dateAndTime;
 
-            graphics.DrawString(testDateTime , new XFont("Arial", 10, XFontStyle.Bold), XBrushes.Black, 332, 122);
+            graphics.DrawString(testDateTime , new XFont("Arial", 10, XFontStyleEx.Bold), XBrushes.Black, 332, 122);
             // The 780 x 800 pixel composite is stretched to 510 x 600 points. The aspect ratio is
             // not kept, and the image ends at y 730, inside the page.
             DrawGraphImage(graphics, graphImage, 30, 130 , 510, 600);

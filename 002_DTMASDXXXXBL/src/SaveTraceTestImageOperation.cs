@@ -187,8 +187,8 @@ namespace DTMASDXXXX.BL
             headerFormat.LineAlignment = XLineAlignment.Near;
             headerFormat.Alignment = XStringAlignment.Near;
             XTextFormatter tf = new XTextFormatter(graphics);
-            XFont headerFont = new XFont("Arial", 8, XFontStyle.Regular);
-            XFont boldFont = new XFont("Arial", 8, XFontStyle.Bold);
+            XFont headerFont = new XFont("Arial", 8, XFontStyleEx.Regular);
+            XFont boldFont = new XFont("Arial", 8, XFontStyleEx.Bold);
 
             int locationHeader = 350;
             int locationImage = 50;
@@ -208,11 +208,11 @@ namespace DTMASDXXXX.BL
 
             HeaderImage(graphics, headerImg, 460, locationRectY - 40, 85, 85);
 
-            graphics.DrawString(_Device.ResourceProvider.GetString("TraceTestMethod_label"), new XFont("Arial", 14, XFontStyle.Bold),
+            graphics.DrawString(_Device.ResourceProvider.GetString("TraceTestMethod_label"), new XFont("Arial", 14, XFontStyleEx.Bold),
                XBrushes.Black, locationImage, locationRectY + 52);
 
             string text = $"Date and time of the test: {date_time}";
-            graphics.DrawString(text, new XFont("Arial", 10, XFontStyle.Bold),
+            graphics.DrawString(text, new XFont("Arial", 10, XFontStyleEx.Bold),
                XBrushes.Black, locationHeader - 18, locationRectY + 52);
 
             // The graph is scaled to 510 x 600 points whatever its pixel size, so the aspect ratio

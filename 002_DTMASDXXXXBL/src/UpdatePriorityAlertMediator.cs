@@ -58,9 +58,7 @@ namespace DTMASDXXXX.BL
             }
             bool.TryParse(compVoltageHighResult.Value.Value.ToString(), out var compVoltageHighAlert);
 
-            // This reads the same response item as the first low-voltage lookup, so both entries
-            // in the failure list always carry the same value.
-            var compVoltageLowResultOS = eventArgs.Response.Find(R => R.Name.Equals("Compliance_Voltage_Low"));
+            var compVoltageLowResultOS = eventArgs.Response.Find(R => R.Name.Equals("Loop_Current_Low"));
             if (compVoltageLowResultOS == null || compVoltageLowResultOS.Value == null)
             {
                 return;

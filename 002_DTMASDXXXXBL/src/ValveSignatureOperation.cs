@@ -671,13 +671,14 @@ namespace DTMASDXXXX.BL
                     if (readResponse == null)
                     {
                         _Log.Error("ValveSignatureOperation :: ReadFromDevice : ReadResponse is Null");
+                        return;
                     }
 
                     ReadResult out1Pressure = readResponse.Find(R => R.Name.Equals("out1_pressure"));
-                    double.TryParse(out1Pressure?.GetValue().Value.ToString(), out double out1PressureValue);
+                    double.TryParse(out1Pressure?.GetValue().ToString(), out double out1PressureValue);
 
                     ReadResult postitionerPressure = readResponse.Find(R => R.Name.Equals("PVvalveValue"));
-                    double.TryParse(postitionerPressure?.GetValue().Value.ToString(), out double postitionerPressureValue);
+                    double.TryParse(postitionerPressure?.GetValue().ToString(), out double postitionerPressureValue);
                     // plot the graph
                     _multiLineGraphControl.GetDataToPlotGraph(postitionerPressureValue, out1PressureValue);
                     // Stores the last read of a hold, or the single read after a 25/50/75% write,

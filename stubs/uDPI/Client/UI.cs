@@ -81,7 +81,7 @@ namespace uDPI.UI
         ControlDefinition Definition { get; set; }
         IResourceProvider ResourceProvider { get; }
         IEnumerable<IWidgetMediator> MediatorCollection { get; }
-        IEnumerable<IDataItem> BindableItemCollection { get; }
+        BindableItemCollection BindableItemCollection { get; }
         event WidgetHotStateChangeDelegate WidgetHotStateChanged;
         void Initialize();
         void Activate();
@@ -94,8 +94,8 @@ namespace uDPI.UI
         IDataItem GetOrCreateBindableDataItem(string name);
         WriteSpecifier GetItemValue(string name);
         DpiList<WriteSpecifier> GetHotItems();
-        void ReadAsync(OperationContext context, DpiList<ReadSpecifier> specifiers, Action<DpiList<ReadResult>> callback);
-        void WriteAsync(OperationContext context, DpiList<WriteSpecifier> specifiers, Action<DpiList<WriteResult>> callback);
+        IAsyncResult ReadAsync(OperationContext context, DpiList<ReadSpecifier> specifiers, DeviceReadCallback callback);
+        IAsyncResult WriteAsync(OperationContext context, DpiList<WriteSpecifier> specifiers, DeviceWriteCallback callback);
         void WriteHotItemsAsync(Priorities priority, DeviceWriteCallback callback);
         void ClearHotItems(DpiList<WriteResult> results);
         bool HandleErrorWarningMessages(DpiList<WriteResult> results);
@@ -130,7 +130,7 @@ namespace uDPI.UI
         public ControlDefinition Definition { get; set; }
         public IResourceProvider ResourceProvider { get { return Device == null ? null : Device.ResourceProvider; } }
         public IEnumerable<IWidgetMediator> MediatorCollection { get; } = new List<IWidgetMediator>();
-        public IEnumerable<IDataItem> BindableItemCollection { get { return _Items.Values; } }
+        public BindableItemCollection BindableItemCollection { get { return new BindableItemCollection(_Items); } }
 
         public void Register(IControl control)
         {
@@ -236,9 +236,9 @@ namespace uDPI.UI
             return new DpiList<WriteSpecifier>(_Items.Values.Where(i => i.IsHot).Select(i => GetItemValue(i.Name)));
         }
 
-        public void ReadAsync(OperationContext context, DpiList<ReadSpecifier> specifiers, Action<DpiList<ReadResult>> callback)
+        public IAsyncResult ReadAsync(OperationContext context, DpiList<ReadSpecifier> specifiers, DeviceReadCallback callback)
         {
-            Device.Read(context, specifiers, delegate(DpiList<ReadResult> results)
+            return Device.Read(context, specifiers, delegate(DpiList<ReadResult> results)
             {
                 foreach (ReadResult result in results.Where(r => !r.IsStatusBad()))
                 {
@@ -249,9 +249,9 @@ namespace uDPI.UI
             }, null, null);
         }
 
-        public void WriteAsync(OperationContext context, DpiList<WriteSpecifier> specifiers, Action<DpiList<WriteResult>> callback)
+        public IAsyncResult WriteAsync(OperationContext context, DpiList<WriteSpecifier> specifiers, DeviceWriteCallback callback)
         {
-            Device.Write(context, specifiers, delegate(DpiList<WriteResult> results) { if (callback != null) callback(results); }, null, null);
+            return Device.Write(context, specifiers, delegate(DpiList<WriteResult> results) { if (callback != null) callback(results); }, null, null);
         }
 
         public void WriteHotItemsAsync(Priorities priority, DeviceWriteCallback callback)

@@ -208,7 +208,7 @@ namespace uDPI.DataTypes.DataValues
     public enum DataType
     {
         String, Packed, Bool, Byte, UInt8, UInt16, UInt24, UInt32, UInt64, Int8, Int16, Int24, Int32, Int64, HexDecimal,
-        Float, Double, Date, Time
+        Float, Double, Date, Time, Invalid
     }
 
     [XmlInclude(typeof(FloatValue)), XmlInclude(typeof(UIntValue)), XmlInclude(typeof(ByteValue)), XmlInclude(typeof(ShortValue)), XmlInclude(typeof(UShortValue))]
