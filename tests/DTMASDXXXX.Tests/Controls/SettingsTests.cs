@@ -6,6 +6,7 @@ using Xunit;
 
 namespace DTMASDXXXX.Tests.Controls
 {
+    [Collection("Display settings")]
     public class SettingsTests : IDisposable
     {
         public void Dispose()

@@ -1,0 +1,90 @@
+using System;
+using System.Drawing;
+using System.IO;
+using DeviceASDXXXX.Controls;
+using System.Linq;
+using PdfSharp.Fonts;
+using PdfSharp.Pdf;
+using PdfSharp.Pdf.IO;
+using Xunit;
+
+namespace DTMASDXXXX.Tests.Controls
+{
+    /// <summary>The PDF report, written from saved results and read back.</summary>
+    [Collection("Display settings")]
+    public class ReportTests : IDisposable
+    {
+        /// <summary>Serves a font installed on the machine (DejaVu Sans) for every family the report asks for.</summary>
+        private class InstalledFonts : IFontResolver
+        {
+            public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) => new FontResolverInfo(isBold ? "DejaVuSans-Bold" : "DejaVuSans", false, isItalic);
+
+            public byte[] GetFont(string faceName) =>
+                File.ReadAllBytes(Directory.GetFiles("/usr/share/fonts", faceName + ".ttf", SearchOption.AllDirectories).First());
+        }
+
+        static ReportTests()
+        {
+            if (GlobalFontSettings.FontResolver == null) GlobalFontSettings.FontResolver = new InstalledFonts();
+        }
+
+        private readonly string _Dir = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N"));
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_Dir)) Directory.Delete(_Dir, true);
+        }
+
+        private static StepTestResult Make(string type) => type switch
+        {
+            "Signature" => Records.Signature(0.03, "Increase rate 0.5 bar/min; Hold time 10 s"),
+            LeakAnalysis.TestType => Records.Leak(1.40, 1.35, 1.30),
+            ResolutionAnalysis.TestType => Records.Resolution(s => s >= 0.5, s => s >= 1),
+            _ => Records.Ramp(type, "Ramp 1 %/s; Start 10 %; Target 90 %")
+        };
+
+        private void AssertPdf(string path, int pages, string title)
+        {
+            using (PdfDocument read = PdfReader.Open(path, PdfDocumentOpenMode.Import))
+                Assert.Equal((pages, title), (read.PageCount, read.Info.Title));
+        }
+
+        [Theory]
+        [InlineData("Signature", 2)]
+        [InlineData(LeakAnalysis.TestType, 2)]
+        [InlineData(DebAnalysis.TestType, 1)]
+        [InlineData(DriveSignalAnalysis.TestType, 1)]
+        [InlineData(ResolutionAnalysis.TestType, 1)]
+        [InlineData("PST", 1)]
+        [InlineData("NormalStep", 1)]
+        public void ReportIsWrittenFromSavedResults(string type, int pages)
+        {
+            StepTestResult Saved(string folder)
+            {
+                StepTestResult r = Make(type);
+                r.Verdict = "Good";
+                return StepTestResult.Load(r.Save(Path.Combine(_Dir, folder)));
+            }
+            var info = new StepTestReportInfo { TestName = type + " 1", Tag = "FV-101", DtmVersion = "1.0", Notes = pages == 2 ? "Packing retightened." : null,
+                Valve = new ValveInformation { [ValveInformation.EffectiveAreaKey] = "490", [ValveInformation.StrokeKey] = "20" } };
+            string pdf = Path.Combine(_Dir, type + ".pdf");
+            using (var logo = new Bitmap(300, 100))
+            using (var chart = new Bitmap(400, 120))
+                new StepTestReport(Saved("current"), Saved("compared"), info, logo).Save(pdf, chart);
+            AssertPdf(pdf, pages, "Valve Diagnostic Report - " + info.TestName);
+        }
+
+        [Fact]
+        public void HistoryReportContinuesItsTableOnTheNextPage()
+        {
+            var history = new HistoryReportData { Heads = new[] { "Friction (bar)", "Bench set (bar)", "Seat load (bar)" }, Summary = "Friction rose 20 % since the baseline." };
+            for (int i = 0; i < 100; i++)
+                history.Rows.Add(new HistoryReportRow { Date = Records.Start.AddDays(i), IsUsed = i % 5 != 1, IsComplete = i != 3, IsBaseline = i == 0, Values = new[] { "0.030", "1.00 ~ 2.00" }, Readings = 221 });
+            Directory.CreateDirectory(_Dir);
+            string pdf = Path.Combine(_Dir, "history.pdf");
+            using (var chart = new Bitmap(300, 90))
+                new StepTestReport(history, null, null).SaveHistory(pdf, chart, null);
+            AssertPdf(pdf, 3, "Valve Diagnostic Report - Result History Trend - Valve Signature");
+        }
+    }
+}
