@@ -21,8 +21,18 @@ namespace DeviceASDXXXX.Controls
 
         public ControlStyle ControlType { get; set; }
 
+        /// <summary>
+        /// Binds the definition's DataItem (else the item of the control's name) before the control sets itself up.
+        /// </summary>
+        public override void Initialize()
+        {
+            base.Initialize();
+            if (DataItem == null && Definition != null) SetDataItem(Definition.DataItem ?? Definition.Name);
+        }
+
         public void SetDataItem(string name)
         {
+            if (DataItem != null) DataItem.PropertyChanged -= OnDataItemPropertyChanged;
             DataItem = Controller == null ? null : Controller.GetOrCreateBindableDataItem(name) as DataItem;
             if (DataItem != null)
             {

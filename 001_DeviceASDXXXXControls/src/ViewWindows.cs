@@ -179,10 +179,21 @@ namespace DeviceASDXXXX.Controls
     }
 
     /// <summary>
-    /// Widget of a method (wizard pages); its controller is a MethodWidgetController.
+    /// Widget of a method: the wizard that shows its pages (MethodPageDefinition children of its MethodWidgetDefinition,
+    /// the first the defaultMethodPage) one after the other. A page's class is its TypeOf (a page without one has no logic),
+    /// its controls its layout children; a page added by AddMethodPage is shown when the page calls back, else nextPage.
+    /// Its controller is a MethodWidgetController.
     /// </summary>
-    public class MethodWidget : WidgetControl
+    public class MethodWidget : WidgetControl, IWizard
     {
+        private readonly Queue<string> _Added = new Queue<string>();
+        private readonly Stack<string> _Shown = new Stack<string>();
+        private readonly ContentControl _Page = new ContentControl();
+        private readonly TextBlock _Message = new TextBlock { TextWrapping = TextWrapping.Wrap, Foreground = System.Windows.Media.Brushes.Red };
+        private readonly Button _Previous = new Button { Content = "< Back", Width = 80 }, _Next = new Button { Content = "Next >", Width = 80 }, _Cancel = new Button { Content = "Cancel", Width = 80 };
+        private MethodPage _Current;
+        private MethodPageDefinition _CurrentDefinition;
+
         protected override IWidgetController CreateDeviceWidget()
         {
             return Device == null ? null : new DeviceASDXXXX.MethodWidgetController(Device, Device.Logger);
@@ -191,6 +202,114 @@ namespace DeviceASDXXXX.Controls
         public override void SetEnableState(bool state)
         {
             Enabled = state;
+        }
+
+        public override void Initialize()
+        {
+            base.Initialize();
+            MethodWidgetDefinition definition = Definition as MethodWidgetDefinition;
+            if (Controller == null || definition == null) return;
+            Controller.Initialize();
+            _Next.Click += (s, e) => { if (_Current != null) _Current.OnNext(ShowNext); };
+            _Cancel.Click += (s, e) => { if (_Current != null) _Current.OnCancel(() => { if (_Added.Count == 0 && definition.AbortMethodType != null) AddMethodPage(definition.AbortMethodType); ShowNext(); }); };
+            _Previous.Click += (s, e) => { if (_Shown.Count > 1) { _Shown.Pop(); Show(_Shown.Peek(), true); } };
+            StackPanel buttons = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+            buttons.Children.Add(_Previous);
+            buttons.Children.Add(_Next);
+            buttons.Children.Add(_Cancel);
+            DockPanel panel = new DockPanel();
+            DockPanel.SetDock(buttons, Dock.Bottom);
+            DockPanel.SetDock(_Message, Dock.Top);
+            panel.Children.Add(buttons);
+            panel.Children.Add(_Message);
+            panel.Children.Add(_Page);
+            Content = panel;
+            AddMethodPage(definition.DefaultMethodPage);
+            ShowNext();
+        }
+
+        public void AddMethodPage(string pageName)
+        {
+            lock (_Added) _Added.Enqueue(pageName);
+        }
+
+        /// <summary>
+        /// Busy and LAST disable every button; Back and DEACTIVATED_* disable one; NEXT, PREVIOUS and CANCEL enable one; DEFAULT enables all.
+        /// </summary>
+        public void SetActionButtonState(MethodPageButtonState state)
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                bool all = state == MethodPageButtonState.DEFAULT;
+                if (all || state == MethodPageButtonState.Busy || state == MethodPageButtonState.LAST) _Previous.IsEnabled = _Next.IsEnabled = _Cancel.IsEnabled = all;
+                if (state == MethodPageButtonState.Back || state == MethodPageButtonState.DEACTIVATED_PREVIOUS) _Previous.IsEnabled = false;
+                if (state == MethodPageButtonState.DEACTIVATED_NEXT) _Next.IsEnabled = false;
+                if (state == MethodPageButtonState.NEXT || state == MethodPageButtonState.Next) _Next.IsEnabled = true;
+                if (state == MethodPageButtonState.PREVIOUS) _Previous.IsEnabled = true;
+                if (state == MethodPageButtonState.CANCEL || state == MethodPageButtonState.Cancel) _Cancel.IsEnabled = true;
+            }));
+        }
+
+        public void LoadAbortOrErrorPageAfterWriteFail(uDPI.DataTypes.DpiList<uDPI.DataTypes.WriteResult> results, string title, string message, string pageName, LoadNextCallback callback)
+        {
+            LoadErrorPage(results == null ? null : results.Where(r => r.IsStatusBad()).Select(r => r.Name), title, message, pageName, callback);
+        }
+
+        public void LoadAbortOrErrorPageAfterReadFail(uDPI.DataTypes.DpiList<uDPI.DataTypes.ReadResult> results, string title, string message, string pageName, LoadNextCallback callback)
+        {
+            LoadErrorPage(results == null ? null : results.Where(r => r.IsStatusBad()).Select(r => r.Name), title, message, pageName, callback);
+        }
+
+        private void LoadErrorPage(IEnumerable<string> failed, string title, string message, string pageName, LoadNextCallback callback)
+        {
+            string text = string.Join(" ", new[] { title, message, failed == null ? null : string.Join(", ", failed) }.Where(t => !string.IsNullOrEmpty(t)));
+            Dispatcher.BeginInvoke(new Action(() => _Message.Text = text));
+            AddMethodPage(pageName);
+            if (callback != null) callback();
+        }
+
+        /// <summary>
+        /// Shows the page added since the last one was shown (else the current page's nextPage); callable from any thread.
+        /// </summary>
+        private void ShowNext()
+        {
+            string name;
+            lock (_Added) name = _Added.Count > 0 ? _Added.Dequeue() : (_CurrentDefinition == null ? null : _CurrentDefinition.NextPage);
+            lock (_Added) _Added.Clear();
+            if (!string.IsNullOrEmpty(name)) Dispatcher.BeginInvoke(new Action(() => { _Shown.Push(name); Show(name, false); }));
+        }
+
+        private void Show(string name, bool again)
+        {
+            MethodPageDefinition page = Definition == null ? null : Definition.Descendants<MethodPageDefinition>().FirstOrDefault(p => p.Name == name);
+            if (page == null || Controller == null)
+            {
+                Logger.Error("MethodWidget :: Show : no page " + name, LogType.FileOnly);
+                return;
+            }
+            if (_Current != null) _Current.Dispose();
+            _CurrentDefinition = page;
+            _Current = Device.ControlFactory.CreateMethodPage(page.TypeOf, Controller, this);
+            StackPanel controls = new StackPanel();
+            foreach (ControlDefinition child in page.Children.OfType<ControlDefinition>())
+            {
+                UIElement element = Device.ControlFactory.CreateControl(Controller, child) as UIElement;
+                if (element != null) controls.Children.Add(element);
+            }
+            _Page.Content = controls;
+            _Previous.IsEnabled = _Shown.Count > 1 && !page.IsLast;
+            _Next.IsEnabled = !page.IsLast;
+            _Cancel.IsEnabled = !page.IsLast && !page.IsCancelPage;
+            if (_Current == null) return;
+            if (again) _Current.ReEnter();
+            else _Current.Enter();
+        }
+
+        protected override void Dispose(bool isDisposable)
+        {
+            if (_Current != null) _Current.Dispose();
+            _Current = null;
+            base.Dispose(isDisposable);
         }
     }
 

@@ -1,5 +1,8 @@
 // Stand-in for the HART valve positioner: answers the HART commands the device package defines from its own table
-// of values (Positioner.xml, then the package defaults), and takes the values that write commands carry.
+// of values (Positioner.xml, then the package defaults), and takes the values that write commands carry. Where the
+// package defines one command number several times (a read and a write told apart by a sub-operation code), the
+// definition whose request constants match the request bytes answers (none: response code 2). Nothing moves by
+// itself: a value changes only when a command writes it.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -19,6 +22,7 @@ namespace Positioner
     public class HartPositioner : IHartCommunication
     {
         public const byte CommandNotImplemented = 64;
+        public const byte InvalidSelection = 2;
         public const byte TooLarge = 3;
         public const byte TooSmall = 4;
 
@@ -59,10 +63,11 @@ namespace Positioner
             {
                 TransactionCount++;
                 HartTransactionResponse response = new HartTransactionResponse { Id = request.Id, CommandNumber = request.CommandNumber, ErrorInformation = new uDTM.Common.DataContracts.CommunicationError(), Status = new HartStatus() };
-                HartCommandDefinition command = _Commands.FirstOrDefault(c => c.Number == request.CommandNumber);
+                HartCommandDefinition command = Find(request.CommandNumber, request.CommunicationData ?? new byte[0]);
                 if (command == null)
                 {
-                    response.Status.CommandStatus = CommandNotImplemented;
+                    // A known number whose sub-operation code no definition has: invalid selection.
+                    response.Status.CommandStatus = _Commands.Any(c => c.Number == request.CommandNumber) ? InvalidSelection : CommandNotImplemented;
                     return response;
                 }
                 DpiList<Parameter> requestParameters = _Configuration.GetRequestParameters(command);
@@ -92,6 +97,27 @@ namespace Positioner
                 response.CommunicationData = HartCodec.Pack(replyParameters);
                 return response;
             }
+        }
+
+        /// <summary>The definition of the command number whose request constants the data holds; null when there is none.</summary>
+        private HartCommandDefinition Find(byte number, byte[] data)
+        {
+            return _Commands.FirstOrDefault(c => c.Number == number && ConstantsMatch(c, data));
+        }
+
+        private bool ConstantsMatch(HartCommandDefinition command, byte[] data)
+        {
+            int offset = 0;
+            foreach (Parameter parameter in _Configuration.GetRequestParameters(command))
+            {
+                int size = HartCodec.GetSize(parameter);
+                if (parameter.IsConstant && (offset + size > data.Length || !HartCodec.Encode(parameter).SequenceEqual(data.Skip(offset).Take(size))))
+                {
+                    return false;
+                }
+                offset += size;
+            }
+            return true;
         }
 
         /// <summary>The HART response code for a value outside the variable's limits, else 0.</summary>

@@ -1,6 +1,7 @@
 // Stand-in for the uDPI parts the business logic's HART commands and features build on (uDPI.HART, uDPI.DataAccess,
 // uDPI.Feature, uDPI.Device.IDeviceBase): a package HART command that packs its request from write or read
-// specifiers, the data source it reads missing request values through, and a device feature fed by read results.
+// specifiers, the data source it reads missing request values through, and a device feature fed by read results
+// (made by the class that the package's feature definition names).
 using System.Linq;
 using uDPI.Common;
 using uDPI.Configuration;
@@ -100,6 +101,30 @@ namespace uDPI.Device
     }
 
     public partial interface IClientDevice : IDeviceBase { }
+}
+
+namespace uDPI.Device
+{
+    using System;
+    using uDPI.Feature;
+    using uDPI.UI;
+
+    public partial class FeatureDefinition
+    {
+        private FeatureBase _Feature;
+
+        /// <summary>Class of the feature (a FeatureBase, ctor (name, value, device, logger)) when code decides whether it is on, instead of Variable and Value.</summary>
+        public string Type { get; set; }
+
+        /// <summary>Made once from Type: reads the items the feature asks for through read, and asks it whether it is on.</summary>
+        public bool IsEnabled(IDeviceBase device, ILogger logger, Func<DpiList<ReadSpecifier>, DpiList<ReadResult>> read)
+        {
+            _Feature = _Feature ?? ControlFactory.CreateInstance(Type, logger, Name, Value, device, logger) as FeatureBase;
+            if (_Feature == null) return false;
+            _Feature.UpdateFeatureValues(read(_Feature.GetFeatureItems()));
+            return _Feature.IsFeatureEnabled(Name);
+        }
+    }
 }
 
 namespace uDPI.Feature

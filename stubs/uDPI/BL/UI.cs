@@ -1,5 +1,5 @@
 // Stand-in for the uDPI UI framework's bases of the business logic (uDPI.UI, uDPI.UI.Operations, uDPI.UI.Mediators):
-// operations, widget mediators and their read/write hooks, method pages and the wizard that shows them, and the
+// operations, widget mediators and their read/write hooks, method pages (made by class name) and the wizard that shows them, and the
 // members of the widget controller and data items that the business logic calls.
 using System;
 using System.Collections;
@@ -102,6 +102,21 @@ namespace uDPI.UI
         public virtual void OnCancel(LoadCancelCallback callback) { if (callback != null) callback(); }
         public void Dispose() { Dispose(true); }
         protected virtual void Dispose(bool disposable) { }
+    }
+
+    public partial class ControlFactory
+    {
+        /// <summary>A page of a method by its class (ctor (ILogger)); without a class, a page with no logic of its own.</summary>
+        public MethodPage CreateMethodPage(string typeName, IWidgetController controller, IWizard wizard)
+        {
+            MethodPage page = string.IsNullOrEmpty(typeName) ? new MethodPage(_Log) : CreateInstance(typeName, _Log, _Log) as MethodPage;
+            if (page != null)
+            {
+                page.Controller = controller;
+                page.Wizard = wizard;
+            }
+            return page;
+        }
     }
 }
 

@@ -1,5 +1,6 @@
 // Stand-in for the client side of the uDPI device (uDPI.Device): the members of IClientDevice that the controls call,
-// the frame's UI requests, the package's UI configuration and the package information of the device definition.
+// the frame's UI requests (and the popups and methods the UI asks the frame to open), the package's UI configuration
+// (menu groups and widgets by name) and the package information of the device definition.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -54,9 +55,10 @@ namespace uDPI.Device
             return _Root.Descendants<MenuGroupDefinition>().FirstOrDefault(m => m.Name == name);
         }
 
+        /// <summary>A widget at the top of the configuration, else any control definition of that name.</summary>
         public ControlDefinition GetWidgetDefinition(string name)
         {
-            return _Root.Descendants<ControlDefinition>().FirstOrDefault(w => w.Name == name);
+            return _Root.Children.OfType<ControlDefinition>().FirstOrDefault(w => w.Name == name) ?? _Root.Descendants<ControlDefinition>().FirstOrDefault(w => w.Name == name);
         }
     }
 
@@ -69,5 +71,23 @@ namespace uDPI.Device
     public partial class DeviceDefinition
     {
         public PackageInformation PacakgeInfo { get; set; } = new PackageInformation();
+    }
+}
+
+namespace uDPI.Device
+{
+    public partial class ClientDevice
+    {
+        public void RemoveWidget(IWidgetController controller)
+        {
+            _Widgets.Remove(controller);
+        }
+
+        /// <summary>Asks the frame to open a package widget: as a method (wizard) or as a popup.</summary>
+        public void Launch(string widgetName, bool asMethod)
+        {
+            if (asMethod) _FrameUi.LaunchMethod(widgetName);
+            else _FrameUi.LaunchPopup(widgetName);
+        }
     }
 }

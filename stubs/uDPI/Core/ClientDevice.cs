@@ -172,6 +172,11 @@ namespace uDPI.Device
             foreach (FeatureDefinition feature in _Model.Configuration.Features.Where(f => includeIf.Split('|').Select(n => n.Trim()).Contains(f.Name)))
             {
                 DpiList<ReadResult> results;
+                if (feature.Type != null)
+                {
+                    if (feature.IsEnabled(this, Logger, items => { DpiList<ReadResult> read; _FrameUi.Read(context, items, out read); return read; })) return true;
+                    continue;
+                }
                 _FrameUi.Read(context, new DpiList<ReadSpecifier>(new ReadSpecifier(feature.Variable)), out results);
                 ReadResult result = results == null ? null : results.Find(r => r.Name == feature.Variable);
                 if (result != null && !result.IsStatusBad() && string.Equals(Convert.ToString(result.GetValue(), CultureInfo.InvariantCulture), feature.Value, StringComparison.OrdinalIgnoreCase))

@@ -11,7 +11,8 @@ using uDPI.Core;
 
 namespace uDPI.Common
 {
-    /// <summary>How a request reaches the device: the offline modes use the offline dataset, all others the device.</summary>
+    /// <summary>How a request reaches the device: Offline and OfflineDatabase use the offline dataset, all others the device
+    /// (OFF_LINE too: its callers read live values with it, e.g. HART command 1 during a test).</summary>
     public enum OperationMode
     {
         Online, Offline, OfflineDatabase, OFF_LINE, Update, Interactive, Live, Normal, ACTIVE, ApplyAndGO, Asynchronous,
@@ -33,7 +34,7 @@ namespace uDPI.Common
 
         public bool IsOffline
         {
-            get { return OperationMode == OperationMode.Offline || OperationMode == OperationMode.OfflineDatabase || OperationMode == OperationMode.OFF_LINE; }
+            get { return OperationMode == OperationMode.Offline || OperationMode == OperationMode.OfflineDatabase; }
         }
     }
 

@@ -118,7 +118,27 @@ namespace uDPI.Configuration
             return (ConfigurationElement)Create(XDocument.Load(stream).Root);
         }
 
+        private static readonly Dictionary<string, Type> _Found = new Dictionary<string, Type>();
+        private static readonly Dictionary<Assembly, Type[]> _Types = new Dictionary<Assembly, Type[]>();
+
         public static Type FindType(string name)
+        {
+            lock (_Found)
+            {
+                Type found;
+                if (!_Found.TryGetValue(name, out found))
+                {
+                    found = Search(name);
+                    if (found != null)
+                    {
+                        _Found[name] = found;
+                    }
+                }
+                return found;
+            }
+        }
+
+        private static Type Search(string name)
         {
             if (name.IndexOf(',') > 0 || name.IndexOf('.') > 0)
             {
@@ -132,13 +152,17 @@ namespace uDPI.Configuration
             foreach (Assembly assembly in AppDomain.CurrentDomain.GetAssemblies().OrderBy(a => a == typeof(ConfigurationElement).Assembly ? 0 : 1))
             {
                 Type[] types;
-                try
+                if (!_Types.TryGetValue(assembly, out types))
                 {
-                    types = assembly.GetTypes();
-                }
-                catch (ReflectionTypeLoadException e)
-                {
-                    types = e.Types.Where(t => t != null).ToArray();
+                    try
+                    {
+                        types = assembly.GetTypes();
+                    }
+                    catch (ReflectionTypeLoadException e)
+                    {
+                        types = e.Types.Where(t => t != null).ToArray();
+                    }
+                    _Types[assembly] = types;
                 }
                 Type found = types.FirstOrDefault(t => (t.Name == name || t.FullName == name) && typeof(IConfigurationElement).IsAssignableFrom(t) && !t.IsAbstract);
                 if (found != null)

@@ -1,7 +1,7 @@
 // Stand-in for the uDPI device package interpreter, server side (uDPI.Core, uDPI.Device): loads the device package
 // assembly, holds its variable, enumeration, print and HART command definitions, and reads and writes variables
 // offline (through the offline channel) or online (HART commands packed from the package, sent through the
-// online channel).
+// online channel); variables stored Local (kept by the DTM only) always offline.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -346,7 +346,10 @@ namespace uDPI.Device
                     known.Add(specifier);
                 }
             }
-            results.AddRange(context != null && context.IsOffline ? known.Select(ReadOffline) : ReadOnline(known.Select(s => s.Name).ToList()));
+            // A variable stored Local lives in the offline dataset only: it is read there in every mode.
+            bool offline = context != null && context.IsOffline;
+            results.AddRange(known.Where(s => offline || IsLocal(s.Name)).Select(ReadOffline));
+            results.AddRange(offline ? new ReadResult[0] : ReadOnline(known.Where(s => !IsLocal(s.Name)).Select(s => s.Name).ToList()));
             lock (Values)
             {
                 foreach (ReadResult result in results.Where(r => r.IsStatusGood()))
@@ -373,7 +376,9 @@ namespace uDPI.Device
                     valid.Add(specifier);
                 }
             }
-            results.AddRange(context != null && context.IsOffline ? valid.Select(WriteOffline) : WriteOnline(valid));
+            bool offline = context != null && context.IsOffline;
+            results.AddRange(valid.Where(s => offline || IsLocal(s.Name)).Select(WriteOffline));
+            results.AddRange(offline ? new WriteResult[0] : WriteOnline(valid.Where(s => !IsLocal(s.Name)).ToList()));
             lock (Values)
             {
                 foreach (WriteResult result in results.Where(r => !r.IsStatusBad()))
@@ -382,6 +387,13 @@ namespace uDPI.Device
                 }
             }
             return results;
+        }
+
+        /// <summary>True for a variable that only the DTM keeps (StorageType Local): no HART command carries it.</summary>
+        private bool IsLocal(string name)
+        {
+            VariableDefinition definition = Configuration.GetVariableDefinition(name);
+            return definition != null && definition.StorageType == "Local";
         }
 
         /// <summary>Null when the value may be written; else why not.</summary>
@@ -646,6 +658,12 @@ namespace uDPI.Device
                 FeatureDefinition feature = _Model.Configuration.Features.FirstOrDefault(f => f.Name == name);
                 if (feature == null)
                 {
+                    continue;
+                }
+                if (feature.Type != null)
+                {
+                    // A feature class decides (FeatureDefinition.IsEnabled), from its items in the offline dataset.
+                    if (feature.IsEnabled(null, null, items => _Access.Read(new OperationContext { OperationMode = OperationMode.Offline }, items))) return true;
                     continue;
                 }
                 object value;

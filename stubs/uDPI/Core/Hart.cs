@@ -86,7 +86,7 @@ namespace uDPI.HART
         }
     }
 
-    /// <summary>HART data encoding: integers and floats big-endian, text as space-padded ASCII, dates as day, month, year-1900.</summary>
+    /// <summary>HART data encoding: integers and floats big-endian, text as space-padded ASCII, dates as day, month, year-1900, flags as one byte 0/1.</summary>
     public static partial class HartCodec
     {
         public static int GetSize(Parameter parameter)
@@ -138,6 +138,8 @@ namespace uDPI.HART
                 case "String":
                 case "Packed":
                     return Encoding.ASCII.GetBytes(Convert.ToString(value ?? string.Empty, inv).PadRight(size).Substring(0, size));
+                case "Bool":
+                    return new[] { (byte)((bool)DataTypes.DataValues.DataValue.GetDataValue(DataTypes.DataValues.DataType.Bool, value ?? false).Value ? 1 : 0) };
                 case "Date":
                     DateTime date = value is DateTime ? (DateTime)value : DateTime.Parse(Convert.ToString(value, inv), inv);
                     return new[] { (byte)date.Day, (byte)date.Month, (byte)(date.Year - 1900) };

@@ -61,9 +61,9 @@ namespace DTMASDXXXX.Tests.BL
         public void OperationalCommandPacksTheWrittenFieldAndTheOthersFromTheDevice()
         {
             HartCommandDefinition command = Command(129);
-            byte[] data = new OperationalCommand(_Source, command, _Configuration, Bench.Log).Pack(command, new DpiList<WriteSpecifier>(W("privitec_deadzone", new FloatValue(1.5f))));
+            byte[] data = new OperationalCommand(_Source, command, _Configuration, Bench.Log).Pack(command, new DpiList<WriteSpecifier>(W("privitec_deadzone", new ShortValue(150))));
             DpiList<Parameter> fields = Unpack(command, data);
-            Assert.Equal(1.5f, fields.Single(p => p.Name == "privitec_deadzone").Value);
+            Assert.Equal(150L, fields.Single(p => p.Name == "privitec_deadzone").Value);
             Assert.Equal(2.5f, fields.Single(p => p.Name == "privitec_pgain").Value);
             Assert.Equal(1UL, fields.Single(p => p.Name == "privitec_equal").Value);
         }
@@ -90,9 +90,9 @@ namespace DTMASDXXXX.Tests.BL
         [Fact]
         public void SubOperationWriteForcesTheWriteCodeAndReadsFieldsWithoutValue()
         {
-            HartCommandDefinition command = SubOperation("privitec_igain");
+            HartCommandDefinition command = SubOperation("privitec_dgain");
             byte[] data = new SubOperationCommand(_Source, command, _Configuration, Bench.Log).Pack(command, new DpiList<WriteSpecifier>(
-                W("privitec_sub_operation", new ByteValue(0)), W("privitec_igain", new FloatValue(3.5f)), W("privitec_pgain", new DataValue(DataType.Float, null))));
+                W("privitec_sub_operation", new ByteValue(0)), W("privitec_dgain", new FloatValue(3.5f)), W("privitec_pgain", new DataValue(DataType.Float, null))));
             DpiList<Parameter> fields = Unpack(command, data);
             Assert.Equal(new object[] { 1UL, 2.5f, 3.5f }, fields.Select(p => p.Value));
         }

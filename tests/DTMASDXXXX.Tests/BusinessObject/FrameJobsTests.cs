@@ -87,10 +87,10 @@ namespace DTMASDXXXX.Tests.BusinessObject
         [Fact]
         public void DownloadWritesTheOfflineDatasetToTheDevice()
         {
-            string[] lines = Run("init", "online", "set-parameters", "Tag=NEWTAG", "privitec_deadzone=1.5", "download", "compare");
+            string[] lines = Run("init", "online", "set-parameters", "Tag=NEWTAG", "privitec_deadzone=150", "download", "compare");
             Assert.Contains("download: True", lines);
             Assert.Equal("NEWTAG", _Frame.Device.Values["Tag"]);
-            Assert.Equal(1.5f, _Frame.Device.Values["privitec_deadzone"]);
+            Assert.Equal(150L, _Frame.Device.Values["privitec_deadzone"]);
             Assert.Equal(1f, _Frame.Device.Values["privitec_pgain"]);
         }
 
@@ -99,11 +99,11 @@ namespace DTMASDXXXX.Tests.BusinessObject
         {
             string[] offline = Run("init", "print", "102");
             Assert.Contains("print: Device Settings", offline);
-            Assert.Contains("  Dead zone = 0.50 %", offline);
+            Assert.Contains("  Dead zone (0.01 %) = 50", offline);
             Assert.DoesNotContain("  [Partial stroke test]", offline);
 
             string[] online = Run("online", "print", "102");
-            Assert.Contains("  Dead zone = 0.80 %", online);
+            Assert.Contains("  Dead zone (0.01 %) = 80", online);
             Assert.Contains("  Characteristic = Equal percentage", online);
             Assert.Contains("  [Partial stroke test]", online);
             Assert.Contains("print: no result", Run("print", "999"));

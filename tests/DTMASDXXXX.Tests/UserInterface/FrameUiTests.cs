@@ -56,7 +56,7 @@ namespace DTMASDXXXX.Tests.UserInterface
 
             Assert.False(Write(OperationMode.Online, "Tag", "XYZ")[0].IsStatusBad());
             Assert.Equal("XYZ", _Frame.Device.Values["Tag"]);
-            Assert.True(Write(OperationMode.Online, "privitec_deadzone", "150")[0].IsStatusBad());
+            Assert.True(Write(OperationMode.Online, "privitec_deadzone", "1500")[0].IsStatusBad());
 
             Assert.False(Write(OperationMode.Offline, "Tag", "OFFLINE")[0].IsStatusBad());
             Assert.Equal("OFFLINE", Read(OperationMode.Offline, "Tag")[0].GetValue());
