@@ -169,22 +169,13 @@ namespace uDPI.Device
         public bool IsFeatureEnabled(string includeIf)
         {
             OperationContext context = new OperationContext { OperationMode = _IsOnline ? OperationMode.Online : OperationMode.Offline };
-            foreach (FeatureDefinition feature in _Model.Configuration.Features.Where(f => includeIf.Split('|').Select(n => n.Trim()).Contains(f.Name)))
+            Func<DpiList<ReadSpecifier>, DpiList<ReadResult>> read = items => { DpiList<ReadResult> results; _FrameUi.Read(context, items, out results); return results; };
+            return _Model.Configuration.IsFeatureSetMatch(includeIf, feature => feature.IsEnabled(this, Logger, read), variable =>
             {
-                DpiList<ReadResult> results;
-                if (feature.Type != null)
-                {
-                    if (feature.IsEnabled(this, Logger, items => { DpiList<ReadResult> read; _FrameUi.Read(context, items, out read); return read; })) return true;
-                    continue;
-                }
-                _FrameUi.Read(context, new DpiList<ReadSpecifier>(new ReadSpecifier(feature.Variable)), out results);
-                ReadResult result = results == null ? null : results.Find(r => r.Name == feature.Variable);
-                if (result != null && !result.IsStatusBad() && string.Equals(Convert.ToString(result.GetValue(), CultureInfo.InvariantCulture), feature.Value, StringComparison.OrdinalIgnoreCase))
-                {
-                    return true;
-                }
-            }
-            return false;
+                DpiList<ReadResult> results = read(new DpiList<ReadSpecifier>(new ReadSpecifier(variable)));
+                ReadResult result = results == null ? null : results.Find(r => r.Name == variable);
+                return result == null || result.IsStatusBad() ? null : result.GetValue();
+            });
         }
 
         public MessageBoxResult ShowMessageBox(string text)

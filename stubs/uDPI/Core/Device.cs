@@ -208,6 +208,24 @@ namespace uDPI.Device
         {
             get { return _Root.Descendants<FeatureDefinition>(); }
         }
+
+        /// <summary>
+        /// True when any of the named features (separated by '|') is on: a feature with a class asks byClass, any
+        /// other is on when valueOf gives its variable's Value.
+        /// </summary>
+        public bool IsFeatureSetMatch(string includeIf, Func<FeatureDefinition, bool> byClass, Func<string, object> valueOf)
+        {
+            foreach (string name in includeIf.Split('|').Select(n => n.Trim()))
+            {
+                FeatureDefinition feature = Features.FirstOrDefault(f => f.Name == name);
+                if (feature != null && (feature.Type != null ? byClass(feature)
+                    : string.Equals(Convert.ToString(valueOf(feature.Variable), CultureInfo.InvariantCulture), feature.Value, StringComparison.OrdinalIgnoreCase)))
+                {
+                    return true;
+                }
+            }
+            return false;
+        }
     }
 
     public partial class DeviceContainer
@@ -653,35 +671,18 @@ namespace uDPI.Device
         /// <summary>True when any of the named features (separated by '|') is on.</summary>
         public bool IsFeatureSetMatch(string includeIf)
         {
-            foreach (string name in includeIf.Split('|').Select(n => n.Trim()))
+            // A feature class decides (FeatureDefinition.IsEnabled) from its items in the offline dataset; a feature
+            // variable is taken as last read, else from the offline dataset.
+            Func<DpiList<ReadSpecifier>, DpiList<ReadResult>> readOffline = items => _Access.Read(new OperationContext { OperationMode = OperationMode.Offline }, items);
+            return _Model.Configuration.IsFeatureSetMatch(includeIf, feature => feature.IsEnabled(null, null, readOffline), variable =>
             {
-                FeatureDefinition feature = _Model.Configuration.Features.FirstOrDefault(f => f.Name == name);
-                if (feature == null)
-                {
-                    continue;
-                }
-                if (feature.Type != null)
-                {
-                    // A feature class decides (FeatureDefinition.IsEnabled), from its items in the offline dataset.
-                    if (feature.IsEnabled(null, null, items => _Access.Read(new OperationContext { OperationMode = OperationMode.Offline }, items))) return true;
-                    continue;
-                }
                 object value;
                 lock (_Access.Values)
                 {
-                    _Access.Values.TryGetValue(feature.Variable, out value);
+                    _Access.Values.TryGetValue(variable, out value);
                 }
-                if (value == null)
-                {
-                    ReadResult read = _Access.Read(new OperationContext { OperationMode = OperationMode.Offline }, new DpiList<ReadSpecifier>(new ReadSpecifier(feature.Variable))).First();
-                    value = read.GetValue();
-                }
-                if (string.Equals(Convert.ToString(value, CultureInfo.InvariantCulture), feature.Value, StringComparison.OrdinalIgnoreCase))
-                {
-                    return true;
-                }
-            }
-            return false;
+                return value ?? readOffline(new DpiList<ReadSpecifier>(new ReadSpecifier(variable))).First().GetValue();
+            });
         }
 
         /// <summary>A number in its display format (e.g. 0.00); anything else as it is.</summary>
