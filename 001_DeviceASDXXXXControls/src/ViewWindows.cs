@@ -83,9 +83,13 @@ namespace DeviceASDXXXX.Controls
             if (SelectedIndex < 0) SelectedIndex = 0;
         }
 
+        /// <summary>
+        /// A set emptied by RemoveAll builds its widgets again.
+        /// </summary>
         public void Initialize()
         {
-            foreach (IWidget widget in Widgets) widget.Initialize();
+            if (Widgets.Count == 0) BuildWidget(Name);
+            else foreach (IWidget widget in Widgets) widget.Initialize();
         }
 
         public void RefreshTabItems()
@@ -328,6 +332,8 @@ namespace DeviceASDXXXX.Controls
         {
             _Device = device;
             _Log = logger;
+            // Opaque, so it covers the view beneath it while the method runs.
+            Background = System.Windows.Media.Brushes.White;
         }
 
         public void LaunchMethodWidget(string name, string mode)

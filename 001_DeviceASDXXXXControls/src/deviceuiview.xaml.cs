@@ -489,7 +489,8 @@ namespace DeviceASDXXXX.Controls
             ViewModel.WidgetStack.Clear();
             if (_MenuSelected != null)
             {
-                TreeView selectedItem = e.Source as TreeView;
+                // The handler sits on the template's TreeView; Source stays the item inside it.
+                TreeView selectedItem = sender as TreeView;
                 if (selectedItem != null)
                 {
                     if (selectedItem.SelectedItem != null && ViewModel != null && !_CheckNavigation)
@@ -646,6 +647,9 @@ namespace DeviceASDXXXX.Controls
             {
                 return;
             }
+            // Expanded and laid out, so the containers of its children exist.
+            tvItem.IsExpanded = true;
+            tvItem.UpdateLayout();
 
             foreach (object item in tvItem.Items)
             {

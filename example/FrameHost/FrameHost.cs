@@ -82,6 +82,8 @@ namespace FrameHost
         private void OpenUserInterface(string functionId)
         {
             DTMASDXXXX.UI.DTMASDXXXXActivexControl control = new DTMASDXXXX.UI.DTMASDXXXXActivexControl();
+            // A frame sites the control in its window before Init, which posts the load to the control's window.
+            control.CreateControl();
             Print("open", control.Init(Guid.NewGuid().ToString(), functionId, Dtm));
         }
 

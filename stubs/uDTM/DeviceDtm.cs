@@ -267,7 +267,26 @@ namespace uDTMBase.DeviceDtm
             InitializeDtmFunctions();
             _DeviceModel = CreateDeviceModel();
             Implementation = GetProtocolSpecificDeviceDtmImpln(Protocols.HART);
+            ReadPackageInformation();
             return Implementation != null && Implementation.Initialize(dtmName);
+        }
+
+        /// <summary>The DTM's information from its device package (the package assembly beside the DTM): vendor,
+        /// descriptor, classification and device image of its device definition, and the package's date.</summary>
+        private void ReadPackageInformation()
+        {
+            string file = _DtmInfo.Path == null ? null : System.IO.Directory.GetFiles(_DtmInfo.Path, "*.Package.dll").FirstOrDefault();
+            uDPI.Device.DeviceModel model = file == null ? null : uDPI.Device.DeviceModel.Load(_DtmInfo.LanguageID, new uDPI.Core.AssemblyPackageInformation(System.IO.Path.GetFileNameWithoutExtension(file), null, null, _DtmInfo.Path));
+            if (model == null)
+            {
+                return;
+            }
+            _DtmInfo.VendorName = model.DeviceDefinition.Vendor;
+            _DtmInfo.Descriptor = model.DeviceDefinition.Descriptor;
+            _DtmInfo.ClassificationID = model.DeviceDefinition.Classification;
+            _DtmInfo.Date = System.IO.File.GetLastWriteTime(file);
+            string image = System.IO.Path.Combine(_DtmInfo.Path, model.DeviceDefinition.Path ?? string.Empty);
+            _DtmInfo.DeviceImagePath = System.IO.File.Exists(image) ? image : null;
         }
 
         /// <summary>The frame hands over the HART channel the device hangs on.</summary>

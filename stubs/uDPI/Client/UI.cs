@@ -248,7 +248,13 @@ namespace uDPI.UI
             OnHotStateChanged();
         }
 
-        public void Close() { UnSubscribe(); }
+        /// <summary>A closed widget leaves the device's open widgets.</summary>
+        public void Close()
+        {
+            UnSubscribe();
+            ClientDevice client = Device as ClientDevice;
+            if (client != null) client.RemoveWidget(this);
+        }
 
         public void Dispose()
         {

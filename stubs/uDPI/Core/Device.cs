@@ -120,6 +120,10 @@ namespace uDPI.Device
         public string Path { get; set; }
         /// <summary>The device type the package is for, as the device reports it.</summary>
         public string DeviceType { get; set; }
+        /// <summary>Vendor, description and FDT classification (5: positioner) of the device the package is for.</summary>
+        public string Vendor { get; set; }
+        public string Descriptor { get; set; }
+        public int Classification { get; set; }
         public SupportedLanguages SupportedLanguages { get; set; }
     }
 

@@ -93,6 +93,56 @@ namespace DTMASDXXXX.Tests.UserInterface
         }
     }
 
+    /// <summary>What a window starts with: the DTM's state and information, and the method widgets it counts as running.</summary>
+    public class WindowStartTests
+    {
+        private readonly Frame _Frame = new Frame(new StringWriter());
+
+        public WindowStartTests()
+        {
+            _Frame.Run(new[] { "init" });
+        }
+
+        /// <summary>The client device of a window, as UIDeviceModel creates it.</summary>
+        private IClientDevice Open()
+        {
+            DtmInfo dtmInfo = Serializer<DtmInfo>.Deserialize(_Frame.Dtm.GetDtmInfo());
+            IClientDevice device = DeviceFactory.CreateDevice(dtmInfo.LanguageID, dtmInfo.Name, new AssemblyPackageInformation("DeviceASDXXXX.Package", "1.0.8.0", "ecc332b3add3459c", dtmInfo.Path), new DTMASDXXXXFrameUi(_Frame.Dtm, new uDPI.Log.Logger("test", Path.GetTempPath())));
+            Assert.True(device.Initialize());
+            return device;
+        }
+
+        [Fact]
+        public void AWindowStartsInTheDtmsOnlineState()
+        {
+            IClientDevice offline = Open();
+            _Frame.Run(new[] { "online" });
+            Assert.True(Open().IsFeatureEnabled("PartialStrokeTest"));
+            Assert.False(offline.IsFeatureEnabled("PartialStrokeTest"));
+        }
+
+        [Fact]
+        public void AClosedMethodNoLongerCountsAsRunning()
+        {
+            IClientDevice device = Open();
+            DeviceASDXXXX.MethodWidgetController method = new DeviceASDXXXX.MethodWidgetController(device, device.Logger);
+            Assert.Contains(method, device.WidgetCollection);
+            method.Close();
+            Assert.DoesNotContain(method, device.WidgetCollection);
+        }
+
+        [Fact]
+        public void TheAboutPageTakesTheDtmInformationFromTheDevicePackage()
+        {
+            DtmInfo dtmInfo = Serializer<DtmInfo>.Deserialize(_Frame.Dtm.GetDtmInfo());
+            Assert.Equal("GardaTo", dtmInfo.VendorName);
+            Assert.Equal("HART smart valve positioner", dtmInfo.Descriptor);
+            Assert.Equal(5, dtmInfo.ClassificationID);
+            Assert.True(File.Exists(dtmInfo.DeviceImagePath));
+            Assert.Equal(File.GetLastWriteTime(Path.Combine(dtmInfo.Path, "DeviceASDXXXX.Package.dll")), dtmInfo.Date);
+        }
+    }
+
     /// <summary>Release of the business object with and without user interfaces open.</summary>
     public class ReleaseTests
     {
