@@ -309,6 +309,8 @@ namespace DTMASDXXXX.UI
                 // Applied only after a successful Initialize, because it reads DeviceDefinition
                 // and ResourceProvider.
                 ApplyLanguageSetting();
+                // Starts in the mode the DTM gave the function (OperationMode, set by the ActiveX control).
+                _Device.OnOnlineStateChange(OperationMode == OperationMode.Online);
             }
 
             return result;

@@ -334,7 +334,7 @@ namespace uDTMBase.DeviceDtm
 
         #region IUDtmUIConnector
 
-        /// <summary>Registers the user interface opened for a function; gives the function's menu name and operation mode.</summary>
+        /// <summary>Registers the user interface opened for a function; gives the function's menu name and operation mode (online only while the DTM is online).</summary>
         public string OnActiveXInit(string invokeId, string functionCall, IUDtmBOConnector boConnector, ref Jigfdt.Fdt100.IFdtContainer container, ref int operationMode)
         {
             int functionId;
@@ -353,7 +353,7 @@ namespace uDTMBase.DeviceDtm
                 _ActivexMap[invokeId] = boConnector;
             }
             container = _FdtContainer;
-            operationMode = (int)(function.OperationMode == OperationMode.ONLINE ? uDPI.Common.OperationMode.Online : uDPI.Common.OperationMode.Offline);
+            operationMode = (int)(function.OperationMode == OperationMode.ONLINE && IsOnline ? uDPI.Common.OperationMode.Online : uDPI.Common.OperationMode.Offline);
             return function.Name;
         }
 

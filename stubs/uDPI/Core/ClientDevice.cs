@@ -145,18 +145,13 @@ namespace uDPI.Device
             _Widgets.Add(controller);
         }
 
-        /// <summary>Loads the package's UI definitions (UI.xml, else the configuration itself) and takes the frame's online state.</summary>
+        /// <summary>Loads the package's UI definitions (UI.xml, else the configuration itself).</summary>
         public bool Initialize()
         {
             using (Stream stream = _Model.Package.GetFileStream("UI.xml"))
             {
                 UIConfiguration = new UIConfiguration(stream == null ? _Model.Root : ConfigurationReader.Read(stream));
             }
-            // Starts in the frame's state: online when the device answers a read through the frame.
-            VariableDefinition probe = _Model.Configuration.Variables.FirstOrDefault(v => v.StorageType != "Local");
-            DpiList<ReadResult> results = null;
-            if (probe != null) _FrameUi.Read(new OperationContext { OperationMode = OperationMode.Online }, new DpiList<ReadSpecifier>(new ReadSpecifier(probe.Name)), out results);
-            _IsOnline = results != null && results.Count > 0 && !results[0].IsStatusBad();
             return _Model.Configuration.Variables.Any();
         }
 

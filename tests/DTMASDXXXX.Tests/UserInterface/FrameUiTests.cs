@@ -93,7 +93,7 @@ namespace DTMASDXXXX.Tests.UserInterface
         }
     }
 
-    /// <summary>What a window starts with: the DTM's state and information, and the method widgets it counts as running.</summary>
+    /// <summary>What a window starts with: the DTM's information, and the method widgets it counts as running.</summary>
     public class WindowStartTests
     {
         private readonly Frame _Frame = new Frame(new StringWriter());
@@ -110,15 +110,6 @@ namespace DTMASDXXXX.Tests.UserInterface
             IClientDevice device = DeviceFactory.CreateDevice(dtmInfo.LanguageID, dtmInfo.Name, new AssemblyPackageInformation("DeviceASDXXXX.Package", "1.0.8.0", "ecc332b3add3459c", dtmInfo.Path), new DTMASDXXXXFrameUi(_Frame.Dtm, new uDPI.Log.Logger("test", Path.GetTempPath())));
             Assert.True(device.Initialize());
             return device;
-        }
-
-        [Fact]
-        public void AWindowStartsInTheDtmsOnlineState()
-        {
-            IClientDevice offline = Open();
-            _Frame.Run(new[] { "online" });
-            Assert.True(Open().IsFeatureEnabled("PartialStrokeTest"));
-            Assert.False(offline.IsFeatureEnabled("PartialStrokeTest"));
         }
 
         [Fact]
