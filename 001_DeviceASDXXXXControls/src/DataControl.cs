@@ -19,6 +19,8 @@ namespace DeviceASDXXXX.Controls
 
         public string Text { get; set; }
 
+        public string LabelText { get; set; }
+
         public ControlStyle ControlType { get; set; }
 
         /// <summary>
@@ -46,7 +48,33 @@ namespace DeviceASDXXXX.Controls
         public void SetUnitDataItem(string unit)
         {
             UnitDataItem = string.IsNullOrEmpty(unit) || Controller == null ? null : Controller.GetOrCreateBindableDataItem(unit) as DataItem;
-            UnitText = UnitDataItem != null && UnitDataItem.Value != null ? UnitDataItem.Value.ToString() : unit;
+            UnitText = UnitDataItem != null ? GetUnitText(UnitDataItem) : unit;
+            if (UnitDataItem != null)
+            {
+                UnitDataItem.PropertyChanged += OnUnitDataItemPropertyChanged;
+            }
+        }
+
+        /// <summary>
+        /// An enumerated unit item shows the label of its value ("57" gives "%"), a fixed unit its value or default.
+        /// </summary>
+        private static string GetUnitText(DataItem unit)
+        {
+            EnumDataItem enumerated = unit as EnumDataItem;
+            if (enumerated != null)
+            {
+                return enumerated.CurrentEnumDataValue == null ? string.Empty : enumerated.CurrentEnumDataValue.EnumItemDefinition.Label;
+            }
+            return Convert.ToString(unit.Value ?? unit.Definition.Default);
+        }
+
+        private void OnUnitDataItemPropertyChanged(object sender, PropertyChangedEventArgs e)
+        {
+            if (e.PropertyName == "Value")
+            {
+                string text = GetUnitText((DataItem)sender);
+                Dispatcher.BeginInvoke(new Action(() => SetUnitText(text)));
+            }
         }
 
         protected virtual void OnDataItemPropertyChanged(object sender, PropertyChangedEventArgs e)
@@ -90,6 +118,7 @@ namespace DeviceASDXXXX.Controls
         public void UpdateText()
         {
             Text = DataItem == null || DataItem.Value == null ? string.Empty : DataItem.Value.ToString();
+            OnPropertyChanged("Text");
         }
 
         /// <summary>
@@ -135,6 +164,8 @@ namespace DeviceASDXXXX.Controls
         {
             SetToolTip();
             UpdateText();
+            LabelText = Definition == null || Controller == null || Controller.ResourceProvider == null ? null : Controller.ResourceProvider.GetString(Definition.Label);
+            OnPropertyChanged("LabelText");
         }
     }
 }

@@ -683,6 +683,9 @@ namespace DeviceASDXXXX.Controls
 
             SetMargin(Definition);
             ApplyControlState();
+            // The value, the unit and the label that the bindings of the xaml show.
+            SetUnitDataItem(DataItem.Definition.Unit);
+            ApplyLabels();
             DataContext = this;
             txtblk_Text.IsTabStop = true;
         }

@@ -757,6 +757,9 @@ namespace DeviceASDXXXX.Controls
 
             // Controls draw everything outside of the device initialization to improve performance
             this.ApplyControlState();
+            // The value, the unit and the label that the bindings of the xaml show.
+            this.SetUnitDataItem(this.DataItem.Definition.Unit);
+            this.ApplyLabels();
             // Bindings on the control's own elements resolve against the control itself.
             this.DataContext = this;
 

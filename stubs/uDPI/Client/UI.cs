@@ -534,7 +534,7 @@ namespace uDPI.Controls
     using uDPI.UI;
 
     /// <summary>Base of the framework's controls: a content element bound to a controller and a device.</summary>
-    public partial class Control : UserControl, IControl
+    public partial class Control : UserControl, IControl, INotifyPropertyChanged
     {
         public ControlDefinition Definition { get; set; }
         public IWidgetController Controller { get; set; }
