@@ -971,9 +971,10 @@ namespace DeviceASDXXXX.Controls
                 }
 
                 // High priority, asynchronous write of the widget's hot items. The buttons are
-                // updated only in the callback.
+                // updated only in the callback, which comes on a pool thread and is handed to the
+                // widget's dispatcher, as it reads the tabs.
                 dtmWidget.Controller.WriteHotItemsAsync(Priorities.High,
-                    new uDPI.Delegates.DeviceWriteCallback((writeResponse) =>
+                    new uDPI.Delegates.DeviceWriteCallback((writeResponse) => dtmWidget.Dispatcher.BeginInvoke(new Action(() =>
                     {
                         // The write completes asynchronously and can arrive after this view model
                         // has been disposed.
@@ -1016,7 +1017,7 @@ namespace DeviceASDXXXX.Controls
                             return;
                         }
                         SetActionAreaStatus();
-                    }
+                    }))
                 ));
             }
         }
