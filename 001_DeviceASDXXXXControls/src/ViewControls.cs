@@ -27,8 +27,9 @@ namespace DeviceASDXXXX.Controls
         {
             base.Initialize();
             ButtonDefinition definition = Definition as ButtonDefinition;
-            string label = Definition == null ? string.Empty : Definition.Label;
-            btn = new Button { Content = Controller != null && Controller.ResourceProvider != null ? Controller.ResourceProvider.GetString(label) : label };
+            btn = new Button();
+            ApplyLabel();
+            if (Controller != null && Controller.ResourceProvider != null) Controller.ResourceProvider.LanguageChanged += OnLanguageChanged;
             if (definition != null && definition.MinWidth > 0) btn.MinWidth = definition.MinWidth;
             if (definition != null && definition.MinHeight > 0) btn.MinHeight = definition.MinHeight;
             btn.Click += (s, e) =>
@@ -36,6 +37,23 @@ namespace DeviceASDXXXX.Controls
                 if (Controller != null && definition != null && !string.IsNullOrEmpty(definition.Action)) Controller.ExecuteEvent(definition.Action);
             };
             Content = btn;
+        }
+
+        private void ApplyLabel()
+        {
+            string label = Definition == null ? string.Empty : Definition.Label;
+            btn.Content = Controller != null && Controller.ResourceProvider != null ? Controller.ResourceProvider.GetString(label) : label;
+        }
+
+        private void OnLanguageChanged(string culture)
+        {
+            Dispatcher.BeginInvoke(new Action(ApplyLabel));
+        }
+
+        protected override void Dispose(bool disposing)
+        {
+            if (Controller != null && Controller.ResourceProvider != null) Controller.ResourceProvider.LanguageChanged -= OnLanguageChanged;
+            base.Dispose(disposing);
         }
 
         public void SetButtonControlDisable(bool isEnabled)

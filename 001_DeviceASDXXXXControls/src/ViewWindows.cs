@@ -77,6 +77,12 @@ namespace DeviceASDXXXX.Controls
         {
             if (widget == null) return;
             widget.WidgetHotStateChanged += OnWidgetHotStateChanged;
+            if (Device != null && Device.ResourceProvider != null)
+            {
+                // Once for the set, however many tabs it has: the headers follow the language.
+                Device.ResourceProvider.LanguageChanged -= OnLanguageChanged;
+                Device.ResourceProvider.LanguageChanged += OnLanguageChanged;
+            }
             Widgets.Add(widget);
             string label = widget.Definition == null ? widget.WidgetName : widget.Definition.Label;
             Items.Add(new TabItem { Header = Device != null && Device.ResourceProvider != null ? Device.ResourceProvider.GetString(label) : label, Content = widget });
@@ -96,6 +102,11 @@ namespace DeviceASDXXXX.Controls
                 string label = widget == null || widget.Definition == null ? null : widget.Definition.Label;
                 if (label != null && Device != null && Device.ResourceProvider != null) item.Header = Device.ResourceProvider.GetString(label);
             }
+        }
+
+        private void OnLanguageChanged(string culture)
+        {
+            Dispatcher.BeginInvoke(new Action(RefreshTabItems));
         }
 
         public void SetControlState(bool state)
@@ -155,6 +166,7 @@ namespace DeviceASDXXXX.Controls
 
         public void Dispose()
         {
+            if (Device != null && Device.ResourceProvider != null) Device.ResourceProvider.LanguageChanged -= OnLanguageChanged;
             RemoveAll();
         }
     }

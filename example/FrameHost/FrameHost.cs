@@ -12,7 +12,7 @@ namespace FrameHost
 {
     public class Frame : Jigfdt.Fdt100.IFdtActiveX, Jigfdt.Fdt100.IFdtDialog, Jigfdt.Fdt100.IDtmEvents
     {
-        public static readonly string[] Requests = { "init", "online", "offline", "validate", "get-parameters", "set-parameters", "upload", "download", "compare", "print", "status", "items", "read", "write", "open", "release" };
+        public static readonly string[] Requests = { "init", "online", "offline", "validate", "get-parameters", "set-parameters", "upload", "download", "compare", "print", "status", "items", "read", "write", "open", "release", "language" };
 
         private readonly TextWriter _Out;
 
@@ -122,6 +122,7 @@ namespace FrameHost
                 case "write": PrintItems(request, dtm.WriteRequest(new DtmItemList { DtmItem = arguments.Select(ItemToWrite).ToList() })); break;
                 case "open": Open(arguments.FirstOrDefault() ?? "100"); break;
                 case "release": Print("release communication", Dtm.PrepareToReleaseCommunication()); Print(request, Dtm.PrepareToRelease()); break;
+                case "language": Print(request, Dtm.SetLanguage(uint.Parse(arguments.FirstOrDefault() ?? "1033", CultureInfo.InvariantCulture))); break;
             }
             if (dtm != null)
             {

@@ -100,8 +100,11 @@ namespace DTMASDXXXX.Tests.UserInterface
         {
             public bool Answer { get; set; }
 
+            public string Language { get; private set; }
+
             public bool NotifyDtmEvent(EventTypes eventType, string eventData)
             {
+                Language = eventType == EventTypes.LanguageChanged ? eventData : Language;
                 return Answer;
             }
         }
@@ -143,6 +146,17 @@ namespace DTMASDXXXX.Tests.UserInterface
             userInterface.Answer = true;
             Assert.True(_Frame.Dtm.PrepareToReleaseCommunication());
             Assert.False(_Frame.Dtm.IsOnline);
+        }
+
+        [Fact]
+        public void TheFrameLanguageReachesTheOpenUserInterfacesAndTheNextOnes()
+        {
+            OpenUserInterface userInterface = new OpenUserInterface { Answer = true };
+            Open("102", userInterface);
+            _Frame.Run(new[] { "language", "1041" });
+            Assert.Equal("1041", userInterface.Language);
+            Assert.Contains("language: True", _Output.ToString());
+            Assert.Equal(1041u, Serializer<DtmInfo>.Deserialize(_Frame.Dtm.GetDtmInfo()).LanguageID);
         }
 
         [Fact]
