@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
+using System.Linq;
 
 namespace DeviceASDXXXX.Controls {
   //===============================================
@@ -43,5 +45,40 @@ namespace DeviceASDXXXX.Controls {
     /// The list itself cannot be replaced; callers fill this instance.
     /// </summary>
     public List<HistoryReportRow> Rows                  { get; private set; }
+
+    /// <summary>
+    /// The saved valve signature results (the files StepTestResult.ListFiles gives), oldest first,
+    /// against the baseline file (null: no baseline): friction, bench set and seat load of each in
+    /// the display units. A result whose values could not be calculated is not used.
+    /// </summary>
+    public static HistoryReportData Load(IEnumerable<string> files, string baselineFile) {
+      string[] Used = { "Average Friction", "Bench Set (Spring Range)", "Seat Load As Tested" };
+      HistoryReportData History = new HistoryReportData();
+      List<StepTestResult> Results = files.Select(StepTestResult.Load).Where(R => R != null).OrderBy(R => R.StartTime).ToList();
+      foreach (StepTestResult Result in Results) {
+        SignatureAnalysis Analysis = new SignatureAnalysis(Result);
+        List<SignatureValue> Values = UnitSetting.Convert(Analysis.GetValues(double.NaN)).Where(V => Used.Contains(V.Label)).ToList();
+        History.Heads = Values.Select(V => V.Name).ToArray();
+        HistoryReportRow Row = new HistoryReportRow {
+          Date = Result.StartTime, IsUsed = Analysis.IsComplete, IsComplete = Analysis.IsComplete, Readings = Result.Samples.Count,
+          IsBaseline = string.Equals(Result.FilePath, baselineFile, StringComparison.OrdinalIgnoreCase),
+          Values = Values.Select(V => V.Format()).ToArray()
+        };
+        History.Rows.Add(Row);
+        if (Row.IsBaseline)
+          History.Baseline = Text(Row.Date);
+      }
+      History.Used = History.Rows.Count(R => R.IsUsed);
+      History.Incomplete = History.Rows.Count(R => !R.IsComplete);
+      if (Results.Count > 0) {
+        History.Latest = Text(Results.Last().StartTime);
+        History.Period = Text(Results.First().StartTime) + " ~ " + History.Latest;
+      }
+      return History;
+    }
+
+    private static string Text(DateTime time) {
+      return time.ToString("yyyy-MM-dd HH:mm", CultureInfo.InvariantCulture);
+    }
   }
 }

@@ -281,7 +281,7 @@ namespace DeviceASDXXXX.Controls
             {
                 Filter = "PDF (*.pdf)|*.pdf",
                 InitialDirectory = _Directory,
-                FileName = _TestType + "_" + _Current.StartTime.ToString("yyyyMMdd_HHmmss") + ".pdf"
+                FileName = _TestType + (_IsHistory ? "History_" + DateTime.Now.ToString("yyyyMMdd_HHmmss") : "_" + _Current.StartTime.ToString("yyyyMMdd_HHmmss")) + ".pdf"
             };
             if (dialog.ShowDialog() != true) return;
             StepTestReportInfo info = new StepTestReportInfo
@@ -297,7 +297,9 @@ namespace DeviceASDXXXX.Controls
             };
             try
             {
-                using (System.Drawing.Image chart = System.Drawing.Image.FromStream(new MemoryStream(_Viewer.Chart.makeChart(Chart.PNG))))
+                // The history report: every saved result against the baseline chosen in the first compare list.
+                if (_IsHistory) new StepTestReport(HistoryReportData.Load(StepTestResult.ListFiles(_Directory, _TestType), SelectedFile(_CompareComboBox)), info, null).SaveHistory(dialog.FileName, null, null);
+                else using (System.Drawing.Image chart = System.Drawing.Image.FromStream(new MemoryStream(_Viewer.Chart.makeChart(Chart.PNG))))
                 {
                     new StepTestReport(_Current, _Previous, _Previous2, info, null).Save(dialog.FileName, chart);
                 }

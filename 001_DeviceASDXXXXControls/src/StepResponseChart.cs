@@ -104,7 +104,7 @@ namespace DeviceASDXXXX.Controls
 
         private bool UsesBaseline
         {
-            get { return IsLeak || IsDrive; }
+            get { return IsLeak || IsDrive || _IsHistory; }
         }
 
         private bool HasThreeCompares
@@ -115,6 +115,7 @@ namespace DeviceASDXXXX.Controls
         }
 
         private string _TestType = "FullStroke";
+        private bool _IsHistory;
         private string _TestName = string.Empty;
         private int _ChartWidth = 840;
         private int _ChartHeight = 320;
@@ -253,6 +254,9 @@ namespace DeviceASDXXXX.Controls
                 // The test type must be set before BuildLayout, which decides from it which
                 // compare boxes, labels and checkboxes exist.
                 _TestType = GetTestType(chartDefinition.Name);
+                // The history chart shows the saved valve signature results against a baseline.
+                _IsHistory = _TestType == SignatureTestType + "History";
+                if (_IsHistory) _TestType = SignatureTestType;
             }
 
             BuildLayout(chartDefinition);

@@ -75,6 +75,22 @@ namespace DTMASDXXXX.Tests.Controls
         }
 
         [Fact]
+        public void HistoryIsFilledFromTheSavedSignatureResultsAgainstTheBaseline()
+        {
+            string folder = Path.Combine(_Dir, "Signature");
+            string baseline = Records.Signature(0.03).Save(folder);
+            Records.Signature(0.05, start: Records.Start.AddDays(30)).Save(folder);
+            Records.Signature(0.1, start: Records.Start.AddDays(10), top: 50).Save(folder);
+            HistoryReportData history = HistoryReportData.Load(StepTestResult.ListFiles(folder, "Signature"), baseline);
+            Assert.Equal(new[] { "Average Friction (bar)", "Bench Set (Spring Range) (bar)", "Seat Load As Tested (bar)" }, history.Heads);
+            Assert.Equal(new[] { "0.030|True|True", "0.100|False|False", "0.050|True|False" }, history.Rows.Select(r => r.Values[0] + "|" + r.IsUsed + "|" + r.IsBaseline));
+            Assert.Equal((2, 1, "2025-03-06 14:30", "2025-03-06 14:30 ~ 2025-04-05 14:30"), (history.Used, history.Incomplete, history.Baseline, history.Period));
+            string pdf = Path.Combine(_Dir, "history.pdf");
+            new StepTestReport(history, null, null).SaveHistory(pdf, null, null);
+            AssertPdf(pdf, 1, "Valve Diagnostic Report - Result History Trend - Valve Signature");
+        }
+
+        [Fact]
         public void HistoryReportContinuesItsTableOnTheNextPage()
         {
             var history = new HistoryReportData { Heads = new[] { "Friction (bar)", "Bench set (bar)", "Seat load (bar)" }, Summary = "Friction rose 20 % since the baseline." };
