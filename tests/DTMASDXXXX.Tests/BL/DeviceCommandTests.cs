@@ -55,7 +55,8 @@ namespace DTMASDXXXX.Tests.BL
             Assert.Equal(900UL, _Frame.Device.Values["privitec_trace_end"]);
             double pv, pressure;
             Assert.True(SignatureCommand.Read(_Controller, Bench.Log, out pv, out pressure));
-            Assert.Equal(new[] { 52.4, 2.85 }, new[] { Math.Round(pv, 2), Math.Round(pressure, 2) });
+            Assert.Equal(Convert.ToDouble(_Frame.Device.Values["privitec_fast_pv"]), pv, 0.001);
+            Assert.Equal(Convert.ToDouble(_Frame.Device.Values["privitec_fast_out1"]), pressure, 0.001);
         }
 
         [Fact]
