@@ -303,7 +303,7 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            OperationMode devMode = mode == "Online" ? OperationMode.Online : OperationMode.Offline;
+            OperationMode devMode = mode == "Online" ? OperationMode.Runtime : OperationMode.Offline;
             IWidget widget = _Device.ControlFactory.CreateWidget(_Device, widgetDefinition, devMode);
             if (widget == null)
             {

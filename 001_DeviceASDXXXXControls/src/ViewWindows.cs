@@ -60,7 +60,8 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// One tab for each widget that the menu group of the name lists, else for the widget of the name.
+        /// One tab for each widget that the menu group of the name lists, else for the widget of the name; an online
+        /// set runs its widgets in Runtime, the mode the view's mediators act in.
         /// </summary>
         public void BuildWidget(string name)
         {
@@ -68,7 +69,7 @@ namespace DeviceASDXXXX.Controls
             IEnumerable<string> names = group == null ? new[] { name } : group.Children.Select(c => c.Name);
             foreach (ControlDefinition definition in names.Select(n => Device.UIConfiguration.GetWidgetDefinition(n)).Where(d => d != null))
             {
-                AddWidget(Device.ControlFactory.CreateWidget(Device, definition, Mode));
+                AddWidget(Device.ControlFactory.CreateWidget(Device, definition, Mode == OperationMode.Online ? OperationMode.Runtime : Mode));
             }
             if (SelectedIndex < 0 && Items.Count > 0) SelectedIndex = 0;
         }
@@ -338,7 +339,7 @@ namespace DeviceASDXXXX.Controls
                 _Log.Error("MethodOverlay :: LaunchMethodWidget : no widget " + name, LogType.FileOnly);
                 return;
             }
-            _Widget = _Device.ControlFactory.CreateWidget(_Device, definition, mode == "Online" ? OperationMode.Online : OperationMode.Offline);
+            _Widget = _Device.ControlFactory.CreateWidget(_Device, definition, mode == "Online" ? OperationMode.Runtime : OperationMode.Offline);
             Button close = new Button { Content = "X", HorizontalAlignment = HorizontalAlignment.Right, Width = 24 };
             close.Click += (s, e) => { if (CloseMethodOverlayClicked != null) CloseMethodOverlayClicked(this); };
             DockPanel panel = new DockPanel();

@@ -79,8 +79,8 @@ namespace DTMASDXXXX.BL
 			base.Initialize();
 			// With no controller or an offline widget, nothing is read and _IsOpen stays false, so
 			// every edit is ignored and nothing is set back on close. A null Widget is not treated
-			// as offline.
-			if ((_WidgetController == null) || ((_WidgetController.Widget != null) && (_WidgetController.Widget.Mode != OperationMode.Online)))
+			// as offline; the running view's online widgets are in Runtime.
+			if ((_WidgetController == null) || ((_WidgetController.Widget != null) && (_WidgetController.Widget.Mode != OperationMode.Online) && (_WidgetController.Widget.Mode != OperationMode.Runtime)))
 			{
 				return;
 			}

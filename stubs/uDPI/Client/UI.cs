@@ -541,8 +541,9 @@ namespace uDPI.Controls
         public IClientDevice Device { get; set; }
         public ILogger Logger { get; set; }
         protected ILogger _Log { get { return Logger; } set { Logger = value; } }
-        public virtual bool Enabled { get { return IsEnabled; } set { IsEnabled = value; } }
-        public bool Visible { get { return Visibility == Visibility.Visible; } set { Visibility = value ? Visibility.Visible : Visibility.Collapsed; } }
+        /// <summary>Taken from any thread, as the framework's controls do: handed to the control's dispatcher.</summary>
+        public virtual bool Enabled { get { return Dispatcher.Invoke(() => IsEnabled); } set { Dispatcher.Invoke(() => IsEnabled = value); } }
+        public bool Visible { get { return Dispatcher.Invoke(() => Visibility == Visibility.Visible); } set { Dispatcher.Invoke(() => Visibility = value ? Visibility.Visible : Visibility.Collapsed); } }
         public event PropertyChangedEventHandler PropertyChanged;
 
         public virtual void Initialize()

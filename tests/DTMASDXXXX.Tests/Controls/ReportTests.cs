@@ -3,6 +3,7 @@ using System.Drawing;
 using System.IO;
 using DeviceASDXXXX.Controls;
 using System.Linq;
+using System.Reflection;
 using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
@@ -85,6 +86,22 @@ namespace DTMASDXXXX.Tests.Controls
             using (var chart = new Bitmap(300, 90))
                 new StepTestReport(history, null, null).SaveHistory(pdf, chart, null);
             AssertPdf(pdf, 3, "Valve Diagnostic Report - Result History Trend - Valve Signature");
+        }
+
+        [Fact]
+        public void SaveOperationWritesItsPdfWithTheLogosTheBuildShipsBesideTheDtmFolder()
+        {
+            // Where the save operations look: beside the folder of the business logic's assembly.
+            string resources = Path.Combine(Directory.GetParent(Path.GetDirectoryName(typeof(global::DTMASDXXXX.BL.SavePSTImageOperation).Assembly.Location)).FullName,
+                "ASD XXXX Series Smart Valve Positioner", "AppData", "Resources");
+            string vsaLogo = Path.Combine(resources, "EvlaVik80.png"), dtmLogo = Path.Combine(resources, "E2A10102.ico");
+            Assert.True(File.Exists(vsaLogo) && File.Exists(dtmLogo));
+            Directory.CreateDirectory(_Dir);
+            string pdf = Path.Combine(_Dir, "pst.pdf");
+            var save = new global::DTMASDXXXX.BL.SavePSTImageOperation(new SavePSTImageOperationDefinition(), new BL.Bench().Controller, BL.Bench.Log);
+            typeof(global::DTMASDXXXX.BL.SavePSTImageOperation).GetMethod("UpdatePDFFileData", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(save, new object[] { pdf, dtmLogo, vsaLogo, vsaLogo });
+            using (PdfDocument read = PdfReader.Open(pdf, PdfDocumentOpenMode.Import))
+                Assert.Equal(1, read.PageCount);
         }
     }
 }

@@ -7,6 +7,7 @@ using uDPI.Core;
 using uDPI.DataTypes;
 using uDPI.DataTypes.DataValues;
 using uDPI.Device;
+using uDPI.UI;
 using uDTM.Core;
 using uDTMBase.Common;
 using Xunit;
@@ -90,6 +91,21 @@ namespace DTMASDXXXX.Tests.UserInterface
             _Frame.Run(new[] { "online" });
             _FrameUi.LaunchMethod("AutoCalibration");
             Assert.Equal(new[] { "AutoCalibration" }, methods);
+        }
+
+        [Fact]
+        public void LeavingFixedCurrentModeOnCloseReachesTheDeviceWhenTheClientDeviceIsDisposedNext()
+        {
+            _Frame.Run(new[] { "online" });
+            _Frame.Device.Values["loopCurrent"] = 12f;
+            _Frame.Device.Values["loop_current_mode"] = (byte)0;
+            global::DTMASDXXXX.BL.FixedCurrentModeState.SetActive(_Device, true);
+            WidgetController controller = new WidgetController(_Device, _Device.Logger) { Definition = _Device.UIConfiguration.GetWidgetDefinition("FixedCurrent") };
+            controller.Initialize();
+            controller.Dispose();
+            _Device.Dispose();
+            for (int i = 0; i < 100 && System.Convert.ToInt32(_Frame.Device.Values["loop_current_mode"]) != 1; i++) System.Threading.Thread.Sleep(50);
+            Assert.Equal((0f, 1), (System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]), System.Convert.ToInt32(_Frame.Device.Values["loop_current_mode"])));
         }
     }
 
