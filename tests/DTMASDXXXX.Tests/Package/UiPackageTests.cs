@@ -96,7 +96,9 @@ namespace DTMASDXXXX.Tests.Package
             }
             string[] notVariables = items.Where(i => _Model.Configuration.GetVariableDefinition(i) == null).ToArray();
             string[] notFeatures = _Root.Descendants<ControlDefinition>().Select(c => c.IncludeIf).Where(f => f != null).Distinct().Where(f => !_Model.Configuration.Features.Any(d => d.Name == f)).ToArray();
-            Assert.True(notVariables.Length + notFeatures.Length == 0, "Not package variables: " + string.Join(" ", notVariables) + "; not package features: " + string.Join(" ", notFeatures));
+            // A status icon binds its definition's data item and can't be built without one.
+            string[] iconsWithoutItem = _Root.Descendants<ControlDefinition>().Where(c => c.Type != null && c.Type.StartsWith("DeviceASDXXXX.Controls.StatusIcon,") && c.DataItem == null).Select(c => c.Name).ToArray();
+            Assert.True(notVariables.Length + notFeatures.Length + iconsWithoutItem.Length == 0, "Not package variables: " + string.Join(" ", notVariables) + "; not package features: " + string.Join(" ", notFeatures) + "; status icons without an item: " + string.Join(" ", iconsWithoutItem));
         }
 
         [Fact]

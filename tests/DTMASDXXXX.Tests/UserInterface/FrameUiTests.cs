@@ -94,6 +94,22 @@ namespace DTMASDXXXX.Tests.UserInterface
         }
 
         [Fact]
+        public void PvSourceStepsTheLoopCurrentFromTheReadsAfterStart()
+        {
+            _Frame.Run(new[] { "online" });
+            WidgetController controller = new WidgetController(_Device, _Device.Logger) { Definition = _Device.UIConfiguration.GetWidgetDefinition("PvSourceWindow") };
+            controller.Initialize();
+            controller.Activate();
+            // Start comes after the first read: from then on only the widget's own reads start the stepping.
+            for (int i = 0; i < 100 && controller.GetItem("PVvalveValue").Value == null; i++) System.Threading.Thread.Sleep(50);
+            System.Threading.Thread.Sleep(200);
+            DeviceASDXXXX.Controls.PvGraphMethodHelper.IsPvGraphStarted = true;
+            for (int i = 0; i < 60 && System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]) == 0; i++) System.Threading.Thread.Sleep(50);
+            controller.Dispose();
+            Assert.Equal(8f, System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]));
+        }
+
+        [Fact]
         public void LeavingFixedCurrentModeOnCloseReachesTheDeviceWhenTheClientDeviceIsDisposedNext()
         {
             _Frame.Run(new[] { "online" });
