@@ -227,8 +227,8 @@ namespace DTMASDXXXX.UI
 
         }
         /// <summary>
-        /// Refuses the unload with false while a method widget is active. The device is left for
-        /// Dispose, after the view, so the view's dispose-time writes still reach the device.
+        /// Refuses the unload with false while a method widget is active, and keeps the device
+        /// alive. Otherwise it disposes the device on a pool thread. The view is left for Dispose.
         /// </summary>
         public IAsyncResult BeginUnloadDeviceUI(Guid invokeId, AsyncCallback callBack, object asyncState)
         {
@@ -243,6 +243,13 @@ namespace DTMASDXXXX.UI
                         return false; //Disconnect methid should not have Show dialog with out specifying the owner hence Will always non blocking
                     }
                 }
+                if (this._Device != null)
+                {
+                    this._Device.Dispose();
+                    // Cleared so that Dispose does not dispose the device a second time.
+                    this._Device = null;
+                }
+
                 return true;
             });
 
@@ -302,6 +309,8 @@ namespace DTMASDXXXX.UI
                 // Applied only after a successful Initialize, because it reads DeviceDefinition
                 // and ResourceProvider.
                 ApplyLanguageSetting();
+                // Starts in the mode the DTM gave the function (OperationMode, set by the ActiveX control).
+                _Device.OnOnlineStateChange(OperationMode == OperationMode.Online);
             }
 
             return result;

@@ -112,9 +112,6 @@ namespace uDPI.Device
         private readonly ResourceProvider _ResourceProvider;
         private readonly List<IWidgetController> _Widgets = new List<IWidgetController>();
         private bool _IsOnline;
-        private readonly object _Lock = new object();
-        private int _Pending;
-        private bool _Disposed;
 
         public ClientDevice(DeviceModel model, IFrameUi frameUi)
         {
@@ -203,48 +200,30 @@ namespace uDPI.Device
 
         public IAsyncResult Read(OperationContext context, DpiList<ReadSpecifier> specifiers, DeviceReadCallback callback, AsyncCallback asyncCallback, object asyncState)
         {
-            IFrameUi frameUi = BeginRequest();
             return DeviceAsyncResult.Run(ar =>
             {
                 DpiList<ReadResult> results;
-                frameUi.Read(context, specifiers, out results);
+                _FrameUi.Read(context, specifiers, out results);
                 if (callback != null)
                 {
                     callback(results);
                 }
                 return results;
-            }, EndRequest(asyncCallback), asyncState);
+            }, asyncCallback, asyncState);
         }
 
         public IAsyncResult Write(OperationContext context, DpiList<WriteSpecifier> specifiers, DeviceWriteCallback callback, AsyncCallback asyncCallback, object asyncState)
         {
-            IFrameUi frameUi = BeginRequest();
             return DeviceAsyncResult.Run(ar =>
             {
                 DpiList<WriteResult> results;
-                frameUi.Write(context, specifiers, out results);
+                _FrameUi.Write(context, specifiers, out results);
                 if (callback != null)
                 {
                     callback(results);
                 }
                 return results;
-            }, EndRequest(asyncCallback), asyncState);
-        }
-
-        /// <summary>A request keeps the frame until it has ended, callback included, so the requests in flight at
-        /// Dispose (and those their callbacks make) still reach the device; the last one to end drops the frame.</summary>
-        private IFrameUi BeginRequest()
-        {
-            lock (_Lock) { _Pending++; return _FrameUi; }
-        }
-
-        private AsyncCallback EndRequest(AsyncCallback asyncCallback)
-        {
-            return ar =>
-            {
-                lock (_Lock) { if (--_Pending == 0 && _Disposed) _FrameUi = null; }
-                if (asyncCallback != null) asyncCallback(ar);
-            };
+            }, asyncCallback, asyncState);
         }
 
         public IValidator GetValidator(string type)
@@ -257,10 +236,11 @@ namespace uDPI.Device
             _Widgets.ForEach(w => w.RefreshWidgetItems());
         }
 
+        /// <summary>Forgets the widgets; the frame stays, so the writes the view makes when it is disposed after the
+        /// device (leaving fixed current mode) still reach the device.</summary>
         public void Dispose()
         {
             _Widgets.Clear();
-            lock (_Lock) { _Disposed = true; if (_Pending == 0) _FrameUi = null; }
         }
     }
 }

@@ -110,7 +110,7 @@ namespace DTMASDXXXX.Tests.UserInterface
         }
 
         [Fact]
-        public void LeavingFixedCurrentModeOnCloseReachesTheDeviceWhenTheClientDeviceIsDisposedNext()
+        public void LeavingFixedCurrentModeOnCloseReachesTheDeviceAfterTheClientDeviceIsDisposed()
         {
             _Frame.Run(new[] { "online" });
             _Frame.Device.Values["loopCurrent"] = 12f;
@@ -118,8 +118,9 @@ namespace DTMASDXXXX.Tests.UserInterface
             global::DTMASDXXXX.BL.FixedCurrentModeState.SetActive(_Device, true);
             WidgetController controller = new WidgetController(_Device, _Device.Logger) { Definition = _Device.UIConfiguration.GetWidgetDefinition("FixedCurrent") };
             controller.Initialize();
-            controller.Dispose();
+            // As the user interface closes: PrepareToRelease disposes the client device, then the view goes.
             _Device.Dispose();
+            controller.Dispose();
             for (int i = 0; i < 100 && System.Convert.ToInt32(_Frame.Device.Values["loop_current_mode"]) != 1; i++) System.Threading.Thread.Sleep(50);
             Assert.Equal((0f, 1), (System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]), System.Convert.ToInt32(_Frame.Device.Values["loop_current_mode"])));
         }
