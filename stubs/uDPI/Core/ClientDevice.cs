@@ -236,10 +236,11 @@ namespace uDPI.Device
             _Widgets.ForEach(w => w.RefreshWidgetItems());
         }
 
+        /// <summary>Forgets the widgets; the frame stays, so the writes the view makes when it is disposed after the
+        /// device (leaving fixed current mode) still reach the device.</summary>
         public void Dispose()
         {
             _Widgets.Clear();
-            _FrameUi = null;
         }
     }
 }
