@@ -19,6 +19,10 @@ namespace DTMASDXXXX.Tests.BL
     [CollectionDefinition("BL")]
     public class BlCollection { }
 
+    /// <summary>The valve's jobs run against the positioner's clock: alone, so the other tests' load delays no reading.</summary>
+    [CollectionDefinition("Valve", DisableParallelization = true)]
+    public class ValveCollection { }
+
     /// <summary>
     /// The frame below the user interface, as the business logic reaches it: widget controller, client device,
     /// then this frame, which answers reads and writes from a table of device values and records the writes.

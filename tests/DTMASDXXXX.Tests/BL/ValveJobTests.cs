@@ -21,7 +21,7 @@ namespace DTMASDXXXX.Tests.BL
     /// jobs): a fixed current step, the leak test's valve action at 0 %, the firmware signature and the PST. The test
     /// operations hold a WPF chart and do not load under Mono, so each test runs the BL commands and rules they call.
     /// </summary>
-    [Collection("BL")]
+    [Collection("Valve")]
     public class ValveJobTests : IDisposable
     {
         private readonly Frame _Frame = new Frame(new StringWriter());
@@ -111,12 +111,12 @@ namespace DTMASDXXXX.Tests.BL
         [Fact]
         public void PstStrokesByTheCommandSetAndReturns()
         {
-            _Frame.Device.TimeScale = 20;
+            _Frame.Device.TimeScale = 10;
             // 10 % at 1 %/s, 5 s at the target: 52.5 % down to 42.5 % and back in 30 s.
             Assert.True(PstCommand.Start(_Controller, Bench.Log, 10, 4, 0));
             Stopwatch watch = Stopwatch.StartNew();
             double out1, lowest = 100;
-            while (watch.Elapsed.TotalSeconds < 2) lowest = Math.Min(lowest, Pv(out out1));
+            while (watch.Elapsed.TotalSeconds < 3.5) lowest = Math.Min(lowest, Pv(out out1));
             // Within the PST's ±2 % of the target, then back at the start.
             Assert.InRange(lowest, 40.5, 44.5);
             Assert.InRange(Pv(out out1), 52.4, 52.6);
