@@ -91,11 +91,15 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// A set emptied by RemoveAll builds its widgets again.
+        /// A set emptied by RemoveAll builds its widgets again, in the online state it was last given.
         /// </summary>
         public void Initialize()
         {
-            if (Widgets.Count == 0) BuildWidget(Name);
+            if (Widgets.Count == 0)
+            {
+                BuildWidget(Name);
+                if (_State.HasValue) SetControlState(_State.Value);
+            }
             else foreach (IWidget widget in Widgets) widget.Initialize();
         }
 
@@ -114,8 +118,11 @@ namespace DeviceASDXXXX.Controls
             Dispatcher.BeginInvoke(new Action(RefreshTabItems));
         }
 
+        private bool? _State;
+
         public void SetControlState(bool state)
         {
+            _State = state;
             foreach (IWidget widget in Widgets) widget.SetEnableState(state);
         }
 
