@@ -86,6 +86,12 @@ namespace DeviceASDXXXX.Controls
 
         private readonly HistoryReportData _History;    // saved results history
 
+        // PDFsharp's fonts come from the program's resolver, set before the first report
+        static StepTestReport()
+        {
+            ReportFontResolver.Install();
+        }
+
         public StepTestReport(StepTestResult current, StepTestResult previous, StepTestReportInfo info, Image logoImage)
             : this(current, previous, null, info, logoImage)
         {

@@ -213,6 +213,8 @@ namespace DTMASDXXXX.BL
         private void UpdatePDFFileData(string filename, string headerImage, string headerImg, string graphImage)
         {
             _Log.Info($"SaveImageOperation :: UpdatePDFFileData : File Added");
+            // The fonts come from the program's resolver (the core build of PDFsharp has none).
+            ReportFontResolver.Install();
 
             // Create new PDF document
             var document = new PdfDocument();

@@ -180,6 +180,8 @@ namespace DTMASDXXXX.BL
         private void UpdatePDFFileData(string filename, string headerImage, string headerImg,string graphImage)
         {
             _Log.Info("SavePSTImageOperation :: UpdatePDFFileData : File Added", LogType.Logger);
+            // The fonts come from the program's resolver (the core build of PDFsharp has none).
+            ReportFontResolver.Install();
             var pdf = new PdfDocument();
             // A4 in points, about 595 x 842. All coordinates below are in points from the
             // top-left.

@@ -168,6 +168,8 @@ namespace DTMASDXXXX.BL
         private void UpdatePDFFileData(string filename, string headerImage, string headerImg, string graphImage)
         {
             _Log.Info("SaveTraceTestImageOperation :: UpdatePDFFileData : File Added");
+            // The fonts come from the program's resolver (the core build of PDFsharp has none).
+            ReportFontResolver.Install();
 
             PdfDocument document = new PdfDocument();
             var size = PdfSharp.PageSizeConverter.ToSize(PdfSharp.PageSize.A4);

@@ -322,10 +322,11 @@ namespace DTMASDXXXX.BL
                     }
                 }
 
-                // Built only in command mode, where plan is set. It is given the top and final
-                // positions and the time span of the final hold.
+                // Built only in command mode, where plan is set. The valve may start anywhere, even
+                // 50 % or more away from 0, so no PV tells the stroke's top from the start: the turn is
+                // given as unknown and the detector arms at the final hold's start, after the return.
                 FinalPositionDetector endDetector = driver == null
-                    ? new FinalPositionDetector(100, 0, plan.End - holdTime, plan.End, _log, "SignatureTestOperation")
+                    ? new FinalPositionDetector(double.NaN, 0, plan.End - holdTime, plan.End, _log, "SignatureTestOperation")
                     : null;
 
                 // In fixed-current mode driver is set and never cleared, so this loop is skipped.

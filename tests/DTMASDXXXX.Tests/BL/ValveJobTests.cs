@@ -86,23 +86,29 @@ namespace DTMASDXXXX.Tests.BL
         }
 
         [Fact]
-        public void FirmwareSignatureStrokesToTheTopAndBackEndsAndIsSaved()
+        public void FirmwareSignatureStartedFullOpenStrokesToTheTopAndBackEndsAndIsSaved()
         {
-            // 5 s holds at 0, 100 and 0 % and ramps at 2 %/s: 115 s, in 2.3 s.
-            _Frame.Device.TimeScale = 50;
+            // 5 s holds at 0, 100 and 0 % and ramps at 2 %/s: 115 s, in 5.75 s. The valve starts in service at 100 %,
+            // 2 s from 50 %; times in the device's seconds, as the operation counts them at TimeScale 1.
+            _Frame.Device.TimeScale = 20;
+            FixedCurrentDriver driver = new FixedCurrentDriver(_Controller, Bench.Log);
+            double pv, pressure, time;
+            Assert.True(driver.Enable() && driver.MoveTo(100) && SpinWait.SpinUntil(() => Pv(out pressure) >= 99.9, 5000));
             Assert.True(SignatureCommand.Start(_Controller, Bench.Log, 5, 3));
-            FinalPositionDetector end = new FinalPositionDetector(100, 0, 110, 115, Bench.Log, "Test");
+            // As SignatureTestOperation builds it: the turn unknown, the final hold from 110 s.
+            FinalPositionDetector end = new FinalPositionDetector(double.NaN, 0, 110, 115, Bench.Log, "Test");
             StepTestResult result = new StepTestResult("Signature", DateTime.Now, 5, "4711");
             Stopwatch watch = Stopwatch.StartNew();
-            double pv, pressure;
             do
             {
                 Assert.True(SignatureCommand.Read(_Controller, Bench.Log, out pv, out pressure));
-                result.Samples.Add(new StepTestSample { Time = watch.Elapsed.TotalSeconds, Pv = pv, Pressure = pressure });
+                time = watch.Elapsed.TotalSeconds * _Frame.Device.TimeScale;
+                result.Samples.Add(new StepTestSample { Time = time, Pv = pv, Pressure = pressure });
             }
-            while (!end.Update(watch.Elapsed.TotalSeconds, pv) && watch.Elapsed.TotalSeconds < 10);
-            Assert.True(watch.Elapsed.TotalSeconds < 10);
-            int top = result.Samples.FindIndex(s => s.Pv >= 99.9);
+            while (!end.Update(time, pv) && time < 200);
+            // Ended after the return to 0 %: down to 0, up to the top, back to 0.
+            Assert.InRange(time, 110 + FinalPositionDetector.DelaySeconds, 200);
+            int top = result.Samples.FindIndex(result.Samples.FindIndex(s => s.Pv <= 1), s => s.Pv >= 99.9);
             Assert.True(top > 0);
             Assert.InRange(result.Samples.Skip(top).Min(s => s.Pv), 0, 1);
             Assert.True(File.Exists(result.Save(_Dir)));

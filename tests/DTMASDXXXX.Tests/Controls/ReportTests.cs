@@ -4,7 +4,6 @@ using System.IO;
 using DeviceASDXXXX.Controls;
 using System.Linq;
 using System.Reflection;
-using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
 using Xunit;
@@ -15,20 +14,6 @@ namespace DTMASDXXXX.Tests.Controls
     [Collection("Display settings")]
     public class ReportTests : IDisposable
     {
-        /// <summary>Serves a font installed on the machine (DejaVu Sans) for every family the report asks for.</summary>
-        private class InstalledFonts : IFontResolver
-        {
-            public FontResolverInfo ResolveTypeface(string familyName, bool isBold, bool isItalic) => new FontResolverInfo(isBold ? "DejaVuSans-Bold" : "DejaVuSans", false, isItalic);
-
-            public byte[] GetFont(string faceName) =>
-                File.ReadAllBytes(Directory.GetFiles("/usr/share/fonts", faceName + ".ttf", SearchOption.AllDirectories).First());
-        }
-
-        static ReportTests()
-        {
-            if (GlobalFontSettings.FontResolver == null) GlobalFontSettings.FontResolver = new InstalledFonts();
-        }
-
         private readonly string _Dir = Path.Combine(Path.GetTempPath(), "report-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()

@@ -78,9 +78,11 @@ namespace DTMASDXXXX.Tests.Package
                 check(feature.Type, p => p.SequenceEqual(new[] { "System.String", "System.String", "uDPI.Device.IDeviceBase", Logger }));
             Assert.True(missing.Count == 0, "No class or constructor: " + string.Join(", ", missing));
 
-            // Every mediator, operation and method page of the business logic has its place in the package.
+            // Every mediator, operation and method page of the business logic has its place in the package, but the
+            // classic trace save, whose chart only the left-out TraceTestOperation.2.cs fills (README).
             AssemblyClasses logic = AssemblyClasses.Of("DTMASDXXXX.BL");
             string[] bases = { "uDPI.UI.Mediators.WidgetMediatorBase", "uDPI.UI.Operations.OperationBase", "uDPI.UI.MethodPage" };
+            named.Add("DTMASDXXXX.BL.SaveTraceTestImageOperation");
             List<string> unplaced = logic.Bases.Keys.Where(c => !logic.Abstract.Contains(c) && bases.Any(b => AssemblyClasses.Derives(c + ", DTMASDXXXX.BL", b)) && !named.Contains(c)).ToList();
             Assert.True(unplaced.Count == 0, "Not in the package: " + string.Join(", ", unplaced));
         }
