@@ -164,7 +164,9 @@ namespace DeviceASDXXXX.Controls
         {
             SetToolTip();
             UpdateText();
-            LabelText = Definition == null || Controller == null || Controller.ResourceProvider == null ? null : Controller.ResourceProvider.GetString(Definition.Label);
+            // The definition's label, else its item's (as StatusIcon takes it).
+            string label = Definition == null ? null : string.IsNullOrEmpty(Definition.Label) && DataItem != null ? DataItem.Definition.Label : Definition.Label;
+            LabelText = label == null || Controller == null || Controller.ResourceProvider == null ? null : Controller.ResourceProvider.GetString(label);
             OnPropertyChanged("LabelText");
         }
     }

@@ -572,7 +572,8 @@ namespace DeviceASDXXXX.Controls
         /// </summary>
         private void SetLineStyle()
         {
-            // Line style shifts every part one column right, leaving column 0 empty.
+            // Line style shifts every part one column right, leaving column 0 to the label.
+            Label.Visibility = Visibility.Visible;
             Grid.SetColumn(StatusImage, 1);
             Grid.SetRow(StatusImage, 0);
             Grid.SetColumn(txtblk_Text, 2);

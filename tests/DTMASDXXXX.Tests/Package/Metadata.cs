@@ -2,14 +2,17 @@ using System.Collections.Generic;
 using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
+using System.Reflection.Emit;
 using System.Reflection.Metadata;
+using System.Reflection.Metadata.Ecma335;
 using System.Reflection.PortableExecutable;
 
 namespace DTMASDXXXX.Tests.Package
 {
     /// <summary>
     /// The classes of an assembly file as its metadata describes them, without loading any type (the WPF controls can't
-    /// load under Mono): each class's base class and the parameter types of its constructors, by full name.
+    /// load under Mono): each class's base class and the parameter types of its constructors, by full name, and the
+    /// string keys its code asks a resource provider for.
     /// </summary>
     internal sealed class AssemblyClasses : ISignatureTypeProvider<string, object>
     {
@@ -18,6 +21,8 @@ namespace DTMASDXXXX.Tests.Package
         public readonly Dictionary<string, string> Bases = new Dictionary<string, string>();
         public readonly Dictionary<string, List<string[]>> Constructors = new Dictionary<string, List<string[]>>();
         public readonly HashSet<string> Abstract = new HashSet<string>();
+        public readonly HashSet<string> ResourceKeys = new HashSet<string>();
+        private static readonly Dictionary<short, OpCode> _OpCodes = typeof(OpCodes).GetFields().Select(f => (OpCode)f.GetValue(null)).ToDictionary(c => c.Value);
 
         private AssemblyClasses(string path)
         {
@@ -33,7 +38,58 @@ namespace DTMASDXXXX.Tests.Package
                     Constructors[name] = type.GetMethods().Select(_Reader.GetMethodDefinition).Where(m => _Reader.GetString(m.Name) == ".ctor")
                         .Select(m => m.DecodeSignature(this, null).ParameterTypes.ToArray()).ToList();
                 }
+                ReadResourceKeys(pe);
             }
+        }
+
+        /// <summary>
+        /// The literal keys the code hands a resource provider's GetString(key), which has no text of its own to fall back
+        /// on: straight, or through a method of one string parameter that hands that on to it (ShowWarning(key)). Read
+        /// from the IL, where the literal or the argument is loaded just before the call.
+        /// </summary>
+        private void ReadResourceKeys(PEReader pe)
+        {
+            List<System.Tuple<MethodDefinitionHandle, EntityHandle, object>> calls = new List<System.Tuple<MethodDefinitionHandle, EntityHandle, object>>();
+            foreach (MethodDefinitionHandle method in _Reader.MethodDefinitions)
+            {
+                int address = _Reader.GetMethodDefinition(method).RelativeVirtualAddress;
+                BlobReader il = address == 0 ? default(BlobReader) : pe.GetMethodBody(address).GetILReader();
+                object loaded = null;
+                while (il.RemainingBytes > 0)
+                {
+                    byte first = il.ReadByte();
+                    OpCode code = _OpCodes[first == 0xFE ? unchecked((short)(0xFE00 | il.ReadByte())) : first];
+                    int operand = 0;
+                    switch (code.OperandType)
+                    {
+                        case OperandType.InlineNone: break;
+                        case OperandType.ShortInlineBrTarget: case OperandType.ShortInlineI: case OperandType.ShortInlineVar: operand = il.ReadByte(); break;
+                        case OperandType.InlineVar: operand = il.ReadUInt16(); break;
+                        case OperandType.InlineI8: case OperandType.InlineR: il.ReadInt64(); break;
+                        case OperandType.InlineSwitch: for (int n = il.ReadInt32(); n > 0; n--) il.ReadInt32(); break;
+                        default: operand = il.ReadInt32(); break;
+                    }
+                    if (code == OpCodes.Call || code == OpCodes.Callvirt) calls.Add(System.Tuple.Create(method, MetadataTokens.EntityHandle(operand), loaded));
+                    loaded = code == OpCodes.Ldstr ? _Reader.GetUserString(MetadataTokens.UserStringHandle(operand))
+                        : code.Value >= OpCodes.Ldarg_0.Value && code.Value <= OpCodes.Ldarg_3.Value ? code.Value - OpCodes.Ldarg_0.Value
+                        : code == OpCodes.Ldarg_S || code == OpCodes.Ldarg ? (object)operand : null;
+                }
+            }
+            System.Func<EntityHandle, bool> isGetString = callee =>
+            {
+                if (callee.Kind != HandleKind.MemberReference) return false;
+                MemberReference member = _Reader.GetMemberReference((MemberReferenceHandle)callee);
+                return _Reader.GetString(member.Name) == "GetString" && member.Parent.Kind == HandleKind.TypeReference && Name(member.Parent).EndsWith("ResourceProvider")
+                    && member.DecodeMethodSignature(this, null).ParameterTypes.SequenceEqual(new[] { "System.String" });
+            };
+            HashSet<EntityHandle> handOn = new HashSet<EntityHandle>(calls.Where(c => isGetString(c.Item2) && c.Item3 is int).Select(c => c.Item1).Where(m =>
+            {
+                MethodDefinition definition = _Reader.GetMethodDefinition(m);
+                int key = (definition.Attributes & System.Reflection.MethodAttributes.Static) != 0 ? 0 : 1;
+                return definition.DecodeSignature(this, null).ParameterTypes.SequenceEqual(new[] { "System.String" }) && calls.Any(c => c.Item1 == m && isGetString(c.Item2) && Equals(c.Item3, key));
+            }).Select(m => (EntityHandle)m));
+            foreach (System.Tuple<MethodDefinitionHandle, EntityHandle, object> call in calls.Where(c => c.Item3 is string && (isGetString(c.Item2) || handOn.Contains(c.Item2))))
+                ResourceKeys.Add((string)call.Item3);
         }
 
         /// <summary>The classes of the assembly of that name beside the tests (the build's output), or null.</summary>

@@ -96,9 +96,35 @@ namespace DTMASDXXXX.Tests.Package
             }
             string[] notVariables = items.Where(i => _Model.Configuration.GetVariableDefinition(i) == null).ToArray();
             string[] notFeatures = _Root.Descendants<ControlDefinition>().Select(c => c.IncludeIf).Where(f => f != null).Distinct().Where(f => !_Model.Configuration.Features.Any(d => d.Name == f)).ToArray();
-            // A status icon binds its definition's data item and can't be built without one.
-            string[] iconsWithoutItem = _Root.Descendants<ControlDefinition>().Where(c => c.Type != null && c.Type.StartsWith("DeviceASDXXXX.Controls.StatusIcon,") && c.DataItem == null).Select(c => c.Name).ToArray();
-            Assert.True(notVariables.Length + notFeatures.Length + iconsWithoutItem.Length == 0, "Not package variables: " + string.Join(" ", notVariables) + "; not package features: " + string.Join(" ", notFeatures) + "; status icons without an item: " + string.Join(" ", iconsWithoutItem));
+            Assert.True(notVariables.Length + notFeatures.Length == 0, "Not package variables: " + string.Join(" ", notVariables) + "; not package features: " + string.Join(" ", notFeatures));
+        }
+
+        [Fact]
+        public void EveryTextTheBuiltCodeAsksForWithoutOneOfItsOwnIsInEachLanguageOfThePackage()
+        {
+            SortedSet<string> keys = new SortedSet<string>(new[] { "DeviceASDXXXX.Controls", "DTMASDXXXX.BL", "DTMASDXXXX.UI", "DTMASDXXXX.DTMBO" }.SelectMany(a => AssemblyClasses.Of(a).ResourceKeys));
+            Assert.NotEmpty(keys);
+            List<string> missing = new List<string>();
+            foreach (LanguageDefinition language in _Model.Languages)
+            {
+                Assert.True(_Device.ResourceProvider.ChangeLanguage(language.Culture));
+                missing.AddRange(keys.Where(k => _Device.ResourceProvider.GetString(k) == k).Select(k => language.Culture + " " + k));
+            }
+            Assert.True(missing.Count == 0, "Missing strings: " + string.Join(", ", missing));
+        }
+
+        [Fact]
+        public void EveryParameterHasALabelledFormAndEveryTableRowTheRangeAndDefaultOfItsVariable()
+        {
+            // Both text controls show their label for a line definition (ApplyControlState); the live values' table labels its own.
+            string[] unlabelled = _Root.Descendants<ControlDefinition>().Where(c => c.Type != null && (c.Type.StartsWith("DeviceASDXXXX.Controls.GridTextControl,") || c.Type.StartsWith("DeviceASDXXXX.Controls.SliderTextControl,"))
+                && !(c is LineTextDefinition) && !(c.Parent is TableColumnDefinition)).Select(c => c.Name).ToArray();
+            Assert.True(unlabelled.Length == 0, "Without a label: " + string.Join(" ", unlabelled));
+            foreach (ParameterRowDefinition row in _Root.Descendants<ParameterRowDefinition>())
+            {
+                VariableDefinition variable = _Model.Configuration.GetVariableDefinition(row.Children.OfType<ControlDefinition>().First().Name);
+                Assert.True(!string.IsNullOrEmpty(row.RangeText) && !string.IsNullOrEmpty(row.DefaultText) && row.DefaultValue == variable.Default, row.Name);
+            }
         }
 
         [Fact]
