@@ -655,6 +655,9 @@ namespace DeviceASDXXXX.Controls
             this.CancelBtnContent = _Device.ResourceProvider.GetString("res_Close");
             this.ReadFromDeviceBtnContent = GetText("ReadFromDevice_label", "Read from device");
             this.ReadFromDeviceToolTip = GetText("ReadFromDevice_description", "Reads all values of this page from the device again.");
+            OnPropertyChanged("ApplyBtnContent");
+            OnPropertyChanged("ApplyAllBtnContent");
+            OnPropertyChanged("CancelBtnContent");
             OnPropertyChanged("ReadFromDeviceBtnContent");
             OnPropertyChanged("ReadFromDeviceToolTip");
             RelabelMenu(_MenuList);

@@ -244,13 +244,12 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// True when the frame's culture changed.
+        /// Takes the frame's culture and applies the language to a user interface's strings: each open one gets it.
         /// </summary>
-        public static bool SetFrameCulture(string culture)
+        public static void SetFrameCulture(string culture, IResourceProvider provider)
         {
-            bool changed = culture != FrameCulture;
             FrameCulture = culture;
-            return changed;
+            Apply(provider);
         }
 
         /// <summary>

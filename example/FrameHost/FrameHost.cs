@@ -6,22 +6,26 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
+using System.Windows.Forms;
 using uDTM.DataTypes;
 
 namespace FrameHost
 {
-    public class Frame : Jigfdt.Fdt100.IFdtActiveX, Jigfdt.Fdt100.IFdtDialog, Jigfdt.Fdt100.IDtmEvents
+    public class Frame : Jigfdt.Fdt100.IFdtContainer, Jigfdt.Fdt100.IFdtActiveX, Jigfdt.Fdt100.IFdtDialog, Jigfdt.Fdt100.IDtmEvents
     {
         public static readonly string[] Requests = { "init", "online", "offline", "validate", "get-parameters", "set-parameters", "upload", "download", "compare", "print", "status", "items", "read", "write", "open", "release", "language" };
 
         private readonly TextWriter _Out;
+        /// <summary>The windows the frame shows, by the invoke id of their control.</summary>
+        private readonly Dictionary<string, Form> _Windows = new Dictionary<string, Form>();
 
         public Frame(TextWriter output)
         {
             _Out = output;
             Dtm = new DTMASDXXXX.DTMBO.DTMASDXXXX();
             Device = new Positioner.HartPositioner(Path.GetDirectoryName(typeof(DTMASDXXXX.DTMBO.DTMASDXXXX).Assembly.Location));
-            Dtm.SetEnvironment(null, this);
+            Dtm.SetEnvironment(this, this);
             Dtm.SetCommunication(Device);
         }
 
@@ -39,9 +43,19 @@ namespace FrameHost
             return 0;
         }
 
+        /// <summary>Closes the window of the control, from any thread.</summary>
         public bool CloseActiveXControlRequest(string invokeId)
         {
             _Out.WriteLine("frame: close user interface " + invokeId);
+            Form window;
+            lock (_Windows)
+            {
+                _Windows.TryGetValue(invokeId, out window);
+            }
+            if (window != null)
+            {
+                window.BeginInvoke(new Action(window.Close));
+            }
             return true;
         }
 
@@ -65,26 +79,57 @@ namespace FrameHost
             return true;
         }
 
-        /// <summary>Opens the user interface of a function: creates the DTM's ActiveX control and initialises it.</summary>
+        /// <summary>
+        /// Opens the user interface of a function: shows the DTM's ActiveX control in a window on an STA thread and runs
+        /// its message loop until the user or the DTM (CloseActiveXControlRequest) closes it.
+        /// </summary>
         private void Open(string functionId)
         {
-            try
+            Exception error = null;
+            Thread thread = new Thread(() =>
             {
-                OpenUserInterface(functionId);
-            }
-            catch (Exception e)
+                try
+                {
+                    OpenUserInterface(functionId);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
+            });
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            thread.Join();
+            if (error != null)
             {
-                Print("open", "the user interface could not be created here: " + e.GetBaseException().Message);
+                Print("open", "the user interface could not be created here: " + error.GetBaseException().Message);
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void OpenUserInterface(string functionId)
         {
-            DTMASDXXXX.UI.DTMASDXXXXActivexControl control = new DTMASDXXXX.UI.DTMASDXXXXActivexControl();
-            // A frame sites the control in its window before Init, which posts the load to the control's window.
-            control.CreateControl();
-            Print("open", control.Init(Guid.NewGuid().ToString(), functionId, Dtm));
+            string invokeId = Guid.NewGuid().ToString();
+            using (DTMASDXXXX.UI.DTMASDXXXXActivexControl control = new DTMASDXXXX.UI.DTMASDXXXXActivexControl())
+            using (Form window = new Form { Text = "Function " + functionId, ClientSize = control.Size })
+            {
+                control.Dock = DockStyle.Fill;
+                window.Controls.Add(control);
+                // The control is sited in the shown window before Init, which posts the load to the control's window.
+                window.Shown += delegate { Print("open", control.Init(invokeId, functionId, Dtm)); };
+                // As a frame releases a control before its window goes: a control that refuses keeps it open.
+                window.FormClosing += delegate(object sender, FormClosingEventArgs e) { e.Cancel = !control.PrepareToRelease(); };
+                lock (_Windows)
+                {
+                    _Windows[invokeId] = window;
+                }
+                Application.Run(window);
+                lock (_Windows)
+                {
+                    _Windows.Remove(invokeId);
+                }
+            }
+            Print("open", "window closed");
         }
 
         /// <summary>Runs each request with the arguments that follow it.</summary>

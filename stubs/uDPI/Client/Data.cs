@@ -59,16 +59,26 @@ namespace uDPI.Data
             }
         }
 
+        /// <summary>Raised when a control commits the user's value (SetUserValue, as it does when the user leaves the box), not on each keystroke.</summary>
+        internal event EventHandler UserValueCommitted;
+
         public void SetUserValue(object value)
         {
-            _UserValue = value;
-            OnPropertyChanged("UserValue");
+            StoreUserValue(value);
+            if (UserValueCommitted != null) UserValueCommitted(this, EventArgs.Empty);
         }
 
+        /// <summary>A keystroke: the value and the hot state follow it, the edit is not committed yet.</summary>
         public void SetUserChangedValue(object value)
         {
             IsHot = !Equals(Convert.ToString(value), Convert.ToString(_DeviceValue));
-            SetUserValue(value);
+            StoreUserValue(value);
+        }
+
+        private void StoreUserValue(object value)
+        {
+            _UserValue = value;
+            OnPropertyChanged("UserValue");
         }
 
         protected void OnPropertyChanged(string name)

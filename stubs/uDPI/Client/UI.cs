@@ -306,12 +306,8 @@ namespace uDPI.UI
             VariableDefinition definition = Device == null ? null : Device.FDADeviceConfiguration.GetVariableDefinition(name);
             if (definition == null) return null;
             item = NewItem(definition);
-            item.PropertyChanged += delegate(object s, PropertyChangedEventArgs e)
-            {
-                if (e.PropertyName != "UserValue") return;
-                OnHotStateChanged();
-                Each(m => m.OnPostEditAction(this, new DataItemEventArgs(item)));
-            };
+            item.PropertyChanged += delegate(object s, PropertyChangedEventArgs e) { if (e.PropertyName == "UserValue") OnHotStateChanged(); };
+            item.UserValueCommitted += delegate { Each(m => m.OnPostEditAction(this, new DataItemEventArgs(item))); };
             _Items[name] = item;
             return item;
         }
@@ -464,6 +460,8 @@ namespace uDPI.UI
         public void Remove(string widgetName) { if (Widgets != null) Widgets.RemoveAll(w => w.WidgetName == widgetName); }
         public void RemoveAll() { if (Widgets != null) Widgets.Clear(); }
         public void Dispose() { if (Controller != null) Controller.Dispose(); }
+        /// <summary>The definition's name, as the framework's widgets name themselves.</summary>
+        public override string ToString() { return Definition == null || Definition.Name == null ? string.Empty : Definition.Name; }
     }
 
     /// <summary>Makes the control or widget that a definition's Type names (a type name, assembly-qualified if need be),

@@ -1,7 +1,7 @@
 // Stand-in for the uDPI device package interpreter, server side (uDPI.Core, uDPI.Device): loads the device package
 // assembly, holds its variable, enumeration, print and HART command definitions, and reads and writes variables
 // offline (through the offline channel) or online (HART commands packed from the package, sent through the
-// online channel); variables stored Local (kept by the DTM only) always offline.
+// online channel); variables stored Local (kept by the DTM only) always offline, fixed units as their value.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -359,9 +359,15 @@ namespace uDPI.Device
             List<ReadSpecifier> known = new List<ReadSpecifier>();
             foreach (ReadSpecifier specifier in specifiers.Where(s => s != null))
             {
-                if (Configuration.GetVariableDefinition(specifier.Name) == null)
+                VariableDefinition definition = Configuration.GetVariableDefinition(specifier.Name);
+                if (definition == null)
                 {
                     results.Add(BadRead(specifier.Name, StatusCode.BadNotFound, "Unknown item"));
+                }
+                else if (definition is FixedUnitVariableDefinition)
+                {
+                    // A fixed unit holds its text in the package: it is read as its value in every mode.
+                    results.Add(GoodRead(specifier.Name, DataValue.GetDataValue(DPIUtility.GetDataType(definition.DataType), definition.Value)));
                 }
                 else
                 {

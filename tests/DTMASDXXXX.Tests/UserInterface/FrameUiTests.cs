@@ -1,5 +1,7 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.IO;
+using DeviceASDXXXX.Controls;
 using DTMASDXXXX.UI;
 using FrameHost;
 using uDPI.Common;
@@ -7,6 +9,7 @@ using uDPI.Core;
 using uDPI.DataTypes;
 using uDPI.DataTypes.DataValues;
 using uDPI.Device;
+using uDPI.Log;
 using uDPI.UI;
 using uDTM.Core;
 using uDTMBase.Common;
@@ -79,6 +82,56 @@ namespace DTMASDXXXX.Tests.UserInterface
             Assert.Contains("frame: progress 50% Calibrating", output);
             Assert.DoesNotContain("Other", output);
             Assert.Contains("frame: progress 100% Calibrating (closed)", output);
+        }
+
+        /// <summary>A group of the page, as a control: it keeps the visibility its mediators give it.</summary>
+        private class Group : IControl
+        {
+            public event PropertyChangedEventHandler PropertyChanged { add { } remove { } }
+            public ControlDefinition Definition { get; set; }
+            public IWidgetController Controller { get; set; }
+            public IClientDevice Device { get; set; }
+            public ILogger Logger { get; set; }
+            public bool Enabled { get; set; }
+            public bool Visible { get; set; }
+            public void Initialize() { }
+            public void Dispose() { }
+        }
+
+        [Fact]
+        public void APageWithAFixedUnitReadsAndShowsTheUserSetGroupOnlyForUserSetCharacteristic()
+        {
+            _Frame.Run(new[] { "online" });
+            WidgetController controller = new WidgetController(_Device, _Device.Logger) { Definition = _Device.UIConfiguration.GetWidgetDefinition("DetailedSettings") };
+            Group group = new Group { Definition = _Device.UIConfiguration.GetWidgetDefinition("UserSetParametersGroup") };
+            controller.Register(group);
+            controller.Initialize();
+            // As the page's text boxes bind their values and units.
+            foreach (string name in new[] { "privitec_equal", "privitec_zeroup_local", "Percent" }) controller.GetOrCreateBindableDataItem(name);
+            foreach (byte equal in new byte[] { 2, 1 })
+            {
+                _Frame.Device.Values["privitec_equal"] = equal;
+                group.Visible = equal != 2;
+                controller.RefreshWidgetItems();
+                Assert.True(System.Threading.SpinWait.SpinUntil(() => group.Visible == (equal == 2), 5000));
+            }
+            Assert.Equal("%", controller.GetItem("Percent").Value);
+        }
+
+        [Fact]
+        public void EveryOpenUserInterfaceTakesTheFrameLanguage()
+        {
+            DtmInfo dtmInfo = Serializer<DtmInfo>.Deserialize(_Frame.Dtm.GetDtmInfo());
+            IClientDevice second = DeviceFactory.CreateDevice(dtmInfo.LanguageID, dtmInfo.Name, new AssemblyPackageInformation("DeviceASDXXXX.Package", "1.0.8.0", "ecc332b3add3459c", dtmInfo.Path), new DTMASDXXXXFrameUi(_Frame.Dtm, _Device.Logger));
+            List<string> changed = new List<string>();
+            _Device.ResourceProvider.LanguageChanged += c => changed.Add("first " + c);
+            second.ResourceProvider.LanguageChanged += c => changed.Add("second " + c);
+            // Each open user interface's model takes the frame's new language (UIDeviceModel.LanguageChanged).
+            LanguageSetting.SetFrameCulture("ja-JP", _Device.ResourceProvider);
+            LanguageSetting.SetFrameCulture("ja-JP", second.ResourceProvider);
+            LanguageSetting.SetFrameCulture(null, null);
+            Assert.Equal(new[] { "first ja-JP", "second ja-JP" }, changed);
+            Assert.Equal("適用", second.ResourceProvider.GetString("res_Apply"));
         }
 
         [Fact]
