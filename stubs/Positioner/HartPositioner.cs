@@ -6,18 +6,24 @@
 // point is the percent of the loop current (4..20 mA), or of the fixed current Cmd 40 sets (0 leaves fixed mode);
 // a firmware test started by Cmd 191 (PST), 192 (trace) or 194 (signature) drives the set point from its request
 // fields (rates and times from the package's enumeration labels) until it ends, showing PST_Run_Mode and test operation
-// 0 meanwhile; the position follows the set point at StrokeRate (TimeScale device seconds per second); output 1 is the
-// supply share of the position, output 2 the rest, the I/P pressure the supply share of the drive signal; Cmd 3 reports
-// the current in use and the fixed-mode bits follow Cmd 40. Auto-calibration (Cmd 181 write) counts the tune status
-// from 5 down to 0 over TuneSeconds, then reports 10 (complete); Cmd 180 stops it (2), and parameter reset (3) and
-// cold start (4, which also ends fixed mode and tests) set the device parameters (commands 128 and up) back to the
-// package defaults. An enumeration value the package lacks is refused (response code 2).
+// 0 meanwhile; the position follows the set point at StrokeRate (TimeScale device seconds per second). Its pressures are
+// a healthy air-to-open spring actuator's: output 1 is 0 at the seat and the supply at full open, and between the ends
+// follows the position within the spring range (bench set), Friction above it after an opening move and below it after
+// a closing one; output 2 stays at the supply while the valve holds and drops only while it moves (by its share of the
+// stroke rate); the I/P pressure is the supply share of the drive signal. Cmd 3 reports the current in use and the
+// fixed-mode bits follow Cmd 40. Auto-calibration (Cmd 181 write) counts the tune status from 5 down to 0 over
+// TuneSeconds, then reports 10 (complete); Cmd 180 stops it (2), and parameter reset (3) and cold start (4, which also
+// ends fixed mode and tests) set the device parameters (commands 128 and up) back to the package defaults. An
+// enumeration value the package lacks is refused (response code 2). Each answer comes after the time a HART link at
+// 1200 baud takes for the request and its reply (11 bits a character, 5 preambles, long frame address), divided by
+// TimeScale; the link carries one transaction at a time.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml.Linq;
 using uDPI.Common;
 using uDPI.Configuration;
@@ -37,10 +43,19 @@ namespace Positioner
         public const byte TooSmall = 4;
         /// <summary>Speed of the valve in % per second.</summary>
         public const double StrokeRate = 25;
+        /// <summary>The actuator's spring range (bench set) in bar: output 1 at 0 % and 100 % of the travel.</summary>
+        public const double SpringFrom = 0.8;
+        public const double SpringTo = 2.4;
+        /// <summary>Output 1 in bar beyond the spring's that moves the valve against its friction.</summary>
+        public const double Friction = 0.05;
         /// <summary>Length of an auto-calibration in device seconds.</summary>
         public const double TuneSeconds = 12;
         /// <summary>Step in device seconds by which the valve is brought up to date.</summary>
         private const double Step = 0.05;
+        /// <summary>Seconds a character takes on the link: start, 8 data, parity and stop bit at 1200 baud.</summary>
+        private const double CharacterSeconds = 11.0 / 1200;
+        /// <summary>Characters of a request besides its data (5 preambles, delimiter, 5 address bytes, command, byte count, checksum); a reply adds 2 status bytes.</summary>
+        private const int FrameCharacters = 14;
 
         private readonly List<HartCommandDefinition> _Commands;
         private readonly Dictionary<string, VariableDefinition> _Variables;
@@ -49,9 +64,15 @@ namespace Positioner
         /// <summary>The device parameters: what the device-specific commands (128 and up) write and the device keeps.</summary>
         private readonly List<string> _Parameters;
         private readonly Stopwatch _Clock = Stopwatch.StartNew();
+        /// <summary>The HART link, which carries one transaction at a time.</summary>
+        private readonly object _Link = new object();
         private double _Elapsed;
         private readonly double _LoopCurrent;
         private double _Position;
+        /// <summary>Speed of the valve in % per second at the last step.</summary>
+        private double _Speed;
+        /// <summary>Direction of the valve's last move: 1 opening, -1 closing, 0 before any.</summary>
+        private int _Direction;
         /// <summary>The running firmware test's set point: pairs of time (device seconds) and percent; null when none runs.</summary>
         private double[] _Profile;
         private double _TestTime;
@@ -85,7 +106,7 @@ namespace Positioner
             Publish();
         }
 
-        /// <summary>Device seconds per second: a test lets the valve run faster.</summary>
+        /// <summary>Device seconds per second: a test lets the valve and the HART link run faster.</summary>
         public double TimeScale { get; set; } = 1;
 
         /// <summary>The device's current values by variable name.</summary>
@@ -95,6 +116,23 @@ namespace Positioner
         public int TransactionCount { get; private set; }
 
         public HartTransactionResponse Transaction(HartTransactionRequest request)
+        {
+            lock (_Link)
+            {
+                Transmit(FrameCharacters + (request.CommunicationData ?? new byte[0]).Length);
+                HartTransactionResponse response = Answer(request);
+                Transmit(FrameCharacters + 2 + (response.CommunicationData ?? new byte[0]).Length);
+                return response;
+            }
+        }
+
+        /// <summary>Waits while the characters travel over the link.</summary>
+        private void Transmit(int characters)
+        {
+            Thread.Sleep((int)Math.Ceiling(characters * CharacterSeconds * 1000 / TimeScale));
+        }
+
+        private HartTransactionResponse Answer(HartTransactionRequest request)
         {
             lock (Values)
             {
@@ -252,7 +290,11 @@ namespace Positioner
                 {
                     _TuneTime = double.NaN;
                 }
-                _Position += Math.Max(-StrokeRate * dt, Math.Min(StrokeRate * dt, SetPoint() - _Position));
+                double setPoint = SetPoint();
+                double move = Math.Max(-StrokeRate * dt, Math.Min(StrokeRate * dt, setPoint - _Position));
+                _Position = Math.Abs(move) < StrokeRate * dt ? setPoint : _Position + move;
+                _Speed = move / dt;
+                _Direction = move == 0 ? _Direction : Math.Sign(move);
             }
             _Elapsed = elapsed;
             Publish();
@@ -293,8 +335,9 @@ namespace Positioner
             Values["SVvalveSValue"] = setPoint;
             Values["PVvalveValue"] = Values["PVvalveValueCmd1"] = Values["privitec_fast_pv"] = _Position;
             Values["TVvalveValue"] = drive;
-            Values["out1_pressure"] = Values["privitec_fast_out1"] = supply * _Position / 100;
-            Values["out2_pressure"] = supply - supply * _Position / 100;
+            Values["out1_pressure"] = Values["privitec_fast_out1"] = _Position <= 0 ? 0 : _Position >= 100 ? supply
+                : SpringFrom + (SpringTo - SpringFrom) * _Position / 100 + Friction * _Direction;
+            Values["out2_pressure"] = supply * (1 - Math.Abs(_Speed) / StrokeRate);
             Values["IP_pressure"] = supply * drive / 100;
             Values["Loop_Fixed_Mode"] = Values["NE107_Loop_Fixed_Mode"] = Number("loopCurrent") > 0;
             Values["PST_Run_Mode"] = _Profile != null;

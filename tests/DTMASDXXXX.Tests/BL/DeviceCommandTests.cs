@@ -25,6 +25,8 @@ namespace DTMASDXXXX.Tests.BL
 
         public DeviceCommandTests()
         {
+            // The commands wait for no valve: the link runs at a hundred times a HART link's pace.
+            _Frame.Device.TimeScale = 100;
             _Frame.Run(new[] { "init", "online" });
             DeviceModel model = DeviceModel.Load(1033, new AssemblyPackageInformation("DeviceASDXXXX.Package", null, null, Bench.Folder));
             _Controller = new WidgetController(new ClientDevice(model, new DTMASDXXXXFrameUi(_Frame.Dtm, Bench.Log)), Bench.Log);

@@ -27,6 +27,7 @@ namespace DTMASDXXXX.Tests.BL
         {
             _Configuration = new HartCommandConfiguration(_Model.Configuration.GetVariableDefinition);
             Frame frame = new Frame(new StringWriter());
+            frame.Device.TimeScale = 100;
             _Source = new HartDataSource(new DeviceAccess(_Model) { OnlineChannel = new OnlineCommunicationChannel(null, frame.Dtm, Bench.Log) });
         }
 

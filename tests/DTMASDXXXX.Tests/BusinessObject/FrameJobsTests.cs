@@ -14,6 +14,8 @@ namespace DTMASDXXXX.Tests.BusinessObject
         public FrameJobsTests()
         {
             _Frame = new Frame(_Output);
+            // The jobs send many commands: the link runs at a hundred times a HART link's pace.
+            _Frame.Device.TimeScale = 100;
         }
 
         private string[] Run(params string[] requests)

@@ -25,6 +25,8 @@ namespace DTMASDXXXX.Tests.UserInterface
         public FrameUiTests()
         {
             _Frame = new Frame(_Output);
+            // The widgets' reads and writes wait for no valve: the link runs at a hundred times a HART link's pace.
+            _Frame.Device.TimeScale = 100;
             _Frame.Run(new[] { "init" });
             _FrameUi = new DTMASDXXXXFrameUi(_Frame.Dtm, new uDPI.Log.Logger("test", Path.GetTempPath()));
             DtmInfo dtmInfo = Serializer<DtmInfo>.Deserialize(_Frame.Dtm.GetDtmInfo());
@@ -104,7 +106,7 @@ namespace DTMASDXXXX.Tests.UserInterface
             for (int i = 0; i < 100 && controller.GetItem("PVvalveValue").Value == null; i++) System.Threading.Thread.Sleep(50);
             System.Threading.Thread.Sleep(200);
             DeviceASDXXXX.Controls.PvGraphMethodHelper.IsPvGraphStarted = true;
-            for (int i = 0; i < 60 && System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]) == 0; i++) System.Threading.Thread.Sleep(50);
+            for (int i = 0; i < 200 && System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]) == 0; i++) System.Threading.Thread.Sleep(50);
             controller.Dispose();
             Assert.Equal(8f, System.Convert.ToSingle(_Frame.Device.Values["loopCurrent"]));
         }
