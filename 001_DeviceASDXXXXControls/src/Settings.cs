@@ -244,12 +244,13 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// Takes the frame's culture and applies the language to a user interface's strings: each open one gets it.
+        /// Takes the frame's culture. True when the user interfaces follow it (the choice is "auto"), so each open one
+        /// applies it, whether or not another has taken it before.
         /// </summary>
-        public static void SetFrameCulture(string culture, IResourceProvider provider)
+        public static bool SetFrameCulture(string culture)
         {
             FrameCulture = culture;
-            Apply(provider);
+            return Choice == Auto;
         }
 
         /// <summary>

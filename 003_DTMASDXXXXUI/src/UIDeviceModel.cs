@@ -85,7 +85,8 @@ namespace DTMASDXXXX.UI
                     cultureCode = language?.Culture;
                 }
 
-                DeviceASDXXXX.Controls.LanguageSetting.SetFrameCulture(cultureCode, _Device.ResourceProvider);
+                DeviceASDXXXX.Controls.LanguageSetting.SetFrameCulture(cultureCode);
+                DeviceASDXXXX.Controls.LanguageSetting.Apply(_Device.ResourceProvider);
                 _Log.Info($"UIDeviceModel :: ApplyLanguageSetting : Frame language {_DtmInfo.LanguageID} ({cultureCode ?? "not supported"}), choice {DeviceASDXXXX.Controls.LanguageSetting.Choice}, used {DeviceASDXXXX.Controls.LanguageSetting.EffectiveCulture}");
             }
             catch (Exception ex)
@@ -96,7 +97,7 @@ namespace DTMASDXXXX.UI
 
         /// <summary>
         /// Returns false only when the device or its language list is missing. An unknown ID is
-        /// logged and still returns true.
+        /// logged and still returns true. Apply runs only if SetFrameCulture reports true.
         /// </summary>
         public bool LanguageChanged(int languageId)
         {
@@ -117,7 +118,10 @@ namespace DTMASDXXXX.UI
                 _Log.Error($"UIDeviceMode::LanguageChanged: Failed to update the language, Unable to get the Culture code for language Id {languageId}");
             }
             // language may be null here, and null is passed on as the culture.
-            DeviceASDXXXX.Controls.LanguageSetting.SetFrameCulture(language?.Culture, _Device.ResourceProvider);
+            if (DeviceASDXXXX.Controls.LanguageSetting.SetFrameCulture(language?.Culture))
+            {
+                DeviceASDXXXX.Controls.LanguageSetting.Apply(_Device.ResourceProvider);
+            }
             return true;
         }
 

@@ -128,10 +128,15 @@ namespace DTMASDXXXX.Tests.UserInterface
             List<string> changed = new List<string>();
             _Device.ResourceProvider.LanguageChanged += c => changed.Add("first " + c);
             second.ResourceProvider.LanguageChanged += c => changed.Add("second " + c);
-            // Each open user interface's model takes the frame's new language (UIDeviceModel.LanguageChanged).
-            LanguageSetting.SetFrameCulture("ja-JP", _Device.ResourceProvider);
-            LanguageSetting.SetFrameCulture("ja-JP", second.ResourceProvider);
-            LanguageSetting.SetFrameCulture(null, null);
+            // Each open user interface's model takes the frame's new language, as UIDeviceModel.LanguageChanged does.
+            foreach (IClientDevice device in new[] { _Device, second })
+            {
+                if (LanguageSetting.SetFrameCulture("ja-JP"))
+                {
+                    LanguageSetting.Apply(device.ResourceProvider);
+                }
+            }
+            LanguageSetting.SetFrameCulture(null);
             Assert.Equal(new[] { "first ja-JP", "second ja-JP" }, changed);
             Assert.Equal("適用", second.ResourceProvider.GetString("res_Apply"));
         }
