@@ -258,14 +258,15 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// Busy and LAST disable every button; Back and DEACTIVATED_* disable one; NEXT, PREVIOUS and CANCEL enable one; DEFAULT enables all.
+        /// Busy disables every button, LAST Previous and Next (Cancel keeps its state, so a running method can be stopped); Back and DEACTIVATED_* disable one; NEXT, PREVIOUS and CANCEL enable one; DEFAULT enables all.
         /// </summary>
         public void SetActionButtonState(MethodPageButtonState state)
         {
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 bool all = state == MethodPageButtonState.DEFAULT;
-                if (all || state == MethodPageButtonState.Busy || state == MethodPageButtonState.LAST) _Previous.IsEnabled = _Next.IsEnabled = _Cancel.IsEnabled = all;
+                if (all || state == MethodPageButtonState.Busy) _Previous.IsEnabled = _Next.IsEnabled = _Cancel.IsEnabled = all;
+                if (state == MethodPageButtonState.LAST) _Previous.IsEnabled = _Next.IsEnabled = false;
                 if (state == MethodPageButtonState.Back || state == MethodPageButtonState.DEACTIVATED_PREVIOUS) _Previous.IsEnabled = false;
                 if (state == MethodPageButtonState.DEACTIVATED_NEXT) _Next.IsEnabled = false;
                 if (state == MethodPageButtonState.NEXT || state == MethodPageButtonState.Next) _Next.IsEnabled = true;

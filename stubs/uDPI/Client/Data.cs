@@ -28,13 +28,20 @@ namespace uDPI.Data
     {
         private object _DeviceValue, _UserValue;
         private IOStatus _Status;
+        private bool _IsHot;
 
         public DataItem(VariableDefinition definition) { Definition = definition; }
 
         public event PropertyChangedEventHandler PropertyChanged;
         public VariableDefinition Definition { get; private set; }
         public string Name { get { return Definition.Name; } }
-        public bool IsHot { get; set; }
+        /// <summary>Tells its listeners when it changes, as when a control gives an emptied box its device value back.</summary>
+        public bool IsHot
+        {
+            get { return _IsHot; }
+            set { if (_IsHot == value) return; _IsHot = value; OnPropertyChanged("IsHot"); }
+        }
+
         public bool IsInvalidData { get; set; }
         public bool IsDynamicData { get; set; }
         public string ValidationError { get; set; }
@@ -65,6 +72,8 @@ namespace uDPI.Data
         public void SetUserValue(object value)
         {
             StoreUserValue(value);
+            // The committed value is the one the item shows (a control's box takes it back).
+            OnPropertyChanged("Value");
             if (UserValueCommitted != null) UserValueCommitted(this, EventArgs.Empty);
         }
 

@@ -306,7 +306,7 @@ namespace uDPI.UI
             VariableDefinition definition = Device == null ? null : Device.FDADeviceConfiguration.GetVariableDefinition(name);
             if (definition == null) return null;
             item = NewItem(definition);
-            item.PropertyChanged += delegate(object s, PropertyChangedEventArgs e) { if (e.PropertyName == "UserValue") OnHotStateChanged(); };
+            item.PropertyChanged += delegate(object s, PropertyChangedEventArgs e) { if (e.PropertyName == "UserValue" || e.PropertyName == "IsHot") OnHotStateChanged(); };
             item.UserValueCommitted += delegate { Each(m => m.OnPostEditAction(this, new DataItemEventArgs(item))); };
             _Items[name] = item;
             return item;

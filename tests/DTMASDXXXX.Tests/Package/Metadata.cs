@@ -11,8 +11,8 @@ namespace DTMASDXXXX.Tests.Package
 {
     /// <summary>
     /// The classes of an assembly file as its metadata describes them, without loading any type (the WPF controls can't
-    /// load under Mono): each class's base class and the parameter types of its constructors, by full name, and the
-    /// string keys its code asks a resource provider for.
+    /// load under Mono): each class's base class and the parameter types of its constructors, by full name, the
+    /// string keys its code asks a resource provider for, and the string literals of each class's code.
     /// </summary>
     internal sealed class AssemblyClasses : ISignatureTypeProvider<string, object>
     {
@@ -22,6 +22,7 @@ namespace DTMASDXXXX.Tests.Package
         public readonly Dictionary<string, List<string[]>> Constructors = new Dictionary<string, List<string[]>>();
         public readonly HashSet<string> Abstract = new HashSet<string>();
         public readonly HashSet<string> ResourceKeys = new HashSet<string>();
+        public readonly Dictionary<string, HashSet<string>> Literals = new Dictionary<string, HashSet<string>>();
         private static readonly Dictionary<short, OpCode> _OpCodes = typeof(OpCodes).GetFields().Select(f => (OpCode)f.GetValue(null)).ToDictionary(c => c.Value);
 
         private AssemblyClasses(string path)
@@ -55,6 +56,8 @@ namespace DTMASDXXXX.Tests.Package
                 int address = _Reader.GetMethodDefinition(method).RelativeVirtualAddress;
                 BlobReader il = address == 0 ? default(BlobReader) : pe.GetMethodBody(address).GetILReader();
                 object loaded = null;
+                string declaring = GetTypeFromDefinition(_Reader, _Reader.GetMethodDefinition(method).GetDeclaringType(), 0);
+                if (!Literals.ContainsKey(declaring)) Literals[declaring] = new HashSet<string>();
                 while (il.RemainingBytes > 0)
                 {
                     byte first = il.ReadByte();
@@ -73,6 +76,7 @@ namespace DTMASDXXXX.Tests.Package
                     loaded = code == OpCodes.Ldstr ? _Reader.GetUserString(MetadataTokens.UserStringHandle(operand))
                         : code.Value >= OpCodes.Ldarg_0.Value && code.Value <= OpCodes.Ldarg_3.Value ? code.Value - OpCodes.Ldarg_0.Value
                         : code == OpCodes.Ldarg_S || code == OpCodes.Ldarg ? (object)operand : null;
+                    if (loaded is string) Literals[declaring].Add((string)loaded);
                 }
             }
             System.Func<EntityHandle, bool> isGetString = callee =>

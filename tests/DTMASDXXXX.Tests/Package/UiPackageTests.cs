@@ -130,6 +130,36 @@ namespace DTMASDXXXX.Tests.Package
         }
 
         [Fact]
+        public void EveryNumberATextControlEditsHasAValidatorTheDeviceServesThatPassesTheNumberAsItIsTyped()
+        {
+            // The controls check the text and give an emptied box its device value back inside their loop over the item's validators.
+            foreach (ControlDefinition control in _Root.Descendants<ControlDefinition>().Where(c => c.Enabled && c.Type != null
+                && (c.Type.StartsWith("DeviceASDXXXX.Controls.GridTextControl,") || c.Type.StartsWith("DeviceASDXXXX.Controls.SliderTextControl,"))))
+            {
+                VariableDefinition variable = _Model.Configuration.GetVariableDefinition(control.DataItem ?? control.Name);
+                if (variable.ReadOnly || variable.DataType == "String" || variable.DataType == "Packed") continue;
+                ValidatorDefinition definition = variable.Children.OfType<ValidatorDefinition>().FirstOrDefault();
+                uDPI.UI.Validators.IValidator validator = definition == null ? null : _Device.GetValidator(definition.Type);
+                Assert.True(validator != null, variable.Name);
+                validator.Definition = definition;
+                Assert.True(new[] { "", "-", "5.", "12.5" }.All(validator.IsValid) && !validator.IsValid("1a") && !validator.IsValid("1 "), variable.Name);
+            }
+        }
+
+        [Fact]
+        public void EveryBitAStatusBoardShowsIsReadByItsWidget()
+        {
+            // StatusBoardMediator sets only the bits that the widget's read brings back.
+            string[] bits = AssemblyClasses.Of("DeviceASDXXXX.Controls").Literals["DeviceASDXXXX.Controls.StatusBoard"].Where(l => _Model.Configuration.GetVariableDefinition(l) != null).ToArray();
+            Assert.Contains("PST_Fail", bits);
+            ConfigurationElement[] widgets = Elements("WidgetDefinition").Cast<ConfigurationElement>()
+                .Where(w => w.Descendants<ControlDefinition>().Any(c => c.Type != null && c.Type.StartsWith("DeviceASDXXXX.Controls.StatusBoard,"))).ToArray();
+            Assert.NotEmpty(widgets);
+            foreach (ConfigurationElement widget in widgets)
+                Assert.Empty(bits.Except(widget.Descendants<IConfigurationElement>().Where(e => e.GetType().Name == "SubscribeItemDefinition").Select(e => e.Name)));
+        }
+
+        [Fact]
         public void AWidgetsControllerMakesItsMediatorsRunsTheOperationsOfItsEventsAndOpensTheWidgetsItNames()
         {
             WidgetController controller = new WidgetController(_Device, _Device.Logger) { Definition = _Device.UIConfiguration.GetWidgetDefinition("UnitDisplaySettings") };
