@@ -53,10 +53,10 @@ namespace DTMASDXXXX.Tests.Package
             List<System.Tuple<MethodDefinitionHandle, EntityHandle, object>> calls = new List<System.Tuple<MethodDefinitionHandle, EntityHandle, object>>();
             foreach (MethodDefinitionHandle method in _Reader.MethodDefinitions)
             {
-                int address = _Reader.GetMethodDefinition(method).RelativeVirtualAddress;
-                BlobReader il = address == 0 ? default(BlobReader) : pe.GetMethodBody(address).GetILReader();
+                MethodDefinition body = _Reader.GetMethodDefinition(method);
+                BlobReader il = body.RelativeVirtualAddress == 0 ? default(BlobReader) : pe.GetMethodBody(body.RelativeVirtualAddress).GetILReader();
                 object loaded = null;
-                string declaring = GetTypeFromDefinition(_Reader, _Reader.GetMethodDefinition(method).GetDeclaringType(), 0);
+                string declaring = GetTypeFromDefinition(_Reader, body.GetDeclaringType(), 0);
                 if (!Literals.ContainsKey(declaring)) Literals[declaring] = new HashSet<string>();
                 while (il.RemainingBytes > 0)
                 {

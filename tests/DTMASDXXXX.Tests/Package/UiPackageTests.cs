@@ -44,6 +44,11 @@ namespace DTMASDXXXX.Tests.Package
             return _Root.Descendants<IConfigurationElement>().Where(e => e.GetType().Name == className);
         }
 
+        private static bool IsTextControl(ControlDefinition control)
+        {
+            return control.Type.StartsWith("DeviceASDXXXX.Controls.GridTextControl,") || control.Type.StartsWith("DeviceASDXXXX.Controls.SliderTextControl,");
+        }
+
         [Fact]
         public void EveryFunctionHasItsMenuAndEveryNamedTypeItsClassAndConstructor()
         {
@@ -119,7 +124,7 @@ namespace DTMASDXXXX.Tests.Package
         public void EveryParameterHasALabelledFormAndEveryTableRowTheRangeAndDefaultOfItsVariable()
         {
             // Both text controls show their label for a line definition (ApplyControlState); the live values' table labels its own.
-            string[] unlabelled = _Root.Descendants<ControlDefinition>().Where(c => c.Type != null && (c.Type.StartsWith("DeviceASDXXXX.Controls.GridTextControl,") || c.Type.StartsWith("DeviceASDXXXX.Controls.SliderTextControl,"))
+            string[] unlabelled = _Root.Descendants<ControlDefinition>().Where(c => c.Type != null && IsTextControl(c)
                 && !(c is LineTextDefinition) && !(c.Parent is TableColumnDefinition)).Select(c => c.Name).ToArray();
             Assert.True(unlabelled.Length == 0, "Without a label: " + string.Join(" ", unlabelled));
             foreach (ParameterRowDefinition row in _Root.Descendants<ParameterRowDefinition>())
@@ -133,8 +138,7 @@ namespace DTMASDXXXX.Tests.Package
         public void EveryNumberATextControlEditsHasAValidatorTheDeviceServesThatPassesTheNumberAsItIsTyped()
         {
             // The controls check the text and give an emptied box its device value back inside their loop over the item's validators.
-            foreach (ControlDefinition control in _Root.Descendants<ControlDefinition>().Where(c => c.Enabled && c.Type != null
-                && (c.Type.StartsWith("DeviceASDXXXX.Controls.GridTextControl,") || c.Type.StartsWith("DeviceASDXXXX.Controls.SliderTextControl,"))))
+            foreach (ControlDefinition control in _Root.Descendants<ControlDefinition>().Where(c => c.Enabled && c.Type != null && IsTextControl(c)))
             {
                 VariableDefinition variable = _Model.Configuration.GetVariableDefinition(control.DataItem ?? control.Name);
                 if (variable.ReadOnly || variable.DataType == "String" || variable.DataType == "Packed") continue;
