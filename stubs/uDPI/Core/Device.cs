@@ -442,6 +442,14 @@ namespace uDPI.Device
             {
                 return "No value for " + specifier.Name;
             }
+            try
+            {
+                DataValue.GetDataValue(DPIUtility.GetDataType(definition.DataType), value);
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException)
+            {
+                return string.Format(CultureInfo.InvariantCulture, "{0} is not a value of type {1}", value, definition.DataType);
+            }
             if (!string.IsNullOrEmpty(definition.Enum))
             {
                 EnumerationDefinition enumeration = Configuration.GetEnumeration(definition.Enum);

@@ -47,7 +47,7 @@ namespace DTMASDXXXX.Tests.UserInterface
         private DpiList<WriteResult> Write(OperationMode mode, string name, object value)
         {
             DpiList<WriteResult> results = null;
-            _Device.Write(new OperationContext { OperationMode = mode }, new DpiList<WriteSpecifier>(new WriteSpecifier(name, new DataValue(DataType.String, value))), r => results = r, null, null).AsyncWaitHandle.WaitOne();
+            _Device.Write(new OperationContext { OperationMode = mode }, new DpiList<WriteSpecifier>(new WriteSpecifier(name, new DataValue(DataType.String, value))), r => results = r, null, null).AsyncWaitHandle.WaitOne(10000);
             return results;
         }
 
@@ -63,10 +63,37 @@ namespace DTMASDXXXX.Tests.UserInterface
             Assert.False(Write(OperationMode.Online, "Tag", "XYZ")[0].IsStatusBad());
             Assert.Equal("XYZ", _Frame.Device.Values["Tag"]);
             Assert.True(Write(OperationMode.Online, "privitec_deadzone", "1500")[0].IsStatusBad());
+            Assert.True(Write(OperationMode.Online, "privitec_dgain", "-")[0].IsStatusBad());
 
             Assert.False(Write(OperationMode.Offline, "Tag", "OFFLINE")[0].IsStatusBad());
             Assert.Equal("OFFLINE", Read(OperationMode.Offline, "Tag")[0].GetValue());
             Assert.Equal("XYZ", _Frame.Device.Values["Tag"]);
+        }
+
+        [Fact]
+        public void AnApplyWritesTheNumbersAndReportsTheTextThatIsNoNumberAsRefusedAndStillHot()
+        {
+            _Frame.Run(new[] { "online" });
+            float dgain = System.Convert.ToSingle(_Frame.Device.Values["privitec_dgain"]);
+            WidgetController controller = new WidgetController(_Device, _Device.Logger) { Definition = _Device.UIConfiguration.GetWidgetDefinition("ParameterList") };
+            controller.Initialize();
+            foreach ((string pgain, string wrong) in new[] { ("3.5", "-"), ("4.5", "1a") })
+            {
+                string[] names = { "privitec_pgain", "privitec_dgain", "privitec_pst_cmd" };
+                string[] typed = { pgain, wrong, "." };
+                for (int i = 0; i < names.Length; i++) ((uDPI.Data.DataItem)controller.GetOrCreateBindableDataItem(names[i])).SetUserChangedValue(typed[i]);
+                DpiList<WriteResult> results = null;
+                using (System.Threading.ManualResetEvent done = new System.Threading.ManualResetEvent(false))
+                {
+                    controller.WriteHotItemsAsync(Priorities.High, r => { results = r; done.Set(); });
+                    Assert.True(done.WaitOne(10000));
+                }
+                controller.ClearHotItems(results);
+                Assert.Equal(new[] { false, true, true }, System.Array.ConvertAll(names, n => results.Find(r => r.Name == n).IsStatusBad()));
+                Assert.All(results.FindAll(r => r.IsStatusBad()), r => Assert.Contains(" is not a value of type ", r.DiagnosticInfo.ErrorText.Text));
+                Assert.Equal(new[] { false, true, true }, System.Array.ConvertAll(names, n => controller.GetItem(n).IsHot));
+                Assert.Equal((float.Parse(pgain, System.Globalization.CultureInfo.InvariantCulture), dgain), (System.Convert.ToSingle(_Frame.Device.Values[names[0]]), System.Convert.ToSingle(_Frame.Device.Values[names[1]])));
+            }
         }
 
         [Fact]
