@@ -336,20 +336,10 @@ namespace uDPI.UI
         public WriteSpecifier GetItemValue(string name)
         {
             DataItem item = GetItem(name) as DataItem;
-            return item == null ? null : new WriteSpecifier(name, Value(item));
-        }
-
-        /// <summary>The item's value in its type; text that doesn't convert goes as it stands, for the device to refuse.</summary>
-        private static DataTypes.DataValues.DataValue Value(DataItem item)
-        {
-            try
-            {
-                return DataTypes.DataValues.DataValue.GetDataValue(Type(item), item.Value);
-            }
-            catch (Exception e) when (e is FormatException || e is OverflowException)
-            {
-                return new DataTypes.DataValues.DataValue(Type(item), item.Value);
-            }
+            if (item == null) return null;
+            // Text that doesn't convert to the item's type goes as it stands, for the device to refuse.
+            DataTypes.DataValues.DataValue value;
+            return new WriteSpecifier(name, DataTypes.DataValues.DataValue.TryGetDataValue(Type(item), item.Value, out value) ? value : new DataTypes.DataValues.DataValue(Type(item), item.Value));
         }
 
         private static DataTypes.DataValues.DataType Type(DataItem item)

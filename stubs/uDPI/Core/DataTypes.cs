@@ -268,6 +268,21 @@ namespace uDPI.DataTypes.DataValues
             }
         }
 
+        /// <summary>Converts as GetDataValue does; false for a value that doesn't convert to the type (text that isn't a number, or too big).</summary>
+        public static bool TryGetDataValue(DataType dataType, object value, out DataValue result)
+        {
+            try
+            {
+                result = GetDataValue(dataType, value);
+                return true;
+            }
+            catch (Exception e) when (e is FormatException || e is OverflowException)
+            {
+                result = null;
+                return false;
+            }
+        }
+
         public override string ToString()
         {
             return Value == null ? string.Empty : Convert.ToString(Value, CultureInfo.InvariantCulture);

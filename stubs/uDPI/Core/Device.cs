@@ -442,11 +442,8 @@ namespace uDPI.Device
             {
                 return "No value for " + specifier.Name;
             }
-            try
-            {
-                DataValue.GetDataValue(DPIUtility.GetDataType(definition.DataType), value);
-            }
-            catch (Exception e) when (e is FormatException || e is OverflowException)
+            DataValue typed;
+            if (!DataValue.TryGetDataValue(DPIUtility.GetDataType(definition.DataType), value, out typed))
             {
                 return string.Format(CultureInfo.InvariantCulture, "{0} is not a value of type {1}", value, definition.DataType);
             }
