@@ -961,11 +961,11 @@ namespace DeviceASDXXXX.Controls
 
                     this._CurrentIndex++;
                 }
-                else
+                else if (this._CurrentIndex >= _DataSize)
                 {
-                    // Taken when the buffer is full, and also when DataItem or its DeviceValue is
-                    // null. Either way the oldest sample is dropped and the last parsed _Data is
-                    // appended with the next timestamp, so _CurrentIndex does not change here.
+                    // Taken when the buffer is full. The oldest sample is dropped and the last
+                    // parsed _Data is appended with the next timestamp, so _CurrentIndex does not
+                    // change here.
                     this.ShiftData(this._DataSeriesA, this._Data);
                     this.ShiftData(this._TimeStamps, this._NextDataTime);
                 }
