@@ -289,7 +289,7 @@ namespace DeviceASDXXXX.Controls
                     double TimeTableSV = Start + RisingSlope * (SV - From);
                     // Clamped to End so a reading after the ramp's end is compared with End, not
                     // with a value past it. With one hold End is NaN and no clamp applies.
-                    AddReading(Rising, _SvDifferencesRising, Sample, double.IsNaN(End) ? TimeTableSV : Math.Min(End, TimeTableSV), result);
+                    AddReading(Rising, _SvDifferencesRising, Sample, double.IsNaN(End) ? TimeTableSV : (End >= Start ? Math.Min(End, TimeTableSV) : Math.Max(End, TimeTableSV)), result);
                 }
             }
 
@@ -309,9 +309,9 @@ namespace DeviceASDXXXX.Controls
                 // The falling ramp mirrors the rising one at the same rate from End. Example: End
                 // 90 %, slope 1 %/s, start at 120 s: 130 s gives 80 %.
                 double TimeTableSV = End - RisingSlope * (SV - From);
-                // Clamped at Start for readings taken after the falling ramp has reached its lower
+                // Clamped at Start for readings taken after the falling ramp has reached its far
                 // end.
-                AddReading(Falling, _SvDifferencesFalling, Sample, Math.Max(Start, TimeTableSV), result);
+                AddReading(Falling, _SvDifferencesFalling, Sample, End >= Start ? Math.Max(Start, TimeTableSV) : Math.Min(Start, TimeTableSV), result);
             }
         }
 
