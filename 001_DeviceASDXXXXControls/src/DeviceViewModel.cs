@@ -567,7 +567,7 @@ namespace DeviceASDXXXX.Controls
                     imageSource.BeginInit();
                     // Freeze makes the image immutable so it can be shared across threads. Null is
                     // returned when there is no package or no stream.
-                    imageSource.CacheOption = BitmapCacheOption.None;
+                    imageSource.CacheOption = BitmapCacheOption.OnLoad;
                     imageSource.StreamSource = stream;
                     imageSource.EndInit();
                     imageSource.Freeze();
@@ -853,7 +853,7 @@ namespace DeviceASDXXXX.Controls
             if (_WidgetStack.Count == 0 || _WidgetStack.Peek() is Overlay)
             {
                 SelectedPopupLanucher = null;
-                this.DeviceViewEnabled = true;
+                this.DeviceViewEnabled = SelectedMethodLanucher == null;
             }
             else
             {
