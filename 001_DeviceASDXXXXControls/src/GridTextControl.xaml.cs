@@ -374,7 +374,7 @@ namespace DeviceASDXXXX.Controls
                         }
                         else if (String.IsNullOrEmpty(txtblk_Text.Text) && DataItem.DeviceValue != null)
                         {
-                            if (DataItem.Definition.DataType != "String" || DataItem.Definition.DataType != "Packed")
+                            if (DataItem.Definition.DataType != "String" && DataItem.Definition.DataType != "Packed")
                             {
                                 DataItem.SetUserValue(DataItem.DeviceValue);
                                 DataItem.IsHot = false;
@@ -641,7 +641,7 @@ namespace DeviceASDXXXX.Controls
             {
                 txtblk_Text.ToolTip = Controller.ResourceProvider.GetString(Definition.Description);
             }
-            else if (!string.IsNullOrEmpty(DataItem.Definition.Description))
+            else if (Controller != null && Controller.ResourceProvider != null && !string.IsNullOrEmpty(DataItem.Definition.Description))
             {
                 txtblk_Text.ToolTip = Controller.ResourceProvider.GetString(DataItem.Definition.Description);
             }
@@ -1231,10 +1231,10 @@ namespace DeviceASDXXXX.Controls
                     value = ulValue;
                     break;
 
-                // UInt8 is parsed as uint, so values above 255 still convert.
+                // UInt8 is parsed as uint and limited to values up to 255.
                 case "UInt8":
                     uint uiValue;
-                    isValid = uint.TryParse(sourceData.ToString(), out uiValue);
+                    isValid = uint.TryParse(sourceData.ToString(), out uiValue) && uiValue <= byte.MaxValue;
                     if (!isValid)
                     {
                         break;

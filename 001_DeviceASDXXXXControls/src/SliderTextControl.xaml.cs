@@ -1311,10 +1311,10 @@ namespace DeviceASDXXXX.Controls
 
                     value = retValueUInt64;
                     break;
-                // UInt8 is parsed as UInt32, so only the "Byte" case limits the range to 0–255.
+                // UInt8 is parsed as UInt32 and limited to 0–255, as the "Byte" case is.
                 case "UInt8":
                     UInt32 retValue;
-                    result = UInt32.TryParse(sourceData.ToString(), out retValue);
+                    result = UInt32.TryParse(sourceData.ToString(), out retValue) && retValue <= byte.MaxValue;
                     if (!result)
                     {
                         break;
