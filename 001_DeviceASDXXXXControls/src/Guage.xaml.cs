@@ -165,6 +165,10 @@ namespace DeviceASDXXXX.Controls
             {
                 GuageText.CurrentValue = currentValue;
                 GuageText.UpdateLayout();
+                // If the new value equals the shown value, or is zero, the shown value is raised by
+                // 0.00001. Otherwise it is left as it is.
+                GuageText.CurrentValue = (currentValue != GuageText.CurrentValue && currentValue != 0) ? GuageText.CurrentValue : GuageText.CurrentValue += 0.00001;
+                GuageText.UpdateLayout();
             }
             else
             {
@@ -172,13 +176,10 @@ namespace DeviceASDXXXX.Controls
                 {
                     GuageText.CurrentValue = currentValue;
                     GuageText.UpdateLayout();
+                    GuageText.CurrentValue = (currentValue != GuageText.CurrentValue && currentValue != 0) ? GuageText.CurrentValue : GuageText.CurrentValue += 0.00001;
+                    GuageText.UpdateLayout();
                 }));
             }
-
-            // If the new value equals the shown value, or is zero, the shown value is raised by
-            // 0.00001. Otherwise it is left as it is.
-            GuageText.CurrentValue = (currentValue != GuageText.CurrentValue && currentValue != 0) ? GuageText.CurrentValue : GuageText.CurrentValue += 0.00001;
-            GuageText.UpdateLayout();
         }
         
         /// <summary>
@@ -333,6 +334,8 @@ namespace DeviceASDXXXX.Controls
                 if ((lowerLimitD >= upperLimitD) || double.IsInfinity(lowerLimitD) || double.IsInfinity(upperLimitD))
                 {
                     SetMinimumGaugeRange();
+                    _OldLowerLimit = float.NaN;
+                    _OldUpperLimit = float.NaN;
                     return;
                 }
 
