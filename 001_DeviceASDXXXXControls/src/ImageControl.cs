@@ -343,7 +343,7 @@ namespace DeviceASDXXXX.Controls
                 if (steam != null)
                 {
                     // for Bitmap frame
-                    Source = BitmapFrame.Create(steam);
+                    Source = BitmapFrame.Create(steam, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
                     steam.Close();
                 }
                 else

@@ -372,7 +372,7 @@ namespace DeviceASDXXXX.Controls
             {
                 if (imageSourceStream != null)
                 {
-                    _Icon = BitmapFrame.Create(imageSourceStream);
+                    _Icon = BitmapFrame.Create(imageSourceStream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
                     imageSourceStream.Close();
                 }
                 else
