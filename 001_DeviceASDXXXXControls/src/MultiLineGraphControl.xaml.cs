@@ -482,7 +482,7 @@ namespace DeviceASDXXXX.Controls
 
                 _Layer.setLineWidth(2);
                 // Fixed y scale from 0 to 110 in steps of 10.
-                _XYChart.yAxis().setDateScale(0, 110, 10);
+                _XYChart.yAxis().setLinearScale(0, 110, 10);
                 // Series A, the output pressure, supplies the x values, so series B is plotted
                 // against pressure rather than against time. This matches the axis titles below:
                 // travel in percent on y and output in bar on x.

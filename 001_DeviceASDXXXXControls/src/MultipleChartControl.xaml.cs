@@ -357,7 +357,7 @@ namespace DeviceASDXXXX.Controls
                     // values stored multiplied by 13.75.
                     Axis Y2Axis = _XYChart.addAxis(Chart.Left, 50);
                     Y2Axis.setTitle(this.Controller.ResourceProvider.GetString("Out1_Pressure_label") + " bar", "Arial Bold", 10);
-                    Y2Axis.setDateScale(0, 8, 1);
+                    Y2Axis.setLinearScale(0, 8, 1);
                     Y2Axis.setTitlePos(Chart.Right, -38);
 
                     // TrackLineLabel recognises this series by the same localized name to undo the
@@ -853,7 +853,7 @@ namespace DeviceASDXXXX.Controls
                 Array.Clear(_DataSeriesA, 0, _CurrentIndexA);
                 Array.Clear(_DataSeriesB, 0, _CurrentIndexB);
                 Array.Clear(_DataSeriesC, 0, _CurrentIndexC);
-                Array.Clear(_TimeStamps, 0, _CurrentIndexA);
+                Array.Clear(_TimeStamps, 0, Math.Min(_CurrentIndexA, _TimeStamps.Length));
                 if (_DataSeriesD != null)
                 {
                     Array.Clear(_DataSeriesD, 0, _CurrentIndexD);

@@ -187,7 +187,7 @@ namespace ChartDirector
         public readonly List<double[]> Zones = new List<double[]>();
 
         public void setLinearScale(double lower, double upper) { Min = lower; Max = upper; }
-        public void setDateScale(double lower, double upper, double tick) { Min = lower; Max = upper; }
+        public void setLinearScale(double lower, double upper, double tick) { setLinearScale(lower, upper); }
         public void setDateScale(DateTime lower, DateTime upper) { Min = ChartDirector.Chart.ToChartTime(lower); Max = ChartDirector.Chart.ToChartTime(upper); }
         public void setDateScale2(DateTime lower, DateTime upper, string[] labels) { setDateScale(lower, upper); }
         public void setTitle(string text, string font = "", double fontSize = 8, int fontColor = 0) { Title = text; }
