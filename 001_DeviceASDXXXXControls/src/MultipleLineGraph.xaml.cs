@@ -262,7 +262,7 @@ namespace DeviceASDXXXX.Controls
             };
             if (Controller == null || Controller.ResourceProvider == null)
             {
-                _Log.Error(String.Format("MultipleLineGraph :: LoadToolbarToolTips : Failed to Load ToolBar ToolTips. Controller {0} or ResourceProvider is Null", Controller.Name), LogType.FileOnly);
+                _Log.Error(String.Format("MultipleLineGraph :: LoadToolbarToolTips : Failed to Load ToolBar ToolTips. Controller {0} or ResourceProvider is Null", Controller != null ? Controller.Name : null), LogType.FileOnly);
                 return;
             }
             toolTip1.SetToolTip(handBtn, Controller.ResourceProvider.GetString("res_HandPan"));
@@ -537,7 +537,7 @@ namespace DeviceASDXXXX.Controls
             _Layer.setXData(_ViewPortTimeStamps);
             if (Controller == null || Controller.ResourceProvider == null)
             {
-                _Log.Error(String.Format("MultiLineChart:: DrawChart : Failed to draw chart for Controller {0}. Controller or Resource Provider isNull", Controller.Name), LogType.FileOnly);
+                _Log.Error(String.Format("MultiLineChart:: DrawChart : Failed to draw chart for Controller {0}. Controller or Resource Provider isNull", Controller != null ? Controller.Name : null), LogType.FileOnly);
                 return;
             }
             _Layer.addDataSet(_ViewPortDataSeriesA, 0x4682b4, Controller.ResourceProvider.GetString(DataItem.Definition.Label));
@@ -1142,20 +1142,20 @@ namespace DeviceASDXXXX.Controls
                         // the same time slot instead of skipping it.
                         return;
                     }
-                    // A sample is stored only when all three source values are non-null and parse
-                    // as double. If any of them is missing, the call returns and nothing is
-                    // recorded for this second.
-                    if (FirstSourceDataItemValue == null || !double.TryParse(FirstSourceDataItemValue.ToString(), out _FirstValue))
+                    // A source value that is present must parse as double; otherwise the call
+                    // returns and nothing is recorded for this second. A missing source value
+                    // keeps the last parsed one for that channel.
+                    if (FirstSourceDataItemValue != null && !double.TryParse(FirstSourceDataItemValue.ToString(), out _FirstValue))
                     {
                         _Log.Error(String.Format("MultipleLineGraph::OnDataItemRead: Data Timer event failed. DataItem {0} value {1} is not able to convert to double type", DataItem.Name, _FirstSourceDataItemValue), LogType.FileOnly);
                         return;
                     }
-                    if (SecondSourceDataItemValue == null || !double.TryParse(SecondSourceDataItemValue.ToString(), out _SecondValue))
+                    if (SecondSourceDataItemValue != null && !double.TryParse(SecondSourceDataItemValue.ToString(), out _SecondValue))
                     {
                         _Log.Error(String.Format("MultipleLineGraph::OnDataItemRead: Data Timer event failed. DataItem {0} value {1} is not able to convert to double type", DataItem.Name, _SecondSourceDataItemValue), LogType.FileOnly);
                         return;
                     }
-                    if (ThirdSourceDataItemValue == null || !double.TryParse(ThirdSourceDataItemValue.ToString(), out _ThirdValue))
+                    if (ThirdSourceDataItemValue != null && !double.TryParse(ThirdSourceDataItemValue.ToString(), out _ThirdValue))
                     {
                         _Log.Error(String.Format("MultipleLineGraph::OnDataItemRead: Data Timer event failed. DataItem {0} value {1} is not able to convert to double type", DataItem.Name, _ThirdSourceDataItemValue), LogType.FileOnly);
                         return;
