@@ -463,7 +463,7 @@ namespace DeviceASDXXXX.Controls
                 }
                 _NoOfWidgetsBeingWritten--;
                 widget.Controller.HandleErrorWarningMessages(writeResponse);
-                if (Dispatcher.CurrentDispatcher.CheckAccess())
+                if (Dispatcher.CheckAccess())
                 {
                     if (!widget.IsDirty && _SelectedLauncher != null)
                     {
@@ -473,7 +473,7 @@ namespace DeviceASDXXXX.Controls
                 }
                 else
                 {
-                    Dispatcher.CurrentDispatcher.BeginInvoke(
+                    Dispatcher.BeginInvoke(
                        new Action(() =>
                        {
                            if (!widget.IsDirty && _SelectedLauncher != null)
@@ -485,7 +485,7 @@ namespace DeviceASDXXXX.Controls
                 }
                 if(_IsCloseRequestFired && _NoOfWidgetsBeingWritten == 0)
                 {
-                    _CloseOverlay?.Invoke();
+                    Dispatcher.BeginInvoke(new Action(() => _CloseOverlay?.Invoke()));
                 }
                 if (widget != null && widget.Controller != null)
                 {
@@ -572,7 +572,7 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            if (Dispatcher.CurrentDispatcher.CheckAccess())
+            if (Dispatcher.CheckAccess())
             {
                 if (_SelectedLauncher != null)
                 {
@@ -600,7 +600,7 @@ namespace DeviceASDXXXX.Controls
             }
             else
             {
-                Dispatcher.CurrentDispatcher.BeginInvoke(
+                Dispatcher.BeginInvoke(
                    new Action(() =>
                    {
                        this.SetButtonEnableStatus();
