@@ -447,8 +447,8 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            // FDADeviceConfiguration is not null-checked here, unlike in SetTooltip.
-            VariableDefinition om = Device.FDADeviceConfiguration.GetVariableDefinition(Definition.Name);
+            // When FDADeviceConfiguration is null, no variable is found and the definition's label is used.
+            VariableDefinition om = Device.FDADeviceConfiguration != null ? Device.FDADeviceConfiguration.GetVariableDefinition(Definition.Name) : null;
 
             // For labels the order is the reverse of tooltips: the variable's label wins, and the
             // definition's label is the fallback.
