@@ -124,10 +124,8 @@ namespace DeviceASDXXXX.Controls
         /// <param name="e"></param>
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
-            // This holds whether the most recent key pressed was a Ctrl key itself. Any other key
-            // clears it.
-            IsControlKeyDown = Key.LeftCtrl == e.Key
-                               || Key.RightCtrl == e.Key;
+            // This holds whether Ctrl is held while the key is pressed.
+            IsControlKeyDown = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
             if (IsControlKeyDown && Key.V == e.Key)
             {
                 OnDataChanged();

@@ -122,7 +122,7 @@ namespace DeviceASDXXXX.Controls
         private void OnKeyDown(object sender, KeyEventArgs e)
         {
             //Set the control key flag if control key is pressed
-            this.IsControlKeyDown = (Key.LeftCtrl == e.Key || Key.RightCtrl == e.Key);
+            this.IsControlKeyDown = (Keyboard.Modifiers & ModifierKeys.Control) == ModifierKeys.Control;
 
             //Is "V" key pressed while control key is pressed
             if (this.IsControlKeyDown && Key.V == e.Key)
@@ -395,7 +395,7 @@ namespace DeviceASDXXXX.Controls
                         }
                         else if (string.IsNullOrEmpty(this.txtblk_Text.Text) && this.DataItem.DeviceValue != null)
                         {
-                            if (this.DataItem.Definition.DataType != "String" || this.DataItem.Definition.DataType != "Packed")
+                            if (this.DataItem.Definition.DataType != "String" && this.DataItem.Definition.DataType != "Packed")
                             {
                                 // A field left blank while a device value exists reverts to that
                                 // device value and drops the pending edit.
@@ -705,7 +705,7 @@ namespace DeviceASDXXXX.Controls
             {
                 this.txtblk_Text.ToolTip = this.Controller.ResourceProvider.GetString(Definition.Description);
             }
-            else if (!string.IsNullOrEmpty(this.DataItem.Definition.Description))
+            else if (this.Controller != null && this.Controller.ResourceProvider != null && !string.IsNullOrEmpty(this.DataItem.Definition.Description))
             {
                 this.txtblk_Text.ToolTip = this.Controller.ResourceProvider.GetString(this.DataItem.Definition.Description);
             }
@@ -1382,7 +1382,7 @@ namespace DeviceASDXXXX.Controls
                     this.DataItem.PropertyChanged -= this.OnTextDataItemPropertyChanged;
                 }
 
-                if (this.Device.ResourceProvider != null)
+                if (this.Device != null && this.Device.ResourceProvider != null)
                 {
                     this.Device.ResourceProvider.LanguageChanged -= OnLanguageChanged;
                 }
