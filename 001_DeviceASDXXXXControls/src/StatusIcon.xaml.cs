@@ -83,7 +83,7 @@ namespace DeviceASDXXXX.Controls
             {
                 // Only a data item stored as "Dynamic" whose control definition is also dynamic is
                 // reported as not available; every other case is reported as disconnected.
-                if (DataItem.Definition.StorageType == "Dynamic" && Definition.IsDynamic)
+                if (DataItem.Definition != null && DataItem.Definition.StorageType == "Dynamic" && Definition.IsDynamic)
                 {
                     DataItem.Status = IOStatus.NotAvailable;
                 }
@@ -111,9 +111,16 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            // This reads only the control's own label, so a control whose label came from the data
-            // item definition at start-up gets a different string after a language change.
-            CheckBoxText.Content = Device.ResourceProvider.GetString(Definition.Label);
+            // The label is resolved the same way as at start-up: the control's own label first,
+            // otherwise the label of the data item definition.
+            if (!string.IsNullOrEmpty(Definition.Label))
+            {
+                CheckBoxText.Content = Device.ResourceProvider.GetString(Definition.Label);
+            }
+            else if (DataItem != null && DataItem.Definition != null)
+            {
+                CheckBoxText.Content = Device.ResourceProvider.GetString(DataItem.Definition.Label);
+            }
         }
 
         protected override void OnDataItemPropertyChanged(object sender, PropertyChangedEventArgs e)
