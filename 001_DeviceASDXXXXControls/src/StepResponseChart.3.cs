@@ -73,7 +73,7 @@ namespace DeviceASDXXXX.Controls
             // 40+220+130+130+130 = 650, none = 400. The two-test layout narrows the item and
             // current columns to keep the table near 800.
             double[] widths;
-            if (compared.Count == 2)
+            if (compared.Count >= 2)
             {
                 widths = new double[] { 40, 200, 120, 115, 105, 115, 105 };
             }
@@ -89,6 +89,10 @@ namespace DeviceASDXXXX.Controls
             foreach (double width in widths)
             {
                 _MetricsGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = new System.Windows.GridLength(width) }); //0 "No.", 1 item, 現行値, [比較値, 差]
+            }
+            for (int column = widths.Length; column < 3 + (2 * compared.Count); column++)
+            {
+                _MetricsGrid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition() { Width = System.Windows.GridLength.Auto });
             }
             // comparedValues[index][row] is read with the row count of the current list, so every
             // list from GetTableValues must have at least as many entries, in the same order.
