@@ -124,9 +124,13 @@ namespace DeviceASDXXXX.Controls
 			{
 				return;
 			}
-			// This clears the wait that OnRepeatTimer set before ExecuteEvent, which tells the
-			// timer the device accepted the start.
+			// This clears the wait that OnRepeatTimer set before ExecuteEvent and stops the
+			// timer, since the device accepted the start.
 			_RepeatAwaitingStart = false;
+			if (_RepeatTimer != null)
+			{
+				_RepeatTimer.Stop();
+			}
 			if (!_RepeatActive)
 			{
 				// The count is captured only once, on the first run, and clamped to 1..99. Later
