@@ -39,8 +39,8 @@ namespace DeviceASDXXXX.Controls
         {
             get
             { return _Enabled; }
-            // Only the backing field changes here. The grid's IsEnabled is taken from the layout
-            // in Initialize.
+            // Sets the backing field and the grid's IsEnabled on the UI thread. Initialize also
+            // sets IsEnabled from the layout.
             set
             {
                 if (!this.Dispatcher.CheckAccess())
@@ -48,10 +48,12 @@ namespace DeviceASDXXXX.Controls
                     Dispatcher.Invoke(new Action(() =>
                     {
                         _Enabled = value;
+                        this.IsEnabled = value;
                     }));
                     return;
                 }
                 _Enabled = value;
+                this.IsEnabled = value;
             }
         }
         public bool Visible
