@@ -306,6 +306,12 @@ namespace DTMASDXXXX.BL
 				{
 					// Read again just before the write so that a failed read stops the chain
 					// before anything is written.
+					if (!_IsOpen)
+					{
+						_Log.Info("DeadZoneSettingMediator :: WriteDeadZone : Window closed, nothing written", LogType.FileLog);
+						Finish(false);
+						return;
+					}
 					double before = GetDeadZone(readResponse);
 					string sensitivity = GetText(readResponse, "privitec_sensitivity_fine");
 					byte sensitivityValue;
