@@ -399,6 +399,10 @@ namespace DTMASDXXXX.BL
                             // equality check in EnterFixedMode compares against this value.
                             _isFixedModeActive = true;
                             FixedCurrentModeState.SetFixedCurrent(_Device, loopCurrent);
+                            if (!IsFixedCurrentModeSelected())
+                            {
+                                ExitFixedMode();
+                            }
                         }
 
                         _Log.Info(string.Format("FixedCurrentModeMediator :: WriteLoopCurrent : Loop current written {0} mA", loopCurrent));
