@@ -318,12 +318,12 @@ namespace DTMASDXXXX.BL
                         _Log.Error("FullStrokeTestOperation :: ReadFromDevice : ReadResponse is Null");
                         return;
                     }
-                    Double.TryParse(readResponse.Find((R) => R.Name.Equals("SVvalveSValue")).Value.Value.ToString(), out Double svValue);
-                    Double.TryParse(readResponse.Find((R) => R.Name.Equals("PVvalveValue")).Value.Value.ToString(), out Double pvValue);
+                    Double.TryParse(readResponse.Find((R) => R.Name.Equals("SVvalveSValue"))?.Value?.Value?.ToString(), out Double svValue);
+                    Double.TryParse(readResponse.Find((R) => R.Name.Equals("PVvalveValue"))?.Value?.Value?.ToString(), out Double pvValue);
                     _multipleChartControl.GetDataToPlotGraph(pvValue, svValue, xAxisValues);
                     // Only the last read of a step is stored. For example, with a hold time of 5
                     // the 6th callback is the one stored.
-                    if (_storedValues == _holdTime + 1)
+                    if (_storedValues == Math.Floor(_holdTime) + 1)
                     {
                         _svValueItems.Add(svValue);
                         _pvValueItems.Add(pvValue);
@@ -345,6 +345,7 @@ namespace DTMASDXXXX.BL
             {
                 new WriteSpecifier("loopCurrent", new FloatValue(fixedModeValue)),
             };
+            bool isWritten = false;
             IAsyncResult setResult = _widgetController.WriteAsync(new OperationContext() { OperationMode = OperationMode.Online }, writeList,
             (writeResponse) =>
                 {
@@ -354,13 +355,14 @@ namespace DTMASDXXXX.BL
                         return;
                     }
                     WriteResult loopCurrent = writeResponse.Find(x => x.Name.Equals("loopCurrent"));
+                    isWritten = loopCurrent != null && !loopCurrent.IsStatusBad();
 
                 });
 
             if (setResult != null)
                 setResult.AsyncWaitHandle.WaitOne();
 
-            return true;
+            return isWritten;
         }
         #endregion
     }
