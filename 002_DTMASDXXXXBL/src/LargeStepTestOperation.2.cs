@@ -413,7 +413,7 @@ namespace DTMASDXXXX.BL
                 _multipleChartControl.GetDataToPlotGraph(pvValue, svValue, xAxisValues);
                 // Stores only the final read of each step. For example, with a hold time of 10 the
                 // 11th callback is stored and the counter resets.
-                if (_storedValues == _holdTime + 1)
+                if (_storedValues == Math.Floor(_holdTime) + 1)
                 {
                     _svValueItems.Add(svValue);
                     _pvValueItems.Add(pvValue);
