@@ -380,9 +380,9 @@ namespace DTMASDXXXX.BL
                     _multipleChartControl.GetDataToPlotGraph(pvValue, svValue, xAxisValues);
 
                     // _storedValues counts every callback, including null responses. Only the
-                    // reading that brings the count to holdTime + 1 is kept for the table, which
-                    // is normally the last reading of a step.
-                    if(_storedValues == _holdTime + 1)
+                    // reading that brings the count to the whole part of holdTime + 1 is kept for
+                    // the table, which is normally the last reading of a step.
+                    if(_storedValues == Math.Floor(_holdTime) + 1)
                     {
                         _svValueItems.Add(svValue);
                         _pvValueItems.Add(pvValue);
