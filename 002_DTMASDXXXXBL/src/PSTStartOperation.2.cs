@@ -281,7 +281,11 @@ namespace DTMASDXXXX.BL
                     SetIncreasingStartPosition(readValues, limitValue);
                 }
                 else if (Math.Abs(_startPosition - 50) < double.Epsilon)
+                {
+                    // The settle reads hold the start position.
+                    float.TryParse(_startPosition.ToString(CultureInfo.CurrentCulture), out _fixedValue);
                     _isTestCompleted = true;
+                }
 
                 //Step 2 - End Position
                 ReadingValuesContinuously(readValues);
@@ -300,6 +304,8 @@ namespace DTMASDXXXX.BL
                         out _fixedValue);
                     SetDecreasingEndPosition(readValues, _startPosition);
                 }
+                else if (Math.Abs(_startPosition - 50) < double.Epsilon)
+                    float.TryParse(_startPosition.ToString(CultureInfo.CurrentCulture), out _fixedValue);
 
                 //Step 3 - Start/Mid Position -again
                 ReadingValuesContinuously(readValues);

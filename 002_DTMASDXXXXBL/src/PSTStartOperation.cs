@@ -267,7 +267,8 @@ namespace DTMASDXXXX.BL
                 }
                 else if (_startPosition == 50)
                 {
-                    // At exactly 50 neither ramp runs.
+                    // At exactly 50 neither ramp runs, and the settle reads hold the start position.
+                    float.TryParse(_startPosition.ToString(), out _fixedValue);
                     _isTestCompleted = true;
                 }
 
@@ -285,6 +286,10 @@ namespace DTMASDXXXX.BL
                 {
                     float.TryParse((_commandSetLimit - (_iterationCount * _rampTime)).ToString(), out _fixedValue);
                     SetDecreasingEndPosition(readValues, _startPosition);
+                }
+                else if (_startPosition == 50)
+                {
+                    float.TryParse(_startPosition.ToString(), out _fixedValue);
                 }
 
                 ReadingValuesContinuously(readValues);
