@@ -41,6 +41,7 @@ namespace DTMASDXXXX.BL
         /// reset on activate and deactivate.
         /// </summary>
         bool _HasGraphRefreshStarted;
+        private readonly object _TimerLock = new object();
 
         /// <summary>
         /// PVSourceMediator Constructor.
@@ -311,10 +312,17 @@ namespace DTMASDXXXX.BL
                     // after a failed write. Period is the duration in seconds, e.g. 5 gives 5000
                     // ms.
                     int timeInMillisec = _DiagDurationValue * 1000;
-                    _TimerRefresh = new Timer(timeInMillisec);
-                    _TimerRefresh.AutoReset = false;
-                    _TimerRefresh.Elapsed += new ElapsedEventHandler(OnGraphRefresh);
-                    _TimerRefresh.Enabled = true;
+                    lock (_TimerLock)
+                    {
+                        // A timer already armed by another step is kept, so only one stepping chain runs.
+                        if (timeInMillisec > 0 && _TimerRefresh == null)
+                        {
+                            _TimerRefresh = new Timer(timeInMillisec);
+                            _TimerRefresh.AutoReset = false;
+                            _TimerRefresh.Elapsed += new ElapsedEventHandler(OnGraphRefresh);
+                            _TimerRefresh.Enabled = true;
+                        }
+                    }
 
                     if (writeResponse == null)
                     {
@@ -359,14 +367,20 @@ namespace DTMASDXXXX.BL
         /// </summary>
         void OnGraphRefresh(object sender, ElapsedEventArgs e)
         {
-
-            if (_TimerRefresh != null)
+            lock (_TimerLock)
             {
-                _TimerRefresh.AutoReset = false;
-                _TimerRefresh.Stop();
-                _TimerRefresh.Elapsed -= OnGraphRefresh;
-                _TimerRefresh.Dispose();
-                _TimerRefresh = null;
+                if (sender != null && sender != _TimerRefresh)
+                {
+                    return;
+                }
+                if (_TimerRefresh != null)
+                {
+                    _TimerRefresh.AutoReset = false;
+                    _TimerRefresh.Stop();
+                    _TimerRefresh.Elapsed -= OnGraphRefresh;
+                    _TimerRefresh.Dispose();
+                    _TimerRefresh = null;
+                }
             }
 
 
