@@ -592,12 +592,12 @@ namespace DTMASDXXXX.BL
 
                             case "privitec_igain":
                                 double iGainValue = 0;
-                                // Divides by 100 but shows only one decimal, so 125 is shown as
-                                // "1.3". Writing the shown value back would then store 130.
+                                // Divides by 100 and shows two decimals, for example 125 becomes
+                                // "1.25".
                                 if (this.IsConvertionBack100Value(item.Value.Value, out iGainValue))
                                 {
                                     this._WidgetController.SetValue(
-                                        "privitec_igain_local", iGainValue.ToString("0.0"));
+                                        "privitec_igain_local", iGainValue.ToString("0.00"));
                                 }
 
                                 continue;
