@@ -536,7 +536,7 @@ namespace DTMASDXXXX.BL
                             {
                                 continue;
                             }
-                            _WidgetController.SetValue("privitec_igain_local", localIGainValue.ToString("0.0"));
+                            _WidgetController.SetValue("privitec_igain_local", localIGainValue.ToString("0.00"));
                             break;
                         case "privitec_zeroup":
                             double localZeroUp = 0;
