@@ -285,20 +285,26 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private void DrawGraphImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         } // DrawGraphImage
 
         private void DrawHeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         } // DrawHeaderImage
 
         private void HeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         } // HeaderImage
 
         private string GetDeviceInfoValues(string parameterName)
