@@ -166,7 +166,7 @@ namespace DTMASDXXXX.BL
                                 SaveFileDialog dialog = new SaveFileDialog
                                 {
                                     Title = "Save Valve Signature PDF Document",
-                                    DefaultExt = "png",
+                                    DefaultExt = "pdf",
                                     FileName = deviceTag + "_ValveSignature" + _testProfileData["Year"] + "-" + _month + "-" + _day + "_" + _hour + "h-" + _minute + "m-" + _seconds + "s",
                                     Filter = "PDF files(*.pdf) | *.pdf"
                                 };

@@ -131,13 +131,13 @@ namespace DTMASDXXXX.BL
                             // Seconds "9" becomes "09".
                             _month = s1 < 10 ? $"0{_testProfileData["Month"]}" : _testProfileData["Month"].ToString();
                             _day = s2 < 10 ? $"0{_testProfileData["Day"]}" : _testProfileData["Day"].ToString();
-                            _hour = s3 < 10 ? $"0{_testProfileData["Hour"]}" : _testProfileData["Hour"].ToString();
+                            _hour = s3 < 10 && _testProfileData["Hour"].Length < 2 ? $"0{_testProfileData["Hour"]}" : _testProfileData["Hour"].ToString();
                             _minute = s4 < 10 ? $"0{_testProfileData["Minute"]}" : _testProfileData["Minute"].ToString();
                             _seconds = s5 < 10 ? $"0{_testProfileData["Seconds"]}" : _testProfileData["Seconds"].ToString();
                             using (var saveFileDialog = new System.Windows.Forms.SaveFileDialog())
                             {
                                 saveFileDialog.Title = "Save Valve Signature PDF Document";
-                                saveFileDialog.DefaultExt = "png";
+                                saveFileDialog.DefaultExt = "pdf";
                                 // With month 3 and second 9 the name contains "-03-" and "09s". A
                                 // missing tag leaves the name starting with "_ParialStrokeTest".
                                 saveFileDialog.FileName = $@"{tagValue}_ParialStrokeTest" + _testProfileData["Year"] + "-" + _month.ToString() + "-" + _day.ToString() + "_" + _hour + "h-" + _minute + "m-" + _seconds + "s";
@@ -239,19 +239,25 @@ namespace DTMASDXXXX.BL
 
         private void DrawGraphImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         }
         private void DrawHeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         }
 
         private void HeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         }
 
         /// <summary>

@@ -128,7 +128,7 @@ namespace DTMASDXXXX.BL
                             using (var saveDialog = new SaveFileDialog
                             {
                                 Title = "Save Valve Signature PDF Document",
-                                DefaultExt = "png",
+                                DefaultExt = "pdf",
                                 FileName = valveTag + "_TraceTest" + "_" + _testProfileData["Year"].ToString() + "-" + _month + "-" + _day + "_" + _hour + "h-" + _minute + "m-" + _seconds + "s",
                                 Filter = "PDF files(*.pdf) | *.pdf"
                             })
