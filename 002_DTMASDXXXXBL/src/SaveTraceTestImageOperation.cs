@@ -227,20 +227,20 @@ namespace DTMASDXXXX.BL
 
         private void DrawGraphImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            var image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (var image = XImage.FromFile(imagePath))
+                graphics.DrawImage(image, x, y, width, height);
         }
 
         private void DrawHeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            var image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (var image = XImage.FromFile(imagePath))
+                graphics.DrawImage(image, x, y, width, height);
         }
 
         private void HeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            var image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (var image = XImage.FromFile(imagePath))
+                graphics.DrawImage(image, x, y, width, height);
         }
 
         private string GetDeviceInfoValues(string parameterName)
