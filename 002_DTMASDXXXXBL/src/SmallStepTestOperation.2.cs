@@ -450,7 +450,7 @@ namespace DTMASDXXXX.BL
                 // A row is captured only on the (hold time + 1)th read callback, which is the last
                 // read of each step. With a hold time of 5, the reads of one step count 1..6, and
                 // the sixth SV/PV pair goes into the table lists before the counter resets.
-                if(_storedValues == _holdTime + 1)
+                if(_storedValues == Math.Floor(_holdTime) + 1)
                 {
                     _svValueItems.Add(_svValueVeriable);
                     _pvValueItems.Add(_pvValueVeriable);
