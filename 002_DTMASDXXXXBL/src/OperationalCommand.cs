@@ -111,7 +111,7 @@ namespace DTMASDXXXX.BL
                 }
             }
 
-            DpiList<uDPI.Core.Parameter> responseParameters = this._Configuration.GetReplyParameters(transaction);
+            this._Responses = this._Configuration.GetReplyParameters(transaction);
 
             // Packing happens after every request value is set, whether it came from a write or
             // from the device.

@@ -120,7 +120,8 @@ namespace DTMASDXXXX.BL
                         }
                     }                    
                 }                
-                DpiList<Parameter> ResponseParameters = _Configuration.GetReplyParameters(transaction);                
+                // Get all the response parameters and update the responses to parse
+                _Responses = _Configuration.GetReplyParameters(transaction);
                 // Pack the write data in to command.
                 return PackData();
             }
