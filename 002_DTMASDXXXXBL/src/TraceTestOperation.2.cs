@@ -138,6 +138,8 @@ namespace DTMASDXXXX.BL
                         // They are enabled again only on completion or stop.
                         ControlEnableOrDisable(false);
                         _fixedValue = _startPositionValue;
+                        _isTestStop = false;
+                        _decidingGraphPlottingArea = 0;
                         ReadAndWriteOperation();
                     }
                 }
@@ -152,8 +154,8 @@ namespace DTMASDXXXX.BL
                 DpiList<ReadSpecifier> readValuesList = new DpiList<ReadSpecifier>();
                 readValuesList.Add(new ReadSpecifier("SVvalveSValue"));
                 readValuesList.Add(new ReadSpecifier("PVvalveValue"));
-                // The ramp runs only while the phase counter is 0. A stopped run leaves it
-                // nonzero, so the next start queues work that does nothing.
+                // The ramp runs only while the phase counter is 0. Execute resets it before
+                // each start, so a stopped run does not block the next one.
                 if (_decidingGraphPlottingArea == 0)
                 {
                     ReadingValuesContinuously(readValuesList);
