@@ -295,6 +295,7 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private void WriteReadValuesUntilHoldStep(float currentValue, DpiList<ReadSpecifier> readResults)
         {
+            _fixedValue = ((currentValue * 16) / 100) + 4;
             for (int i = 0; i < _holdStep; i++)
             {
                 if (StopTestOperation())
@@ -402,6 +403,10 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private void CalculationForGraphPlotted()
         {
+            if (_outOnePressureValues.Count < 11)
+            {
+                return;
+            }
             IDataItem seatingPressure = _widgetController.GetItem("Seating_Pressure");
             seatingPressure.SetValue($"{Math.Round(_outOnePressureValues[10], 2):0.00}");
             FrictionCalculation();
@@ -554,7 +559,7 @@ namespace DTMASDXXXX.BL
             double.TryParse(readResponse.Find(R => R.Name.Equals("out1_pressure"))?.Value.Value.ToString(), out double outOnePressure);
             double.TryParse(readResponse.Find(R => R.Name.Equals("PVvalveValue"))?.Value.Value.ToString(), out double valvePosition);
             _multiLineGraphControl.GetDataToPlotGraph(valvePosition, outOnePressure);
-            if (_valueStore == _holdStep || _isMidValueStore)
+            if ((_isHoldStepValueStore && _valueStore == _holdStep) || _isMidValueStore)
             {
                 _outOnePressureValues.Add(outOnePressure);
                 if (_isHoldStepValueStore)

@@ -493,10 +493,14 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private void CalculationForGraphPlotted()
         {
+            // Needs at least eleven stored samples; with fewer, nothing is calculated. Index 10 is
+            // the closing hold at 1%.
+            if (_outOnePressureValues.Count < 11)
+            {
+                return;
+            }
             // set value for seating pressure
             IDataItem seatingPressure = _widgetController.GetItem("Seating_Pressure");
-            // Needs at least eleven stored samples; with fewer, indexing throws. Index 10 is the
-            // closing hold at 1%.
             seatingPressure.SetValue(string.Format("{0:0.00}", Math.Round(_outOnePressureValues[10], 2)));
             FrictionCalculation();
             SpringRangeCalculation();
@@ -683,7 +687,7 @@ namespace DTMASDXXXX.BL
                     _multiLineGraphControl.GetDataToPlotGraph(postitionerPressureValue, out1PressureValue);
                     // Stores the last read of a hold, or the single read after a 25/50/75% write,
                     // and then clears the matching marker.
-                    if (_valueStore == _holdStep || _isMidValueStore)
+                    if ((_isHoldStepValueStore && _valueStore == _holdStep) || _isMidValueStore)
                     {
                         _outOnePressureValues.Add(out1PressureValue);
                         if (_isHoldStepValueStore)
