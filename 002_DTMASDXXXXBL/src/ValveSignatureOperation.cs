@@ -367,6 +367,7 @@ namespace DTMASDXXXX.BL
         /// <param name="readResults">ReadResults.</param>
         private void WriteReadValuesUntilHoldStep(float currentValue, DpiList<ReadSpecifier> readResults)
         {
+            _fixedValue = ((currentValue * 16) / 100) + 4;
             for (int loopCount = 0; loopCount < _holdStep; loopCount++)
             {
                 //  StopTestOperation will return true only if results are stopped or widget control is non active
