@@ -212,9 +212,11 @@ namespace DTMASDXXXX.UI
                 IDeviceUIView deviceView = _ElementHost.Child as IDeviceUIView;
                 if (deviceView != null)
                 {
-                    // This answer is overwritten by the unload result below. Only
-                    // EndUnloadDeviceUI decides the return value.
                     retValue = deviceView.PrepareToRelease();
+                    if (!retValue)
+                    {
+                        return false;
+                    }
                 }
             }
             // Each unload request gets a fresh Guid.

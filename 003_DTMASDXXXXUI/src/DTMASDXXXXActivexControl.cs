@@ -140,6 +140,10 @@ namespace DTMASDXXXX.UI
                 if (deviceViewControl != null)
                 {
                     result = deviceViewControl.PrepareToRelease();
+                    if (!result)
+                    {
+                        return false;
+                    }
                 }
             }
 
@@ -177,7 +181,7 @@ namespace DTMASDXXXX.UI
                 this._Log = null;
                 this._DtmUIConnector = null;
                 // The model also disposes its own device and the view it created.
-                this._UIDeviceModel.Dispose();
+                this._UIDeviceModel?.Dispose();
                 this._UIDeviceModel = null;
             }
         }
