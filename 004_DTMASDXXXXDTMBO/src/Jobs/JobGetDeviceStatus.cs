@@ -51,6 +51,10 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
             if (_Device == null || _Device.FDADeviceConfiguration == null)
             {
+                deviceStatusConfig.DtmDeviceStatus =
+                    deviceStatusConfig.DtmDeviceStatus.GetDtmDeviceStatus(StatusFlag.Error, BooleanType.True, "Device",
+                        "device or device configuration is not available");
+                _AsyncResult.Complete(deviceStatusConfig);
                 return;
             }
 
