@@ -742,7 +742,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
             VariableDefinition varDefinition = this._Device.FDADeviceConfiguration.GetVariableDefinition(variableDefinition.Unit);
 
             // Fixed units have their text in the configuration, so nothing is read for them.
-            if (!(varDefinition is FixedUnitVariableDefinition))
+            if (varDefinition != null && !(varDefinition is FixedUnitVariableDefinition))
             {
                 if (varDefinition is SpecialUnitVariableDefinition)
                 {
