@@ -63,8 +63,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
         }
 
         /// <summary>
-        /// This constructor leaves device, logger and selection unset, so Execute logs through a
-        /// null logger and fails if it runs on an instance built this way.
+        /// This constructor leaves device, logger and selection unset.
         /// </summary>
         public JobReadDeviceInstanceParameters(Guid jobId, uDTM.Common.JobManager.IJobManager jobManager) : base(jobId, jobManager)
         {
@@ -81,13 +80,15 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
             if (this._Device == null)
             {
-                _Log.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,_Device is null", LogType.FILE);
+                _Log?.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,_Device is null", LogType.FILE);
+                ((uDTM.Common.AsyncOperation<object>)this._AsyncResult).Complete(dtmItemList);
                 return;
             }
 
             if (this._Device.FDADeviceConfiguration == null)
             {
-                _Log.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,FDADeviceConfiguration is null", LogType.FILE);
+                _Log?.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,FDADeviceConfiguration is null", LogType.FILE);
+                ((uDTM.Common.AsyncOperation<object>)this._AsyncResult).Complete(dtmItemList);
                 return;
             }
 
@@ -135,9 +136,9 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             var result = readresults.Find(R => R.IsStatusBad());
 
                             // If there is a bad result, we need to add it to the Item List and return.
-                            if ((result != null) && (result.DiagnosticInfo != null))
+                            if (result != null)
                             {
-                                string statusResult = string.Format("Device return statusCode {0}, Message {1}", result.StatusCode, result.DiagnosticInfo.ErrorText.Text);
+                                string statusResult = string.Format("Device return statusCode {0}, Message {1}", result.StatusCode, result.DiagnosticInfo?.ErrorText.Text);
                                 dtmItemList.DtmItem.Add(DtmItem.GetDtmItem(dtmItemId, new TimeData { Time = timeStamp }, QualityBitsEnum.NonSpecific, LimitBitsEnum.NotLimited, statusResult, ItemErrorDescriptionEnum.OperationAbort));
                                 return;
                             }

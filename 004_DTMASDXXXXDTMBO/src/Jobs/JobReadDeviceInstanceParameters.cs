@@ -77,16 +77,18 @@ namespace DTMASDXXXX.DTMBO.Jobs
             DtmItemList itemList = new DtmItemList();
             itemList.DtmItem = new List<DtmItem>();
 
-            // Both guards return without completing the async operation.
+            // Both guards complete the async operation with an empty list and return.
             if (_Device == null)
             {
-                this._Log.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,_Device is null", LogType.FdtContainer);
+                this._Log?.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,_Device is null", LogType.FdtContainer);
+                (this._AsyncResult as AsyncOperation<object>).Complete(itemList);
                 return;
             }
 
             if (_Device.FDADeviceConfiguration == null)
             {
-                this._Log.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,FDADeviceConfiguration is null", LogType.FdtContainer);
+                this._Log?.Error("JobReadDeviceInstanceParameters:Execute:Failed to get the device instance parameters,FDADeviceConfiguration is null", LogType.FdtContainer);
+                (this._AsyncResult as AsyncOperation<object>).Complete(itemList);
                 return;
             }
 
@@ -108,7 +110,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     if (def == null)
                     {
                         // An unknown item still gets a Bad entry, so it counts toward the
-                        // completion check in the read callback.
+                        // completion check.
                         itemList.DtmItem.Add(DtmItem.GetDtmItem(id,
                             new TimeData { Time = timeStamp },
                             QualityBitsEnum.BadNoSpecificReason,
@@ -116,6 +118,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             "Item not found",
                             ItemErrorDescriptionEnum.NotFound,
                             null));
+                        CompleteIfAllItemsAdded(itemList);
                         continue;
                     }
 
@@ -131,9 +134,9 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     {
                         //Find whether there is any Bad result
                         ReadResult result1 = readresults.Find(R => R.IsStatusBad());
-                        if (result1 != null && result1.DiagnosticInfo != null)
+                        if (result1 != null)
                         {
-                            string errorMsg = string.Format("Device return statusCode {0}, Message {1}", result1.StatusCode, result1.DiagnosticInfo.ErrorText.Text);
+                            string errorMsg = string.Format("Device return statusCode {0}, Message {1}", result1.StatusCode, result1.DiagnosticInfo?.ErrorText.Text);
                             itemList.DtmItem.Add(DtmItem.GetDtmItem(id,
                                                  new TimeData { Time = timeStamp },
                                                  QualityBitsEnum.BadDeviceFailure,
@@ -141,6 +144,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                                                  errorMsg,
                                                  ItemErrorDescriptionEnum.NotFound,
                                                  null));
+                            CompleteIfAllItemsAdded(itemList);
                             return;
                         }
 
@@ -149,6 +153,14 @@ namespace DTMASDXXXX.DTMBO.Jobs
                         ReadResult result2 = readresults.Find(R => R.Name.Equals(def.Name));
                         if (result2 == null)
                         {
+                            itemList.DtmItem.Add(DtmItem.GetDtmItem(id,
+                                                 new TimeData { Time = timeStamp },
+                                                 QualityBitsEnum.BadNoSpecificReason,
+                                                 LimitBitsEnum.None,
+                                                 "Item not found",
+                                                 ItemErrorDescriptionEnum.NotFound,
+                                                 null));
+                            CompleteIfAllItemsAdded(itemList);
                             return;
                         }
 
@@ -189,8 +201,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                                                  variant));
                         }
 
-                        // The operation completes only in the callback whose entry brings the list
-                        // up to the number of selections, Bad and not-found entries included.
+                        // The operation completes when an entry brings the list up to the number
+                        // of selections, Bad and not-found entries included.
                         if (itemList.DtmItem.Count == _DtmSelectionItemIDs.DtmItemSelections.Count)
                         {
                             (this._AsyncResult as AsyncOperation<object>).Complete(itemList);
@@ -201,6 +213,17 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     // selection order.
                     result.AsyncWaitHandle.WaitOne();
                 }
+            }
+        }
+
+        /// <summary>
+        /// Completes the operation once every selection has an entry.
+        /// </summary>
+        private void CompleteIfAllItemsAdded(DtmItemList itemList)
+        {
+            if (itemList.DtmItem.Count == _DtmSelectionItemIDs.DtmItemSelections.Count)
+            {
+                (this._AsyncResult as AsyncOperation<object>).Complete(itemList);
             }
         }
 
