@@ -121,10 +121,10 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             name = dtmVariable.Name;
                             var dataToSet = dtmVariable.Value?.Variant?.StringData;
                             DateTime datetime = DateTime.MinValue;
-                            // The value is written as a short date in the current culture, and the
-                            // time of day is dropped. An unparsable string leaves the value empty.
+                            // The value is written as a date and time in the current culture.
+                            // An unparsable string leaves the value empty.
                             if (DateTime.TryParse(dataToSet.String, out datetime))
-                                value = datetime.ToShortDateString();
+                                value = datetime.ToString();
                             break;
 
                         case FdtDataType.TIME:
