@@ -43,8 +43,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
         }
 
         /// <summary>
-        /// The result is true only if every variable passed the checks; write failures reported by
-        /// the device are logged but do not change it.
+        /// The result is true only if every variable passed the checks and was written.
         /// </summary>
         protected override void Execute()
         {
@@ -75,6 +74,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 this._ErrorCallback.Invoke("Unknown Parameters are Changed");
                 return false;
             }
+
+            bool writeFailed = false;
 
             foreach (DtmVariable dtmVariable in this._DtmVariableCollection)
             {
@@ -169,6 +170,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                         if (result != null)
                         {
+                            writeFailed = true;
                             this._Logger.Error(string.Format("JobSetParameters::SetDtmVariables: Exported Variable {0} failed to write OfflineDatabase", name), LogType.FILE);
                         }
                     });
@@ -179,7 +181,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 }
             }
 
-            return true;
+            return !writeFailed;
         }
 
         /// <summary>

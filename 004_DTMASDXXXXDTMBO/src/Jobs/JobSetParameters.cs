@@ -103,6 +103,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 return false;
             }
 
+            bool writeFailed = false;
             //Write all the dtm variables
             foreach (DtmVariable item in _DtmVariableCollection)
 			{
@@ -180,9 +181,10 @@ namespace DTMASDXXXX.DTMBO.Jobs
                         //Find whether there is any Bad result
                         WriteResult result = writeResponse.Find(W => W.IsStatusBad());
 
-                        // A bad write status is only logged and does not change the return value.
+                        // A bad write status is logged and makes the method return false.
                         if (result != null)
                         {
+                            writeFailed = true;
                             _Logger.Error(string.Format("JobSetParameters::SetDtmVariables: Exported Variable {0} failed to write OfflineDatabase", name), LogType.FdtContainer);
                         }
 
@@ -192,7 +194,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     result1.AsyncWaitHandle.WaitOne();
                 }
 			}
-            return true;
+            return !writeFailed;
         }
 
 
