@@ -115,8 +115,9 @@ namespace DTMASDXXXX.DTMBO.Jobs
             }
             catch (Exception exception)
             {
-                // uploadResult is still true here, so a failed start completes the job as
-                // successful.
+                // A failed start completes the job as unsuccessful.
+                uploadResult = false;
+
                 this._Logger.Exception(string.Format("JobUploadParameter::Execute:Exception occured during the upload operations. Exception Message => {0}", exception.Message), exception, LogType.FILE);
 
                 ((AsyncOperation<object>)(this._AsyncResult)).Complete(uploadResult);
