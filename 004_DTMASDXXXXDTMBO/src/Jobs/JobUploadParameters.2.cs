@@ -108,6 +108,14 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                         return;
                     }
+                    catch (Exception exception)
+                    {
+                        this._Logger.Exception(string.Format("JobUploadParameter::Execute:Exception occured during the upload operations. Exception Message => {0}", exception.Message), exception, LogType.FILE);
+
+                        ((AsyncOperation<object>)(this._AsyncResult)).Complete(false);
+
+                        return;
+                    }
 
                     ((AsyncOperation<object>)(this._AsyncResult)).Complete(uploadResult);
 

@@ -97,12 +97,12 @@ namespace DTMASDXXXX.DTMBO.Jobs
         /// </summary>
         protected override void Execute()
         {
-            // Starts as true, so the catch path below completes the job with true.
-            bool uploadResult = true;
+            // Starts as false, so the catch path below completes the job with false.
+            bool uploadResult = false;
             try
             {
                 // If this throws, the catch below logs the exception and completes the job with
-                // true.
+                // false.
                 ThrowIfCancellationRequested();
 
                 // begin the upload operation
@@ -147,7 +147,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                                                                 try
                                                                 {
                                                                     // Completion uses the device's result unless
-                                                                    // EndUpload reports cancellation.
+                                                                    // EndUpload throws.
                                                                     uploadResult = this._Device.EndUpload(resultCallback);
                                                                 }
                                                                 catch (DpiAsyncOperationCancelledException ex)
@@ -157,6 +157,12 @@ namespace DTMASDXXXX.DTMBO.Jobs
                                                                     this._Logger.Exception($"JobUploadParameter::Execute:Exception occured during the upload operations. Exception Message => {ex.Message}", ex, LogType.FdtContainer);
                                                                     //Cancelled during upload operation
                                                                     (this._AsyncResult as AsyncOperation<object>).Complete(true);
+                                                                    return;
+                                                                }
+                                                                catch (Exception ex)
+                                                                {
+                                                                    this._Logger.Exception($"JobUploadParameter::Execute:Exception occured during the upload operations. Exception Message => {ex.Message}", ex, LogType.FdtContainer);
+                                                                    (this._AsyncResult as AsyncOperation<object>).Complete(false);
                                                                     return;
                                                                 }
                                                                 (_AsyncResult as AsyncOperation<object>).Complete(uploadResult);
