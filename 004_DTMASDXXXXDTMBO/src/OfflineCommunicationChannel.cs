@@ -182,9 +182,9 @@ namespace DTMASDXXXX.DTMBO
                 return null;
             }
             uDPI.DataTypes.DiagnosticInformation diagnosticInformantion = null;
-            if (null != writeResponse.DiagnosticInfo)
+            if (null != writeResponse.DiagnosticInfo && (null != writeResponse.DiagnosticInfo.ErrorText))
             {
-                // Unlike the read path, ErrorText is not checked for null here.
+                // As in the read path, diagnostics are copied only when error text exists.
                 diagnosticInformantion = new uDPI.DataTypes.DiagnosticInformation(new LocalizedText(writeResponse.DiagnosticInfo.ErrorText.Locale, writeResponse.DiagnosticInfo.ErrorText.Text));
             }
 
