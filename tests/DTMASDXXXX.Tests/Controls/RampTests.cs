@@ -23,6 +23,18 @@ namespace DTMASDXXXX.Tests.Controls
         }
 
         [Fact]
+        public void DebOfARampGoingDownFirstMirrorsTheUpwardOne()
+        {
+            StepTestResult r = Records.Ramp(DebAnalysis.TestType);
+            r.Steps.ForEach(s => { s.From = 100 - s.From; s.To = 100 - s.To; });
+            r.Samples.ForEach(s => { s.Target = 100 - s.Target; s.Pv = 100 - s.Pv; });
+            var d = new DebAnalysis(r);
+            Assert.Equal((2.35, 3.0, 1.35), (R(d.ErrorBand), R(d.MaxErrorRising), R(d.MaxErrorFalling)));
+            Assert.Equal((2.35, 15.0, 2.0), (R(d.GapMax), d.GapMaxAt, R(d.GapAverage)));
+            Assert.Equal((-2.0, -1.65, -2.35, 0.0), (R(d.DynamicErrorAverage), R(d.DynamicErrorMax), R(d.DynamicErrorMin), R(d.DynamicLinearity)));
+        }
+
+        [Fact]
         public void DebRepeatsTheCalculationOnTheSvReadFromTheDevice()
         {
             List<SignatureValue> read = new DebAnalysis(Records.Ramp(DebAnalysis.TestType, DebAnalysis.ReadSvCondition, readSvOffset: 0.5)).GetValues();
