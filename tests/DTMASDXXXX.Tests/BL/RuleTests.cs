@@ -63,6 +63,17 @@ namespace DTMASDXXXX.Tests.BL
         }
 
         [Fact]
+        public void GainReadWithHundredthsIsWrittenBackUnchanged()
+        {
+            WidgetController controller = new Bench().Controller;
+            PercentageConverter converter = new PercentageConverter("PercentageConverter", controller, Bench.Log);
+            converter.OnPostReadAction(null, new ReadResultItemsEventArgs(new DpiList<ReadResult>(new ReadResult { Name = "privitec_igain", Value = new DataValue(DataType.Int16, "125") })));
+            DpiList<WriteSpecifier> items = new DpiList<WriteSpecifier>(new WriteSpecifier("privitec_igain_local", new DataValue(DataType.String, controller.GetItem("privitec_igain_local").Value)));
+            converter.OnPreWriteAction(null, new WriteItemsEventArgs(items));
+            Assert.Equal("privitec_igain=125", items.Last().Name + "=" + items.Last().GetValue());
+        }
+
+        [Fact]
         public void UserSetParametersArePrintedOnlyForTheUserSetCharacteristic()
         {
             UserSetParametersPrintFeature feature = new UserSetParametersPrintFeature("UserSetParameters", null, null, Bench.Log);
