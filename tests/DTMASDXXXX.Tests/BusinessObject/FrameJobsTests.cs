@@ -69,6 +69,14 @@ namespace DTMASDXXXX.Tests.BusinessObject
         }
 
         [Fact]
+        public void SetParametersFailsWhenAValueIsOutsideItsLimits()
+        {
+            string[] lines = Run("init", "set-parameters", "privitec_deadzone=2000", "get-parameters");
+            Assert.Contains("set-parameters: False", lines);
+            Assert.Contains("  privitec_deadzone = 50", lines);
+        }
+
+        [Fact]
         public void CompareListsDifferencesUntilUploadTakesTheDeviceValues()
         {
             string[] lines = Run("init", "online", "compare", "upload", "compare", "get-parameters");
