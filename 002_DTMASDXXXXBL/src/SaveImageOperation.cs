@@ -166,7 +166,7 @@ namespace DTMASDXXXX.BL
                                 SaveFileDialog dialog = new SaveFileDialog
                                 {
                                     Title = "Save Valve Signature PDF Document",
-                                    DefaultExt = "png",
+                                    DefaultExt = "pdf",
                                     FileName = deviceTag + "_ValveSignature" + _testProfileData["Year"] + "-" + _month + "-" + _day + "_" + _hour + "h-" + _minute + "m-" + _seconds + "s",
                                     Filter = "PDF files(*.pdf) | *.pdf"
                                 };
@@ -285,20 +285,26 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private void DrawGraphImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         } // DrawGraphImage
 
         private void DrawHeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         } // DrawHeaderImage
 
         private void HeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            XImage image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (XImage image = XImage.FromFile(imagePath))
+            {
+                graphics.DrawImage(image, x, y, width, height);
+            }
         } // HeaderImage
 
         private string GetDeviceInfoValues(string parameterName)

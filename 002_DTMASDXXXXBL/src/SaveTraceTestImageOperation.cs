@@ -128,7 +128,7 @@ namespace DTMASDXXXX.BL
                             using (var saveDialog = new SaveFileDialog
                             {
                                 Title = "Save Valve Signature PDF Document",
-                                DefaultExt = "png",
+                                DefaultExt = "pdf",
                                 FileName = valveTag + "_TraceTest" + "_" + _testProfileData["Year"].ToString() + "-" + _month + "-" + _day + "_" + _hour + "h-" + _minute + "m-" + _seconds + "s",
                                 Filter = "PDF files(*.pdf) | *.pdf"
                             })
@@ -227,20 +227,20 @@ namespace DTMASDXXXX.BL
 
         private void DrawGraphImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            var image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (var image = XImage.FromFile(imagePath))
+                graphics.DrawImage(image, x, y, width, height);
         }
 
         private void DrawHeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            var image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (var image = XImage.FromFile(imagePath))
+                graphics.DrawImage(image, x, y, width, height);
         }
 
         private void HeaderImage(XGraphics graphics, string imagePath, int x, int y, int width, int height)
         {
-            var image = XImage.FromFile(imagePath);
-            graphics.DrawImage(image, x, y, width, height);
+            using (var image = XImage.FromFile(imagePath))
+                graphics.DrawImage(image, x, y, width, height);
         }
 
         private string GetDeviceInfoValues(string parameterName)

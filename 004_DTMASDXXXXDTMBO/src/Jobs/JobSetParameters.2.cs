@@ -43,8 +43,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
         }
 
         /// <summary>
-        /// The result is true only if every variable passed the checks; write failures reported by
-        /// the device are logged but do not change it.
+        /// The result is true only if every variable passed the checks and was written.
         /// </summary>
         protected override void Execute()
         {
@@ -75,6 +74,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 this._ErrorCallback.Invoke("Unknown Parameters are Changed");
                 return false;
             }
+
+            bool writeFailed = false;
 
             foreach (DtmVariable dtmVariable in this._DtmVariableCollection)
             {
@@ -121,10 +122,10 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             name = dtmVariable.Name;
                             var dataToSet = dtmVariable.Value?.Variant?.StringData;
                             DateTime datetime = DateTime.MinValue;
-                            // The value is written as a short date in the current culture, and the
-                            // time of day is dropped. An unparsable string leaves the value empty.
+                            // The value is written as a date and time in the current culture.
+                            // An unparsable string leaves the value empty.
                             if (DateTime.TryParse(dataToSet.String, out datetime))
-                                value = datetime.ToShortDateString();
+                                value = datetime.ToString();
                             break;
 
                         case FdtDataType.TIME:
@@ -169,6 +170,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                         if (result != null)
                         {
+                            writeFailed = true;
                             this._Logger.Error(string.Format("JobSetParameters::SetDtmVariables: Exported Variable {0} failed to write OfflineDatabase", name), LogType.FILE);
                         }
                     });
@@ -179,7 +181,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 }
             }
 
-            return true;
+            return !writeFailed;
         }
 
         /// <summary>
