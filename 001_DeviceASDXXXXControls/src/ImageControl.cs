@@ -337,14 +337,14 @@ namespace DeviceASDXXXX.Controls
             }
          
             // The stream belongs to this method and is disposed when the using block ends.
-            using (var steam = Device.Package.GetFileStream(imageSource))
+            using (var stream = Device.Package.GetFileStream(imageSource))
             {
                 // A missing resource logs an error and keeps the previous image.
-                if (steam != null)
+                if (stream != null)
                 {
                     // for Bitmap frame
-                    Source = BitmapFrame.Create(steam, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
-                    steam.Close();
+                    Source = BitmapFrame.Create(stream, BitmapCreateOptions.None, BitmapCacheOption.OnLoad);
+                    stream.Close();
                 }
                 else
                 {
