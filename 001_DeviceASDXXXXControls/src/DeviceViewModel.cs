@@ -323,7 +323,7 @@ namespace DeviceASDXXXX.Controls
 
         public void LoadHeaderSection(string dtmName, string dtmVersion)
         {
-            IWidgetLauncher widgetLauncher =  new WidgetPlaceHolderControl() as IWidgetLauncher;
+            IWidgetLauncher widgetLauncher =  new WidgetPlaceHolderControl();
             if (widgetLauncher == null)
             {
                 _Log.Error("DeviceView::LoadHeaderSection: widgetLauncher is NULL.", LogType.FileOnly);
@@ -350,7 +350,7 @@ namespace DeviceASDXXXX.Controls
             // attach them twice.
             if (_WidgetSetLauncherMap != null && _WidgetSetLauncherMap.Contains(selectedMenu.Name))
             {
-                widgetSet = _WidgetSetLauncherMap[selectedMenu.Name] as TabControlWidget;
+                widgetSet = _WidgetSetLauncherMap[selectedMenu.Name];
                 widgetSet.Initialize();
                 widgetSet.RefreshTabItems();
             }

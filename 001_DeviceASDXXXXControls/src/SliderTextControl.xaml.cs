@@ -177,7 +177,7 @@ namespace DeviceASDXXXX.Controls
                     {
                         if (mediator != null)
                         {
-                            (mediator as IWidgetMediator).OnPreEditAction(this, new DataItemEventArgs(this.DataItem as IDataItem));
+                            mediator.OnPreEditAction(this, new DataItemEventArgs(this.DataItem as IDataItem));
                         }
                     }
                 }

@@ -653,7 +653,7 @@ namespace DeviceASDXXXX.Controls
 
             foreach (object item in tvItem.Items)
             {
-                TreeViewItem curContainer = (TreeViewItem)tvItem.ItemContainerGenerator.ContainerFromItem(item) as TreeViewItem;
+                TreeViewItem curContainer = (TreeViewItem)tvItem.ItemContainerGenerator.ContainerFromItem(item);
                 if (curContainer != null)
                 {
                     if ((item as MenuDefinitionData).IsFirstInGroup)
@@ -666,7 +666,7 @@ namespace DeviceASDXXXX.Controls
                     {                        
                         foreach (object item1 in curContainer.Items)
                         {
-                            TreeViewItem childContainer = (TreeViewItem)curContainer.ItemContainerGenerator.ContainerFromItem(item1) as TreeViewItem;
+                            TreeViewItem childContainer = (TreeViewItem)curContainer.ItemContainerGenerator.ContainerFromItem(item1);
                             if (childContainer != null)
                             {
                                 if ((item1 as MenuDefinitionData).IsFirstInGroup)
@@ -679,7 +679,7 @@ namespace DeviceASDXXXX.Controls
                                 {
                                     foreach (var item2 in childContainer.Items)
                                     {
-                                        TreeViewItem curContainer2 = (TreeViewItem)childContainer.ItemContainerGenerator.ContainerFromItem(item2) as TreeViewItem;
+                                        TreeViewItem curContainer2 = (TreeViewItem)childContainer.ItemContainerGenerator.ContainerFromItem(item2);
                                         if (curContainer2 != null && (item2 as MenuDefinitionData).IsFirstInGroup)
                                         {
                                             curContainer2.IsSelected = true;
@@ -712,7 +712,7 @@ namespace DeviceASDXXXX.Controls
                     TreeView tv = navigatorBar.Template.FindName("tvNavigation", navigatorBar) as TreeView;
                     if (tv != null)
                     {
-                        TreeViewItem tvItem = ((TreeViewItem)(tv.ItemContainerGenerator.ContainerFromItem(tv.Items.CurrentItem))) as TreeViewItem;
+                        TreeViewItem tvItem = (TreeViewItem)tv.ItemContainerGenerator.ContainerFromItem(tv.Items.CurrentItem);
                         if (tvItem != null)
                         {
                             tvItem.Selected -= OnTreeViewSelected;
