@@ -214,8 +214,7 @@ namespace DTMASDXXXX.UI
 
             // The delegate itself is the async state, so EndLoadDeviceUI can call EndInvoke on the
             // same instance.
-            IAsyncResult loadResult = initializeDevice.BeginInvoke(callBack, initializeDevice);
-            return loadResult;
+            return initializeDevice.BeginInvoke(callBack, initializeDevice);
         }
         public bool EndLoadDeviceUI(IAsyncResult asyncResult)
         {
