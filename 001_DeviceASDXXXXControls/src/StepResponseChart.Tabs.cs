@@ -119,7 +119,7 @@ namespace DeviceASDXXXX.Controls
             });
             // The status text goes back in last, below the page border.
             root.Children.Add(_StatusText);
-            SelectTab(0);
+            SelectTab(TabInputs);
         }
 
         private void SelectTab(int tab)
@@ -139,8 +139,8 @@ namespace DeviceASDXXXX.Controls
             }
             // Leaving the Notes page writes unsaved notes. The first SelectTab(0) writes nothing,
             // because LoadNotes left the flag cleared.
-            if ( tab != 4 ) SaveNotesIfChanged();
-            if ( tab == 1 )
+            if ( tab != TabNotes ) SaveNotesIfChanged();
+            if ( tab == TabGraph )
             {
                 // A collapsed page has no measured size in WPF. The stored height is cleared so
                 // the scheduled resize sets it again now that the graph is visible.
