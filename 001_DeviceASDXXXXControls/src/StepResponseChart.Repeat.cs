@@ -41,13 +41,13 @@ namespace DeviceASDXXXX.Controls
 				FontSize = 14,
 				VerticalContentAlignment = VerticalAlignment.Center,
 				ToolTip = GetString("repeat_count_help", "Number of runs (1 ~ 99). Every completed run is saved and the next run starts at once with the same inputs. Stop ends the repeat; then all runs are shown in one graph.")};
-			for (int count = 1; count <= 99; count++)
+			for (int count = 1; count <= StandaloneFeatures.MaxRepeatCount; count++)
 			{
 				_RepeatComboBox.Items.Add(count.ToString(CultureInfo.InvariantCulture));
 			}
 			// The setting is clamped to 1..99 and turned into an index, e.g. 0 gives index 0 (1
 			// run) and 150 gives index 98 (99 runs).
-			_RepeatComboBox.SelectedIndex = Math.Max(0, Math.Min(99, _RepeatCountSetting) - 1);
+			_RepeatComboBox.SelectedIndex = Math.Max(0, Math.Min(StandaloneFeatures.MaxRepeatCount, _RepeatCountSetting) - 1);
 			_RepeatComboBox.SelectionChanged += delegate
 			{
 				// SelectedIndex is -1 when nothing is selected, and then the setting is left
@@ -135,7 +135,7 @@ namespace DeviceASDXXXX.Controls
 			{
 				// The count is captured only once, on the first run, and clamped to 1..99. Later
 				// combo changes do not affect a running repeat.
-				_RepeatTotal = Math.Max(1, Math.Min(99, _RepeatCountSetting));
+				_RepeatTotal = Math.Max(1, Math.Min(StandaloneFeatures.MaxRepeatCount, _RepeatCountSetting));
 				_RepeatIndex = 1;
 				_RepeatResults.Clear();
 				_RepeatStopAfterRun = false;
