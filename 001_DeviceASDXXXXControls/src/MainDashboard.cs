@@ -403,11 +403,11 @@ namespace DeviceASDXXXX.Controls
             Color color;
             switch (_Values.Ne107State)
             {
-                case 1: icon = "Failure.png"; key = "Failure_label"; defaultText = "Failure"; color = Color.FromRgb(0xE6, 0x00, 0x12); break;
-                case 2: icon = "OutOfSpec.png"; key = "OutOfSpecification_label"; defaultText = "Out of Specification"; color = Color.FromRgb(0xD9, 0x8C, 0x00); break;
-                case 3: icon = "MaintReq.png"; key = "MaintenanceRequired_label"; defaultText = "Maintenance Required"; color = Color.FromRgb(0x1F, 0x5F, 0xBF); break;
-                case 4: icon = "CheckFunction.png"; key = "CheckFunction_label"; defaultText = "Check Function"; color = Color.FromRgb(0xE0, 0x70, 0x20); break;
-                case 5: icon = "GreenCheckmark.png"; key = "Good_label"; defaultText = "Good"; color = Color.FromRgb(0x2E, 0x9E, 0x44); break;
+                case DashboardState.Failure: icon = "Failure.png"; key = "Failure_label"; defaultText = "Failure"; color = Color.FromRgb(0xE6, 0x00, 0x12); break;
+                case DashboardState.OutOfSpecification: icon = "OutOfSpec.png"; key = "OutOfSpecification_label"; defaultText = "Out of Specification"; color = Color.FromRgb(0xD9, 0x8C, 0x00); break;
+                case DashboardState.MaintenanceRequired: icon = "MaintReq.png"; key = "MaintenanceRequired_label"; defaultText = "Maintenance Required"; color = Color.FromRgb(0x1F, 0x5F, 0xBF); break;
+                case DashboardState.CheckFunction: icon = "CheckFunction.png"; key = "CheckFunction_label"; defaultText = "Check Function"; color = Color.FromRgb(0xE0, 0x70, 0x20); break;
+                case DashboardState.Good: icon = "GreenCheckmark.png"; key = "Good_label"; defaultText = "Good"; color = Color.FromRgb(0x2E, 0x9E, 0x44); break;
                 default: icon = null; key = null; defaultText = "-"; color = MutedText; break;
             }
 
@@ -415,12 +415,12 @@ namespace DeviceASDXXXX.Controls
             _Ne107Text.Foreground = new SolidColorBrush(color);
             // Failure through Check Function get a 2 px coloured border. Good and unknown states
             // keep the plain card border.
-            _Ne107Card.BorderBrush = new SolidColorBrush(_Values.Ne107State >= 1 && _Values.Ne107State <= 4 ? color : CardBorder);
-            _Ne107Card.BorderThickness = new Thickness(_Values.Ne107State >= 1 && _Values.Ne107State <= 4 ? 2 : 1);
+            _Ne107Card.BorderBrush = new SolidColorBrush(_Values.Ne107State >= DashboardState.Failure && _Values.Ne107State <= DashboardState.CheckFunction ? color : CardBorder);
+            _Ne107Card.BorderThickness = new Thickness(_Values.Ne107State >= DashboardState.Failure && _Values.Ne107State <= DashboardState.CheckFunction ? 2 : 1);
             if (_Values.ActiveAlerts.Count == 0)
             {
                 // With no alerts, only the Good state says so. Other states leave the line empty.
-                _Ne107Detail.Text = _Values.Ne107State == 5 ? GetString("res_no_active_alert", "No active alert") : string.Empty;
+                _Ne107Detail.Text = _Values.Ne107State == DashboardState.Good ? GetString("res_no_active_alert", "No active alert") : string.Empty;
             }
             else
             {
