@@ -209,19 +209,19 @@ namespace DTMASDXXXX.UI
 
                         if (auditTrailNotification is FunctionStartNotification)
                         {
-                            var variableChangedNotification = auditTrailNotification as FunctionStartNotification;
-                            if (variableChangedNotification == null)
+                            var functionStartNotification = auditTrailNotification as FunctionStartNotification;
+                            if (functionStartNotification == null)
                                 return;
-                            auditTrailFunctionEvent.Display = string.Format("Function Name: {0} & Descriptor: {1}", variableChangedNotification.Name, variableChangedNotification.Descriptor);
+                            auditTrailFunctionEvent.Display = string.Format("Function Name: {0} & Descriptor: {1}", functionStartNotification.Name, functionStartNotification.Descriptor);
                         }
 
                         else if (auditTrailNotification is FunctionEndNotification)
                         {
-                            var variableChangedNotification = auditTrailNotification as FunctionEndNotification;
-                            if (variableChangedNotification == null)
+                            var functionEndNotification = auditTrailNotification as FunctionEndNotification;
+                            if (functionEndNotification == null)
                                 return;
 
-                            auditTrailFunctionEvent.Display = string.Format("Function Name: {0} & Descriptor: {1} & Result {2} & FailureInfo {3}", variableChangedNotification.Name, variableChangedNotification.Descriptor,variableChangedNotification.ExecutionResult,variableChangedNotification.FailureInfo);
+                            auditTrailFunctionEvent.Display = string.Format("Function Name: {0} & Descriptor: {1} & Result {2} & FailureInfo {3}", functionEndNotification.Name, functionEndNotification.Descriptor,functionEndNotification.ExecutionResult,functionEndNotification.FailureInfo);
                         }
 
                         auditTrailEvent.AuditTrailFunctionEvent = auditTrailFunctionEvent;
