@@ -105,7 +105,7 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            VariableDefinition om = Device.FDADeviceConfiguration.GetVariableDefinition(Definition.Name);
+            VariableDefinition variableDefinition = Device.FDADeviceConfiguration.GetVariableDefinition(Definition.Name);
 
             // The definition's own description wins over the variable's description. Both are
             // resource keys resolved through the resource provider.
@@ -113,9 +113,9 @@ namespace DeviceASDXXXX.Controls
             {
                 btn.ToolTip = Controller.ResourceProvider.GetString(Definition.Description);
             }
-            else if (om != null && !String.IsNullOrEmpty(om.Description))
+            else if (variableDefinition != null && !String.IsNullOrEmpty(variableDefinition.Description))
             {
-                btn.ToolTip = Controller.ResourceProvider.GetString(om.Description);
+                btn.ToolTip = Controller.ResourceProvider.GetString(variableDefinition.Description);
             }
             else
             {
@@ -448,13 +448,13 @@ namespace DeviceASDXXXX.Controls
             }
 
             // When FDADeviceConfiguration is null, no variable is found and the definition's label is used.
-            VariableDefinition om = Device.FDADeviceConfiguration != null ? Device.FDADeviceConfiguration.GetVariableDefinition(Definition.Name) : null;
+            VariableDefinition variableDefinition = Device.FDADeviceConfiguration != null ? Device.FDADeviceConfiguration.GetVariableDefinition(Definition.Name) : null;
 
             // For labels the order is the reverse of tooltips: the variable's label wins, and the
             // definition's label is the fallback.
-            if (om != null && !String.IsNullOrEmpty(om.Label))
+            if (variableDefinition != null && !String.IsNullOrEmpty(variableDefinition.Label))
             {
-                btn.Content = Controller.ResourceProvider.GetString(om.Label);
+                btn.Content = Controller.ResourceProvider.GetString(variableDefinition.Label);
             }
             else
             {
