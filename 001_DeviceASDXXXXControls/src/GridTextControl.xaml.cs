@@ -941,8 +941,8 @@ namespace DeviceASDXXXX.Controls
 
             // This pattern needs one or more characters, so an empty string is never accepted by
             // this check alone.
-            Regex asciiOremsg = new Regex(@"^[A-Za-z0-9]+$");
-            if (asciiOremsg.IsMatch(text))
+            Regex alphanumericRegex = new Regex(@"^[A-Za-z0-9]+$");
+            if (alphanumericRegex.IsMatch(text))
             {
                 isValid = false;
             }
@@ -963,8 +963,8 @@ namespace DeviceASDXXXX.Controls
                         // \W together with the ASCII word characters admits every character except
                         // word characters outside A-Z, a-z, 0-9 and "_". Accented letters, for
                         // example, stay rejected.
-                        Regex asciiOremsg1 = new Regex(@"^[a-zA-Z0-9_\s\.\W+]*$");
-                        if (asciiOremsg1.IsMatch(text))
+                        Regex asciiRegex = new Regex(@"^[a-zA-Z0-9_\s\.\W+]*$");
+                        if (asciiRegex.IsMatch(text))
                         {
                             isValid = false;
                         }
