@@ -142,12 +142,12 @@ namespace DTMASDXXXX.UI
                 return;
             }
 
-            IUDtmBOConnector _BOConnector = _UIDeviceModel.GetDtmBOConnector();
+            IUDtmBOConnector boConnector = _UIDeviceModel.GetDtmBOConnector();
 
             //Ouput will be byRef
             int outOperationMode = 2;
             //Get DTM Menu XML as string.
-            string menuXML = _DtmUIConnector.OnActiveXInit(_InvokeID, _FunctionCall, _BOConnector, ref _FdtContainer, ref outOperationMode);
+            string menuXML = _DtmUIConnector.OnActiveXInit(_InvokeID, _FunctionCall, boConnector, ref _FdtContainer, ref outOperationMode);
             if (string.IsNullOrEmpty(menuXML))
             {
                 _Log.Error("DTMASDXXXXActivexControl::Init:Menu not available", LogType.FileOnly);
