@@ -133,11 +133,11 @@ namespace DTMASDXXXX.BL
 
             // True when at least one Command172Items entry in this batch was written with a good
             // status.
-            bool data24062021commandSent = eventArgs.WriteResults.Find(R => Command172Items.Contains(R.Name) && !R.IsStatusBad()) != null;
+            bool command172Written = eventArgs.WriteResults.Find(R => Command172Items.Contains(R.Name) && !R.IsStatusBad()) != null;
             bool sensitivityWritten = eventArgs.WriteResults.Find(R => R.Name.Equals("privitec_sensitivity_fine")) != null;
             // A sensitivity write anywhere in the same batch suppresses the re-send, even if that
             // write had a bad status.
-            if (data24062021commandSent && !sensitivityWritten)
+            if (command172Written && !sensitivityWritten)
             {
                 WriteSensitivityFineAgain();
             }
