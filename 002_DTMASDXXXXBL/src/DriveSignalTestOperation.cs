@@ -117,12 +117,12 @@ namespace DTMASDXXXX.BL
                 return null;
             }
 
-            string result2 = string.Format( CultureInfo.InvariantCulture,
+            string conditions = string.Format( CultureInfo.InvariantCulture,
                                             "Shut off {0} % / Full open {1} % / Dead zone {2} %",
                                             Format( values[0], "0.0" ), Format( values[1], "0.0" ), Format( values[2], "0.00" ) );
 
-            _logger.Info( "DriveSignalTestOperation :: ReadDeviceConditions : " + result2, LogType.OperatorLog );
-            return result2;
+            _logger.Info( "DriveSignalTestOperation :: ReadDeviceConditions : " + conditions, LogType.OperatorLog );
+            return conditions;
         }
 
 

@@ -182,9 +182,9 @@ namespace DTMASDXXXX.BL
                 return null;
             }
 
-            string result2 = "Dead zone " + ( double.IsNaN( deadZone ) ? "-" : deadZone.ToString( "0.00", CultureInfo.InvariantCulture ) ) + " %";
-            _logger.Info( "ResolutionTestOperation :: ReadDeviceConditions : " + result2, LogType.OperatorLog );
-            return result2;
+            string conditions = "Dead zone " + ( double.IsNaN( deadZone ) ? "-" : deadZone.ToString( "0.00", CultureInfo.InvariantCulture ) ) + " %";
+            _logger.Info( "ResolutionTestOperation :: ReadDeviceConditions : " + conditions, LogType.OperatorLog );
+            return conditions;
         }
 
 
