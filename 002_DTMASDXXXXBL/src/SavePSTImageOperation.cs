@@ -60,14 +60,14 @@ namespace DTMASDXXXX.BL
             {
                 // CodeBase is a file URI, so the Uri below turns it into a local path. Resources
                 // are looked up one level above the assembly folder.
-                var result2 = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
-                var parentPath = Directory.GetParent(new Uri(result2).LocalPath).FullName;
+                var assemblyDirectory = Path.GetDirectoryName(Assembly.GetExecutingAssembly().CodeBase);
+                var parentPath = Directory.GetParent(new Uri(assemblyDirectory).LocalPath).FullName;
                 
-                var setupFilePath = Path.Combine(parentPath, @"ASD XXXX Series Smart Valve Positioner\AppData\Resources\EvlaVik80.png");
-                var programFilePath = Path.Combine(parentPath, @"ASD XXXX Series Smart Valve Positioner\AppData\Resources\E2A10102.ico");
+                var vsaLogoPath = Path.Combine(parentPath, @"ASD XXXX Series Smart Valve Positioner\AppData\Resources\EvlaVik80.png");
+                var dtmLogoPath = Path.Combine(parentPath, @"ASD XXXX Series Smart Valve Positioner\AppData\Resources\E2A10102.ico");
 
-                _Log.Info($"SavePSTImageOperation :: Execute : VSALogo Path : {setupFilePath}", LogType.Logger);
-                _Log.Info($"SavePSTImageOperation :: Execute : DTMLogo Path : {programFilePath}", LogType.Logger);
+                _Log.Info($"SavePSTImageOperation :: Execute : VSALogo Path : {vsaLogoPath}", LogType.Logger);
+                _Log.Info($"SavePSTImageOperation :: Execute : DTMLogo Path : {dtmLogoPath}", LogType.Logger);
                 _Log.Info($"SavePSTImageOperation :: Execute : GraphImage Path : {graphImagePath}", LogType.Logger);
 
                 StackLayout parent = (StackLayout)_WidgetController.GetControl("ParentLayout");
@@ -122,18 +122,18 @@ namespace DTMASDXXXX.BL
                             // A missing key throws KeyNotFoundException and non-numeric text
                             // throws FormatException. Neither is caught, so the finally block
                             // cleans up and the exception leaves Execute.
-                            var s1 = double.Parse(_testProfileData["Month"]);
-                            var s2 = double.Parse(_testProfileData["Day"]);
-                            var s3 = double.Parse(_testProfileData["Hour"]);
-                            var s4 = double.Parse(_testProfileData["Minute"]);
-                            var s5 = double.Parse(_testProfileData["Seconds"]);
+                            var month = double.Parse(_testProfileData["Month"]);
+                            var day = double.Parse(_testProfileData["Day"]);
+                            var hour = double.Parse(_testProfileData["Hour"]);
+                            var minute = double.Parse(_testProfileData["Minute"]);
+                            var second = double.Parse(_testProfileData["Seconds"]);
                             // Values below 10 get a leading zero, so Month "3" becomes "03" and
                             // Seconds "9" becomes "09".
-                            _month = s1 < 10 ? $"0{_testProfileData["Month"]}" : _testProfileData["Month"].ToString();
-                            _day = s2 < 10 ? $"0{_testProfileData["Day"]}" : _testProfileData["Day"].ToString();
-                            _hour = s3 < 10 && _testProfileData["Hour"].Length < 2 ? $"0{_testProfileData["Hour"]}" : _testProfileData["Hour"].ToString();
-                            _minute = s4 < 10 ? $"0{_testProfileData["Minute"]}" : _testProfileData["Minute"].ToString();
-                            _seconds = s5 < 10 ? $"0{_testProfileData["Seconds"]}" : _testProfileData["Seconds"].ToString();
+                            _month = month < 10 ? $"0{_testProfileData["Month"]}" : _testProfileData["Month"].ToString();
+                            _day = day < 10 ? $"0{_testProfileData["Day"]}" : _testProfileData["Day"].ToString();
+                            _hour = hour < 10 && _testProfileData["Hour"].Length < 2 ? $"0{_testProfileData["Hour"]}" : _testProfileData["Hour"].ToString();
+                            _minute = minute < 10 ? $"0{_testProfileData["Minute"]}" : _testProfileData["Minute"].ToString();
+                            _seconds = second < 10 ? $"0{_testProfileData["Seconds"]}" : _testProfileData["Seconds"].ToString();
                             using (var saveFileDialog = new System.Windows.Forms.SaveFileDialog())
                             {
                                 saveFileDialog.Title = "Save Valve Signature PDF Document";
@@ -146,9 +146,9 @@ namespace DTMASDXXXX.BL
                                 // The PDF is written only if the user confirms and both logo files
                                 // exist. Otherwise nothing happens and no message is shown.
                                 if (saveFileDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK &&
-                                    File.Exists(setupFilePath) && File.Exists(programFilePath))
+                                    File.Exists(vsaLogoPath) && File.Exists(dtmLogoPath))
                                 {
-                                    UpdatePDFFileData(saveFileDialog.FileName, programFilePath, setupFilePath, graphImagePath);
+                                    UpdatePDFFileData(saveFileDialog.FileName, dtmLogoPath, vsaLogoPath, graphImagePath);
                                 }
                             }
                         }
@@ -265,10 +265,10 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private string GetDeviceInfoValues(string parameterName)
         {
-            var item1 = _WidgetController.GetItem(parameterName);
-            if (item1 != null && item1.Value != null)
+            var item = _WidgetController.GetItem(parameterName);
+            if (item != null && item.Value != null)
             {
-                return item1.Value.ToString();
+                return item.Value.ToString();
             }
             return null;
         }
