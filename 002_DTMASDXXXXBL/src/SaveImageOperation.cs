@@ -207,10 +207,10 @@ namespace DTMASDXXXX.BL
         } // Execute
 
         /// <summary>
-        /// headerImage is drawn at the left of the header band and headerImg at the right. This
+        /// dtmLogoPath is drawn at the left of the header band and vsaLogoPath at the right. This
         /// relies on _month, _day, _hour, _minute and _seconds having been set by Execute.
         /// </summary>
-        private void UpdatePDFFileData(string filename, string headerImage, string headerImg, string graphImage)
+        private void UpdatePDFFileData(string filename, string dtmLogoPath, string vsaLogoPath, string graphImage)
         {
             _Log.Info($"SaveImageOperation :: UpdatePDFFileData : File Added");
             // The fonts come from the program's resolver (the core build of PDFsharp has none).
@@ -257,14 +257,14 @@ namespace DTMASDXXXX.BL
             graphics.DrawRectangle(XPens.Gainsboro, new XSolidBrush(XColors.Gainsboro), new XRect(X_Tab_1, 35, 500, 75));
 
             // Draw header image.
-            DrawHeaderImage(graphics, headerImage, 55, 35, 75, 75);
+            DrawHeaderImage(graphics, dtmLogoPath, 55, 35, 75, 75);
 
             graphics.DrawString($"ASD Positioner DTM", fontNormal, XBrushes.Black, 140, 65);
             graphics.DrawString($"Advanced Diagnostics", fontNormal, XBrushes.Black, 140, 77);
             graphics.DrawString("DTM V1.0.8", fontNormal, XBrushes.Black, 140, 89);
 
             // Draw PC Tool image.
-            HeaderImage(graphics, headerImg, 460, 30, 85, 85);
+            HeaderImage(graphics, vsaLogoPath, 460, 30, 85, 85);
 
             graphics.DrawString(_Device.ResourceProvider.GetString("ValveSignatureWidget_label"), new XFont("Arial", 14, XFontStyleEx.Bold), XBrushes.Black, X_Tab_1, 122);
 

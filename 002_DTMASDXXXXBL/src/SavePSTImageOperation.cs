@@ -174,10 +174,10 @@ namespace DTMASDXXXX.BL
         }
 
         /// <summary>
-        /// headerImage is drawn at the left of the band and headerImg at the right. graphImage must
+        /// dtmLogoPath is drawn at the left of the band and vsaLogoPath at the right. graphImage must
         /// already exist on disk.
         /// </summary>
-        private void UpdatePDFFileData(string filename, string headerImage, string headerImg,string graphImage)
+        private void UpdatePDFFileData(string filename, string dtmLogoPath, string vsaLogoPath,string graphImage)
         {
             _Log.Info("SavePSTImageOperation :: UpdatePDFFileData : File Added", LogType.Logger);
             // The fonts come from the program's resolver (the core build of PDFsharp has none).
@@ -218,13 +218,13 @@ namespace DTMASDXXXX.BL
             graphics.DrawRectangle(XPens.Gainsboro, new XSolidBrush(XColors.Gainsboro), new XRect(50, 35, 500, 75));
 
             // Sits inside the grey band drawn above, which spans x 50 to 550 and y 35 to 110.
-            DrawHeaderImage(graphics, headerImage, 55, 35, 75, 75);
+            DrawHeaderImage(graphics, dtmLogoPath, 55, 35, 75, 75);
             // Draw text
             graphics.DrawString("ASD Positioner DTM", regular, XBrushes.Black, 140, 65);
             graphics.DrawString("Advanced Diagnostics", regular, XBrushes.Black, 140, 77);
             graphics.DrawString("DTM V1.0.8", regular, XBrushes.Black, 140, 89);
 
-            HeaderImage(graphics, headerImg, 460, 30, 85, 85);
+            HeaderImage(graphics, vsaLogoPath, 460, 30, 85, 85);
             graphics.DrawString(((uDPI.Device.IDeviceBase)_Device).ResourceProvider.GetString("PSTWidget_label"), new XFont("Arial", 14, XFontStyleEx.Bold), XBrushes.Black, 50, 122);
             var testDateTime = "Date and time of the test: " + dateAndTime;
 

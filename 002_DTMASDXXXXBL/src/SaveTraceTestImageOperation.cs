@@ -163,9 +163,9 @@ namespace DTMASDXXXX.BL
 
         /// <summary>
         /// Page coordinates are PDF points on an A4 page, with the origin at the top left.
-        /// headerImage is drawn at the left of the grey header band and headerImg at its right.
+        /// dtmLogoPath is drawn at the left of the grey header band and vsaLogoPath at its right.
         /// </summary>
-        private void UpdatePDFFileData(string filename, string headerImage, string headerImg, string graphImage)
+        private void UpdatePDFFileData(string filename, string dtmLogoPath, string vsaLogoPath, string graphImage)
         {
             _Log.Info("SaveTraceTestImageOperation :: UpdatePDFFileData : File Added");
             // The fonts come from the program's resolver (the core build of PDFsharp has none).
@@ -202,13 +202,13 @@ namespace DTMASDXXXX.BL
             // to 110. The left logo (75 x 75) fills it vertically.
             graphics.DrawRectangle(XPens.Gainsboro, new XSolidBrush(XColors.Gainsboro), new XRect(locationImage, locationRectY - 35, 500, 75));
 
-            DrawHeaderImage(graphics, headerImage, 55, locationRectY - 35, 75, 75);
+            DrawHeaderImage(graphics, dtmLogoPath, 55, locationRectY - 35, 75, 75);
 
             graphics.DrawString("ASD Positioner DTM", headerFont, XBrushes.Black, locationImage + 90, locationRectY - 5);
             graphics.DrawString("Advanced Diagnostics", headerFont, XBrushes.Black, locationImage + 90, locationRectY + 7);
             graphics.DrawString("DTM V1.0.8", headerFont, XBrushes.Black, locationImage + 90, locationRectY + 19);
 
-            HeaderImage(graphics, headerImg, 460, locationRectY - 40, 85, 85);
+            HeaderImage(graphics, vsaLogoPath, 460, locationRectY - 40, 85, 85);
 
             graphics.DrawString(_Device.ResourceProvider.GetString("TraceTestMethod_label"), new XFont("Arial", 14, XFontStyleEx.Bold),
                XBrushes.Black, locationImage, locationRectY + 52);
