@@ -309,8 +309,7 @@ namespace DTMASDXXXX.BL
 
         private string GetDeviceInfoValues(string parameterName)
         {
-            string itemValue = _WidgetController.GetItem(parameterName)?.Value?.ToString();
-            return itemValue;
+            return _WidgetController.GetItem(parameterName)?.Value?.ToString();
         }
 
         /// <summary>

@@ -250,8 +250,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
         private List<StructElement> GetStructuredItems(string itemName, object value)
         {
-            List<StructElement> structElement = new List<StructElement>();
-            return structElement;
+            return new List<StructElement>();
         }
 
         /// <summary>
