@@ -22,7 +22,7 @@ namespace DTMASDXXXX.BL
           DebTestOperationDefinition definition,
           IWidgetController widgetController,
           ILogger logger)
-          : base((OperationDefinition)definition, widgetController, logger)
+          : base(definition, widgetController, logger)
         {
             _logger = logger;
         }
