@@ -165,12 +165,12 @@ namespace DTMASDXXXX.DTMBO.Jobs
                                     var = null;
                                     break;
                                 }
-                                DateTime dt_1 = DateTime.MinValue;
+                                DateTime date = DateTime.MinValue;
                                 string today;
 
-                                if (DateTime.TryParse(value.ToString(), out dt_1))
+                                if (DateTime.TryParse(value.ToString(), out date))
                                 {
-                                    today = dt_1.ToShortDateString();
+                                    today = date.ToShortDateString();
                                     var = DtmVariable.CreateStringVariable(itemName, dataType, today);
                                 }
                                 else
@@ -189,10 +189,10 @@ namespace DTMASDXXXX.DTMBO.Jobs
                             case FdtDataType.Time:
                             case FdtDataType.TimeValue:
                             case FdtDataType.DurationValue:
-                                DateTime dt_2 = DateTime.MinValue;
-                                if (DateTime.TryParse(value.ToString(), out dt_2))
+                                DateTime time = DateTime.MinValue;
+                                if (DateTime.TryParse(value.ToString(), out time))
                                 {
-                                    var = DtmVariable.CreateDateTimeVariable(itemName, dataType, dt_2);
+                                    var = DtmVariable.CreateDateTimeVariable(itemName, dataType, time);
                                 }
                                 else
                                 {
@@ -259,31 +259,31 @@ namespace DTMASDXXXX.DTMBO.Jobs
         /// </summary>
         private Dictionary<uint, string> GetEnumeratorItems(string name, object value)
         {
-            Dictionary<uint, string> item_o = new Dictionary<uint, string>();
+            Dictionary<uint, string> enumeratorItems = new Dictionary<uint, string>();
 
             if (string.IsNullOrEmpty(name))
             {
                 _Logger.Error("JobGetParameter::GetEnumeratorVariable:Failed to create the EnumeratorVariable, argument name is empty");
-                return item_o;
+                return enumeratorItems;
             }
             if (_OfflineDevice == null || _OfflineDevice.FDADeviceConfiguration == null)
             {
                 _Logger.Error("JobGetParameter::GetEnumeratorVariable:Failed to create the EnumeratorVariable, FDA Configuration is null");
-                return item_o;
+                return enumeratorItems;
             }
 
             EnumVariableDefinition varDef = _OfflineDevice.FDADeviceConfiguration.GetVariableDefinition(name) as EnumVariableDefinition;
             if (varDef == null || varDef.Enum == null)
             {
                 _Logger.Error(string.Format("JobGetParameter::GetEnumeratorVariable:Failed to create the EnumeratorVariable, unable to get variable definition (or) Enumeration for the variable {0}", name));
-                return item_o;
+                return enumeratorItems;
             }
             EnumerationDefinition enumDefinition = _OfflineDevice.FDADeviceConfiguration.GetEnumeration(varDef.Enum);
 
             if (enumDefinition == null)
             {
                 _Logger.Error(string.Format("JobGetParameter::GetEnumeratorVariable:Failed to create the EnumeratorVariable, unable to get Enumeration Definition for the variable {0}", name));
-                return item_o;
+                return enumeratorItems;
             }
 
             foreach (IConfigurationElement confElement in enumDefinition.Children)
@@ -291,9 +291,9 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 EnumItemDefinition enumItem = (EnumItemDefinition)confElement;
                 // Convert.ToUInt32 treats a null value as 0 and throws on negative or non-numeric
                 // text. Dictionary.Add throws ArgumentException when two items share a value.
-                item_o.Add(Convert.ToUInt32(enumItem.Value), enumItem.Name);
+                enumeratorItems.Add(Convert.ToUInt32(enumItem.Value), enumItem.Name);
             }
-            return item_o;
+            return enumeratorItems;
         }
         #endregion
     }
