@@ -632,11 +632,11 @@ namespace DTMASDXXXX.BL
         /// <returns>True/false.</returns>
         private bool WriteValuesToDevice(float loopCurrent)
         {
-            DpiList<WriteSpecifier> writeResult = new DpiList<WriteSpecifier>
+            DpiList<WriteSpecifier> writeSpecifiers = new DpiList<WriteSpecifier>
                     {
                         new WriteSpecifier("loopCurrent", new uDPI.DataTypes.DataValues.FloatValue(loopCurrent))
                     };
-            IAsyncResult asyncResult = _widgetController.WriteAsync(new OperationContext() { OperationMode = OperationMode.Output }, writeResult,
+            IAsyncResult asyncResult = _widgetController.WriteAsync(new OperationContext() { OperationMode = OperationMode.Output }, writeSpecifiers,
             writeResponse =>
             {
                 if (writeResponse == null)
@@ -644,7 +644,7 @@ namespace DTMASDXXXX.BL
                     _Log.Error("ValveSignatureOperation :: WriteToDevice : WriteResponse is Null");
                     return;
                 }
-                WriteResult writeResult1 = writeResponse.Find(x => x.Name.Equals("loopCurrent"));
+                WriteResult writeResult = writeResponse.Find(x => x.Name.Equals("loopCurrent"));
             });
 
             // Ensure the function is executed asynchronously and not in a single context. Otherwise UI will be frozen for a particular minute
