@@ -203,10 +203,7 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                         // The operation completes when an entry brings the list up to the number
                         // of selections, Bad and not-found entries included.
-                        if (itemList.DtmItem.Count == _DtmSelectionItemIDs.DtmItemSelections.Count)
-                        {
-                            (this._AsyncResult as AsyncOperation<object>).Complete(itemList);
-                        }
+                        CompleteIfAllItemsAdded(itemList);
                     }, null, null);
 
                     // Blocks until this read finishes, so items are read one at a time in
