@@ -160,10 +160,20 @@ namespace DTMASDXXXX.UI
         /// <param name="isOnlineNotification">true if the notification was caused by an online function call</param>
         public void NotifyAuditTrailEvents(uDPI.DataTypes.DpiList<AuditTrailNotification> auditTrailNotifications, string additionalDescription, bool isOnlineNotification)
         {
-            // One AuditTrailEvent is built for the whole list. Each notification overwrites the
-            // variable or function slot, so only the last one of each kind is sent. Example: two
-            // parameter changes followed by one function start send the second change and the
-            // start.
+            // One AuditTrailEvent holds a single variable and a single function slot, so a list of
+            // several notifications is sent one notification at a time, each as its own event.
+            if (auditTrailNotifications.Count > 1)
+            {
+                foreach (AuditTrailNotification auditTrailNotification in auditTrailNotifications)
+                {
+                    if (auditTrailNotification != null)
+                    {
+                        NotifyAuditTrailEvents(new uDPI.DataTypes.DpiList<AuditTrailNotification>(auditTrailNotification), additionalDescription, isOnlineNotification);
+                    }
+                }
+                return;
+            }
+
             var fdtAuditTrail = new FdtAuditTrail();
             var auditTrailEvent = new AuditTrailEvent();
 
@@ -197,7 +207,7 @@ namespace DTMASDXXXX.UI
                         auditTrailVariableEvent.ChangedTo.AuditTrailVariable = new AuditTrailVariable();
 
                         // This check runs after the before-value is already filled. A missing
-                        // after-value still drops the entire batch without logging.
+                        // after-value still drops the notification without logging.
                         if (variableChangedNotification.AfterChange == null) return;
                         auditTrailVariableEvent.ChangedTo.AuditTrailVariable.Display = string.Format("Name: {0} & Value: {1}",variableChangedNotification.AfterChange.Name,variableChangedNotification.AfterChange.Value);
 

@@ -254,6 +254,41 @@ namespace DTMASDXXXX.Tests.UserInterface
         }
     }
 
+    /// <summary>The audit trail the frame keeps of what the device reports through DTMASDXXXXFrameUi.</summary>
+    public class AuditTrailTests
+    {
+        private class AuditingFrame : Frame, Jigfdt.Fdt100.IDtmAuditTrailEvents
+        {
+            public AuditingFrame() : base(new StringWriter()) { }
+
+            public List<string> Documents { get; } = new List<string>();
+
+            public bool OnAuditTrailEvent(string systemTag, string xmlDocument)
+            {
+                Documents.Add(xmlDocument);
+                return true;
+            }
+        }
+
+        [Fact]
+        public void EveryNotificationOfABatchReachesTheAuditTrail()
+        {
+            AuditingFrame frame = new AuditingFrame();
+            frame.Run(new[] { "init" });
+            DTMASDXXXXFrameUi frameUi = new DTMASDXXXXFrameUi(frame.Dtm, new uDPI.Log.Logger("test", Path.GetTempPath()));
+            frameUi.NotifyAuditTrailEvents(new DpiList<AuditTrailNotification>(
+                new ParameterChangeNotification { BeforeChange = new NamedValue { Name = "Tag", Value = "FV-101" }, AfterChange = new NamedValue { Name = "Tag", Value = "FV-102" } },
+                new ParameterChangeNotification { BeforeChange = new NamedValue { Name = "privitec_pgain", Value = "2.5" }, AfterChange = new NamedValue { Name = "privitec_pgain", Value = "3.5" } },
+                new FunctionStartNotification { Name = "AutoCalibration", Descriptor = "Valve" },
+                new FunctionEndNotification { Name = "AutoCalibration", Descriptor = "Actuator", ExecutionResult = "Success" }), "Apply", true);
+            string trail = string.Join("\n", frame.Documents);
+            foreach (string entry in new[] { "Value: FV-102", "Value: 3.5", "Descriptor: Valve", "Descriptor: Actuator" })
+            {
+                Assert.Contains(entry, trail);
+            }
+        }
+    }
+
     /// <summary>Release of the business object with and without user interfaces open.</summary>
     public class ReleaseTests
     {
