@@ -133,7 +133,7 @@ namespace DTMASDXXXX.UI
                 var dtmInfo = _UDtmUIConnector.GetDtmInfo();
                 if (dtmInfo == null)
                 {
-                    // An early return leaves _DtmInfo null, and IsObserver relies on it being set.
+                    // An early return leaves _DtmInfo null, and IsObserver then answers false.
                     _Log.Error("DTMASDXXXXFrameUi:DtmInfo is null", LogType.Both);
                     return;
                 }
@@ -753,9 +753,9 @@ namespace DTMASDXXXX.UI
         #endregion
         public bool IsObserver()
         {
-            // Returns true only when the user level is OBSERVER. It requires the constructor to
-            // have loaded _DtmInfo together with its user information.
-            if (_DtmInfo.UserInfo.FDTUserInformation.UserLevel != uDTM.DataTypes.UserLevel.OBSERVER)
+            // Returns true only when the user level is OBSERVER. Without the DTM info the
+            // constructor could not load, the user level is not known to be OBSERVER.
+            if (_DtmInfo == null || _DtmInfo.UserInfo.FDTUserInformation.UserLevel != uDTM.DataTypes.UserLevel.OBSERVER)
                 return false;
           
             return true;
