@@ -176,7 +176,7 @@ namespace DeviceASDXXXX.Controls
         {
             // The base class does not set TypeOf, so this constructor sets it for every group
             // layout.
-            TypeOf = "DPIBorder";
+            TypeOf = "GroupLayout";
         }
     }
 
@@ -185,7 +185,7 @@ namespace DeviceASDXXXX.Controls
     {
         public BorderLayoutDefinition()
         {
-            TypeOf = "GroupLayout";
+            TypeOf = "DPIBorder";
         }
     }
 
