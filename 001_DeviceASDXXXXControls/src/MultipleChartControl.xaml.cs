@@ -385,8 +385,8 @@ namespace DeviceASDXXXX.Controls
             }
         }
         /// <summary>
-        /// Only "Static" limits are applied here, read from the definition's LowerLimit and
-        /// UpperLimit strings.
+        /// "Static" limits are read from the definition's LowerLimit and UpperLimit strings,
+        /// "Dynamic" ones from the values of the limit items that the data item's definition names.
         /// </summary>
         private void SetChartLimit(string chartLimit)
         {
@@ -417,6 +417,28 @@ namespace DeviceASDXXXX.Controls
                 this._YAxisUpperLimit = Upper;
                 SetYAxisLimit(this._YAxisLowerLimit, this._YAxisUpperLimit);
                 this._LimitInitialized = true;
+            }
+            else if (_ChartType == "Dynamic")
+            {
+                // As in ChartControl, the flag is set at once: later limit values arrive through
+                // the limit-item property handlers, and a missing item or value leaves the axis.
+                this._LimitInitialized = true;
+                uDPI.Data.DataItem lowerLimitDataItem = this.Controller.GetItem(this.DataItem.Definition.LowerLimit) as uDPI.Data.DataItem;
+                uDPI.Data.DataItem upperLimitDataItem = this.Controller.GetItem(this.DataItem.Definition.UpperLimit) as uDPI.Data.DataItem;
+                if (lowerLimitDataItem == null || upperLimitDataItem == null || lowerLimitDataItem.Value == null || upperLimitDataItem.Value == null)
+                {
+                    return;
+                }
+                float Upper = 0;
+                float Lower = 0;
+                if (!float.TryParse(lowerLimitDataItem.Value.ToString(), out Lower) || !float.TryParse(upperLimitDataItem.Value.ToString(), out Upper))
+                {
+                    _Log.Error(string.Format("MultipleChartControl::SetChartLimit: Failed to set chart limit. Chart Definition {0} limit values {1} and {2} are not able to convert to float type", this.Definition.DataItem, lowerLimitDataItem.Value, upperLimitDataItem.Value));
+                    return;
+                }
+                this._YAxisLowerLimit = Lower;
+                this._YAxisUpperLimit = Upper;
+                SetYAxisLimit(this._YAxisLowerLimit, this._YAxisUpperLimit);
             }
         }
 
