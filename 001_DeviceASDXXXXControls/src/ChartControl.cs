@@ -759,10 +759,10 @@ namespace DeviceASDXXXX.Controls
             {
                 if (this._XYChart.yAxis() != null)
                 {
-                    // The fill limits follow the y-axis range of the chart drawn last. They no
-                    // longer keep the configured limits once the view has changed.
-                    this._BottomFillAreaLimit = this._XYChart.yAxis().getMinValue();
-                    this._TopFillAreaLimit = this._XYChart.yAxis().getMaxValue();
+                    // The fill limits stay at the configured chart limits whatever part of the y
+                    // range the view shows.
+                    this._BottomFillAreaLimit = this._YAxisLowerLimit;
+                    this._TopFillAreaLimit = this._YAxisUpperLimit;
                 }
             }
 
@@ -839,8 +839,8 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// Adds the two zone-coloured area layers to the current chart, using the visible y-axis
-        /// min and max as the zone limits.
+        /// Adds the two zone-coloured area layers to the current chart, using the configured chart
+        /// limits as the zone limits.
         /// </summary>
         private void OnMouseUp(object sender, System.Windows.Forms.MouseEventArgs e)
         {
@@ -849,8 +849,8 @@ namespace DeviceASDXXXX.Controls
                 return;
             }
 
-            this._BottomFillAreaLimit = this._XYChart.yAxis().getMinValue();
-            this._TopFillAreaLimit = this._XYChart.yAxis().getMaxValue();
+            this._BottomFillAreaLimit = this._YAxisLowerLimit;
+            this._TopFillAreaLimit = this._YAxisUpperLimit;
 
             if (this._XYChart != null)
             {
@@ -881,8 +881,8 @@ namespace DeviceASDXXXX.Controls
         }
 
         /// <summary>
-        /// Redraws the whole chart on every mouse move so the fills track the visible y range while
-        /// dragging.
+        /// Redraws the whole chart on every mouse move, with the fills at the configured chart
+        /// limits, while dragging.
         /// </summary>
         private void OnMouseMove(object sender, System.Windows.Forms.MouseEventArgs e)
         {
@@ -890,8 +890,8 @@ namespace DeviceASDXXXX.Controls
             {
                 if (this._XYChart.yAxis() != null)
                 {
-                    this._BottomFillAreaLimit = this._XYChart.yAxis().getMinValue();
-                    this._TopFillAreaLimit = this._XYChart.yAxis().getMaxValue();
+                    this._BottomFillAreaLimit = this._YAxisLowerLimit;
+                    this._TopFillAreaLimit = this._YAxisUpperLimit;
                     this.DrawChart(this.chartViewer);
                 }
             }

@@ -327,12 +327,11 @@ namespace DeviceASDXXXX.Controls
                                            ? Math.Max(0,
                                                       (_CurrentIndexC / 10000.0) - chartViewer.ViewPortWidth)
                                            : chartViewer.ViewPortLeft;
-            // Captures the y range of the chart as last drawn, before DrawChart replaces _XYChart,
-            // so the fill limits follow the current zoom.
+            // The fill limits stay at the configured chart limits whatever the zoom.
             if (_XYChart != null && _XYChart.yAxis() != null)
             {
-                _BottomFillAreaLimit = _XYChart.yAxis().getMinValue();
-                _TopFillAreaLimit = _XYChart.yAxis().getMaxValue();
+                _BottomFillAreaLimit = _YAxisLowerLimit;
+                _TopFillAreaLimit = _YAxisUpperLimit;
             }
             if (e.NeedUpdateChart)
             {
@@ -877,10 +876,10 @@ namespace DeviceASDXXXX.Controls
         private void OnMouseUp(object sender, MouseEventArgs e)
         {
             if (_XYChart == null) return;
-            // The fill limits come from the y range of the chart currently shown, so the bands
-            // follow the zoom or pan just finished.
-            _BottomFillAreaLimit = _XYChart.yAxis().getMinValue();
-            _TopFillAreaLimit = _XYChart.yAxis().getMaxValue();
+            // The fill limits are the configured chart limits, whatever the zoom or pan just
+            // finished.
+            _BottomFillAreaLimit = _YAxisLowerLimit;
+            _TopFillAreaLimit = _YAxisUpperLimit;
 
 
             if (_XYChart != null)
@@ -926,8 +925,8 @@ namespace DeviceASDXXXX.Controls
         {
             if (_XYChart != null && _XYChart.yAxis() != null)
             {
-                _BottomFillAreaLimit = _XYChart.yAxis().getMinValue();
-                _TopFillAreaLimit = _XYChart.yAxis().getMaxValue();
+                _BottomFillAreaLimit = _YAxisLowerLimit;
+                _TopFillAreaLimit = _YAxisUpperLimit;
                 // Rebuilds the whole chart on every mouse move, so the track label is drawn on a
                 // chart whose axes match the current viewport.
                 DrawChart(chartViewer);

@@ -942,11 +942,11 @@ namespace DeviceASDXXXX.Controls
                                            : chartViewer.ViewPortLeft;
             // The clamp above keeps the right edge at or before the newest sample. With
             // _CurrentIndex 700 and width 0.06, left is at most 0.01; with fewer samples than the
-            // width, left is 0. After this, the shading bounds follow the visible y-axis ends.
+            // width, left is 0. The shading bounds stay at the configured chart limits.
             if (_XYChart != null && _XYChart.yAxis() != null)
             {
-                _BottomFillAreaLimit = _XYChart.yAxis().getMinValue();
-                _TopFillAreaLimit = _XYChart.yAxis().getMaxValue();
+                _BottomFillAreaLimit = _YAxisLowerLimit;
+                _TopFillAreaLimit = _YAxisUpperLimit;
             }
             if (e.NeedUpdateChart)
             {
@@ -1039,8 +1039,8 @@ namespace DeviceASDXXXX.Controls
             {
                 return;
             }
-            _BottomFillAreaLimit = _XYChart.yAxis().getMinValue();
-            _TopFillAreaLimit = _XYChart.yAxis().getMaxValue();
+            _BottomFillAreaLimit = _YAxisLowerLimit;
+            _TopFillAreaLimit = _YAxisUpperLimit;
 
             var angularGaugeDefinition = Definition as ChartItemDefinition;
             if (angularGaugeDefinition == null)
@@ -1071,8 +1071,8 @@ namespace DeviceASDXXXX.Controls
         {
             if (_XYChart != null && _XYChart.yAxis() != null)
             {
-                _BottomFillAreaLimit = _XYChart.yAxis().getMinValue();
-                _TopFillAreaLimit = _XYChart.yAxis().getMaxValue();
+                _BottomFillAreaLimit = _YAxisLowerLimit;
+                _TopFillAreaLimit = _YAxisUpperLimit;
                 // Every mouse move rebuilds the whole chart, including all the slices.
                 DrawChart();
             }
