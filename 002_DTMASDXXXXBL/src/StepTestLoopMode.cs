@@ -95,7 +95,7 @@ namespace DTMASDXXXX.BL
                 }
 
                 // Already 0: nothing is written, but the state is still marked disabled so Restore
-                // runs after the test.
+                // releases the fixed current after the test and writes 0 back.
                 if (originalMode == 0)
                 {
                     lock (_Lock)
@@ -136,7 +136,7 @@ namespace DTMASDXXXX.BL
                    byte.TryParse(result.GetValue().ToString(), out value);
         }
 
-        /// <summary>Releases the fixed current (command #40 = 0) and enables Loop_Current_Mode again.</summary>
+        /// <summary>Releases the fixed current (command #40 = 0) and writes Loop_Current_Mode back as it was before the test.</summary>
         public static void Restore(IWidgetController widgetController, ILogger logger)
         {
             byte originalMode;
@@ -174,14 +174,13 @@ namespace DTMASDXXXX.BL
                 Log(logger, result == null || result.IsStatusBad(), "StepTestLoopMode :: Restore : Fixed current released (Command 40 = 0) : " + (result != null && !result.IsStatusBad() ? "OK" : "failed"));
             });
 
-            // The mode is always written back as 1, whatever was recorded. When it was 0, the
-            // change is logged here.
+            // The mode is written back as Disable recorded it (1 when it could not be read).
             if (originalMode == 0)
             {
-                Log(logger, false, "StepTestLoopMode :: Restore : Loop Current Mode was disabled before the test, it is enabled now");
+                Log(logger, false, "StepTestLoopMode :: Restore : Loop Current Mode was disabled before the test, it stays disabled");
             }
 
-            LoopCurrentModeWriter.WriteWithAddress(widgetController, logger, pollingAddress, 1, null);
+            LoopCurrentModeWriter.WriteWithAddress(widgetController, logger, pollingAddress, originalMode, null);
         }
 
         private static void Complete(Action<bool> onCompleted, bool isSuccess)

@@ -180,7 +180,7 @@ namespace DTMASDXXXX.Tests.BL
         }
 
         [Fact]
-        public void ModeAlreadyOffIsNotWrittenButIsSwitchedOnAfterTheTest()
+        public void ModeAlreadyOffIsNotWrittenAndIsLeftOffAfterTheTest()
         {
             Bench device = new Bench("polling_address", "3", "loop_current_mode", "0");
             Assert.True(Disable(device));
@@ -189,7 +189,8 @@ namespace DTMASDXXXX.Tests.BL
             Assert.True(Disable(device));
             StepTestLoopMode.Restore(device.Controller, Bench.Log);
             WaitForWrites(device, 2);
-            Assert.Contains("polling_address=3 loop_current_mode=1", device.Writes);
+            Assert.Contains("polling_address=3 loop_current_mode=0", device.Writes);
+            Assert.Equal("0", device.Values["loop_current_mode"].ToString());
         }
     }
 }
