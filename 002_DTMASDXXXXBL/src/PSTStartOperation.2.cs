@@ -718,14 +718,15 @@ namespace DTMASDXXXX.BL
                         else
                             _outOnePressureValue = outOnePressure;
 
-                        //for storing the start and end positions
-                        if (_storedValues == _responseTime && _decidingGraphPlottingArea == 0)
+                        //for storing the start and end positions (a failed read at the count
+                        //leaves it past _responseTime, so the next read stores it)
+                        if (_storedValues >= _responseTime && _decidingGraphPlottingArea == 0)
                         {
                             _startPosition = loopCurrentPOutput;
                             _storedValues = 0;
                             _isSavePosition = false;
                         }
-                        else if (_storedValues == _responseTime && _decidingGraphPlottingArea == 1)
+                        else if (_storedValues >= _responseTime && _decidingGraphPlottingArea == 1)
                         {
                             _commandSetLimit = loopCurrentPOutput;
                             _storedValues = 0;

@@ -29,7 +29,8 @@ namespace DTMASDXXXX.BL
         private int _responseTime;
         /// <summary>
         /// Counts reads in phases 0 and 1 while _isSavePosition is set. When it reaches
-        /// _responseTime the position is captured and the count goes back to 0.
+        /// _responseTime (or passes it after a failed read) the position is captured and the count
+        /// goes back to 0.
         /// </summary>
         private int _storedValues;
         private double _startPosition;                      //To store the first reading value
@@ -708,14 +709,15 @@ namespace DTMASDXXXX.BL
                     _outOnePressureValue = out1_pressure;
                 }
 
-                // The position captured here is the PV reading, not the setpoint.
-                if (_storedValues == _responseTime && _decidingGraphPlottingArea == 0)
+                // The position captured here is the PV reading, not the setpoint. A failed read at
+                // the count leaves it past _responseTime, so the next read captures it.
+                if (_storedValues >= _responseTime && _decidingGraphPlottingArea == 0)
                 {
                     _startPosition = pVvalveValue;
                     _storedValues = 0;
                     _isSavePosition = false;
                 }
-                else if (_storedValues == _responseTime && _decidingGraphPlottingArea == 1)
+                else if (_storedValues >= _responseTime && _decidingGraphPlottingArea == 1)
                 {
                     _commandSetLimit = pVvalveValue;
                     _storedValues = 0;
