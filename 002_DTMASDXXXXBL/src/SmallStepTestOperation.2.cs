@@ -187,8 +187,8 @@ namespace DTMASDXXXX.BL
                 }
 
                 // The head of the list is always the current step. The list is consumed with
-                // RemoveAt(0) while the counter runs to the count fixed at loop entry, so the two
-                // stay in step only while every write returns true.
+                // RemoveAt(0) while the counter runs to the count fixed at loop entry; a write
+                // the device refuses stops the test.
                 bool _isSuccessfullyFixedValue = WriteValuesToDevice(loopCurrentValues.FirstOrDefault());
                 if(_isSuccessfullyFixedValue)
                 {
@@ -224,6 +224,11 @@ namespace DTMASDXXXX.BL
                     // point of one step and the first point of the next therefore share an x
                     // value, for example x = 5 for both when the hold time is 5.
                     _readingCount = _readingCount + _holdTime;
+                }
+                else
+                {
+                    // A refused step ends the test as a stop does, with the rows taken so far.
+                    StopTest();
                 }
 
             }
@@ -468,6 +473,7 @@ namespace DTMASDXXXX.BL
 
         private bool WriteValuesToDevice(float fixedValue)
         {
+            bool _isWriteSuccess = false;
             DpiList<WriteSpecifier> _items = new DpiList<WriteSpecifier>() { new WriteSpecifier(DataPoints.loopCurrent.ToString(), new FloatValue(fixedValue)) };
             IAsyncResult _asyncResult = _widgetController.WriteAsync(new OperationContext() { OperationMode = OperationMode.Run }, _items, delegate (DpiList<WriteResult> writeResponse)
             {
@@ -481,6 +487,7 @@ namespace DTMASDXXXX.BL
                 {
                     return x.Name.Equals(DataPoints.loopCurrent.ToString());
                 });
+                _isWriteSuccess = (_writeResultItem != null) && !_writeResultItem.IsStatusBad();
             });
 
             if(_asyncResult != null)
@@ -490,8 +497,8 @@ namespace DTMASDXXXX.BL
                 _asyncResult.AsyncWaitHandle.WaitOne();
             }
 
-            // The result is true whenever the call returns, whatever the write response holds.
-            return true;
+            // The result is true only when the device accepted the loop current.
+            return _isWriteSuccess;
         }
     }
 }
