@@ -209,6 +209,11 @@ namespace DTMASDXXXX.BL
                     }
                     _readingCount += _holdTime;
                 }
+                else
+                {
+                    // A refused step ends the test as a stop does, with the rows taken so far.
+                    StopTest();
+                }
             }
 
             // A stopped run is unlocked in StopTest instead; if the widget goes inactive, the
@@ -372,6 +377,7 @@ namespace DTMASDXXXX.BL
         /// </summary>
         private bool WriteValuesToDevice(float fixedValue)
         {
+            bool isWriteSuccess = false;
             DpiList<WriteSpecifier> writeList = new DpiList<WriteSpecifier>
             {
                 new WriteSpecifier("loopCurrent", new FloatValue(fixedValue)),
@@ -385,12 +391,14 @@ namespace DTMASDXXXX.BL
                         return;
                     }
                     WriteResult loopCurrent = writeResponse.Find(x => x.Name.Equals("loopCurrent"));
+                    isWriteSuccess = (loopCurrent != null) && !loopCurrent.IsStatusBad();
                 });
 
             if (setResult != null)
                 setResult.AsyncWaitHandle.WaitOne();
 
-            return true;
+            // True only when the device accepted the loop current.
+            return isWriteSuccess;
         }
 
         /// <summary>

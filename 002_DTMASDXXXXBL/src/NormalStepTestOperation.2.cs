@@ -170,6 +170,11 @@ namespace DTMASDXXXX.BL
                         }
                     _readingCount += _holdTime;
                     }   
+                    else
+                    {
+                        // A refused step ends the test as a stop does, with the rows taken so far.
+                        StopTest();
+                    }
                     
                     
                 }
@@ -336,6 +341,7 @@ namespace DTMASDXXXX.BL
 
         private bool WriteValuesToDevice(float fixedModeValue)
         {
+            bool isWriteSuccess = false;
 
             DpiList<WriteSpecifier> itemsToWrite = new DpiList<WriteSpecifier>();
             itemsToWrite.Add(new WriteSpecifier("loopCurrent", new FloatValue(fixedModeValue)));
@@ -351,15 +357,16 @@ namespace DTMASDXXXX.BL
                     return;
                 }
                 var response = writeResponse.Find(x => x.Name.Equals("loopCurrent"));
+                isWriteSuccess = (response != null) && !response.IsStatusBad();
 
             });
 
             // Blocks until the write finishes so that the hold readings follow the new current.
-            // The method reports success even when the response is null.
+            // The method reports success only when the device accepted the loop current.
             if (result != null)
                 result.AsyncWaitHandle.WaitOne();
 
-            return true;
+            return isWriteSuccess;
 
         }
 
