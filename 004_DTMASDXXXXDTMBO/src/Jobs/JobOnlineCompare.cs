@@ -175,12 +175,13 @@ namespace DTMASDXXXX.DTMBO.Jobs
                         // Device values are matched to offline values by parameter name, and the
                         // first match is used.
                         var deviceParamVal = deviceInstanceParameters.Where(P => P.Name == dtmInstanceParameter.Name).FirstOrDefault();
-                        // A parameter missing from the device response stops the loop, and entries
-                        // added so far are kept.
+                        // A parameter missing from the device response ends the compare as a
+                        // communication error, and entries added so far are kept.
                         if (deviceParamVal == null)
                         {
                             onlineCompareResult.CompareResult.StatusFlag = CompareStatusFlag.CommunicationError;
-                            break;
+                            (_AsyncResult as AsyncOperation<object>).Complete(onlineCompareResult);
+                            return;
                         }
 
                         string deviceValue = string.Empty;
