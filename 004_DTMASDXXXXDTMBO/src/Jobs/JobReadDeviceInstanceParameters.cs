@@ -211,6 +211,13 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     result.AsyncWaitHandle.WaitOne();
                 }
             }
+
+            // An empty selection, or one with a null entry, never brings the list up to the
+            // selection count, so the operation completes here if no entry completed it.
+            if (!this._AsyncResult.IsCompleted)
+            {
+                (this._AsyncResult as AsyncOperation<object>).Complete(itemList);
+            }
         }
 
         /// <summary>
