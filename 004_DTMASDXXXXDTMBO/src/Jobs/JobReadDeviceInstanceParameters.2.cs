@@ -70,8 +70,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
         }
 
         /// <summary>
-        /// The async result is completed only when the collected item count reaches the selection
-        /// count, so an item that adds nothing leaves the job uncompleted.
+        /// The async result is completed when the collected item count reaches the selection
+        /// count, else after the loop.
         /// </summary>
         protected override void Execute()
         {
@@ -145,9 +145,10 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
                             result = readresults.Find(R => R.Name.Equals(variableDefinition.Name));
 
-                            // No result with the variable's name adds no item.
+                            // No result with the variable's name adds a Bad entry, as an unknown item does.
                             if (result == null)
                             {
+                                dtmItemList.DtmItem.Add(DtmItem.GetDtmItem(dtmItemId, new TimeData { Time = timeStamp }, QualityBitsEnum.Bad, LimitBitsEnum.NotLimited, "Item not found", ItemErrorDescriptionEnum.OperationAbort));
                                 return;
                             }
 
