@@ -304,11 +304,11 @@ namespace DTMASDXXXX.DTMBO.Jobs
             enumerator.EnumeratorEntries.EnumeratorEntry = new List<EnumeratorEntry>();
 
             // Every child must be an EnumItemDefinition, or the explicit cast throws
-            // InvalidCastException. Each entry takes the enumeration's name, not the item's name.
+            // InvalidCastException. Each entry takes its item's name.
             foreach (var childEnumItem in enumDef.Children)
             {
                 EnumItemDefinition enumItem = (EnumItemDefinition)childEnumItem;
-                EnumeratorEntry entry = new EnumeratorEntry { Name = enumDef.Name, Index = Convert.ToUInt32(enumItem.Value) };
+                EnumeratorEntry entry = new EnumeratorEntry { Name = enumItem.Name, Index = Convert.ToUInt32(enumItem.Value) };
                 // The current value is matched by its string form. If no item matches,
                 // Variable.EnumeratorEntry stays null while all entries are still listed.
                 if (enumItem.Value.Equals(value.ToString()))
