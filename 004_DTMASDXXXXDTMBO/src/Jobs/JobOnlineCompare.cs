@@ -237,7 +237,9 @@ namespace DTMASDXXXX.DTMBO.Jobs
 
             cookie.AsyncWaitHandle.WaitOne();
 
-            if (onlineCompareResult.CommunicationError != null)
+            // The online read's callback completes the job itself; it is completed here only if
+            // that did not happen.
+            if (onlineCompareResult.CommunicationError != null && !_AsyncResult.IsCompleted)
             {
                 onlineCompareResult.CompareResult = null;
                 (_AsyncResult as AsyncOperation<object>).Complete(onlineCompareResult);

@@ -192,7 +192,11 @@ namespace DTMASDXXXX.DTMBO.Jobs
                 }
             }
 
-            ((uDTM.Common.AsyncOperation<object>)this._AsyncResult).Complete(dtmItemList);
+            // Unless an entry's callback has completed it already.
+            if (!this._AsyncResult.IsCompleted)
+            {
+                ((uDTM.Common.AsyncOperation<object>)this._AsyncResult).Complete(dtmItemList);
+            }
         }
 
         /// <summary>
