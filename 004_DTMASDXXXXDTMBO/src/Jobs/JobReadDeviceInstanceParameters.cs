@@ -102,9 +102,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                     // becomes 10:15:30.
                     DateTime timeStamp = DateTime.Parse(DateTime.Now.ToString("yyyy-MM-ddTHH:mm:ss"));
                     // The device is queried by the exported name mapped from the id, not by the id
-                    // itself. A non-null map must contain every selected id, because the
-                    // Dictionary indexer throws KeyNotFoundException for a missing key.
-                    string exportedItemName = _ExportItemMap == null ? null : _ExportItemMap[id];
+                    // itself. An id missing from the map gets no name, so it takes the Bad entry below.
+                    string exportedItemName = _ExportItemMap == null || !_ExportItemMap.ContainsKey(id) ? null : _ExportItemMap[id];
 
                     VariableDefinition def = _Device.FDADeviceConfiguration.GetVariableDefinition(exportedItemName);
                     if (def == null)
