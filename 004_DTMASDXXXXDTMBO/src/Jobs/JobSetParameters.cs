@@ -125,8 +125,8 @@ namespace DTMASDXXXX.DTMBO.Jobs
                         case FdtDataType.Enumerated:
                         case FdtDataType.BitEnumerated:
                             name = item.Name;
-                            // Only the index of the first enumerator entry is written.
-                            str = item.Value.Variant.EnumeratorVariable.EnumeratorEntries.EnumeratorEntry[0].Index.ToString();
+                            // The index of the selected enumerator entry is written.
+                            str = item.Value.Variant.EnumeratorVariable.Variable.EnumeratorEntry.Index.ToString();
                             break;
                         case FdtDataType.VisibleString:
                         case FdtDataType.OctetString:
